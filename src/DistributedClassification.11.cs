@@ -1,0 +1,8 @@
+using System;
+
+namespace DistributionServer
+{
+    public partial class DistributedClassification : IDisposable
+    {
+    }
+}

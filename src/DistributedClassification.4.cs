@@ -1,0 +1,1151 @@
+#region Namespace
+using DAL;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Linq;
+using XMLManager;
+using System.Security;
+using System.Data.SQLite;
+using Renci.SshNet;
+using SysazoDDC;
+using System.Data.SqlClient;
+using Microsoft.Win32;
+using System.Reflection;
+using DDEngine;
+using SysazoDDCPro;
+using System.Text;
+using System.Diagnostics.Eventing.Reader;
+using System.Management;
+using System.Drawing;
+using System.Threading.Tasks;
+#endregion
+
+namespace DistributionServer
+{
+    public partial class DistributedClassification : IDisposable
+    {
+
+        #region File Path And Share Name handling Function
+
+
+        ///  <summary>
+        ///  Get Logical Path From Network Path
+        ///  </summary>
+        ///  <param name="UNCPath">Network path add here</param>
+        ///  <param name="DomainNameWithUserName">Please enter domain name with user name</param>
+        ///  <param name="Password">Please enter password </param>
+        ///  <returns>local path for get</returns>
+        public string GetLogicalPathFromSharePath(string UNCPath, string DomainNameWithUserName, string Password, bool bIsFirst = false, bool bIsLocal = false)
+        {
+            // Converts "\\server\share\sub..." into the share's local path on the server by asking
+            // WMI for Win32_Share. Example: "\\srv\data\x\y", with data shared as "D:\Data", gives
+            // "D:\Data\x\y". bIsFirst marks the single retry; bIsLocal drops the credentials.
+            string strLogicalPath = string.Empty;
+
+            try
+            {
+                // This removes every "\\" pair, not only the leading one, so the split below sees
+                // server first and share second.
+                UNCPath = UNCPath.Replace("\\\\", "");
+                if (!bIsLocal)
+                {
+                    string[] strValues = UNCPath.Split('\\').Where(str => !string.IsNullOrEmpty(str)).ToArray();
+                    // Without both a server and a share segment there is nothing to look up, so
+                    // the input is returned unchanged.
+                    if (strValues.Length < 2)
+                        return UNCPath;
+
+                    ConnectionOptions cononnectSecure = new ConnectionOptions();
+                    cononnectSecure.Username = DomainNameWithUserName;
+                    cononnectSecure.Password = Password;
+                    ManagementScope scope = new ManagementScope(@"\\" + strValues[0] + @"\root\cimv2", cononnectSecure);
+                    // A single quote in the share name is escaped so it cannot end the WQL string
+                    // literal.
+                    SelectQuery query = new SelectQuery("Select * From Win32_Share Where Name = '" + strValues[1].Replace("'", "\\'") + "'");
+                    using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query))
+                    {
+                        // If the query matches more than one share, the last one wins. If it
+                        // matches none, the path stays empty and only the subfolders get appended.
+                        foreach (ManagementObject share in searcher.Get())
+                        {
+                            strLogicalPath = share["path"].ToString();
+                        }
+                    }
+                    if (strValues.Length > 2)
+                    {
+                        for (int i = 2; i < strValues.Length; i++)
+                        {
+                            // Each remaining segment is joined with exactly one backslash, whether
+                            // or not the share root ends in one.
+                            strLogicalPath = strLogicalPath.EndsWith("\\") ? strLogicalPath + strValues[i] : strLogicalPath + "\\" + strValues[i];
+                        }
+                    }
+                }
+                else
+                {
+                    string[] strValues = UNCPath.Split('\\').Where(str => !string.IsNullOrEmpty(str)).ToArray();
+                    if (strValues.Length < 2)
+                        return UNCPath;
+
+                    // Same lookup as above but without credentials. WMI refuses explicit
+                    // credentials when the target is the local machine.
+                    ManagementScope scope = new ManagementScope(@"\\" + strValues[0] + @"\root\cimv2");
+                    SelectQuery query = new SelectQuery("Select * From Win32_Share Where Name = '" + strValues[1].Replace("'", "\\'") + "'");
+                    using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query))
+                    {
+                        foreach (ManagementObject share in searcher.Get())
+                        {
+                            strLogicalPath = share["path"].ToString();
+                        }
+                    }
+                    if (strValues.Length > 2)
+                    {
+                        for (int i = 2; i < strValues.Length; i++)
+                        {
+                            strLogicalPath = strLogicalPath.EndsWith("\\") ? strLogicalPath + strValues[i] : strLogicalPath + "\\" + strValues[i];
+                        }
+                    }
+                }
+
+                return strLogicalPath;
+            }
+            catch (Exception ex)
+            {
+                // Only one retry is allowed. The recursive call passes bIsFirst = true, so a
+                // second failure falls through to the error string.
+                if (!bIsFirst)
+                {
+                    // WMI rejects credentials against the local host; detecting that message is
+                    // what switches to the credential-free branch.
+                    if (ex.Message.Contains("User credentials cannot be used for local connections"))
+                    {
+                        bIsLocal = true;
+                        return GetLogicalPathFromSharePath(UNCPath, "", "", true, bIsLocal);
+                    }
+                    else
+                    {
+                        string strUserName = DomainNameWithUserName.Split('\\').Last();
+                        return GetLogicalPathFromSharePath(UNCPath, strUserName, Password, true);
+                    }
+                }
+                else
+                {
+                    // Callers receive the path followed by ": " and the error text, not an empty
+                    // string, so the result has to be checked before it is used as a path.
+                    return UNCPath + ": " + ex.Message;
+                }
+            }
+
+
+        }
+        /// <summary>
+        /// Maps a Linux/Unix share path to its logical path using the preloaded m_UnixShareInfo
+        /// list. The first entry whose SharePath is contained in the input wins.
+        /// </summary>
+        public string GetLogicalPathFromSharePathInLinuxAndUnix(string SharePath) //In linux & unix
+        {
+            string strLogicalPath = string.Empty;
+            try
+            {
+                UnixShareInfo FoundObj = m_UnixShareInfo.Find(x => SharePath.Contains(x.SharePath));
+                if (FoundObj != null)
+                    strLogicalPath = FoundObj.LogicalPath;
+
+                // When no entry matches, FoundObj is null and this line throws. The catch then
+                // yields an empty string.
+                string strSubFolder = SharePath.Replace(FoundObj.SharePath, "");
+                if (!string.IsNullOrEmpty(strSubFolder))
+                {
+                    // A remainder of two characters or fewer is not appended, which drops a lone
+                    // trailing separator.
+                    if (strSubFolder.Length > 2)
+                        strLogicalPath += strSubFolder;
+                }
+            }
+            catch (Exception ex)
+            {
+
+            }
+            return strLogicalPath;
+        }
+        #endregion
+
+        #region Get Sensitive/Personal Function
+        /// <summary>
+        /// Scans the files in parallel and writes tags and scan metadata into alternate streams on
+        /// each matching file. Report rows are batched into interim content that is committed to
+        /// file. On the first pass (bIsFirst), files that fail are kept in FailedFiles instead of
+        /// being reported, so they can be retried.
+        /// </summary>
+        public void GetSensitive(Profile ObjProfile, IEnumerable<FileInfo> Files, List<Pattern> IRegexProfileCollection, List<Pattern> IStringProfileCollection, List<Pattern> ICaseStringProfileCollection, string FileServer = "", int ProfileID = 0, bool bIsFirst = true)
+        {
+            string strInterimFileContent = string.Empty;
+            int iLocalFileCount = 0;
+            // The FileServer argument is always replaced by the instance value.
+            FileServer = m_FileServer;
+
+            SshClient ObjSshClient = null;
+            if (m_ComponentType == "linux")
+            {
+                // The SSH connection is opened only for Linux components and is not used further
+                // in this method.
+                ObjSshClient = m_LinuxExtAttribute.LinuxSSHConnection(m_LinuxIP, m_LinuxUserWithDomainName, m_LinuxPassword);
+            }
+            WriteErrorLog("Thread Count : " + THREADCOUNT.ToString(), "", m_LogFolderpath, false, false);
+
+            try
+            {
+                // The body runs on up to THREADCOUNT threads. Every write to shared state below is
+                // guarded by one of the Locker_ objects. strInterimFileContent and iLocalFileCount
+                // are shared through the closure and change only under Locker_Tags.
+                Parallel.ForEach(Files, new ParallelOptions { MaxDegreeOfParallelism = THREADCOUNT }, (objFileInfo, state) =>
+                 {
+                     try
+                     {
+
+                         //Update multi thread count wise 
+                         if (m_bIsThreadRunning == false)
+                         {
+                             iLoopCount++;
+                             ErrorString = "Last scan stopped before completion ";
+                             WriteErrorLog("Stop Working ! ", "", m_LogFolderpath, false, false);
+                             if (iLoopCount > 10)
+                             {
+                                 iLoopCount = 0;
+                             }
+                         }
+                         // A path that is no longer a file, such as a folder in the list or a file
+                         // deleted since enumeration, is reported and skipped. The executable name
+                         // picks the reclassify ("RC") wording or the scan ("DS") wording.
+                         if (!File.Exists(objFileInfo.FullName))
+                         {
+                             // Skip the folder in case of subfolder encountered in the input list
+                             {
+                                 lock (Locker_FailedFilesCount)
+                                 {
+                                     if (FileServer == "")
+                                     {
+                                         FileServer = m_FileServer;
+                                     }
+                                     FileServer = m_FileServer;
+                                     try
+                                     {
+                                         // Reading IsReadOnly can throw when the path is
+                                         // inaccessible; that routes the report to the
+                                         // access-denied message instead.
+                                         bool ReadOnly = objFileInfo.IsReadOnly;
+                                         if (Assembly.GetExecutingAssembly().Location.EndsWith("SysazoDDCExt.exe"))
+                                             InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Could not reclassify file. Selected file could not be found.", System.DateTime.Now, "", FileServer, ProfileID);
+                                         else
+                                             InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Selected file(s) could not be found.", System.DateTime.Now, "", FileServer, ProfileID);
+
+                                     }
+                                     catch (Exception ex)
+                                     {
+                                         if (Assembly.GetExecutingAssembly().Location.EndsWith("SysazoDDCExt.exe"))
+                                             InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Could not reclassify file. Access to the path is denied.", System.DateTime.Now, "", FileServer, ProfileID);
+                                         else
+                                             InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Selected file(s) could not be access.", System.DateTime.Now, "", FileServer, ProfileID);
+
+                                     }
+                                 }
+                             }
+                             return;
+                         }
+
+                         lock (Locker_FileSizeCount)
+                         {
+                             // The value is in megabytes despite its name. Example: 104,857,600
+                             // bytes gives 100, and 100/1024 ≈ 0.098 is added to the GB total.
+                             double FileSizeInGB = objFileInfo.Length / 1024f / 1024f;
+                             dScannedFileInGB = dScannedFileInGB + FileSizeInGB / 1024;
+                             // The MHT limit is therefore 80 MB. Larger .mht files are reported
+                             // and skipped.
+                             if (objFileInfo.Extension.Equals(".mht", StringComparison.OrdinalIgnoreCase) && FileSizeInGB > 80) //For MHT as throughing FileSystemException, Hence Partial Content 
+                             {
+                                 InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File too large to open.", System.DateTime.Now, "", FileServer, ProfileID);
+                                 return;
+                             }
+                         }
+
+                         #region Added New
+                         // The extension check is case-sensitive unless NotSupportedFileExtention
+                         // compares otherwise.
+                         if (NotSupportedFileExtention.Contains(objFileInfo.Extension))
+                         {
+                             lock (Locker_FailedFilesCount)
+                             {
+                                 if (FileServer == "")
+                                 {
+                                     FileServer = m_FileServer;
+                                 }
+                                 FileServer = m_FileServer;
+                                 {
+                                     InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File type is not supported.", System.DateTime.Now, "", FileServer, ProfileID);
+                                 }
+                             }
+                         }
+                         #endregion
+                         else if (!checkNewOrModified(ObjProfile, objFileInfo, ObjProfile.ProfileChecksum.ToString(), bIsFirst, FileServer, ProfileID))
+                         {
+                             return;
+                         }
+                         else
+                         {
+                             // Both timestamps are captured before the streams are written, so
+                             // they can be restored afterwards.
+                             DateTime LastWrite = objFileInfo.LastWriteTime;
+                             DateTime LastAccess = objFileInfo.LastAccessTime;
+                             ErrorDetail ObjDetail = new ErrorDetail();
+
+                             // ErrorDetail is created here and not filled by any extraction, so
+                             // the branch depends only on its default state.
+                             if (ObjDetail.bIsSuccess)
+                             {
+                                 lock (Locker_Tags)
+                                 {
+
+                                     iLocalFileCount++;
+                                     string strTags = ObjDetail.strTags;
+
+                                     // Long-form "\\?\UNC\srv\..." paths are shortened to
+                                     // "\\srv\..." for reporting.
+                                     string strFileLogicalPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
+
+                                     if (m_ComponentType == "windows")
+                                     {
+                                         // Matching is case-insensitive by prefix and the first
+                                         // configured share wins. If none match, First throws and
+                                         // the path is left unchanged.
+                                         IEnumerable<FSAShareInfo> DomainLevelSharedIFsaShareinfo = m_IFSAShareInfo.Where(file => strFileLogicalPath.ToLower().StartsWith(file.SharePath.ToLower()));
+                                         try
+                                         {
+                                             string strSharePath = DomainLevelSharedIFsaShareinfo.First().SharePath;
+                                             string strLogicalPath = DomainLevelSharedIFsaShareinfo.First().LogicalPath;
+                                             int index = strFileLogicalPath.IndexOf(strSharePath, StringComparison.OrdinalIgnoreCase);
+                                             strFileLogicalPath = strFileLogicalPath.Remove(index, strSharePath.Length);
+                                             strFileLogicalPath = strFileLogicalPath.Insert(index, strLogicalPath);
+                                         }
+                                         catch
+                                         {
+
+                                         }
+                                     }
+                                     // Catches a "?\UNC\" form left behind after the share-root
+                                     // substitution.
+                                     if (strFileLogicalPath.StartsWith("?"))
+                                     {
+                                         strFileLogicalPath = strFileLogicalPath.Replace("?\\UNC\\", "\\\\");
+                                     }
+                                     string Test = strTags;
+                                     // Tag text under 10 characters counts as no sensitive
+                                     // content. The file is queued for deletion from the records,
+                                     // and any earlier tag streams are removed.
+                                     if (Test.Length < 10)
+                                     {
+                                         Test = "";
+                                         m_DeleteRecord.Add(strFileLogicalPath);
+                                         #region Delete alternate Data Streem
+                                         // lp_comp is removed only when the existing tag stream
+                                         // carries an <mv> element.
+                                         if (PInvokeWin32Api.ReadAlternateStream(objFileInfo.FullName, "lp_ddc").Contains("<mv>"))
+                                         {
+                                             m_PInvokeWin32Api.DeleteAlternateStream(objFileInfo.FullName, "lp_comp");
+                                         }
+                                         m_PInvokeWin32Api.DeleteAlternateStream(objFileInfo.FullName, "lp_ddc");
+                                         m_PInvokeWin32Api.DeleteAlternateStream(objFileInfo.FullName, "pi");
+                                         m_PInvokeWin32Api.DeleteAlternateStream(objFileInfo.FullName, "DATE_SIZE");
+                                         m_PInvokeWin32Api.DeleteAlternateStream(objFileInfo.FullName, "ct");
+                                         #endregion
+                                     }
+                                     else
+                                     {
+                                         #region Write Alternate Data in File
+                                         string strdata = PInvokeWin32Api.ReadAlternateStream(objFileInfo.FullName, "lp_ddc");
+                                         // The stored date is built from parts in the format
+                                         // MM/dd/yyyy HH:mm:ss, so its shape does not depend on
+                                         // the culture's date format.
+                                         string dt = LastWrite.ToString("MM") + "/" + LastWrite.ToString("dd") + "/" + LastWrite.ToString("yyyy") + " " + LastWrite.ToString("HH") + ":" + LastWrite.ToString("mm") + ":" + LastWrite.ToString("ss");
+                                         // DATE_SIZE records the profile checksum, last-write time
+                                         // and size. These are the values a later pass can compare
+                                         // to decide whether a file changed.
+                                         string DATESIZE = "<PCHK>" + ObjProfile.ProfileChecksum + "</PCHK><DATE>" + dt + "</DATE><SIZE>" + objFileInfo.Length.ToString() + "</SIZE>";
+                                         m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "lp_ddc", Test);
+                                         m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "pi", ProfileID.ToString());
+                                         m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "DATE_SIZE", DATESIZE);
+                                         DateTime CurrentWriteTime = DateTime.Now;
+                                         string datedt = CurrentWriteTime.ToString("MM") + "/" + CurrentWriteTime.ToString("dd") + "/" + CurrentWriteTime.ToString("yyyy") + " " + CurrentWriteTime.ToString("HH") + ":" + CurrentWriteTime.ToString("mm") + ":" + CurrentWriteTime.ToString("ss");
+                                         m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "ct", datedt);
+
+                                         // Writing the streams updates the file's times. Restoring
+                                         // them keeps the scan from marking the file as modified
+                                         // or accessed.
+                                         File.SetLastWriteTime(objFileInfo.FullName, LastWrite);
+                                         File.SetLastAccessTime(objFileInfo.FullName, LastAccess);
+
+
+                                         #endregion
+
+                                         InsertFailedData(objFileInfo, Test, bIsFirst, ref m_TempFailedDT, ref m_CopyDataTable, ObjDetail);
+
+                                         // The underscore form is usable in names, e.g.
+                                         // "2024_03_05_14_07_09_PM". The tt suffix repeats what
+                                         // the 24-hour HH already gives.
+                                         string strScanDateTime = CurrentWriteTime.ToString("yyyy") + "_" + CurrentWriteTime.ToString("MM") + "_" + CurrentWriteTime.ToString("dd") + "_" + CurrentWriteTime.ToString("HH") + "_" + CurrentWriteTime.ToString("mm") + "_" + CurrentWriteTime.ToString("ss") + "_" + CurrentWriteTime.ToString("tt");
+
+                                         var strFileLastEditTime = LastAccess;
+                                         // This compares the captured local last-access time with
+                                         // the UTC last-write time, and the later of the two is
+                                         // reported as last access.
+                                         DateTime strFileLastAccTime = File.GetLastWriteTimeUtc(objFileInfo.FullName);
+                                         if (DateTime.Compare(strFileLastEditTime, strFileLastAccTime) < 0)
+                                             strFileLastEditTime = strFileLastAccTime;
+                                         string FileLastAcess = string.Empty;
+
+                                         FileLastAcess = FileLastAcess = strFileLastEditTime.ToString("yyyy") + "_" + strFileLastEditTime.ToString("MM") + "_" + strFileLastEditTime.ToString("dd") + "_" + strFileLastEditTime.ToString("HH") + "_" + strFileLastEditTime.ToString("mm") + "_" + strFileLastEditTime.ToString("ss") + "_" + strFileLastEditTime.ToString("tt");
+
+
+                                         // The row header replaces the opening <ps> of the tag
+                                         // text, so the tags must start with or contain "<ps>" for
+                                         // path, times, server and profile to reach the report.
+                                         string strUpdateFileRow = "<ps><fp>" + strFileLogicalPath + "</fp><lmdt>" + strScanDateTime + "</lmdt><lat>" + FileLastAcess + "</lat><srv>" + FileServer + "</srv><pr>" + ProfileID + "</pr>";
+                                         strInterimFileContent = strInterimFileContent + Test.Replace("<ps>", strUpdateFileRow) + Environment.NewLine;
+                                     }
+                                 }
+                                 // Batches are committed at 11 files with OCR enabled and at 101
+                                 // without. The commit runs inside Locker_Tags, so no other thread
+                                 // can append while the buffer is cleared.
+                                 if (m_bOCREnable == true)
+                                 {
+                                     if (iLocalFileCount != 0 && iLocalFileCount > 10)
+                                     {
+                                         WriteErrorLog("Insert Data in Waiting List (GetSensitive) : ", "", m_LogFolderpath, false, false);
+
+                                         iLocalFileCount = 0;
+
+                                         SqlHelper.CommitToFile(strInterimFileContent, m_Extension, m_ProfileName);
+                                         strInterimFileContent = string.Empty;
+
+                                     }
+                                 }
+                                 else
+                                 {
+                                     if (iLocalFileCount != 0 && iLocalFileCount > 100)
+                                     {
+                                         WriteErrorLog("Insert Data in Waiting List (GetSensitive 001) : ", "", m_LogFolderpath, false, false);
+
+                                         iLocalFileCount = 0;
+
+                                         SqlHelper.CommitToFile(strInterimFileContent, m_Extension, m_ProfileName);
+                                         strInterimFileContent = string.Empty;
+
+                                     }
+                                 }
+
+                             }
+
+                             else if (ObjDetail.strErrorMessage.Contains("No IFilter defined for") == false)
+                             {
+                                 // On the first pass, failures are kept for a retry pass instead
+                                 // of being reported.
+                                 if (bIsFirst)
+                                 {
+                                     lock (Locker_FailedFilesCount)
+                                     {
+                                         if (!FailedFiles.Contains(objFileInfo))
+                                         {
+                                             FailedFiles.Add(objFileInfo);
+                                         }
+                                     }
+                                 }
+                                 else
+                                 {
+                                     lock (Locker_FailedFilesCount)
+                                     {
+                                         string strlogFolderPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
+                                         // Count() here is the character count. Splitting
+                                         // "\\srv\share\f" gives ["", "", "srv", ...], so index 2
+                                         // is the server name.
+                                         if (strlogFolderPath.Count() > 2)
+                                         {
+                                             FileServer = strlogFolderPath.Split('\\')[2];
+                                         }
+                                         InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, ObjDetail.strErrorMessage, System.DateTime.Now, "", FileServer, ProfileID);
+                                     }
+                                 }
+                             }
+                             else
+                             {
+                                 ObjDetail = null;
+                             }
+
+
+
+                         }
+                     }
+                     catch (Exception ex)
+                     {
+                         // This message comes from the parallel loop after Break and Stop and is
+                         // not a per-file failure.
+                         if (!ex.Message.Contains("Stop was called after Break was called"))
+                         {
+                             if (bIsFirst)
+                             {
+                                 lock (Locker_FailedFilesCount)
+                                 {
+                                     if (!FailedFiles.Contains(objFileInfo))
+                                     {
+                                         FailedFiles.Add(objFileInfo);
+                                     }
+                                 }
+                             }
+                             else
+                             {
+                                 lock (Locker_FailedFilesCount)
+                                 {
+                                     string strlogFolderPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
+                                     if (strlogFolderPath.Count() > 2)
+                                     {
+                                         FileServer = strlogFolderPath.Split('\\')[2];
+                                     }
+                                     // Reclassification (.rdc) reports use the logical path,
+                                     // except on clusters, where the original path is kept.
+                                     if (m_Extension == ".rdc")
+                                     {
+                                         string strFileLogicalPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
+                                         IEnumerable<FSAShareInfo> DomainLevelSharedIFsaShareinfo = m_IFSAShareInfo.Where(file => strFileLogicalPath.ToLower().StartsWith(file.SharePath.ToLower()));
+                                         try
+                                         {
+                                             string strSharePath = DomainLevelSharedIFsaShareinfo.First().SharePath;
+                                             string strLogicalPath = DomainLevelSharedIFsaShareinfo.First().LogicalPath;
+                                             int index = strFileLogicalPath.IndexOf(strSharePath, StringComparison.OrdinalIgnoreCase);
+                                             strFileLogicalPath = strFileLogicalPath.Remove(index, strSharePath.Length);
+                                             strFileLogicalPath = strFileLogicalPath.Insert(index, strLogicalPath);
+                                         }
+                                         catch
+                                         {
+
+                                         }
+                                         if (ex.Message.Contains("Access to the path "))
+                                         {
+                                             if (m_ComponentType == "wincluster")
+                                                 InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Could not reclassify file. Access to the path is denied.", System.DateTime.Now, "", FileServer, ProfileID);
+                                             else
+                                                 InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, strFileLogicalPath, "Could not reclassify file. Access to the path is denied.", System.DateTime.Now, "", FileServer, ProfileID);
+                                         }
+                                         else
+                                         {
+                                             if (m_ComponentType == "wincluster")
+                                                 InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Could not reclassify file. " + ex.Message, System.DateTime.Now, "", FileServer, ProfileID);
+                                             else
+                                                 InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, strFileLogicalPath, "Could not reclassify file. " + ex.Message, System.DateTime.Now, "", FileServer, ProfileID);
+                                         }
+                                     }
+                                     else if (ex.Message.Contains("Access to the path"))
+                                         InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Access to the path is denied.", System.DateTime.Now, "", FileServer, ProfileID);
+                                     else
+                                         InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, ex.Message, System.DateTime.Now, "", FileServer, ProfileID);
+                                 }
+
+                             }
+                         }
+                     }
+                 }
+                );
+
+                // Commits whatever is left below the batch threshold after the loop.
+                if (!string.IsNullOrEmpty(strInterimFileContent))
+                {
+                    SqlHelper.CommitToFile(strInterimFileContent, m_Extension, m_ProfileName);
+                    strInterimFileContent = string.Empty;
+                    GC.Collect();
+                }
+                DeleteInsensitiveFile();
+                WriteErrorLog("Profile Name : " + m_ProfileName + " Total Classified Files Counts : " + m_ScannedFilesCount.ToString() + "  Total Failed Files Count : " + m_FailedFilesCount.ToString() + " Total Size : " + dScannedFileInGB.ToString() + " GB", "", m_LogFolderpath, false, false);
+            }
+            catch (Exception ex)
+            {
+                // A failure escaping Parallel.ForEach arrives as an AggregateException and is
+                // recorded against the folder of the last file. Files.Last() enumerates the
+                // sequence again.
+                if (ex.Message.StartsWith("One or more errors occurred"))
+                {
+                    lock (Locker_FailedFilesCount)
+                    {
+                        {
+                            InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, Files.Last().DirectoryName, ex.Message, System.DateTime.Now, "", FileServer, ProfileID);
+                        }
+                    }
+                }
+                WriteErrorLog("Get GetSensitive Function : ", ex.Message, m_LogFolderpath, false, false);
+            }
+
+
+        }
+        /// <summary>
+        /// Same flow as GetSensitive, but every file gets the folder-level tags in m_FolderTags
+        /// instead of per-file results. A stop request breaks the loop, and insensitive records are
+        /// deleted after each batch as well as at the end.
+        /// </summary>
+        public void GetSensitiveFolder(Profile ObjProfile, IEnumerable<FileInfo> Files, List<Pattern> IRegexProfileCollection, List<Pattern> IStringProfileCollection, List<Pattern> ICaseStringProfileCollection, string FileServer = "", int ProfileID = 0, bool bIsFirst = true)
+        {
+            string strInterimFileContent = string.Empty;
+            int iLocalFileCount = 0;
+            FileServer = m_FileServer;
+            Assembly objExecutor = Assembly.GetExecutingAssembly();
+            try
+            {
+                Parallel.ForEach(Files, new ParallelOptions { MaxDegreeOfParallelism = THREADCOUNT }, (objFileInfo, state) =>
+                {
+                    try
+                    {
+                        //Update multi thread count wise 
+                        if (m_bIsThreadRunning == false)
+                        {
+                            iLoopCount++;
+                            ErrorString = "Last scan stopped before completion ";
+                            WriteErrorLog("Stop Working ! ", "", m_LogFolderpath, false, false);
+                            // Break lets iterations that are already running finish. After more
+                            // than 10 stop hits, Stop ends the loop, and the "Stop was called
+                            // after Break was called" error is then ignored below.
+                            state.Break();
+
+                            if (iLoopCount > 10)
+                            {
+                                iLoopCount = 0;
+                                state.Stop();
+                            }
+                        }
+                        if (!File.Exists(objFileInfo.FullName))
+                        {
+                            // Skip the folder in case of subfolder encountered in the input list
+
+                            lock (Locker_FailedFilesCount)
+                            {
+                                if (FileServer == "")
+                                {
+                                    FileServer = m_FileServer;
+                                }
+                                FileServer = m_FileServer;
+                                {
+                                    try
+                                    {
+                                        bool ReadOnly = objFileInfo.IsReadOnly;
+                                        if (objExecutor.Location.EndsWith("SysazoDDCExt.exe"))
+                                            InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Could not reclassify file. Selected file could not be found.", System.DateTime.Now, "", FileServer, ProfileID);
+                                        else
+                                            InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Selected file(s) could not be found.", System.DateTime.Now, "", FileServer, ProfileID);
+
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        if (objExecutor.Location.EndsWith("SysazoDDCExt.exe"))
+                                            InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Could not reclassify file. Access to the path is denied.", System.DateTime.Now, "", FileServer, ProfileID);
+                                        else
+                                            InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Selected file(s) could not be access.", System.DateTime.Now, "", FileServer, ProfileID);
+
+                                    }
+                                }
+                            }
+
+                            return;
+                        }
+
+                        lock (Locker_FileSizeCount)
+                        {
+                            double FileSizeInGB = objFileInfo.Length / 1024f / 1024f;
+                            dScannedFileInGB = dScannedFileInGB + FileSizeInGB / 1024;
+                            if (objFileInfo.Extension.Equals(".mht", StringComparison.OrdinalIgnoreCase) && FileSizeInGB > 80) //For MHT as throughing FileSystemException, Hence Partial Content 
+                            {
+                                InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File too large to open.", System.DateTime.Now, "", FileServer, ProfileID);
+                                return;
+                            }
+                        }
+
+                        #region Added New
+
+                        if (NotSupportedFileExtention.Contains(objFileInfo.Extension))
+                        {
+                            lock (Locker_FailedFilesCount)
+                            {
+                                if (FileServer == "")
+                                {
+                                    FileServer = m_FileServer;
+                                }
+                                FileServer = m_FileServer;
+                                {
+                                    InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File type is not supported.", System.DateTime.Now, "", FileServer, ProfileID);
+                                }
+                            }
+                        }
+                        #endregion
+                        else if (!checkNewOrModified(ObjProfile, objFileInfo, ObjProfile.ProfileChecksum.ToString(), bIsFirst, FileServer, ProfileID))
+                        {
+                            return;
+                        }
+                        else
+                        {
+                            DateTime LastWrite = objFileInfo.LastWriteTime;
+                            DateTime LastAccess = objFileInfo.LastAccessTime;
+                            ErrorDetail ObjDetail = new ErrorDetail();
+
+                            if (ObjDetail.bIsSuccess)
+                            {
+                                lock (Locker_Tags)
+                                {
+                                    iLocalFileCount++;
+                                    // Every file in the batch gets the same folder tags, so either
+                                    // all of them are tagged or all are treated as insensitive.
+                                    string strTags = m_FolderTags;
+
+                                    string strFileLogicalPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
+
+                                    if (m_ComponentType == "windows")
+                                    {
+                                        IEnumerable<FSAShareInfo> DomainLevelSharedIFsaShareinfo = m_IFSAShareInfo.Where(file => strFileLogicalPath.ToLower().StartsWith(file.SharePath.ToLower()));
+                                        try
+                                        {
+                                            string strSharePath = DomainLevelSharedIFsaShareinfo.First().SharePath;
+                                            string strLogicalPath = DomainLevelSharedIFsaShareinfo.First().LogicalPath;
+                                            int index = strFileLogicalPath.IndexOf(strSharePath, StringComparison.OrdinalIgnoreCase);
+                                            strFileLogicalPath = strFileLogicalPath.Remove(index, strSharePath.Length);
+                                            strFileLogicalPath = strFileLogicalPath.Insert(index, strLogicalPath);
+                                        }
+                                        catch
+                                        {
+
+                                        }
+                                    }
+
+                                    if (strFileLogicalPath.StartsWith("?"))
+                                    {
+                                        strFileLogicalPath = strFileLogicalPath.Replace("?\\UNC\\", "\\\\");
+                                    }
+                                    string Test = strTags;
+                                    if (Test.Length < 10)
+                                    {
+                                        Test = "";
+                                        m_DeleteRecord.Add(strFileLogicalPath);
+                                        #region Delete alternate Data Streem
+                                        if (PInvokeWin32Api.ReadAlternateStream(objFileInfo.FullName, "lp_ddc").Contains("<mv>"))
+                                        {
+                                            m_PInvokeWin32Api.DeleteAlternateStream(objFileInfo.FullName, "lp_comp");
+                                        }
+                                        m_PInvokeWin32Api.DeleteAlternateStream(objFileInfo.FullName, "lp_ddc");
+                                        m_PInvokeWin32Api.DeleteAlternateStream(objFileInfo.FullName, "pi");
+                                        m_PInvokeWin32Api.DeleteAlternateStream(objFileInfo.FullName, "DATE_SIZE");
+                                        m_PInvokeWin32Api.DeleteAlternateStream(objFileInfo.FullName, "ct");
+
+                                        #endregion
+                                    }
+                                    else
+                                    {
+                                        #region Write Alternate Data in File
+                                        string strdata = PInvokeWin32Api.ReadAlternateStream(objFileInfo.FullName, "lp_ddc");
+                                        string dt = LastWrite.ToString("MM") + "/" + LastWrite.ToString("dd") + "/" + LastWrite.ToString("yyyy") + " " + LastWrite.ToString("HH") + ":" + LastWrite.ToString("mm") + ":" + LastWrite.ToString("ss");
+                                        string DATESIZE = "<PCHK>" + ObjProfile.ProfileChecksum + "</PCHK><DATE>" + dt + "</DATE><SIZE>" + objFileInfo.Length.ToString() + "</SIZE>";
+                                        m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "lp_ddc", Test);
+                                        m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "pi", ProfileID.ToString());
+                                        m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "DATE_SIZE", DATESIZE);
+                                        DateTime CurrentWriteTime = DateTime.Now;
+                                        string datedt = CurrentWriteTime.ToString("MM") + "/" + CurrentWriteTime.ToString("dd") + "/" + CurrentWriteTime.ToString("yyyy") + " " + CurrentWriteTime.ToString("HH") + ":" + CurrentWriteTime.ToString("mm") + ":" + CurrentWriteTime.ToString("ss");
+                                        m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "ct", datedt);
+
+                                        File.SetLastWriteTime(objFileInfo.FullName, LastWrite);
+                                        File.SetLastAccessTime(objFileInfo.FullName, LastAccess);
+
+
+                                        #endregion
+
+                                        InsertFailedData(objFileInfo, Test, bIsFirst, ref m_TempFailedDT, ref m_CopyDataTable, ObjDetail);
+
+                                        string strScanDateTime = CurrentWriteTime.ToString("yyyy") + "_" + CurrentWriteTime.ToString("MM") + "_" + CurrentWriteTime.ToString("dd") + "_" + CurrentWriteTime.ToString("HH") + "_" + CurrentWriteTime.ToString("mm") + "_" + CurrentWriteTime.ToString("ss") + "_" + CurrentWriteTime.ToString("tt");
+
+                                        var strFileLastEditTime = LastAccess;
+                                        DateTime strFileLastAccTime = File.GetLastWriteTimeUtc(objFileInfo.FullName);
+                                        if (DateTime.Compare(strFileLastEditTime, strFileLastAccTime) < 0)
+                                            strFileLastEditTime = strFileLastAccTime;
+                                        string FileLastAcess = string.Empty;
+
+                                        FileLastAcess = FileLastAcess = strFileLastEditTime.ToString("yyyy") + "_" + strFileLastEditTime.ToString("MM") + "_" + strFileLastEditTime.ToString("dd") + "_" + strFileLastEditTime.ToString("HH") + "_" + strFileLastEditTime.ToString("mm") + "_" + strFileLastEditTime.ToString("ss") + "_" + strFileLastEditTime.ToString("tt");
+
+                                        string strUpdateFileRow = "<ps><fp>" + strFileLogicalPath + "</fp><lmdt>" + strScanDateTime + "</lmdt><lat>" + FileLastAcess + "</lat><srv>" + FileServer + "</srv><pr>" + ProfileID + "</pr>";
+                                        strInterimFileContent = strInterimFileContent + Test.Replace("<ps>", strUpdateFileRow) + Environment.NewLine;
+
+                                    }
+
+                                    if (m_bOCREnable == true)
+                                    {
+                                        if (iLocalFileCount != 0 && iLocalFileCount > 10)
+                                        {
+                                            WriteErrorLog("Insert Data in Waiting List (GetSensitiveFolder) : ", "", m_LogFolderpath, false, false);
+
+                                            iLocalFileCount = 0;
+                                            SqlHelper.CommitToFile(strInterimFileContent, m_Extension, m_ProfileName);
+                                            strInterimFileContent = string.Empty;
+                                            // Each batch commit also forces a collection and
+                                            // purges insensitive records, which keeps memory and
+                                            // pending deletions bounded during long scans.
+                                            GC.Collect();
+                                            GC.WaitForPendingFinalizers();
+                                            DeleteInsensitiveFile();
+
+                                        }
+                                    }
+                                    else
+                                    {
+                                        if (iLocalFileCount != 0 && iLocalFileCount > 100)
+                                        {
+                                            WriteErrorLog("Insert Data in Waiting List (GetSensitiveFolder 001) : ", "", m_LogFolderpath, false, false);
+                                            iLocalFileCount = 0;
+                                            SqlHelper.CommitToFile(strInterimFileContent, m_Extension, m_ProfileName);
+                                            strInterimFileContent = string.Empty;
+                                            GC.Collect();
+                                            GC.WaitForPendingFinalizers();
+                                            DeleteInsensitiveFile();
+
+                                        }
+                                    }
+                                }
+                            }
+
+                            else if (ObjDetail.strErrorMessage.Contains("No IFilter defined for") == false)
+                            {
+                                if (bIsFirst)
+                                {
+                                    lock (Locker_FailedFilesCount)
+                                    {
+                                        if (!FailedFiles.Contains(objFileInfo))
+                                        {
+                                            FailedFiles.Add(objFileInfo);
+                                        }
+                                    }
+                                }
+                                else
+                                {
+                                    lock (Locker_FailedFilesCount)
+                                    {
+                                        string strlogFolderPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
+                                        if (strlogFolderPath.Count() > 2)
+                                        {
+                                            FileServer = strlogFolderPath.Split('\\')[2];
+                                        }
+                                        InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, ObjDetail.strErrorMessage, System.DateTime.Now, "", FileServer, ProfileID);
+                                    }
+                                }
+                            }
+                            else
+                            {
+                                ObjDetail = null;
+                            }
+
+
+
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        if (!ex.Message.Contains("Stop was called after Break was called"))
+                        {
+                            if (bIsFirst)
+                            {
+                                lock (Locker_FailedFilesCount)
+                                {
+                                    if (!FailedFiles.Contains(objFileInfo))
+                                    {
+                                        FailedFiles.Add(objFileInfo);
+                                    }
+                                }
+                            }
+                            else
+                            {
+                                lock (Locker_FailedFilesCount)
+                                {
+                                    string strlogFolderPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
+                                    if (strlogFolderPath.Count() > 2)
+                                    {
+                                        FileServer = strlogFolderPath.Split('\\')[2];
+                                    }
+                                    if (m_Extension == ".rdc")
+                                    {
+                                        string strFileLogicalPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
+                                        IEnumerable<FSAShareInfo> DomainLevelSharedIFsaShareinfo = m_IFSAShareInfo.Where(file => strFileLogicalPath.ToLower().StartsWith(file.SharePath.ToLower()));
+                                        try
+                                        {
+                                            string strSharePath = DomainLevelSharedIFsaShareinfo.First().SharePath;
+                                            string strLogicalPath = DomainLevelSharedIFsaShareinfo.First().LogicalPath;
+                                            int index = strFileLogicalPath.IndexOf(strSharePath, StringComparison.OrdinalIgnoreCase);
+                                            strFileLogicalPath = strFileLogicalPath.Remove(index, strSharePath.Length);
+                                            strFileLogicalPath = strFileLogicalPath.Insert(index, strLogicalPath);
+                                        }
+                                        catch
+                                        {
+
+                                        }
+                                        if (ex.Message.Contains("Access to the path "))
+                                        {
+                                            if (m_ComponentType == "wincluster")
+                                                InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Could not reclassify file. Access to the path is denied.", System.DateTime.Now, "", FileServer, ProfileID);
+                                            else
+                                                InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, strFileLogicalPath, "Could not reclassify file. Access to the path is denied.", System.DateTime.Now, "", FileServer, ProfileID);
+                                        }
+                                        else
+                                        {
+                                            if (m_ComponentType == "wincluster")
+                                                InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Could not reclassify file. " + ex.Message, System.DateTime.Now, "", FileServer, ProfileID);
+                                            else
+                                                InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, strFileLogicalPath, "Could not reclassify file. " + ex.Message, System.DateTime.Now, "", FileServer, ProfileID);
+                                        }
+                                    }
+                                    else if (ex.Message.Contains("Access to the path"))
+                                        InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Access to the path is denied.", System.DateTime.Now, "", FileServer, ProfileID);
+                                    else
+                                        InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, ex.Message, System.DateTime.Now, "", FileServer, ProfileID);
+                                }
+
+                            }
+                        }
+                    }
+                }
+                );
+
+                if (!string.IsNullOrEmpty(strInterimFileContent))
+                {
+                    SqlHelper.CommitToFile(strInterimFileContent, m_Extension, m_ProfileName);
+                    strInterimFileContent = string.Empty;
+                    GC.Collect();
+                }
+
+                DeleteInsensitiveFile();
+            }
+            catch (Exception ex)
+            {
+                if (ex.Message.StartsWith("One or more errors occurred"))
+                {
+                    lock (Locker_FailedFilesCount)
+                    {
+                        {
+                            InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, Files.Last().DirectoryName, ex.Message, System.DateTime.Now, "", FileServer, ProfileID);
+                        }
+                    }
+                }
+                WriteErrorLog("Get GetSensitive Function : ", ex.Message, m_LogFolderpath, false, false);
+            }
+        }
+
+        #endregion
+
+
+
+
+
+        #region OCR Code
+        /// <summary>
+        /// Runs OCR on each image stream on up to 5 threads and joins the results with newlines.
+        /// The order follows completion, not the list. If an exception occurs, the text gathered so
+        /// far is returned.
+        /// </summary>
+        private string ProcessImageFiles(List<Stream> ObjImageCollection)
+        {
+            string StrTags = "";
+            System.Text.StringBuilder SmallData = new System.Text.StringBuilder();
+            try
+            {
+                WriteErrorLog("Total Image Count " + ObjImageCollection.Count().ToString(), "", m_LogFolderpath, false, false);
+                WriteErrorLog("Start ->  All Image Content Reading Start With 5 Thread ", "", m_LogFolderpath, false, false);
+                Parallel.ForEach(ObjImageCollection, new ParallelOptions { MaxDegreeOfParallelism = 5 }, (objFileStream, state) =>
+                {
+                    string strImageText = ObjOCR.OCRTesseract(objFileStream);
+                    // StringBuilder is not thread-safe, so the appends are serialized.
+                    lock (SmallData)
+                    {
+                        SmallData.Append(Environment.NewLine + strImageText);
+                    }
+                }
+                );
+
+                StrTags = SmallData.ToString();
+                WriteErrorLog("End -> All Image Content Reading Start With 5 Thread ", "", m_LogFolderpath, false, false);
+                // The pause is applied only to runs of more than 100 images.
+                if (ObjImageCollection.Count()>100)
+                {
+                Thread.Sleep(1000);
+                }
+                // Dispose runs on this instance after every successful OCR run.
+                Dispose();
+            }
+            catch (Exception ex)
+            {
+                StrTags = SmallData.ToString();
+            }
+            return StrTags;
+
+        }
+        #endregion
+        /// <summary>
+        /// Loads each image in the folder, re-encodes it as BMP into memory, and then deletes the
+        /// source files. The stream order is not the folder order.
+        /// </summary>
+        private List<Stream> ReadImageFiles(string ImageFolderPath)
+        {
+
+            List<Stream> ObjImgStreamColl = new List<Stream>();
+            List<string> files = new List<string>();
+            try
+            {
+
+                files = Directory.EnumerateFiles(ImageFolderPath).ToList();
+                WriteErrorLog("Total Image Count " + files.Count().ToString(), "", m_LogFolderpath, false, false);
+                WriteErrorLog("Start ->  All Image Content Reading Start With 5 Thread ", "", m_LogFolderpath, false, false);
+                Parallel.ForEach(files, new ParallelOptions { MaxDegreeOfParallelism = 5 }, (objFileStream, state) =>
+                 {
+                        // Each Bitmap is disposed right after saving, which releases its hold on
+                        // the source file before the deletes below.
+                        using (Bitmap bitmap = new Bitmap(objFileStream))
+                        {
+                            Stream buffer = new MemoryStream();
+                            bitmap.Save(buffer, System.Drawing.Imaging.ImageFormat.Bmp);
+                            lock (ObjImgStreamColl)
+                            {
+                                ObjImgStreamColl.Add(buffer);
+                            }
+                        }
+                 }
+                );
+                WriteErrorLog("End -> All Image Content Reading Start With 5 Thread ", "", m_LogFolderpath, false, false);
+                // Waits before deleting the source files. Every file listed is deleted, including
+                // any that failed to load if the loop completed.
+                Thread.Sleep(1000);
+                for (int iCount = 0; iCount < files.Count(); iCount++)
+                {
+                    File.Delete(files[iCount]);
+                }
+                Dispose();
+            }
+            catch (Exception ex)
+            {
+            }
+            return ObjImgStreamColl;
+
+        }
+
+        /// <summary>
+        /// Maps a long-form UNC path to the local path on the host, caching each share's root by
+        /// share name. Example: "\\?\UNC\srv\data\a\b", with data shared as "D:\Data", gives
+        /// "D:\Data\a\b". On any exception the input comes back with its double backslashes already
+        /// removed.
+        /// </summary>
+        private static string TranslateUncToLogicalPath(string uncPath, string userName, string password)
+        {
+            try
+            {
+                uncPath = uncPath.Replace("\\\\", "");
+                // Every "\\" pair has been removed, so "\\?\UNC\srv\data\a" becomes
+                // "?\UNC\srv\data\a" and splits to [?, UNC, srv, data, a]. That puts the server at
+                // index 2 and the share at index 3.
+                string[] UNCValues = uncPath.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+                // Anything shorter than prefix, UNC marker, server and share has no share to
+                // resolve.
+                if (UNCValues.Length < 4)
+                    return uncPath;
+
+                string StrLogicalPath;
+                // The cache key is the share name alone, so two servers exposing a share with the
+                // same name resolve to whichever was cached first.
+                if (UNCToLogicalPath.ContainsKey(UNCValues[3]))
+                {
+                    // The cached root is trimmed and given exactly one trailing separator, so the
+                    // segments below join without doubling it.
+                    StrLogicalPath = UNCToLogicalPath[UNCValues[3]].TrimEnd('\\') + @"\";
+                    for (int i = 4; i < UNCValues.Length; i++)
+                    {
+                        if (!StrLogicalPath.EndsWith("\\"))
+                        {
+                            StrLogicalPath = StrLogicalPath + "\\" + UNCValues[i];
+                        }
+                        else
+                        {
+                            StrLogicalPath = StrLogicalPath + UNCValues[i];
+                        }
+                    }
+                    return StrLogicalPath;
+                }
+
+                var ObjMgmtScope = new ManagementScope(@"\\" + UNCValues[2] + @"\root\cimv2");
+
+                // A second accepted spelling of the share name, so either stored form of the Name
+                // property matches.
+                string strTrueCase = @"\\\\" + UNCValues[2] + @"\\" + UNCValues[3].Replace("'", @"\'");
+
+                SelectQuery query = new SelectQuery(@"Select * From Win32_Share Where Name = '" + UNCValues[3].Replace("'", @"\'") + "' or Name = '" + strTrueCase + "'");
+                ManagementObjectSearcher ObjShareSearcher = new ManagementObjectSearcher(ObjMgmtScope, query);
+                ManagementObjectCollection ObjMgmtObjectCollection = null;
+                // The first query runs under the process's own identity. A failure here is
+                // swallowed so the credentialed retry below can run.
+                try
+                {
+                    ObjMgmtObjectCollection = ObjShareSearcher.Get();
+                }
+                catch
+                {
+
+                }
+                // The credentialed retry runs both when the query threw and when it found no
+                // share.
+                if (ObjMgmtObjectCollection == null || ObjMgmtObjectCollection.Count <= 0)
+                {
+                    ObjMgmtScope = new ManagementScope(@"\\" + UNCValues[2] + @"\root\cimv2");
+                    var cononnectSecure = new ConnectionOptions();
+                    cononnectSecure.Impersonation = ImpersonationLevel.Impersonate;
+                    cononnectSecure.Username = userName;
+                    // The stored password is encrypted and is only decrypted at the point of use.
+                    cononnectSecure.Password = SysazoEncryption.DecryptString(password);
+                    ObjMgmtScope.Options = cononnectSecure;
+
+                    query = new SelectQuery(@"Select * From Win32_Share Where Name = '" + UNCValues[3].Replace("'", @"\'") + "' or Name = '" + strTrueCase + "'");
+                    ObjShareSearcher = new ManagementObjectSearcher(ObjMgmtScope, query);
+                    ObjMgmtObjectCollection = ObjShareSearcher.Get();
+                }
+                string strPath = string.Empty;
+                string strPathRemove = string.Empty;
+
+                // If several shares match, the last one returned wins.
+                foreach (ManagementObject Share in ObjMgmtObjectCollection)
+                {
+                    strPath = Share["path"].ToString();
+                    // The share root is kept apart from strPath, because strPath gets the
+                    // subfolders appended below and only the root may be cached.
+                    strPathRemove = Share["path"].ToString();
+                }
+               
+
+                if (UNCValues.Length > 4)
+                {
+                    for (int i = 4; i < UNCValues.Length; i++)
+                    {
+                        if (!strPath.EndsWith("\\"))
+                        {
+                            strPath = strPath + "\\" + UNCValues[i];
+                        }
+                        else
+                        {
+                            strPath = strPath + UNCValues[i];
+                        }
+                    }
+                }
+                // Add throws if the key already exists. That throw lands in the catch and returns
+                // the stripped input instead of the resolved path.
+                UNCToLogicalPath.Add(UNCValues[3], strPathRemove);
+                return strPath;
+            }
+            catch (Exception ex)
+            {
+                var logger = ex.Message;
+                return uncPath;
+            }
+        }
+
+    }
+}

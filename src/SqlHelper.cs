@@ -1,0 +1,211 @@
+using System;
+using System.Management;
+using System.IO;
+
+using System.Collections.Generic;
+using System.Linq;
+
+namespace DistributionServer
+{
+    internal class SqlHelper
+    {
+        #region Variables
+
+        private string _centralizedConnectionString { get; set; }
+        private string _computerUserName { get; set; }
+        private string _computerPassword { get; set; }
+
+        /// <summary>
+        /// Static cache from share name to local path; it is shared by all callers and never
+        /// expires.
+        /// </summary>
+        private static System.Collections.Generic.Dictionary<string, string> UNCToLogicalPath = new System.Collections.Generic.Dictionary<string, string>();
+
+        #endregion
+        #region Constructor
+        public SqlHelper(string centralizedSqlConnectionString, string computerUserName, string computerPassword)
+        {
+            _centralizedConnectionString = centralizedSqlConnectionString;
+            _computerUserName = computerUserName;
+            _computerPassword = computerPassword;
+        }
+
+        #endregion
+
+        #region Methods
+        /// <summary>
+        /// Turns "\\server\share\a\b" into the server's local path plus "a\b" using WMI
+        /// Win32_Share; on any failure the input is returned.
+        /// </summary>
+        public static string TranslateUncToLogicalPath(string uncPath, string userName, string password)
+        {
+            try
+            {
+                // Every double backslash is removed, so "\\srv\share" becomes "srv\share";
+                // parts[2] and parts[3] then need at least two more leading segments.
+                uncPath = uncPath.Replace("\\\\",  "");
+
+                var parts = uncPath.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+
+                if (parts.Length < 4)
+                    return uncPath;
+
+                // A cache hit is keyed by share name only, so shares with the same name on
+                // different servers resolve to the same path.
+                if (UNCToLogicalPath.ContainsKey(parts[3]))
+                {
+                    var logPath = UNCToLogicalPath[parts[3]].TrimEnd('\\') + "\\";
+
+                    for (int i = 4; i < parts.Length; i++)
+                    {
+                        logPath = !logPath.EndsWith("\\") ? logPath + "\\" + parts[i] : logPath + parts[i];
+                    }
+                    return logPath;
+                }
+
+                ManagementScope scope = new ManagementScope(@"\\" + parts[2] + @"\root\cimv2");
+                var sharePath1 = @"\\\\" + parts[2] + @"\\" + parts[3].Replace("'", "\\'");
+
+                SelectQuery query = new SelectQuery(@"Select * From Win32_Share Where Name = '" + parts[3].Replace("'", "\\'") + @"' or Name = '" + sharePath1 + @"'");
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
+                ManagementObjectCollection queryCollection = null;
+
+                // The first query runs as the current identity; an empty or failed result leads to
+                // a retry with the given credentials.
+                try
+                {
+                    queryCollection = searcher.Get();
+                }
+                catch { }
+
+                if (queryCollection == null || queryCollection.Count <= 0)
+                {
+                    scope = new ManagementScope(@"\\" + parts[2] + @"\root\cimv2");
+
+                    ConnectionOptions connectoptions = new ConnectionOptions();
+                    connectoptions.Impersonation = ImpersonationLevel.Impersonate;
+                    connectoptions.Username = userName;
+                    connectoptions.Password = password;
+
+                    scope.Options = connectoptions;
+
+                    query = new SelectQuery(@"Select * From Win32_Share Where Name = '" + parts[3].Replace("'", "\\'") + @"' or Name = '" + sharePath1 + @"'");
+                    searcher = new ManagementObjectSearcher(scope, query);
+                    queryCollection = searcher.Get();
+                }
+
+                string returnPath = string.Empty;
+                string path = string.Empty;
+
+                // When several shares match, the last one wins.
+                foreach (ManagementObject share in queryCollection)
+                {
+                    returnPath = share["path"].ToString();
+                    path = share["path"].ToString();
+                }
+
+                if (parts.Length > 4)
+                {
+                    for (int i = 4; i < parts.Length; i++)
+                    {
+                        returnPath = !returnPath.EndsWith("\\") ? returnPath + "\\" + parts[i] : returnPath + parts[i];
+                    }
+                }
+
+                // Add throws on a duplicate key when two calls race past the ContainsKey check;
+                // the outer catch then returns the UNC path.
+                UNCToLogicalPath.Add(parts[3], path);
+                return returnPath;
+            }
+            catch (Exception ex)
+            {
+                var m = ex.Message;
+                return uncPath;
+            }
+        }
+        /// <summary>
+        /// Writes the content to a random file name in cache\ProfileName and returns its full path,
+        /// or null on failure.
+        /// </summary>
+        public static string CommitToFile(string interimFileContent, string extension = ".dag", string ProfileName = "")
+        {
+            var path = Path.GetRandomFileName().Replace(".", "") + extension;
+            try
+            {
+                
+                if (!Directory.Exists(ExecutionPath + "\\DDCModule\\cache\\" + ProfileName))
+                {
+                    Directory.CreateDirectory(ExecutionPath + "\\DDCModule\\cache\\" + ProfileName + "\\");
+                }
+                File.WriteAllText(ExecutionPath + "\\DDCModule\\cache\\" + ProfileName + "\\" + path, interimFileContent);
+
+                string destinationFolder = ExecutionPath + "\\DDCModule\\cache\\TempFileServer\\" + ProfileName;
+                string destinationCaheFolder = ExecutionPath + "\\DDCModule\\cache\\" + ProfileName;
+
+                try
+                {
+                    if (!Directory.Exists(destinationFolder))
+                    {
+                        Directory.CreateDirectory(destinationFolder + "\\");
+                    }
+                    if (Directory.Exists(destinationCaheFolder))
+                    {
+                        DirectoryInfo dInfo = new DirectoryInfo(destinationCaheFolder);
+                        // Ordered oldest first, so the last entry is the newest file.
+                        List<FileInfo> lstFIles = dInfo.GetFiles("*" + extension).OrderBy(file => file.LastWriteTime).ToList();
+                        if (lstFIles.Count > 0)
+                        {
+                            // When there are more than five files, all of them, including the one
+                            // just written, are moved to TempFileServer.
+                            if (lstFIles.Count > 5)
+                            {
+                                foreach (var item in lstFIles)
+                                {
+                                    File.Move(item.FullName, destinationFolder + "\\" + item.Name);
+                                }
+                            }
+                            else
+                            {
+                                // With five or fewer, they are moved only when the newest file is
+                                // over a minute old.
+                                if ((DateTime.Now - lstFIles.LastOrDefault().LastWriteTime).TotalMinutes > 1) // Only one minute delay for deletion.
+                                {
+                                    foreach (var item in lstFIles)
+                                    {
+                                        File.Move(item.FullName, destinationFolder + "\\" + item.Name);
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+                catch (Exception)
+                {
+                    
+                }
+
+                // The returned path may already have been moved away by the steps above.
+                return ExecutionPath + "\\DDCModule\\cache\\" + ProfileName + "\\" + path;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Appending a backslash makes GetParent return the exe's own folder, and .Parent goes one
+        /// level higher.
+        /// </summary>
+        public static string ExecutionPath
+        {
+            get
+            {
+                string Path = System.Reflection.Assembly.GetEntryAssembly().Location.TrimEnd('\\');
+                return System.IO.Directory.GetParent(Path.EndsWith("\\") ? Path : Path + "\\").Parent.FullName;
+            }
+        }
+
+        #endregion
+    }
+}
