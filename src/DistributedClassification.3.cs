@@ -15,7 +15,6 @@ using System.Threading;
 using System.IO.Compression;
 
 using XMLManager;
-using DAL;
 using System.Management;
 using System.Reflection;
 using System.IO;
@@ -55,7 +54,7 @@ namespace DistributionServer
                     m_ComponentType = ObjProfile.Dataset.Component.ToLower();
                 }
                 m_DllFolderPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-                string strCacheFolder = m_DllFolderPath + "\\DDCModule\\Cache\\" + m_ProfileName;
+                string strCacheFolder = m_DllFolderPath + "\\DDCModule\\cache\\" + m_ProfileName;
                 if (!Directory.Exists(strCacheFolder))
                     Directory.CreateDirectory(strCacheFolder + "\\");
                 if (!File.Exists(strCacheFolder + "\\SQLInstanceRunning.txt"))
@@ -335,9 +334,9 @@ namespace DistributionServer
                     if(this.m_ComponentType=="netapp")
                     {
                         ErrorDetail objError = new ErrorDetail();
-                        if (!con.bIsIPAddress(ObjProfile.Dataset.Sharefolders[index].Server, out objError))
+                        if (!con.bIsIPAddress(ObjProfile.Dataset.Sharefolders[index].Server, ref objError))
                         {
-                            string strIPorHost = con.GetIPorHost(ObjProfile.Dataset.Sharefolders[index].Server, out objError);
+                            string strIPorHost = con.GetIPorHost(ObjProfile.Dataset.Sharefolders[index].Server, ref objError);
                             ObjProfile.Dataset.Sharefolders[index].FolderPath = ObjProfile.Dataset.Sharefolders[index].FolderPath.Replace(ObjProfile.Dataset.Sharefolders[index].Server, strIPorHost);
                             ObjProfile.Dataset.Sharefolders[index].Server = strIPorHost;
                         }
@@ -437,7 +436,7 @@ namespace DistributionServer
                                 m_LinuxPassword = RetrivePass;
                                 #region Connection
 
-                                con.CheckOrCreateConnection(usernamesplit.First(), usernamesplit.Last(), RetrivePass, ObjProfile.Dataset.Sharefolders[ServerIndex].Server, out errorDetail, sharefolderPath, out returncode, out objError);
+                                con.CheckOrCreateConnection(usernamesplit.First(), usernamesplit.Last(), RetrivePass, ObjProfile.Dataset.Sharefolders[ServerIndex].Server, ref errorDetail, sharefolderPath, ref returncode, ref objError);
                                 switch (returncode)
                                 {
                                     case 1219:

@@ -1,5 +1,4 @@
 #region Namespace
-using DAL;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,7 +8,6 @@ using XMLManager;
 using System.Security;
 using System.Data.SQLite;
 using Renci.SshNet;
-using SysazoDDC;
 using System.Data.SqlClient;
 using Microsoft.Win32;
 using System.Reflection;
@@ -181,385 +179,42 @@ namespace DistributionServer
         /// </summary>
         public void GetSensitive(Profile ObjProfile, IEnumerable<FileInfo> Files, List<Pattern> IRegexProfileCollection, List<Pattern> IStringProfileCollection, List<Pattern> ICaseStringProfileCollection, string FileServer = "", int ProfileID = 0, bool bIsFirst = true)
         {
-            string strInterimFileContent = string.Empty;
-            int iLocalFileCount = 0;
             // The FileServer argument is always replaced by the instance value.
             FileServer = m_FileServer;
 
             SshClient ObjSshClient = null;
             if (m_ComponentType == "linux")
             {
-                // The SSH connection is opened only for Linux components and is not used further
-                // in this method.
+                // The SSH connection is opened only for Linux components; ScanFile sets the tags
+                // over it.
                 ObjSshClient = m_LinuxExtAttribute.LinuxSSHConnection(m_LinuxIP, m_LinuxUserWithDomainName, m_LinuxPassword);
             }
             WriteErrorLog("Thread Count : " + THREADCOUNT.ToString(), "", m_LogFolderpath, false, false);
 
             try
             {
-                // The body runs on up to THREADCOUNT threads. Every write to shared state below is
-                // guarded by one of the Locker_ objects. strInterimFileContent and iLocalFileCount
-                // are shared through the closure and change only under Locker_Tags.
-                Parallel.ForEach(Files, new ParallelOptions { MaxDegreeOfParallelism = THREADCOUNT }, (objFileInfo, state) =>
-                 {
-                     try
-                     {
-
-                         //Update multi thread count wise 
-                         if (m_bIsThreadRunning == false)
-                         {
-                             iLoopCount++;
-                             ErrorString = "Last scan stopped before completion ";
-                             WriteErrorLog("Stop Working ! ", "", m_LogFolderpath, false, false);
-                             if (iLoopCount > 10)
-                             {
-                                 iLoopCount = 0;
-                             }
-                         }
-                         // A path that is no longer a file, such as a folder in the list or a file
-                         // deleted since enumeration, is reported and skipped. The executable name
-                         // picks the reclassify ("RC") wording or the scan ("DS") wording.
-                         if (!File.Exists(objFileInfo.FullName))
-                         {
-                             // Skip the folder in case of subfolder encountered in the input list
-                             {
-                                 lock (Locker_FailedFilesCount)
-                                 {
-                                     if (FileServer == "")
-                                     {
-                                         FileServer = m_FileServer;
-                                     }
-                                     FileServer = m_FileServer;
-                                     try
-                                     {
-                                         // Reading IsReadOnly can throw when the path is
-                                         // inaccessible; that routes the report to the
-                                         // access-denied message instead.
-                                         bool ReadOnly = objFileInfo.IsReadOnly;
-                                         if (Assembly.GetExecutingAssembly().Location.EndsWith("SysazoDDCExt.exe"))
-                                             InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Could not reclassify file. Selected file could not be found.", System.DateTime.Now, "", FileServer, ProfileID);
-                                         else
-                                             InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Selected file(s) could not be found.", System.DateTime.Now, "", FileServer, ProfileID);
-
-                                     }
-                                     catch (Exception ex)
-                                     {
-                                         if (Assembly.GetExecutingAssembly().Location.EndsWith("SysazoDDCExt.exe"))
-                                             InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Could not reclassify file. Access to the path is denied.", System.DateTime.Now, "", FileServer, ProfileID);
-                                         else
-                                             InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Selected file(s) could not be access.", System.DateTime.Now, "", FileServer, ProfileID);
-
-                                     }
-                                 }
-                             }
-                             return;
-                         }
-
-                         lock (Locker_FileSizeCount)
-                         {
-                             // The value is in megabytes despite its name. Example: 104,857,600
-                             // bytes gives 100, and 100/1024 ≈ 0.098 is added to the GB total.
-                             double FileSizeInGB = objFileInfo.Length / 1024f / 1024f;
-                             dScannedFileInGB = dScannedFileInGB + FileSizeInGB / 1024;
-                             // The MHT limit is therefore 80 MB. Larger .mht files are reported
-                             // and skipped.
-                             if (objFileInfo.Extension.Equals(".mht", StringComparison.OrdinalIgnoreCase) && FileSizeInGB > 80) //For MHT as throughing FileSystemException, Hence Partial Content 
-                             {
-                                 InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File too large to open.", System.DateTime.Now, "", FileServer, ProfileID);
-                                 return;
-                             }
-                         }
-
-                         #region Added New
-                         // The extension check is case-sensitive unless NotSupportedFileExtention
-                         // compares otherwise.
-                         if (NotSupportedFileExtention.Contains(objFileInfo.Extension))
-                         {
-                             lock (Locker_FailedFilesCount)
-                             {
-                                 if (FileServer == "")
-                                 {
-                                     FileServer = m_FileServer;
-                                 }
-                                 FileServer = m_FileServer;
-                                 {
-                                     InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File type is not supported.", System.DateTime.Now, "", FileServer, ProfileID);
-                                 }
-                             }
-                         }
-                         #endregion
-                         else if (!checkNewOrModified(ObjProfile, objFileInfo, ObjProfile.ProfileChecksum.ToString(), bIsFirst, FileServer, ProfileID))
-                         {
-                             return;
-                         }
-                         else
-                         {
-                             // Both timestamps are captured before the streams are written, so
-                             // they can be restored afterwards.
-                             DateTime LastWrite = objFileInfo.LastWriteTime;
-                             DateTime LastAccess = objFileInfo.LastAccessTime;
-                             ErrorDetail ObjDetail = new ErrorDetail();
-
-                             // ErrorDetail is created here and not filled by any extraction, so
-                             // the branch depends only on its default state.
-                             if (ObjDetail.bIsSuccess)
-                             {
-                                 lock (Locker_Tags)
-                                 {
-
-                                     iLocalFileCount++;
-                                     string strTags = ObjDetail.strTags;
-
-                                     // Long-form "\\?\UNC\srv\..." paths are shortened to
-                                     // "\\srv\..." for reporting.
-                                     string strFileLogicalPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
-
-                                     if (m_ComponentType == "windows")
-                                     {
-                                         // Matching is case-insensitive by prefix and the first
-                                         // configured share wins. If none match, First throws and
-                                         // the path is left unchanged.
-                                         IEnumerable<FSAShareInfo> DomainLevelSharedIFsaShareinfo = m_IFSAShareInfo.Where(file => strFileLogicalPath.ToLower().StartsWith(file.SharePath.ToLower()));
-                                         try
-                                         {
-                                             string strSharePath = DomainLevelSharedIFsaShareinfo.First().SharePath;
-                                             string strLogicalPath = DomainLevelSharedIFsaShareinfo.First().LogicalPath;
-                                             int index = strFileLogicalPath.IndexOf(strSharePath, StringComparison.OrdinalIgnoreCase);
-                                             strFileLogicalPath = strFileLogicalPath.Remove(index, strSharePath.Length);
-                                             strFileLogicalPath = strFileLogicalPath.Insert(index, strLogicalPath);
-                                         }
-                                         catch
-                                         {
-
-                                         }
-                                     }
-                                     // Catches a "?\UNC\" form left behind after the share-root
-                                     // substitution.
-                                     if (strFileLogicalPath.StartsWith("?"))
-                                     {
-                                         strFileLogicalPath = strFileLogicalPath.Replace("?\\UNC\\", "\\\\");
-                                     }
-                                     string Test = strTags;
-                                     // Tag text under 10 characters counts as no sensitive
-                                     // content. The file is queued for deletion from the records,
-                                     // and any earlier tag streams are removed.
-                                     if (Test.Length < 10)
-                                     {
-                                         Test = "";
-                                         m_DeleteRecord.Add(strFileLogicalPath);
-                                         #region Delete alternate Data Streem
-                                         // lp_comp is removed only when the existing tag stream
-                                         // carries an <mv> element.
-                                         if (PInvokeWin32Api.ReadAlternateStream(objFileInfo.FullName, "lp_ddc").Contains("<mv>"))
-                                         {
-                                             m_PInvokeWin32Api.DeleteAlternateStream(objFileInfo.FullName, "lp_comp");
-                                         }
-                                         m_PInvokeWin32Api.DeleteAlternateStream(objFileInfo.FullName, "lp_ddc");
-                                         m_PInvokeWin32Api.DeleteAlternateStream(objFileInfo.FullName, "pi");
-                                         m_PInvokeWin32Api.DeleteAlternateStream(objFileInfo.FullName, "DATE_SIZE");
-                                         m_PInvokeWin32Api.DeleteAlternateStream(objFileInfo.FullName, "ct");
-                                         #endregion
-                                     }
-                                     else
-                                     {
-                                         #region Write Alternate Data in File
-                                         string strdata = PInvokeWin32Api.ReadAlternateStream(objFileInfo.FullName, "lp_ddc");
-                                         // The stored date is built from parts in the format
-                                         // MM/dd/yyyy HH:mm:ss, so its shape does not depend on
-                                         // the culture's date format.
-                                         string dt = LastWrite.ToString("MM") + "/" + LastWrite.ToString("dd") + "/" + LastWrite.ToString("yyyy") + " " + LastWrite.ToString("HH") + ":" + LastWrite.ToString("mm") + ":" + LastWrite.ToString("ss");
-                                         // DATE_SIZE records the profile checksum, last-write time
-                                         // and size. These are the values a later pass can compare
-                                         // to decide whether a file changed.
-                                         string DATESIZE = "<PCHK>" + ObjProfile.ProfileChecksum + "</PCHK><DATE>" + dt + "</DATE><SIZE>" + objFileInfo.Length.ToString() + "</SIZE>";
-                                         m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "lp_ddc", Test);
-                                         m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "pi", ProfileID.ToString());
-                                         m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "DATE_SIZE", DATESIZE);
-                                         DateTime CurrentWriteTime = DateTime.Now;
-                                         string datedt = CurrentWriteTime.ToString("MM") + "/" + CurrentWriteTime.ToString("dd") + "/" + CurrentWriteTime.ToString("yyyy") + " " + CurrentWriteTime.ToString("HH") + ":" + CurrentWriteTime.ToString("mm") + ":" + CurrentWriteTime.ToString("ss");
-                                         m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "ct", datedt);
-
-                                         // Writing the streams updates the file's times. Restoring
-                                         // them keeps the scan from marking the file as modified
-                                         // or accessed.
-                                         File.SetLastWriteTime(objFileInfo.FullName, LastWrite);
-                                         File.SetLastAccessTime(objFileInfo.FullName, LastAccess);
-
-
-                                         #endregion
-
-                                         InsertFailedData(objFileInfo, Test, bIsFirst, ref m_TempFailedDT, ref m_CopyDataTable, ObjDetail);
-
-                                         // The underscore form is usable in names, e.g.
-                                         // "2024_03_05_14_07_09_PM". The tt suffix repeats what
-                                         // the 24-hour HH already gives.
-                                         string strScanDateTime = CurrentWriteTime.ToString("yyyy") + "_" + CurrentWriteTime.ToString("MM") + "_" + CurrentWriteTime.ToString("dd") + "_" + CurrentWriteTime.ToString("HH") + "_" + CurrentWriteTime.ToString("mm") + "_" + CurrentWriteTime.ToString("ss") + "_" + CurrentWriteTime.ToString("tt");
-
-                                         var strFileLastEditTime = LastAccess;
-                                         // This compares the captured local last-access time with
-                                         // the UTC last-write time, and the later of the two is
-                                         // reported as last access.
-                                         DateTime strFileLastAccTime = File.GetLastWriteTimeUtc(objFileInfo.FullName);
-                                         if (DateTime.Compare(strFileLastEditTime, strFileLastAccTime) < 0)
-                                             strFileLastEditTime = strFileLastAccTime;
-                                         string FileLastAcess = string.Empty;
-
-                                         FileLastAcess = FileLastAcess = strFileLastEditTime.ToString("yyyy") + "_" + strFileLastEditTime.ToString("MM") + "_" + strFileLastEditTime.ToString("dd") + "_" + strFileLastEditTime.ToString("HH") + "_" + strFileLastEditTime.ToString("mm") + "_" + strFileLastEditTime.ToString("ss") + "_" + strFileLastEditTime.ToString("tt");
-
-
-                                         // The row header replaces the opening <ps> of the tag
-                                         // text, so the tags must start with or contain "<ps>" for
-                                         // path, times, server and profile to reach the report.
-                                         string strUpdateFileRow = "<ps><fp>" + strFileLogicalPath + "</fp><lmdt>" + strScanDateTime + "</lmdt><lat>" + FileLastAcess + "</lat><srv>" + FileServer + "</srv><pr>" + ProfileID + "</pr>";
-                                         strInterimFileContent = strInterimFileContent + Test.Replace("<ps>", strUpdateFileRow) + Environment.NewLine;
-                                     }
-                                 }
-                                 // Batches are committed at 11 files with OCR enabled and at 101
-                                 // without. The commit runs inside Locker_Tags, so no other thread
-                                 // can append while the buffer is cleared.
-                                 if (m_bOCREnable == true)
-                                 {
-                                     if (iLocalFileCount != 0 && iLocalFileCount > 10)
-                                     {
-                                         WriteErrorLog("Insert Data in Waiting List (GetSensitive) : ", "", m_LogFolderpath, false, false);
-
-                                         iLocalFileCount = 0;
-
-                                         SqlHelper.CommitToFile(strInterimFileContent, m_Extension, m_ProfileName);
-                                         strInterimFileContent = string.Empty;
-
-                                     }
-                                 }
-                                 else
-                                 {
-                                     if (iLocalFileCount != 0 && iLocalFileCount > 100)
-                                     {
-                                         WriteErrorLog("Insert Data in Waiting List (GetSensitive 001) : ", "", m_LogFolderpath, false, false);
-
-                                         iLocalFileCount = 0;
-
-                                         SqlHelper.CommitToFile(strInterimFileContent, m_Extension, m_ProfileName);
-                                         strInterimFileContent = string.Empty;
-
-                                     }
-                                 }
-
-                             }
-
-                             else if (ObjDetail.strErrorMessage.Contains("No IFilter defined for") == false)
-                             {
-                                 // On the first pass, failures are kept for a retry pass instead
-                                 // of being reported.
-                                 if (bIsFirst)
-                                 {
-                                     lock (Locker_FailedFilesCount)
-                                     {
-                                         if (!FailedFiles.Contains(objFileInfo))
-                                         {
-                                             FailedFiles.Add(objFileInfo);
-                                         }
-                                     }
-                                 }
-                                 else
-                                 {
-                                     lock (Locker_FailedFilesCount)
-                                     {
-                                         string strlogFolderPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
-                                         // Count() here is the character count. Splitting
-                                         // "\\srv\share\f" gives ["", "", "srv", ...], so index 2
-                                         // is the server name.
-                                         if (strlogFolderPath.Count() > 2)
-                                         {
-                                             FileServer = strlogFolderPath.Split('\\')[2];
-                                         }
-                                         InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, ObjDetail.strErrorMessage, System.DateTime.Now, "", FileServer, ProfileID);
-                                     }
-                                 }
-                             }
-                             else
-                             {
-                                 ObjDetail = null;
-                             }
-
-
-
-                         }
-                     }
-                     catch (Exception ex)
-                     {
-                         // This message comes from the parallel loop after Break and Stop and is
-                         // not a per-file failure.
-                         if (!ex.Message.Contains("Stop was called after Break was called"))
-                         {
-                             if (bIsFirst)
-                             {
-                                 lock (Locker_FailedFilesCount)
-                                 {
-                                     if (!FailedFiles.Contains(objFileInfo))
-                                     {
-                                         FailedFiles.Add(objFileInfo);
-                                     }
-                                 }
-                             }
-                             else
-                             {
-                                 lock (Locker_FailedFilesCount)
-                                 {
-                                     string strlogFolderPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
-                                     if (strlogFolderPath.Count() > 2)
-                                     {
-                                         FileServer = strlogFolderPath.Split('\\')[2];
-                                     }
-                                     // Reclassification (.rdc) reports use the logical path,
-                                     // except on clusters, where the original path is kept.
-                                     if (m_Extension == ".rdc")
-                                     {
-                                         string strFileLogicalPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
-                                         IEnumerable<FSAShareInfo> DomainLevelSharedIFsaShareinfo = m_IFSAShareInfo.Where(file => strFileLogicalPath.ToLower().StartsWith(file.SharePath.ToLower()));
-                                         try
-                                         {
-                                             string strSharePath = DomainLevelSharedIFsaShareinfo.First().SharePath;
-                                             string strLogicalPath = DomainLevelSharedIFsaShareinfo.First().LogicalPath;
-                                             int index = strFileLogicalPath.IndexOf(strSharePath, StringComparison.OrdinalIgnoreCase);
-                                             strFileLogicalPath = strFileLogicalPath.Remove(index, strSharePath.Length);
-                                             strFileLogicalPath = strFileLogicalPath.Insert(index, strLogicalPath);
-                                         }
-                                         catch
-                                         {
-
-                                         }
-                                         if (ex.Message.Contains("Access to the path "))
-                                         {
-                                             if (m_ComponentType == "wincluster")
-                                                 InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Could not reclassify file. Access to the path is denied.", System.DateTime.Now, "", FileServer, ProfileID);
-                                             else
-                                                 InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, strFileLogicalPath, "Could not reclassify file. Access to the path is denied.", System.DateTime.Now, "", FileServer, ProfileID);
-                                         }
-                                         else
-                                         {
-                                             if (m_ComponentType == "wincluster")
-                                                 InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Could not reclassify file. " + ex.Message, System.DateTime.Now, "", FileServer, ProfileID);
-                                             else
-                                                 InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, strFileLogicalPath, "Could not reclassify file. " + ex.Message, System.DateTime.Now, "", FileServer, ProfileID);
-                                         }
-                                     }
-                                     else if (ex.Message.Contains("Access to the path"))
-                                         InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Access to the path is denied.", System.DateTime.Now, "", FileServer, ProfileID);
-                                     else
-                                         InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, ex.Message, System.DateTime.Now, "", FileServer, ProfileID);
-                                 }
-
-                             }
-                         }
-                     }
-                 }
-                );
+                // The body runs on up to THREADCOUNT threads, one ScanFile call a file. Every
+                // write to shared state in it is guarded by one of the Locker_ objects, and the
+                // task's strInterimFileContent and iLocalFileCount change only under Locker_Tags.
+                FileScanTask task = new FileScanTask
+                {
+                    fn = this,
+                    ObjProfile = ObjProfile,
+                    FileServer = FileServer,
+                    ProfileID = ProfileID,
+                    bIsFirst = bIsFirst,
+                    IRegexProfileCollection = IRegexProfileCollection,
+                    IStringProfileCollection = IStringProfileCollection,
+                    ICaseStringProfileCollection = ICaseStringProfileCollection,
+                    ObjSshClient = ObjSshClient
+                };
+                Parallel.ForEach(Files, new ParallelOptions { MaxDegreeOfParallelism = THREADCOUNT }, task.ScanFile);
 
                 // Commits whatever is left below the batch threshold after the loop.
-                if (!string.IsNullOrEmpty(strInterimFileContent))
+                if (!string.IsNullOrEmpty(task.strInterimFileContent))
                 {
-                    SqlHelper.CommitToFile(strInterimFileContent, m_Extension, m_ProfileName);
-                    strInterimFileContent = string.Empty;
+                    SqlHelper.CommitToFile(task.strInterimFileContent, m_Extension, m_ProfileName);
+                    task.strInterimFileContent = string.Empty;
                     GC.Collect();
                 }
                 DeleteInsensitiveFile();

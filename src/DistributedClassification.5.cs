@@ -4,15 +4,11 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
-using DistributionServer.Classification;
 using XMLManager;
 using System.Collections;
 using System.Security.Cryptography;
-using XmlOperationManager;
-using LogReport;
 using System.Reflection;
 using Renci.SshNet;
-using Aspose.Slides.Export;
 using System.IO.Compression;
 using System.Xml;
 

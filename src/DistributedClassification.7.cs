@@ -2,7 +2,6 @@ using Aspose.Cells;
 using Aspose.Note;
 using Aspose.Pdf;
 using Aspose.Slides;
-using Aspose.Slides.Export;
 using Aspose.Words;
 using DataAccessLayer;
 using SysazoDDCPro;
@@ -412,7 +411,7 @@ namespace DistributionServer
         /// Normalizes a failure and adds it to the in-memory failed table. Once that table holds
         /// more than 100 rows, it is passed to InsertFailedData.
         /// </summary>
-        private void InsertRowInDataTable(string ClassifierType, string AgentServer, string FilePath, string ErrorMessage, DateTime ErrorTime, string Criticality, string FileServer, int ProfileId, int Reserve0, int Reserve1, string Reserve2, string Reserve3)
+        private void InsertRowInDataTable(string ClassifierType, string AgentServer, string FilePath, string ErrorMessage, DateTime ErrorTime, string Criticality, string FileServer, int ProfileId, int Reserve0 = 0, int Reserve1 = 0, string Reserve2 = "", string Reserve3 = "")
         {
             try
             {

@@ -19,7 +19,6 @@ using System.Management;
 using Microsoft.Win32;
 using System.Net;
 using System.Reflection;
-using DDE.Models;
 
 
 namespace DistributionServer
@@ -74,7 +73,7 @@ namespace DistributionServer
                     // The stored password is decrypted here, and only when SQL authentication is
                     // selected. Under Windows authentication the user name and password are never
                     // copied.
-                    m_DBInfo.Password = SysazoDDCPro.SysazoEncryption.DecryptString(strPassword);
+                    m_DBInfo.Password = SysazoEncryption.DecryptString(strPassword);
                 }
 
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
+using System.Xml.Serialization;
 
 namespace DistributionServer
 {
@@ -28,23 +29,6 @@ namespace DistributionServer
     }
 
     /// <summary>
-    /// Named group of regex patterns with a checksum and a rule string.
-    /// </summary>
-    public class Patterns
-    {
-        public string Name { get; set; }
-        public int CheckSum { get; set; }
-        public List<Pattern> Regex { get; set; }
-        public string Rule { get; set; }
-    }
-
-    public class Pattern
-    {
-        public string Name { get; set; }
-        public string Regex { get; set; }
-    }
-
-    /// <summary>
     /// One regex with its type, a match count and a risk level.
     /// </summary>
     public class RegexProfile
@@ -53,5 +37,53 @@ namespace DistributionServer
         public string RegexType { get; set; }
         public int iMatchCount { get; set; }
         public int iRiskLevel { get; set; }
+    }
+}
+
+namespace XMLManager
+{
+    /// <summary>
+    /// Named group of regex patterns with a checksum and a rule string.
+    /// In a profile tag it holds the tag's patterns (PatternList), as in a file's tag text.
+    /// </summary>
+    [XmlRoot("patterns")]
+    public class Patterns
+    {
+        public string Name { get; set; }
+        [XmlIgnore]
+        public int CheckSum { get; set; }
+        public List<Pattern> Regex { get; set; }
+        public string Rule { get; set; }
+
+        [XmlElement("pattern")]
+        public List<Pattern> PatternList { get; set; } = new List<Pattern>();
+    }
+
+    /// <summary>
+    /// One pattern: what to search for (SearchFor, by Type and SearchType), its check-digit rule
+    /// (Checksum), supporting evidence, and the risk, monetary value, confidence, match count and
+    /// templates that the tag text of a file carries.
+    /// </summary>
+    public class Pattern
+    {
+        [XmlElement("name")]
+        public string Name { get; set; }
+        public string Regex { get; set; }
+
+        [XmlElement("risklevel")]
+        public int RiskLevel { get; set; }
+
+        [XmlElement("matchcount")]
+        public int MatchCount { get; set; }
+        public string Confidence { get; set; }
+
+        [XmlElement("monetaryvalue")]
+        public string MonetaryValue { get; set; }
+        public string Templates { get; set; }
+        public string Type { get; set; }
+        public string SearchType { get; set; }
+        public string SearchFor { get; set; }
+        public string Checksum { get; set; }
+        public SupportEvidence supportEvidence { get; set; }
     }
 }

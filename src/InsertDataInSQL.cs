@@ -69,9 +69,9 @@ namespace DistributionServer
                 if (string.IsNullOrEmpty(m_ClassifiedDataPath))
                 {
                     if(m_ObjProfile == null)
-                        m_ClassifiedDataPath = m_DllFolderPath.TrimEnd(new char[] { '\\' }) + "\\DDCModule\\Cache\\TempFileServer";
+                        m_ClassifiedDataPath = m_DllFolderPath.TrimEnd(new char[] { '\\' }) + "\\DDCModule\\cache\\TempFileServer";
                     else
-                        m_ClassifiedDataPath = m_DllFolderPath.TrimEnd(new char[] { '\\' }) + "\\DDCModule\\Cache\\" + m_ObjProfile.Name;
+                        m_ClassifiedDataPath = m_DllFolderPath.TrimEnd(new char[] { '\\' }) + "\\DDCModule\\cache\\" + m_ObjProfile.Name;
                 }
 
                 if (!Directory.Exists(m_ClassifiedDataPath))
@@ -123,7 +123,7 @@ namespace DistributionServer
             if (m_Extension == "*.rdc")
             {
                 m_CallFromExt = true;
-                m_ClassifiedDataPath = m_DllFolderPath.TrimEnd(new char[] { '\\' }) + "\\DDCModule\\Cache";
+                m_ClassifiedDataPath = m_DllFolderPath.TrimEnd(new char[] { '\\' }) + "\\DDCModule\\cache";
             }
         }
         public InsertDataInSQL(XMLManager.Profile ObjProfile)
@@ -147,9 +147,9 @@ namespace DistributionServer
                 if (string.IsNullOrEmpty(m_ClassifiedDataPath))
                 {
                     if (m_ObjProfile == null)
-                        m_ClassifiedDataPath = m_DllFolderPath.TrimEnd(new char[] { '\\' }) + "\\DDCModule\\Cache";
+                        m_ClassifiedDataPath = m_DllFolderPath.TrimEnd(new char[] { '\\' }) + "\\DDCModule\\cache";
                     else
-                        m_ClassifiedDataPath = m_DllFolderPath.TrimEnd(new char[] { '\\' }) + "\\DDCModule\\Cache\\" + m_ObjProfile.Name;
+                        m_ClassifiedDataPath = m_DllFolderPath.TrimEnd(new char[] { '\\' }) + "\\DDCModule\\cache\\" + m_ObjProfile.Name;
                 }
                 if (!Directory.Exists(m_ClassifiedDataPath))
                 {
