@@ -523,11 +523,11 @@ namespace DistributionServer
                     WriteErrorLog("Failed File Process : ", "", this.m_LogFolderpath, false, false);
                     if (m_FolderClassification)
                     {
-                        GetSensitiveFolder(ObjProfile, FailedFiles, RegexStringList, StringList, CaseSensitiveStringList, "", ProfileID);
+                        GetSensitiveFolder(ObjProfile, FailedFiles, RegexStringList, StringList, CaseSensitiveStringList, "", ProfileID, false);
                     }
                     else
                     {
-                        GetSensitive(ObjProfile, FailedFiles, RegexStringList, StringList, CaseSensitiveStringList, "", ProfileID);
+                        GetSensitive(ObjProfile, FailedFiles, RegexStringList, StringList, CaseSensitiveStringList, "", ProfileID, false);
                     }
 
                 }

@@ -21,7 +21,7 @@ namespace DistributionServer.Tests
     /// </summary>
     internal static class Support
     {
-        internal static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
+        internal static readonly string Repo = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Support).Assembly.Location), "..", "..", "..", ".."));
         internal static readonly string DllFolder = Path.GetDirectoryName(typeof(DistributedClassification).Assembly.Location);
 
         /// <summary>
@@ -133,6 +133,19 @@ namespace DistributionServer.Tests
                 }
             }
             return rows;
+        }
+
+        /// <summary>
+        /// Calls a private method of the library, as the library itself does.
+        /// </summary>
+        internal static object Call(object target, string method, params object[] arguments)
+        {
+            return target.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, arguments.Select(argument => argument.GetType()).ToArray(), null).Invoke(target, arguments);
+        }
+
+        internal static object Field(object target, string name)
+        {
+            return target.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(target);
         }
 
         internal static void Write(string path, string text)

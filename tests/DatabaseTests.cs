@@ -1,0 +1,146 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using DataAccessLayer;
+using XMLManager;
+using Xunit;
+
+namespace DistributionServer.Tests
+{
+    /// <summary>
+    /// The failure queue, the upload of results to the central database and its settings.
+    /// </summary>
+    public class DatabaseTests
+    {
+        [Fact]
+        public void QueueHandsOutCommittedRowsOldestFirstAndDeletesTheOldest()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "ds-tests", "queue");
+            Directory.CreateDirectory(folder);
+            File.Delete(folder + "/Queue.sqlite");
+            SQLiteHelper queue = new SQLiteHelper();
+            ErrorDetail error = new ErrorDetail();
+            queue.CreateDataBase(folder, "Queue", ref error);
+            queue.BeginTransaction();
+            for (int i = 1; i <= 3; i++)
+                queue.InsertIntoDb("tblErrorInfo", "0,'DS','agent','f" + i + "','message','2024-01-02 03:04:05','','srv',7,0,0,'',''");
+
+            using (System.Data.SQLite.SQLiteDataReader uncommitted = queue.GetDataFromSQLite("tblErrorInfo", 0, 1000, "limit"))
+                Assert.False(uncommitted.HasRows);
+            queue.CommitTransaction();
+            DataTable page = new DataTable();
+            page.Load(queue.GetDataFromSQLite("tblErrorInfo", 1, 1, "limit"));
+            queue.BeginTransaction();
+            queue.DeleteDataFromSQLite("tblErrorInfo", 2);
+            queue.CommitTransaction();
+            DataTable rest = new DataTable();
+            rest.Load(queue.GetDataFromSQLite("tblErrorInfo", 0, 1000, "limit"));
+            queue.CloseConnection();
+
+            Assert.True(error.bIsSuccess);
+            Assert.Equal("f2", page.Rows.Cast<DataRow>().Single()["FilePath"]);
+            Assert.Equal(new[] { "Id", "ClassifierType", "AgentServer", "FilePath", "ErrorMessage", "ErrorTime", "Criticality", "FileServer", "ProfileId", "Reserve0", "Reserve1", "Reserve2", "Reserve3" }, page.Columns.Cast<DataColumn>().Select(column => column.ColumnName));
+            Assert.Equal("f3", rest.Rows.Cast<DataRow>().Single()["FilePath"]);
+        }
+
+        [Fact]
+        public void FailureMessagesAreMappedBeforeTheyAreQueued()
+        {
+            DistributedClassification scan = new DistributedClassification();
+            Support.Call(scan, "CreateColumnInFailedDataTable");
+            foreach (string message in new[] { "End of Central Directory record could not be found.", "Index was outside the bounds of the array.", "Invalid character in the given encoding. Line 1", "It's 'quoted'" })
+                Support.Call(scan, "InsertRowInDataTable", "DS", "agent", @"\\?\UNC\srv\share\a.docx", message, DateTime.Now, "", "srv", 7, 0, 0, "", "");
+
+            DataTable rows = (DataTable)Support.Field(scan, "m_FailedDataTable");
+
+            Assert.Equal(new[] { "File cannot be processed.", "File type is not supported.", "File is failed to be classified.", "Its quoted" }, rows.Rows.Cast<DataRow>().Select(row => row["ErrorMessage"]));
+            Assert.Equal(@"\\srv\share\a.docx", rows.Rows[0]["FilePath"]);
+        }
+
+        [Fact]
+        public void FailureRowsStayQueuedAndAreOfferedToTheCentralDatabaseWhenItIsUp()
+        {
+            string folder = Support.Share("queueup");
+            File.WriteAllBytes(folder + "/old.doc", new byte[] { 0xD0, 0xCF, 0x11, 0xE0 });
+            using (SqlServerStandIn server = new SqlServerStandIn())
+            {
+                new DistributedClassification().StartDistributedServer(Support.Profile("QueueUp", "queueup", Support.Database(server.Port)), 7);
+
+                Assert.Contains("SET FMTONLY ON select * from tblErrorInfo", server.Log);
+            }
+            Assert.Contains(Support.FailureRows("QueueUp"), row => row.EndsWith("old.doc|File type is not supported."));
+        }
+
+        [Fact]
+        public void UploadTurnsRecordsIntoRiskAnalysisRowsAndDeletesRecordsOfInsensitiveFiles()
+        {
+            string folder = Support.Share("upload");
+            Support.Write(folder + "/hit.txt", "SSN 123-45-6789");
+            Support.Write(folder + "/gone.txt", "no longer sensitive");
+            Support.Run("setfattr", "-n user.lp_ddc -v old \"" + folder + "/gone.txt\"");
+            string cache = Support.DllFolder + "/DDCModule/cache/TempFileServer";
+            using (SqlServerStandIn server = new SqlServerStandIn())
+            {
+                Profile profile = Support.Profile("Upload", "upload", Support.Database(server.Port));
+                File.WriteAllText(Support.DllFolder + "/Profiles/Upload.xml", XMLGenerator.CreateXMLString(profile, typeof(Profile)));
+                DistributedClassification scan = new DistributedClassification();
+                scan.StartDistributedServer(profile, 7);
+                scan.GetRemovableTag("/data/a.txt", "<n>Card</n><n>SSN</n>", "<n>SSN</n>");
+                scan.DeletePartialInsensitiveFile();
+
+                // The agent's uploader takes what the scan left, with the records in its cache.
+                foreach (string other in Directory.Exists(cache) ? Directory.GetDirectories(cache) : new string[0])
+                    Directory.Delete(other, true);
+                Directory.CreateDirectory(cache + "/Upload");
+                foreach (string record in Support.RecordFiles("Upload"))
+                    File.Move(record, cache + "/Upload/" + Path.GetFileName(record));
+                InsertDataInSQL upload = new InsertDataInSQL();
+                bool uploaded = Support.Within(60, () => Directory.GetFiles(cache + "/Upload").Length == 0);
+                upload.StopInsertDataInSQL();
+                string log = server.Log;
+
+                Assert.True(uploaded);
+                Assert.Contains("CREATE DATABASE ' + QUOTENAME(@DatabaseName)", log);
+                Assert.Contains("CREATE TABLE [dbo].[RiskAnalysis]", log);
+                Assert.Contains("Insert INto ServerDetails ([FileServer]) Values(@FileServer)", log);
+                Assert.Contains("\"@FileServer\": \"localhost\"", log);
+                Assert.Contains("delete from RiskAnalysis where FilePath in ('/?/UNC/localhost/upload/gone.txt')", log);
+                Assert.Contains("delete from RiskAnalysis where ((FilePath = N'/data/a.txt' and ClassificationType = N'Card'))", log);
+                Assert.Contains("Insert Into [RiskAnalysis]", log);
+                Assert.Contains("N'/?/UNC/localhost/upload/hit.txt', N'Social Security Number', 3, N''", log);
+                Assert.Contains(", 7, N'Low', 5,1,N'PCI'", log);
+
+                File.WriteAllText(cache + "/Upload/late.dag", "<ps></ps>");
+                System.Threading.Thread.Sleep(12000);
+                Assert.True(File.Exists(cache + "/Upload/late.dag"));
+            }
+        }
+
+        [Fact]
+        public void DatabaseSettingsAreReadFromTheProfileAndFromDbinfo()
+        {
+            DistributedClassification scan = new DistributedClassification();
+            Profile profile = Support.Profile("Settings", "settings", "<server>db01,1433</server><database>DDC</database><user>sa</user><password>e1a181a1b06494b4b7</password><integrated>0</integrated>");
+
+            Assert.True((bool)Support.Call(scan, "ReadDBInfo", profile));
+            DatabaseInfo fromProfile = (DatabaseInfo)Support.Field(scan, "m_DBInfo");
+            string folder = Path.Combine(Path.GetTempPath(), "ds-tests", "dbinfo");
+            Directory.CreateDirectory(folder);
+            File.WriteAllLines(folder + "/dbinfo.dat", new[] { "1", "db02", "1", "", "", "Results" }, System.Text.Encoding.Unicode);
+            typeof(DistributedClassification).GetField("m_DllFolderPath", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(scan, folder);
+            Assert.True((bool)Support.Call(scan, "ReadDBInfo"));
+            DatabaseInfo fromFile = (DatabaseInfo)Support.Field(scan, "m_DBInfo");
+
+            Assert.Equal(new object[] { "db01,1433", "DDC", "sa", "Scan#2026", false }, new object[] { fromProfile.ServerName, fromProfile.DatabaseName, fromProfile.UserName, fromProfile.Password, fromProfile.WindowsAuthentication });
+            Assert.Equal(new object[] { "db02", "Results", null, true }, new object[] { fromFile.ServerName, fromFile.DatabaseName, fromFile.UserName, fromFile.WindowsAuthentication });
+        }
+
+        [Fact]
+        public void PasswordsAreDecryptedFromReversedHexPairs()
+        {
+            Assert.Equal("Scan#2026", SysazoEncryption.DecryptString("e1a181a1b06494b4b7"));
+            Assert.Equal("sa\"", SysazoEncryption.DecryptString("a94b5"));
+        }
+    }
+}
