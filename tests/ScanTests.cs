@@ -76,21 +76,21 @@ namespace DistributionServer.Tests
         {
             string folder = Support.Share("rescan");
             Support.Write(folder + "/a.txt", "SSN 123-45-6789");
-            Profile profile = Support.Profile("Rescan", "rescan");
-            new DistributedClassification().StartDistributedServer(profile, 7);
+            FileInfo[] files = { new FileInfo(folder + "/a.txt") };
+            new DistributedClassification().ClassifySelected(files, Support.Profile("Rescan", "rescan"), 7);
             Support.Run("setfattr", "-n user.lp_ddc -v marker \"" + folder + "/a.txt\"");
 
-            new DistributedClassification().StartDistributedServer(Support.Profile("Rescan", "rescan"), 7);
+            new DistributedClassification().ClassifySelected(files, Support.Profile("Rescan", "rescan"), 7);
             Assert.Equal("marker", Support.Tag(folder + "/a.txt", "lp_ddc"));
 
             Profile changedChecksum = Support.Profile("Rescan", "rescan");
             changedChecksum.ProfileChecksum = 12;
-            new DistributedClassification().StartDistributedServer(changedChecksum, 7);
+            new DistributedClassification().ClassifySelected(files, changedChecksum, 7);
             Assert.Contains("<c>1</c>", Support.Tag(folder + "/a.txt", "lp_ddc"));
 
             Support.Run("setfattr", "-n user.lp_ddc -v marker \"" + folder + "/a.txt\"");
             File.AppendAllText(folder + "/a.txt", " and 987-65-4321");
-            new DistributedClassification().StartDistributedServer(changedChecksum, 7);
+            new DistributedClassification().ClassifySelected(new[] { new FileInfo(folder + "/a.txt") }, changedChecksum, 7);
             Assert.Contains("<c>2</c>", Support.Tag(folder + "/a.txt", "lp_ddc"));
         }
 
@@ -133,7 +133,7 @@ namespace DistributionServer.Tests
             using (FileStream big = File.Create(folder + "/big.mht"))
                 big.SetLength(81L * 1024 * 1024);
 
-            Assert.True(new DistributedClassification().StartDistributedServer(Support.Profile("Formats", "formats"), 7));
+            Assert.True(new DistributedClassification().ClassifySelected(Directory.GetFiles(folder).Select(file => new FileInfo(file)).ToList(), Support.Profile("Formats", "formats"), 7));
 
             foreach (string name in new[] { "a.docx", "a.docm", "a.xlsx", "a.pptx", "a.odt", "a.ods", "a.odp", "a.txt", "a.pdf", "a.csv", "a.html" })
                 Assert.True(Support.Tag(folder + "/" + name, "lp_ddc").Contains("<c>1</c>"), name);

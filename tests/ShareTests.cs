@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Microsoft.Win32;
 using XMLManager;
 using Xunit;
 
@@ -27,6 +28,7 @@ namespace DistributionServer.Tests
             Assert.True(connection.bIsIPAddress("127.0.0.1", ref error));
             Assert.False(connection.bIsIPAddress("localhost", ref error));
             Assert.Equal("localhost", connection.GetIPorHost("127.0.0.1", ref error));
+            Assert.True(connection.CheckNetAvailability(@"\\localhost\connect", ref error));
             Assert.Equal(0, connection.MapNetworkDrive(@"\\localhost\connect", "Z:", "ddcscan", "Scan#2026"));
             connection.CloseConnection("localhost", @"\connect");
             connection.WriteErrorLog("connection line", "", Support.DllFolder + "/Logs");
@@ -123,6 +125,23 @@ namespace DistributionServer.Tests
             foreach (string line in new[] { "AgentHost : agent01", "Server : localhost", "FolderPath : data", "Name : Sample", "ProfileChecksum : 1001", "Regex : ^\\d{3}-\\d{2}-\\d{4}$", "String : confidential" })
                 Assert.Contains(line, log);
             Assert.Null(XMLParser.ParseXML(Support.Repo + "/README.md", typeof(Profile)));
+        }
+
+        [Fact]
+        public void FrameworkReleaseIsReadFromTheRegistry()
+        {
+            const string Key = @"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full\";
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Key))
+                key.SetValue("Release", 528040);
+            try
+            {
+                Assert.Equal(528040, new DistributedClassification().Get45or451FromRegistry());
+            }
+            finally
+            {
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Key, true))
+                    key.DeleteValue("Release");
+            }
         }
 
         [Fact]
