@@ -11,27 +11,23 @@ its own thread. It speaks just enough TDS 7.4 for System.Data.SqlClient:
                    query for its target table gets error 208 "Invalid object name"
   RPC           -> DONEPROC per procedure call, no rows
   Attention     -> DONE with the attention flag
-  transactions  -> begin/commit/rollback acknowledged, other requests DONE
   bulk load and anything else -> an error and DONE
-LOGFILE gets one JSON object per line for every SQL batch, RPC and transaction
-request received, flushed at once, e.g.
+LOGFILE gets one JSON object per line for every SQL batch and RPC received,
+flushed at once, e.g.
   {"time": "...", "conn": 1, "kind": "batch", "text": "SELECT 1"}
   {"time": "...", "conn": 1, "kind": "rpc", "proc": "sp_executesql", "text": "INSERT ...",
    "declare": "@FileServer nvarchar(9)", "params": {"@FileServer": "localhost"}}
 For sp_executesql "text" is the statement and "declare" its parameter list; for
 other procedures "text" is the procedure name. Parameter values are decoded for
-the usual types (strings, integers, bit, float, decimal, datetime types, guid,
-binary as "0x.."); a type it cannot decode is logged as "<type 0x..>".
+the types the library sends (strings, integers, bit); another type is logged as
+"<type 0x..>".
 """
-import datetime, decimal, json, re, socketserver, struct, sys, threading, uuid
+import datetime, json, re, socketserver, struct, sys, threading
 
 LOCK = threading.Lock()
 LOG = None
 COLLATION = bytes([0x09, 0x04, 0xD0, 0x00, 0x34])  # SQL_Latin1_General_CP1_CI_AS
-PROCS = {1: "sp_cursor", 2: "sp_cursoropen", 3: "sp_cursorprepare", 4: "sp_cursorexecute",
-         5: "sp_cursorprepexec", 6: "sp_cursorunprepare", 7: "sp_cursorfetch", 8: "sp_cursoroption",
-         9: "sp_cursorclose", 10: "sp_executesql", 11: "sp_prepare", 12: "sp_execute",
-         13: "sp_prepexec", 14: "sp_prepexecrpc", 15: "sp_unprepare"}
+PROCS = {10: "sp_executesql"}
 
 
 def log(conn, kind, **fields):
@@ -87,54 +83,18 @@ class Reader:
             out += self.take(n)
 
 
-def days(n, base=datetime.date(1, 1, 1)):
-    return base + datetime.timedelta(days=n)
-
-
 def read_value(r):
     """Reads TYPE_INFO and the value of one RPC parameter; returns a JSON-friendly value."""
     t = r.u("B")
-    fixed = {0x1F: 0, 0x30: 1, 0x32: 1, 0x34: 2, 0x38: 4, 0x7F: 8, 0x3B: 4, 0x3E: 8, 0x3D: 8, 0x3A: 4, 0x3C: 8, 0x7A: 4}
-    if t in fixed:
-        n, data = fixed[t], r.take(fixed[t])
-    elif t in (0x26, 0x68, 0x6D, 0x6F, 0x6E, 0x24):  # INTN BITN FLTN DATETIMN MONEYN GUID
+    if t in (0x26, 0x68):  # INTN BITN
         r.u("B")
-        n = r.u("B")
-        data = r.take(n)
-        t = {0x26: {1: 0x30, 2: 0x34, 4: 0x38, 8: 0x7F}, 0x68: {1: 0x32}, 0x6D: {4: 0x3B, 8: 0x3E},
-             0x6F: {4: 0x3A, 8: 0x3D}, 0x6E: {4: 0x7A, 8: 0x3C}, 0x24: {16: 0x24}}[t].get(n, t)
-    elif t in (0x6A, 0x6C):  # DECIMALN NUMERICN
-        r.u("B"), r.u("B")
-        scale = r.u("B")
-        n = r.u("B")
-        if n == 0:
+        data = r.take(r.u("B"))
+        if not data:
             return None
-        data = r.take(n)
-        v = decimal.Decimal(int.from_bytes(data[1:], "little")).scaleb(-scale)
-        return str(v if data[0] else -v)
-    elif t in (0x28, 0x29, 0x2A, 0x2B):  # DATE TIME DATETIME2 DATETIMEOFFSET
-        scale = 0 if t == 0x28 else r.u("B")
-        n = r.u("B")
-        if n == 0:
-            return None
-        data = r.take(n)
-        tlen = {0x28: 0, 0x29: n, 0x2A: n - 3, 0x2B: n - 5}[t]
-        secs = int.from_bytes(data[:tlen], "little") / 10 ** scale
-        tm = (datetime.datetime.min + datetime.timedelta(seconds=secs)).time()
-        if t == 0x29:
-            return tm.isoformat()
-        d = days(int.from_bytes(data[tlen:tlen + 3], "little"))
-        if t == 0x28:
-            return d.isoformat()
-        v = datetime.datetime.combine(d, tm)
-        if t == 0x2B:
-            off = datetime.timedelta(minutes=struct.unpack("<h", data[tlen + 3:])[0])
-            v = (v + off).replace(tzinfo=datetime.timezone(off))
-        return v.isoformat()
-    elif t in (0xE7, 0xEF, 0xA7, 0xAF, 0xA5, 0xAD):  # NVARCHAR NCHAR VARCHAR CHAR VARBINARY BINARY
+        return bool(data[0]) if t == 0x68 else int.from_bytes(data, "little", signed=True)
+    if t in (0xE7, 0xEF, 0xA7, 0xAF):  # NVARCHAR NCHAR VARCHAR CHAR
         maxlen = r.u("H")
-        if t not in (0xA5, 0xAD):
-            r.take(5)
+        r.take(5)  # collation
         if maxlen == 0xFFFF:
             data = r.plp()
         else:
@@ -142,47 +102,8 @@ def read_value(r):
             data = None if n == 0xFFFF else r.take(n)
         if data is None:
             return None
-        if t in (0xE7, 0xEF):
-            return data.decode("utf-16-le", "replace")
-        if t in (0xA7, 0xAF):
-            return data.decode("cp1252", "replace")
-        return "0x" + data.hex()
-    elif t in (0x23, 0x63, 0x22):  # TEXT NTEXT IMAGE
-        r.u("I")
-        if t != 0x22:
-            r.take(5)
-        n = r.u("I")
-        if n == 0xFFFFFFFF:
-            return None
-        data = r.take(n)
-        return {0x23: lambda b: b.decode("cp1252", "replace"), 0x63: lambda b: b.decode("utf-16-le", "replace"),
-                0x22: lambda b: "0x" + b.hex()}[t](data)
-    elif t == 0xF1:  # XML
-        if r.u("B"):
-            r.take(r.u("B") * 2), r.take(r.u("B") * 2), r.take(r.u("H") * 2)
-        data = r.plp()
-        return None if data is None else data.decode("utf-16-le", "replace")
-    else:
-        raise LookupError("<type 0x%02X>" % t)
-    if n == 0:
-        return None
-    if t in (0x30, 0x34, 0x38, 0x7F):
-        return int.from_bytes(data, "little", signed=(t != 0x30))
-    if t == 0x32:
-        return bool(data[0])
-    if t in (0x3B, 0x3E):
-        return struct.unpack("<f" if t == 0x3B else "<d", data)[0]
-    if t == 0x3D:
-        d, ticks = struct.unpack("<iI", data)
-        v = datetime.datetime(1900, 1, 1) + datetime.timedelta(days=d, milliseconds=round(ticks * 10 / 3))
-        return v.isoformat(sep=" ", timespec="milliseconds")
-    if t == 0x3A:
-        d, m = struct.unpack("<HH", data)
-        return (datetime.datetime(1900, 1, 1) + datetime.timedelta(days=d, minutes=m)).isoformat(sep=" ")
-    if t in (0x3C, 0x7A):
-        v = struct.unpack("<i", data)[0] if t == 0x7A else (struct.unpack("<i", data[:4])[0] << 32) | struct.unpack("<I", data[4:])[0]
-        return str(decimal.Decimal(v).scaleb(-4))
-    return str(uuid.UUID(bytes_le=bytes(data)))
+        return data.decode("utf-16-le" if t in (0xE7, 0xEF) else "cp1252", "replace")
+    raise LookupError("<type 0x%02X>" % t)
 
 
 def skip_headers(data):
@@ -228,7 +149,6 @@ class Handler(socketserver.BaseRequestHandler):
         with LOCK:
             Handler.count += 1
             self.conn = Handler.count
-        self.tran = 0
         try:
             while True:
                 kind, status, data = self.read_message()
@@ -301,17 +221,7 @@ class Handler(socketserver.BaseRequestHandler):
             self.send(b"".join(done(1 if i < calls - 1 else 0, 0xFE) for i in range(calls)))
         elif kind == 6:  # Attention
             self.send(done(0x20))
-        elif kind == 14:  # transaction manager request
-            req = struct.unpack("<H", data[skip_headers(data):][:2])[0] if len(data) >= 6 else -1
-            log(self.conn, "transaction", text={5: "BEGIN", 7: "COMMIT", 8: "ROLLBACK", 9: "SAVE"}.get(req, "request %d" % req))
-            if req == 5:
-                self.tran += 1
-                self.send(envchange(8, b"\x08" + struct.pack("<Q", self.tran), b"\x00") + done())
-            elif req in (7, 8):
-                self.send(envchange(req + 2, b"\x00", b"\x08" + struct.pack("<Q", self.tran)) + done())
-            else:
-                self.send(done())
-        else:  # bulk load (7) and anything else
+        else:  # bulk load (7), transaction requests and anything else
             self.send(error(50000, "The stand-in does not support TDS message type %d." % kind))
 
 
