@@ -6,4 +6,5 @@ set -e
 id ddcscan >/dev/null 2>&1 || useradd -m ddcscan
 echo 'ddcscan:Scan#2026' | chpasswd
 mkdir -p /run/sshd
+ssh-keygen -A >/dev/null
 pgrep -x sshd >/dev/null || /usr/sbin/sshd -o ListenAddress=127.0.0.1 -o Port=22 -o PasswordAuthentication=yes
