@@ -173,29 +173,25 @@ namespace DistributionServer.Tests
 
         internal static void Docx(string path, string text, byte[] picture = null)
         {
-            string document = "<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body><w:p><w:r><w:t>" + text + "</w:t></w:r></w:p></w:body></w:document>";
-            if (picture == null)
-                Package(path, "word/document.xml", document);
-            else
-                Package(path, "word/document.xml", document, "word/media/image1.png", picture);
+            Office(path, "word/document.xml", "<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body><w:p><w:r><w:t>" + text + "</w:t></w:r></w:p></w:body></w:document>", "word/media/", picture);
         }
 
         internal static void Xlsx(string path, string text, byte[] picture = null)
         {
-            string strings = "<sst xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><si><t>" + text + "</t></si></sst>";
-            if (picture == null)
-                Package(path, "xl/sharedStrings.xml", strings);
-            else
-                Package(path, "xl/sharedStrings.xml", strings, "xl/media/image1.png", picture);
+            Office(path, "xl/sharedStrings.xml", "<sst xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><si><t>" + text + "</t></si></sst>", "xl/media/", picture);
         }
 
         internal static void Pptx(string path, string text, byte[] picture = null)
         {
-            string slide = "<p:sld xmlns:p=\"http://schemas.openxmlformats.org/presentationml/2006/main\" xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\"><a:t>" + text + "</a:t></p:sld>";
+            Office(path, "ppt/slides/slide1.xml", "<p:sld xmlns:p=\"http://schemas.openxmlformats.org/presentationml/2006/main\" xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\"><a:t>" + text + "</a:t></p:sld>", "ppt/media/", picture);
+        }
+
+        private static void Office(string path, string part, string xml, string media, byte[] picture)
+        {
             if (picture == null)
-                Package(path, "ppt/slides/slide1.xml", slide);
+                Package(path, part, xml);
             else
-                Package(path, "ppt/slides/slide1.xml", slide, "ppt/media/image1.png", picture);
+                Package(path, part, xml, media + "image1.png", picture);
         }
 
         internal static void OpenDocument(string path, string text)
