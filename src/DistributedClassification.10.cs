@@ -48,7 +48,7 @@ namespace DistributionServer
                     {
                         lock (fn.Locker_FileLog)
                         {
-                            fn.WriteErrorLog("Start File Name : " + objFileInfo.FullName, fn.m_LogFolderpath);
+                            fn.WriteErrorLog("Start File Name : " + objFileInfo.FullName, "", fn.m_LogFolderpath);
                         }
                     }
                     catch
@@ -65,7 +65,7 @@ namespace DistributionServer
                         // lock.
                         fn.iLoopCount = fn.iLoopCount + 1;
                         fn.ErrorString = "Last scan stopped before completion ";
-                        fn.WriteErrorLog("Stop Working ! ", fn.m_LogFolderpath);
+                        fn.WriteErrorLog("Stop Working ! ", "", fn.m_LogFolderpath);
                         state.Break();
                         if (fn.iLoopCount > 10)
                         {
@@ -326,9 +326,9 @@ namespace DistributionServer
                                 {
                                     lstStrm = fn.ObjOCR.GetImageFromPDF(fs);
                                 }
-                                fn.WriteErrorLog("GetImageFromPDF : Total Image Count " + lstStrm.Count().ToString(), fn.m_LogFolderpath);
+                                fn.WriteErrorLog("GetImageFromPDF : Total Image Count " + lstStrm.Count().ToString(), "", fn.m_LogFolderpath);
                                 strocrContent = fn.ProcessImageFiles(lstStrm);
-                                fn.WriteErrorLog(" PDF All Image file reading completed", fn.m_LogFolderpath);
+                                fn.WriteErrorLog(" PDF All Image file reading completed", "", fn.m_LogFolderpath);
                                 lstStrm = null;
                             }
                             // If text extraction failed but still produced some text, the message
@@ -386,7 +386,7 @@ namespace DistributionServer
 
                                     if (fn.OCRFileExtention.Contains(objFileInfo.Extension, StringComparer.OrdinalIgnoreCase))
                                     {
-                                        fn.WriteErrorLog("Get All Images From File   ", fn.m_LogFolderpath);
+                                        fn.WriteErrorLog("Get All Images From File   ", "", fn.m_LogFolderpath);
                                         List<System.IO.Stream> lstStrm;
                                         lstStrm = new List<System.IO.Stream>();
                                         // The image extractor is chosen by extension. Word-style
@@ -433,9 +433,9 @@ namespace DistributionServer
                                                 lstStrm = fn.ObjOCR.GetImageFromWords(fs);
                                             }
                                         }
-                                        fn.WriteErrorLog("All Image Count  " + lstStrm.Count().ToString(), fn.m_LogFolderpath);
+                                        fn.WriteErrorLog("All Image Count  " + lstStrm.Count().ToString(), "", fn.m_LogFolderpath);
                                         strocrContent = fn.ProcessImageFiles(lstStrm);
-                                        fn.WriteErrorLog("All Image file reading completed", fn.m_LogFolderpath);
+                                        fn.WriteErrorLog("All Image file reading completed", "", fn.m_LogFolderpath);
                                         lstStrm = null;
                                         if (!objErrorDetail.bIsSuccess && strTextFromTikaReader != ""
                                             )
@@ -502,7 +502,7 @@ namespace DistributionServer
                                         string strocrContent = "";
                                         if (fn.m_bOCREnable)
                                         {
-                                            fn.WriteErrorLog("No Filter Define Get All Images From File   ", fn.m_LogFolderpath);
+                                            fn.WriteErrorLog("No Filter Define Get All Images From File   ", "", fn.m_LogFolderpath);
                                             if (fn.OCRFileExtention.Contains(objFileInfo.Extension, StringComparer.OrdinalIgnoreCase))
                                             {
                                                 List<System.IO.Stream> lstStrm;
@@ -539,9 +539,9 @@ namespace DistributionServer
                                                         lstStrm = fn.ObjOCR.GetImageFromWords(fs);
                                                     }
                                                 }
-                                                fn.WriteErrorLog("No Filter Define All Image Count  " + lstStrm.Count().ToString(), fn.m_LogFolderpath);
+                                                fn.WriteErrorLog("No Filter Define All Image Count  " + lstStrm.Count().ToString(), "", fn.m_LogFolderpath);
                                                 strocrContent = fn.ProcessImageFiles(lstStrm);
-                                                fn.WriteErrorLog("No Filter Define All Image file reading completed", fn.m_LogFolderpath);
+                                                fn.WriteErrorLog("No Filter Define All Image file reading completed", "", fn.m_LogFolderpath);
                                                 lstStrm = null;
                                             }
                                             strTextFromTikaReader = strTextFromTikaReader + Environment.NewLine + strocrContent;
@@ -776,7 +776,7 @@ namespace DistributionServer
                             {
                                 if (iLocalFileCount != 0 && iLocalFileCount > 10)
                                 {
-                                    fn.WriteErrorLog("Insert Data in Waiting List (GetSensitive) : ", fn.m_LogFolderpath);
+                                    fn.WriteErrorLog("Insert Data in Waiting List (GetSensitive) : ", "", fn.m_LogFolderpath);
                                     iLocalFileCount = 0;
                                     SqlHelper.CommitToFile(strInterimFileContent, fn.m_Extension, fn.m_ProfileName);
                                     strInterimFileContent = string.Empty;
@@ -791,7 +791,7 @@ namespace DistributionServer
                             {
                                 if (iLocalFileCount != 0 && iLocalFileCount > 100)
                                 {
-                                    fn.WriteErrorLog("Insert Data in Waiting List(GetSensitive 1) : ", fn.m_LogFolderpath);
+                                    fn.WriteErrorLog("Insert Data in Waiting List(GetSensitive 1) : ", "", fn.m_LogFolderpath);
                                     iLocalFileCount = 0;
                                     SqlHelper.CommitToFile(strInterimFileContent, fn.m_Extension, fn.m_ProfileName);
                                     strInterimFileContent = string.Empty;
@@ -846,7 +846,7 @@ namespace DistributionServer
                             }
                         }
                     }
-                    fn.WriteErrorLog("End File Name : " + objFileInfo.FullName + Environment.NewLine, fn.m_LogFolderpath);
+                    fn.WriteErrorLog("End File Name : " + objFileInfo.FullName + Environment.NewLine, "", fn.m_LogFolderpath);
                 }
                 catch (Exception ex)
                 {
