@@ -78,7 +78,7 @@ namespace DistributionServer.Tests
             string folder = Support.Share("upload");
             Support.Write(folder + "/hit.txt", "SSN 123-45-6789");
             Support.Write(folder + "/gone.txt", "no longer sensitive");
-            Support.Run("setfattr", "-n user.lp_ddc -v old \"" + folder + "/gone.txt\"");
+            Support.SetTag(folder + "/gone.txt", "lp_ddc", "old");
             string cache = Support.DllFolder + "/DDCModule/cache/TempFileServer";
             using (SqlServerStandIn server = new SqlServerStandIn())
             {

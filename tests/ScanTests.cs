@@ -48,7 +48,7 @@ namespace DistributionServer.Tests
             Support.Write(folder + "/chosen.txt", "SSN 123-45-6789 secret");
             Support.Write(folder + "/other.txt", "SSN 123-45-6789");
             Support.Write(folder + "/cleared.txt", "nothing any more");
-            Support.Run("setfattr", "-n user.lp_ddc -v old \"" + folder + "/cleared.txt\"");
+            Support.SetTag(folder + "/cleared.txt", "lp_ddc", "old");
             Profile profile = Support.Profile("Reclassify", "reclassify", "", Support.Ssn[0], new Pattern { Name = "Secret Word", Type = "String", SearchType = "Custom", SearchFor = "SECRET", RiskLevel = 2, MonetaryValue = "0" });
 
             Assert.True(new DistributedClassification().ClassifySelected(new[] { new FileInfo(folder + "/chosen.txt"), new FileInfo(folder + "/cleared.txt") }, profile, 7));
@@ -78,7 +78,7 @@ namespace DistributionServer.Tests
             Support.Write(folder + "/a.txt", "SSN 123-45-6789");
             FileInfo[] files = { new FileInfo(folder + "/a.txt") };
             new DistributedClassification().ClassifySelected(files, Support.Profile("Rescan", "rescan"), 7);
-            Support.Run("setfattr", "-n user.lp_ddc -v marker \"" + folder + "/a.txt\"");
+            Support.SetTag(folder + "/a.txt", "lp_ddc", "marker");
 
             new DistributedClassification().ClassifySelected(files, Support.Profile("Rescan", "rescan"), 7);
             Assert.Equal("marker", Support.Tag(folder + "/a.txt", "lp_ddc"));
@@ -88,7 +88,7 @@ namespace DistributionServer.Tests
             new DistributedClassification().ClassifySelected(files, changedChecksum, 7);
             Assert.Contains("<c>1</c>", Support.Tag(folder + "/a.txt", "lp_ddc"));
 
-            Support.Run("setfattr", "-n user.lp_ddc -v marker \"" + folder + "/a.txt\"");
+            Support.SetTag(folder + "/a.txt", "lp_ddc", "marker");
             File.AppendAllText(folder + "/a.txt", " and 987-65-4321");
             new DistributedClassification().ClassifySelected(new[] { new FileInfo(folder + "/a.txt") }, changedChecksum, 7);
             Assert.Contains("<c>2</c>", Support.Tag(folder + "/a.txt", "lp_ddc"));
@@ -107,7 +107,7 @@ namespace DistributionServer.Tests
             string marker = "<PCHK>11</PCHK><DATE>" + time.ToString("MM") + "/" + time.ToString("dd") + "/" + time.ToString("yyyy") + " " + time.ToString("HH") + ":" + time.ToString("mm") + ":" + time.ToString("ss") + "</DATE><SIZE>3</SIZE>";
 
             Assert.True(scan.checkNewOrModified(profile, file, "11", true, "localhost", 7));
-            Support.Run("setfattr", "-n user.DATE_SIZE -v \"" + marker + "\" \"" + file.FullName + "\"");
+            Support.SetTag(file.FullName, "DATE_SIZE", marker);
             Assert.False(scan.checkNewOrModified(profile, file, "11", true, "localhost", 7));
             Assert.True(scan.checkNewOrModified(profile, file, "12", true, "localhost", 7));
             Assert.True(scan.checkNewOrModified(profile, new FileInfo(folder + "/empty.txt"), "11", true, "localhost", 7));

@@ -71,7 +71,7 @@ namespace DistributionServer.Tests
             Assert.Equal("", Support.Tag(folder + "/none.txt", "lp_ddc"));
             Assert.Contains("/linux/hit.txt</fp>", Support.Records("Linux"));
 
-            Support.Run("setfattr", "-n user.lp_ddc -v marker \"" + folder + "/hit.txt\"");
+            Support.SetTag(folder + "/hit.txt", "lp_ddc", "marker");
             profile = Support.Profile("Linux", @"\\localhost\linux");
             profile.Dataset.Component = "linux";
             new DistributedClassification().StartDistributedServer(profile, 7);
@@ -100,7 +100,7 @@ namespace DistributionServer.Tests
             string folder = Support.Share("status");
             Support.Write(folder + "/tagged.txt", "x");
             Support.Write(folder + "/untagged.txt", "x");
-            Support.Run("setfattr", "-n user.SYSAZO_FSRM -v PCI \"" + folder + "/tagged.txt\"");
+            Support.SetTag(folder + "/tagged.txt", "SYSAZO_FSRM", "PCI");
             DistributedClassification scan = new DistributedClassification();
 
             Assert.Equal(EClassificationStatus.Classify, scan.GetClassificationStatus("", new FileInfo(folder + "/tagged.txt"), null));

@@ -59,6 +59,11 @@ namespace DistributionServer.Tests
             return Run("getfattr", "--absolute-names --only-values -n user." + name + " \"" + path + "\"");
         }
 
+        internal static void SetTag(string path, string name, string value)
+        {
+            Run("setfattr", "-n user." + name + " -v \"" + value + "\" \"" + path + "\"");
+        }
+
         internal static Pattern Regex(string name, string searchFor, int risk = 3, string monetary = "5")
         {
             return new Pattern { Name = name, Type = "Regular Expression", SearchType = "Custom", SearchFor = searchFor, RiskLevel = risk, MonetaryValue = monetary };
