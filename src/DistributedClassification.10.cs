@@ -827,11 +827,10 @@ namespace DistributionServer
                                 {
                                     string strLogicalPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
 
-                                    // This checks the character count of the path. The server name
-                                    // is taken as the third segment, so "\\srv\share\f" gives
-                                    // "srv". A path such as "C:\x" would give the third segment
-                                    // "x" instead.
-                                    if (strLogicalPath.Count() > 2)
+                                    // The server name is taken as the third segment, so
+                                    // "\\srv\share\f" gives "srv"; a path of fewer segments keeps
+                                    // the scan's FileServer.
+                                    if (strLogicalPath.Split('\\').Count() > 2)
                                     {
                                         FileServer = strLogicalPath.Split('\\')[2];
                                     }
@@ -870,7 +869,7 @@ namespace DistributionServer
                             lock (fn.Locker_FailedFilesCount)
                             {
                                 string strLogicalPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
-                                if (strLogicalPath.Count() > 2)
+                                if (strLogicalPath.Split('\\').Count() > 2)
                                 {
                                     FileServer = strLogicalPath.Split('\\')[2];
                                 }

@@ -483,7 +483,7 @@ namespace DistributionServer
                                     lock (Locker_FailedFilesCount)
                                     {
                                         string strlogFolderPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
-                                        if (strlogFolderPath.Count() > 2)
+                                        if (strlogFolderPath.Split('\\').Count() > 2)
                                         {
                                             FileServer = strlogFolderPath.Split('\\')[2];
                                         }
@@ -519,7 +519,7 @@ namespace DistributionServer
                                 lock (Locker_FailedFilesCount)
                                 {
                                     string strlogFolderPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
-                                    if (strlogFolderPath.Count() > 2)
+                                    if (strlogFolderPath.Split('\\').Count() > 2)
                                     {
                                         FileServer = strlogFolderPath.Split('\\')[2];
                                     }

@@ -42,6 +42,20 @@ namespace DistributionServer.Tests
         }
 
         [Fact]
+        public void AFileThatFailsTwiceIsReportedWithItsServer()
+        {
+            string folder = Support.Share("failtwice");
+            Support.Write(folder + "/broken.docx", "PK\u0003\u0004 not a zip");
+            Support.Write(folder + "/good.txt", "SSN 123-45-6789");
+
+            new DistributedClassification().StartDistributedServer(Support.Profile("FailTwice", "failtwice"), 7);
+
+            List<string> rows = Support.FailureRows("FailTwice");
+            Assert.Contains(rows, row => row.StartsWith("localhost|/?/UNC/localhost/failtwice/broken.docx|"));
+            Assert.DoesNotContain(rows, row => row.Contains("Index was outside"));
+        }
+
+        [Fact]
         public void ReclassifyTagsTheGivenFilesAndClearsFilesThatNoLongerMatch()
         {
             string folder = Support.Share("reclassify");

@@ -122,7 +122,7 @@ namespace DistributionServer.Tests
         }
 
         /// <summary>
-        /// The rows of the profile's failure queue, one "FilePath|ErrorMessage" string each.
+        /// The rows of the profile's failure queue, one "FileServer|FilePath|ErrorMessage" string each.
         /// </summary>
         internal static List<string> FailureRows(string profile)
         {
@@ -134,7 +134,7 @@ namespace DistributionServer.Tests
                 using (System.Data.SQLite.SQLiteDataReader reader = command.ExecuteReader())
                 {
                     while (reader.Read())
-                        rows.Add(reader["FilePath"] + "|" + reader["ErrorMessage"]);
+                        rows.Add(reader["FileServer"] + "|" + reader["FilePath"] + "|" + reader["ErrorMessage"]);
                 }
             }
             return rows;
