@@ -516,8 +516,8 @@ namespace DistributionServer
         /// <summary>
         /// Moves queued failures from SQLite to the main database, 1000 rows per call, and recurses
         /// while each bulk copy succeeds. Each batch is deleted locally only after the server
-        /// accepted it. Start grows by 1000 per call even though the rows sent are deleted. When no
-        /// rows come back, the SQLite file is recreated once it exceeds 1 GB.
+        /// accepted it, so the next batch starts at the same Start. When no rows come back, the
+        /// SQLite file is recreated once it exceeds 1 GB.
         /// </summary>
         private bool InsertDataSQLiteToMainDB(int Start, int Range)
         {
@@ -538,7 +538,6 @@ namespace DistributionServer
                         if (BulkErrorInfoInsertInMainDB(m_FailedSQLiteTOMainDBDataTable))
                         {
                             ObjSQLiteHelper.DeleteDataFromSQLite("tblErrorInfo", iRowCount);
-                            Start = Start + 1000;
                             // Recursion depth grows with the queue size divided by 1000. For
                             // example, 50,000 queued rows means about 50 nested calls.
                             InsertDataSQLiteToMainDB(Start, 1000);

@@ -14,7 +14,7 @@ namespace DistributionServer.Tests
     public class DatabaseTests
     {
         [Fact]
-        public void QueueHandsOutCommittedRowsOldestFirstAndDeletesTheOldest()
+        public void QueueHandsOutCommittedRowsOldestFirstAndDeletesTheOldestForGood()
         {
             string folder = Path.Combine(Path.GetTempPath(), "ds-tests", "queue");
             Directory.CreateDirectory(folder);
@@ -33,7 +33,6 @@ namespace DistributionServer.Tests
             page.Load(queue.GetDataFromSQLite("tblErrorInfo", 1, 1, "limit"));
             queue.BeginTransaction();
             queue.DeleteDataFromSQLite("tblErrorInfo", 2);
-            queue.CommitTransaction();
             DataTable rest = new DataTable();
             rest.Load(queue.GetDataFromSQLite("tblErrorInfo", 0, 1000, "limit"));
             queue.CloseConnection();
@@ -59,17 +58,33 @@ namespace DistributionServer.Tests
         }
 
         [Fact]
-        public void FailureRowsStayQueuedAndAreOfferedToTheCentralDatabaseWhenItIsUp()
+        public void FailureRowsStayQueuedWhileTheCentralDatabaseIsDownAndAreSentOnceWhenItIsUp()
         {
             string folder = Support.Share("queueup");
+            if (File.Exists(Support.DllFolder + "/SQLite/QueueUp.sqlite"))
+                File.Delete(Support.DllFolder + "/SQLite/QueueUp.sqlite");
             File.WriteAllBytes(folder + "/old.doc", new byte[] { 0xD0, 0xCF, 0x11, 0xE0 });
+            new DistributedClassification().StartDistributedServer(Support.Profile("QueueUp", "queueup"), 7);
+            Assert.Contains(Support.FailureRows("QueueUp"), row => row.EndsWith("old.doc|File type is not supported."));
+            File.Delete(folder + "/old.doc");
+            SQLiteHelper queue = new SQLiteHelper();
+            ErrorDetail error = new ErrorDetail();
+            queue.CreateDataBase(Support.DllFolder + "/SQLite", "QueueUp", ref error);
+            for (int i = 0; i < 1200; i++)
+                queue.InsertIntoDb("tblErrorInfo", "0,'DS','agent','queued" + i + "','message','2024-01-02 03:04:05','','srv',7,0,0,'',''");
+            queue.CloseConnection();
+
             using (SqlServerStandIn server = new SqlServerStandIn())
             {
                 new DistributedClassification().StartDistributedServer(Support.Profile("QueueUp", "queueup", Support.Database(server.Port)), 7);
 
-                Assert.Contains("SET FMTONLY ON select * from tblErrorInfo", server.Log);
+                string log = server.Log;
+                Assert.Contains("\"table\": \"tblErrorInfo\", \"row\": {\"ClassifierType\": \"DS\", \"AgentServer\": \"agent\", \"FilePath\": \"/?/UNC/localhost/queueup/old.doc\", \"ErrorMessage\": \"File type is not supported.\"", log);
+                string[] queued = System.Text.RegularExpressions.Regex.Matches(log, "\"queued\\d+\"").Cast<System.Text.RegularExpressions.Match>().Select(match => match.Value).ToArray();
+                Assert.Equal(1200, queued.Length);
+                Assert.Equal(1200, queued.Distinct().Count());
             }
-            Assert.Contains(Support.FailureRows("QueueUp"), row => row.EndsWith("old.doc|File type is not supported."));
+            Assert.Empty(Support.FailureRows("QueueUp"));
         }
 
         [Fact]

@@ -117,7 +117,8 @@ namespace DataAccessLayer
         }
 
         /// <summary>
-        /// Deletes the count oldest rows, the ones just sent.
+        /// Deletes the count oldest rows, the ones just sent. They are on the central database now,
+        /// so an open transaction is committed and begun again: the next read no longer sees them.
         /// </summary>
         public void DeleteDataFromSQLite(string table, int count)
         {
@@ -127,6 +128,11 @@ namespace DataAccessLayer
                 {
                     objCommand.Parameters.AddWithValue("@count", count);
                     objCommand.ExecuteNonQuery();
+                }
+                if (m_Transaction != null)
+                {
+                    CommitTransaction();
+                    BeginTransaction();
                 }
             }
         }
