@@ -61,8 +61,7 @@ namespace DistributionServer.Tests
         public void FailureRowsStayQueuedWhileTheCentralDatabaseIsDownAndAreSentOnceWhenItIsUp()
         {
             string folder = Support.Share("queueup");
-            if (File.Exists(Support.DllFolder + "/SQLite/QueueUp.sqlite"))
-                File.Delete(Support.DllFolder + "/SQLite/QueueUp.sqlite");
+            Support.ClearFailureRows("QueueUp");
             File.WriteAllBytes(folder + "/old.doc", new byte[] { 0xD0, 0xCF, 0x11, 0xE0 });
             new DistributedClassification().StartDistributedServer(Support.Profile("QueueUp", "queueup"), 7);
             Assert.Contains(Support.FailureRows("QueueUp"), row => row.EndsWith("old.doc|File type is not supported."));

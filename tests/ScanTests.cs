@@ -45,8 +45,7 @@ namespace DistributionServer.Tests
         public void AFileThatFailsTwiceIsReportedWithItsServer()
         {
             string folder = Support.Share("failtwice");
-            if (File.Exists(Support.DllFolder + "/SQLite/FailTwice.sqlite"))
-                File.Delete(Support.DllFolder + "/SQLite/FailTwice.sqlite");
+            Support.ClearFailureRows("FailTwice");
             Support.Write(folder + "/broken.docx", "PK\u0003\u0004 not a zip");
             Support.Write(folder + "/good.txt", "SSN 123-45-6789");
 

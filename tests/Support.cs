@@ -121,13 +121,27 @@ namespace DistributionServer.Tests
             return string.Concat(RecordFiles(profile).Select(File.ReadAllText));
         }
 
+        internal static string FailureQueue(string profile)
+        {
+            return DllFolder + "/SQLite/" + profile + ".sqlite";
+        }
+
+        /// <summary>
+        /// Removes the profile's failure queue that an earlier run left.
+        /// </summary>
+        internal static void ClearFailureRows(string profile)
+        {
+            if (File.Exists(FailureQueue(profile)))
+                File.Delete(FailureQueue(profile));
+        }
+
         /// <summary>
         /// The rows of the profile's failure queue, one "FileServer|FilePath|ErrorMessage" string each.
         /// </summary>
         internal static List<string> FailureRows(string profile)
         {
             List<string> rows = new List<string>();
-            using (System.Data.SQLite.SQLiteConnection connection = new System.Data.SQLite.SQLiteConnection("Data Source=" + DllFolder + "/SQLite/" + profile + ".sqlite"))
+            using (System.Data.SQLite.SQLiteConnection connection = new System.Data.SQLite.SQLiteConnection("Data Source=" + FailureQueue(profile)))
             {
                 connection.Open();
                 using (System.Data.SQLite.SQLiteCommand command = new System.Data.SQLite.SQLiteCommand("SELECT * FROM tblErrorInfo", connection))

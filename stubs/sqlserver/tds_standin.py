@@ -209,6 +209,10 @@ def bulk(conn, table, data):
     return rows
 
 
+def table_name(name):  # "[dbo].[t]" or "t" -> "t"
+    return name.split(".")[-1].strip("[]")
+
+
 def skip_headers(data):
     return struct.unpack("<I", data[:4])[0] if len(data) >= 4 else 0
 
@@ -316,16 +320,16 @@ class Handler(socketserver.BaseRequestHandler):
             log(self.conn, "batch", text=text)
             learn(self.database, text)
             table = re.search(r"SET FMTONLY ON select \* from (.*?) SET FMTONLY OFF", text, re.I)
-            insert = re.match(r"insert bulk (\S+)", text, re.I)
             if table:  # SqlBulkCopy's look at its target table
-                columns = TABLES.get((self.database.lower(), table.group(1).split(".")[-1].strip("[]").lower()))
+                columns = TABLES.get((self.database.lower(), table_name(table.group(1)).lower()))
                 if columns is None:
                     self.send(error(208, "Invalid object name '%s'." % table.group(1)))
                 else:
                     self.send(bulk_target(columns))
             else:
+                insert = re.match(r"insert bulk (\S+)", text, re.I)
                 if insert:
-                    self.bulk_table = insert.group(1).split(".")[-1].strip("[]")
+                    self.bulk_table = table_name(insert.group(1))
                 self.send(done())
         elif kind == 3:  # RPC: one DONEPROC per call, DONE_MORE on all but the last
             try:
