@@ -52,6 +52,16 @@ namespace DistributionServer.Tests
         }
 
         [Fact]
+        public void SharePathResolvesToTheFolderTheServerSharesAndAMissingShareToItsSubfolders()
+        {
+            string folder = Support.Share("logical");
+            DistributedClassification scan = new DistributedClassification();
+
+            Assert.Equal(folder + @"\sub\a.txt", scan.GetLogicalPathFromSharePath(@"\\localhost\logical\sub\a.txt", @"WORKGROUP\ddcscan", "Scan#2026"));
+            Assert.Equal(@"\a.txt", scan.GetLogicalPathFromSharePath(@"\\localhost\nosuch\a.txt", @"WORKGROUP\ddcscan", "Scan#2026"));
+        }
+
+        [Fact]
         public void LinuxShareIsTaggedOverSshAndSkippedWhenUnchanged()
         {
             string folder = Support.Share("linux");

@@ -25,6 +25,16 @@ namespace DistributionServer.Tests
         internal static readonly string DllFolder = Path.GetDirectoryName(typeof(DistributedClassification).Assembly.Location);
 
         /// <summary>
+        /// The test host runs from the SDK's folder, not beside the library, so Mono would take its
+        /// own System.Management from the GAC. The WMI stand-in is loaded from the library's folder
+        /// first, as a program beside the library gets it.
+        /// </summary>
+        static Support()
+        {
+            System.Reflection.Assembly.LoadFrom(DllFolder + "/System.Management.dll");
+        }
+
+        /// <summary>
         /// A new empty folder served as \\localhost\share. The test then runs without the
         /// synchronization context of xunit, as the agent does: the library's BackgroundWorker
         /// would otherwise count as work the test waits for, and it never ends.
