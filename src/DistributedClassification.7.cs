@@ -528,9 +528,10 @@ namespace DistributionServer
                
                 if (ObjSqlite.HasRows)
                 {
-                    // Load adds to the rows already in the shared table. A successful bulk copy
-                    // clears it, so a failed batch stays in the table and is loaded again next
-                    // time.
+                    // Load adds to the rows already in the shared table, so it is emptied first:
+                    // the rows of a batch whose bulk copy failed are still queued and are read
+                    // again here.
+                    m_FailedSQLiteTOMainDBDataTable.Clear();
                     m_FailedSQLiteTOMainDBDataTable.Load(ObjSqlite);
                     int iRowCount = m_FailedSQLiteTOMainDBDataTable.Rows.Count;
                     if (iRowCount > 0)

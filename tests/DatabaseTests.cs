@@ -87,6 +87,37 @@ namespace DistributionServer.Tests
         }
 
         [Fact]
+        public void QueuedRowsWhoseBulkCopyFailedAreSentOnceByTheNextTransfer()
+        {
+            Support.ClearFailureRows("Resend");
+            DistributedClassification scan = new DistributedClassification();
+            SQLiteHelper queue = (SQLiteHelper)Support.Field(scan, "ObjSQLiteHelper");
+            ErrorDetail error = new ErrorDetail();
+            queue.CreateDataBase(Support.DllFolder + "/SQLite", "Resend", ref error);
+            queue.BeginTransaction();
+            for (int i = 0; i < 1500; i++)
+                queue.InsertIntoDb("tblErrorInfo", "0,'DS','agent','resend" + i + "','message','2024-01-02 03:04:05','','srv',7,0,0,'',''");
+            queue.CommitTransaction();
+
+            using (SqlServerStandIn server = new SqlServerStandIn())
+            {
+                Support.Call(scan, "ReadDBInfo", Support.Profile("Resend", "resend", Support.Database(server.Port)));
+                Support.Call(scan, "MakeSQLConnection", Support.Field(scan, "m_DBInfo"));
+                typeof(DistributedClassification).GetField("m_bIsMainSQLRunning", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(scan, true);
+                // The stand-in has no tblErrorInfo yet, so the first bulk copy fails.
+                Support.Call(scan, "InsertDataSQLiteToMainDB", 0, 1000);
+                Support.Call(scan, "CreateDestinationDB");
+                Support.Call(scan, "InsertDataSQLiteToMainDB", 0, 1000);
+
+                string[] sent = System.Text.RegularExpressions.Regex.Matches(server.Log, "\"resend\\d+\"").Cast<System.Text.RegularExpressions.Match>().Select(match => match.Value).ToArray();
+                Assert.Equal(1500, sent.Length);
+                Assert.Equal(1500, sent.Distinct().Count());
+            }
+            queue.CloseConnection();
+            Assert.Empty(Support.FailureRows("Resend"));
+        }
+
+        [Fact]
         public void UploadTurnsRecordsIntoRiskAnalysisRowsAndDeletesRecordsOfInsensitiveFiles()
         {
             string folder = Support.Share("upload");
