@@ -34,6 +34,7 @@ namespace DistributionServer
         public bool StartDistributedServer(Profile ObjProfile, int ProfileID = 0)
         {
             bool bIsSuccess = true;
+            System.Threading.Thread tAgentFunctions = null;
 
             try
             {
@@ -74,7 +75,6 @@ namespace DistributionServer
                 List<Pattern> StringList = new List<Pattern>();
                 List<Pattern> CaseSensitiveStringList = new List<Pattern>();
                 ulong filesizelimit = 99999999999999;
-                System.Threading.Thread tAgentFunctions = null;
                 
                 list3.Add(".db");
                 list3.Add(".tmp");
@@ -598,6 +598,19 @@ namespace DistributionServer
             }
             catch (Exception e)
             {
+                // A scan that fails after its setup stops the transfer thread and closes the
+                // queue and the central connection too. Every complete write to the queue is
+                // committed at once, so closing it rolls back at most a batch whose write failed
+                // part way.
+                if (tAgentFunctions != null && tAgentFunctions.IsAlive)
+                {
+                    tAgentFunctions.Abort();
+                }
+                ObjSQLiteHelper.CloseConnection();
+                if (m_SqlConnection != null)
+                {
+                    m_SqlConnection.Close();
+                }
                 lock (Locker_FailedFilesCount)
                 {
                 }

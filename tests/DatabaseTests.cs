@@ -118,6 +118,23 @@ namespace DistributionServer.Tests
         }
 
         [Fact]
+        public void AScanThatFailsAfterItsSetupLeavesTheQueueFreeForWrites()
+        {
+            Support.Share("setupfails");
+            Support.ClearFailureRows("SetupFails");
+            Profile profile = Support.Profile("SetupFails", "setupfails");
+            profile.FileMask = new FileMask { Mode = "Include Selected", Masks = null };
+            Assert.False(new DistributedClassification().StartDistributedServer(profile, 7));
+
+            SQLiteHelper queue = new SQLiteHelper();
+            ErrorDetail error = new ErrorDetail();
+            queue.CreateDataBase(Support.DllFolder + "/SQLite", "SetupFails", ref error);
+            queue.InsertIntoDb("tblErrorInfo", "0,'DS','agent','later','message','2024-01-02 03:04:05','','srv',7,0,0,'',''");
+            queue.CloseConnection();
+            Assert.Single(Support.FailureRows("SetupFails"));
+        }
+
+        [Fact]
         public void UploadTurnsRecordsIntoRiskAnalysisRowsAndDeletesRecordsOfInsensitiveFiles()
         {
             string folder = Support.Share("upload");
