@@ -174,10 +174,9 @@ namespace DistributionServer
                 using (SqlCommand objSqlCommand = new SqlCommand(strQuery, m_SqlConnection))
                 {
                     objSqlCommand.Parameters.AddWithValue("@TableName", (object)TableName ?? DBNull.Value);
-                    // The query succeeds whether or not a row matches, so this returns true even
-                    // when the table is absent. Only a failed query gives false.
-                    objSqlCommand.ExecuteScalar();
-                    blnResult = true;
+                    // The query succeeds whether or not a row matches, so the table exists only
+                    // when a row comes back.
+                    blnResult = objSqlCommand.ExecuteScalar() != null;
                 }
             }
             catch
@@ -192,17 +191,18 @@ namespace DistributionServer
         private bool CheckErrorColumnExistance(string TableName, string ColumnName)
         {
             bool blnResult = false;
-            string strQuery = "SELECT OBJECT_ID(@ObjectName)";
+            string strQuery = "SELECT COL_LENGTH(@TableName, @ColumnName)";
             try
             {
                 using (SqlCommand objSqlCommand = new SqlCommand(strQuery, m_SqlConnection))
                 {
-                    // OBJECT_ID returns NULL rather than throwing for an unknown name, and the
-                    // result is ignored. This returns true whenever the query runs.
-                    objSqlCommand.Parameters.AddWithValue("@ObjectName", TableName + ".[" + ColumnName + "]");
-                    objSqlCommand.ExecuteScalar();
+                    // COL_LENGTH returns NULL rather than throwing for an unknown table or column,
+                    // so the column exists only when a length comes back.
+                    objSqlCommand.Parameters.AddWithValue("@TableName", (object)TableName ?? DBNull.Value);
+                    objSqlCommand.Parameters.AddWithValue("@ColumnName", (object)ColumnName ?? DBNull.Value);
+                    object objLength = objSqlCommand.ExecuteScalar();
 
-                    blnResult = true;
+                    blnResult = objLength != null && objLength != DBNull.Value;
                 }
             }
             catch

@@ -135,6 +135,22 @@ namespace DistributionServer.Tests
         }
 
         [Fact]
+        public void ChecksForATableOrColumnThatTheDatabaseDoesNotHaveSayItIsMissing()
+        {
+            DistributedClassification scan = new DistributedClassification();
+            using (SqlServerStandIn server = new SqlServerStandIn())
+            {
+                Support.Call(scan, "ReadDBInfo", Support.Profile("Checks", "checks", Support.Database(server.Port)));
+                Support.Call(scan, "MakeSQLConnection", Support.Field(scan, "m_DBInfo"));
+
+                // The stand-in returns no row, as a server does for a table or column it lacks.
+                Assert.False((bool)Support.Call(scan, "CheckErrorTableExistance", "tblMissing"));
+                Assert.False((bool)Support.Call(scan, "CheckErrorColumnExistance", "tblErrorInfo", "Missing"));
+                Assert.Contains("\"@ColumnName\": \"Missing\"", server.Log);
+            }
+        }
+
+        [Fact]
         public void UploadTurnsRecordsIntoRiskAnalysisRowsAndDeletesRecordsOfInsensitiveFiles()
         {
             string folder = Support.Share("upload");
