@@ -152,15 +152,16 @@ namespace DistributionServer
                             }
                         }
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        WriteErrorLog("ServerDetails : " + ex.Message, "", this.m_LogFolderpath, false);
                     }
 
 
                     if (ClsError.bIsSuccess && !m_bSQLiteToMainDB && m_bIsMainSQLRunning)
                         InsertDataSQLiteToMainDB(0, 1000);
                 }
-                catch { }
+                catch (Exception ex) { WriteErrorLog("Central DB Setup : " + ex.Message, "", this.m_LogFolderpath, false); }
 
 
                 //Begin Transaction
@@ -536,7 +537,14 @@ namespace DistributionServer
                 {
                     tAgentFunctions.Abort();
                 }
-                m_TempFailedDataTable = m_FailedDataTable.Copy();
+                if (m_TempFailedDataTable.Rows.Count > 0)
+                {
+                    m_TempFailedDataTable.Merge(m_FailedDataTable);
+                }
+                else
+                {
+                    m_TempFailedDataTable = m_FailedDataTable.Copy();
+                }
                 m_FailedDataTable.Clear();
 
                 if (m_TempFailedDataTable.Rows.Count > 0)
@@ -570,7 +578,7 @@ namespace DistributionServer
                     if (Directory.Exists(strSrcFolderPath))
                     {
                         var dir = new DirectoryInfo(strSrcFolderPath);
-                        foreach (var file in dir.GetFiles("*" + m_Extension).OrderBy(file => file.CreationTime.DayOfYear).ThenBy(file => file.CreationTime.TimeOfDay).ToList())
+                        foreach (var file in dir.GetFiles("*" + m_Extension).OrderBy(file => file.CreationTime.Date).ThenBy(file => file.CreationTime.TimeOfDay).ToList())
                         {
                             File.Move(file.FullName, strDestFolderPath + "\\" + file.Name);
                         }

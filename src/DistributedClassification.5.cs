@@ -84,8 +84,19 @@ namespace DistributionServer
                         {
                             // The rows are copied and the buffer cleared under the same lock that
                             // guards adding failed rows, so no row is added between copy and
-                            // clear.
-                            m_TempFailedDataTable = m_FailedDataTable.Copy();
+                            // clear. The batch is taken under the lock of its writes too, and a
+                            // batch still pending after both writes failed keeps its rows.
+                            lock (Locker_FailedDataTable)
+                            {
+                                if (m_TempFailedDataTable.Rows.Count > 0)
+                                {
+                                    m_TempFailedDataTable.Merge(m_FailedDataTable);
+                                }
+                                else
+                                {
+                                    m_TempFailedDataTable = m_FailedDataTable.Copy();
+                                }
+                            }
                             m_FailedDataTable.Clear();
                             TempFailedDT = true;
                             CopyDataTable = false;
@@ -134,6 +145,7 @@ namespace DistributionServer
             }
             catch(Exception ex)
             {
+                WriteErrorLog("InsertFailedData : " + ex.Message, "", m_LogFolderpath, false, false);
             }
 
         }
@@ -174,7 +186,17 @@ namespace DistributionServer
                     {
                         if (m_FailedDataTable.Rows.Count > 0)
                         {
-                            m_TempFailedDataTable = m_FailedDataTable.Copy();
+                            lock (Locker_FailedDataTable)
+                            {
+                                if (m_TempFailedDataTable.Rows.Count > 0)
+                                {
+                                    m_TempFailedDataTable.Merge(m_FailedDataTable);
+                                }
+                                else
+                                {
+                                    m_TempFailedDataTable = m_FailedDataTable.Copy();
+                                }
+                            }
                             m_FailedDataTable.Clear();
                             TempFailedDT = true;
                             CopyDataTable = false;
@@ -215,6 +237,7 @@ namespace DistributionServer
             }
             catch (Exception ex)
             {
+                WriteErrorLog("InsertFailedData : " + ex.Message, "", m_LogFolderpath, false, false);
             }
         }
         #endregion

@@ -565,6 +565,8 @@ namespace DistributionServer
                         return IsSuccess = true;
                     }
                 }
+                // Load closes the reader; one with no rows is closed here.
+                ObjSqlite.Close();
             }
             catch (Exception Ex)
             {

@@ -130,13 +130,13 @@ namespace DistributionServer
 
 
                 m_SqlConnection = new SqlConnection(ConnectionString);
-                // Any failure here only returns false. The exception is not logged.
+                // Any failure here is logged and returns false.
                 m_SqlConnection.Open();
                 blnResult = true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                WriteErrorLog("MakeSQLConnection : " + ex.Message, "", m_LogFolderpath, false, false);
             }
 
 
