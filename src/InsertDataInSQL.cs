@@ -170,6 +170,7 @@ namespace DistributionServer
                 UNCToLogicalPath = new Dictionary<string, string>();
 
                 m_Extension = "*.dag";
+                m_CallFromDll = true;
                 _bgWorkerInsertToSql = new BackgroundWorker();
                 _bgWorkerInsertToSql.WorkerReportsProgress = true;
                 _bgWorkerInsertToSql.WorkerSupportsCancellation = true;
@@ -177,7 +178,6 @@ namespace DistributionServer
                 _bgWorkerInsertToSql.RunWorkerCompleted += _bgWorkerInsertToSql_RunWorkerCompleted;
                 _bgWorkerInsertToSql.RunWorkerAsync();
 
-                m_CallFromDll = true;
                 m_profilechecksum = ObjProfile.ProfileChecksum;
             }
             catch (Exception ex)
@@ -211,10 +211,14 @@ namespace DistributionServer
                 {
                     DirectoryInfo dirInfo = new DirectoryInfo(m_ClassifiedDataPath);
                     List<FileInfo> listInfo = dirInfo.GetFiles(m_Extension)
-                        .OrderBy(file => file.CreationTime.DayOfYear)
+                        .OrderBy(file => file.CreationTime.Date)
                         .ThenBy(file => file.CreationTime.TimeOfDay)
                         .ToList();
 
+                    lock (_insertQueryWaitingList.Value)
+                    {
+                        _insertQueryWaitingList.Value.Clear();
+                    }
                     foreach (FileInfo fileInfo in listInfo)
                     {
                         lock (_insertQueryWaitingList.Value)
@@ -250,10 +254,14 @@ namespace DistributionServer
                 {
                     DirectoryInfo dirInfo = new DirectoryInfo(ClassifiedDataPath);
                     List<FileInfo> listInfo = dirInfo.GetFiles(m_Extension)
-                             .OrderBy(file => file.CreationTime.DayOfYear)
+                             .OrderBy(file => file.CreationTime.Date)
                              .ThenBy(file => file.CreationTime.TimeOfDay)
                              .ToList();
 
+                    lock (_insertQueryWaitingList.Value)
+                    {
+                        _insertQueryWaitingList.Value.Clear();
+                    }
                     foreach (FileInfo fileInfo in listInfo)
                     {
                         lock (_insertQueryWaitingList.Value)
@@ -396,7 +404,9 @@ namespace DistributionServer
                                     }
                                     string serverName = string.Empty;
 
-                                    sqlComm.CommandText = GetQuery(cacheFilePath, sqlComm, ref serverName);
+                                    string query = GetQuery(cacheFilePath, sqlComm, ref serverName);
+                                    sqlComm.CommandText = query;
+                                    isConnected = true;
                                     try
                                     {
                                         if ((!string.IsNullOrEmpty(serverName)) && (!string.IsNullOrEmpty(sqlComm.CommandText)))
@@ -417,7 +427,7 @@ namespace DistributionServer
                                     sqlComm.Dispose();
                                     if (File.Exists(cacheFilePath))
                                     {
-                                        if(isConnected)
+                                        if(isConnected && query != null)
                                         { 
                                             File.Delete(cacheFilePath);
                                             ObjDisClassification.WriteErrorLog("Processed File Name : " + cacheFilePath, "", LogFolderpath, false, true);
@@ -547,7 +557,9 @@ namespace DistributionServer
                                                 cacheFilePath = _insertQueryWaitingList.Value.Dequeue();
                                             }
                                             string serverName = string.Empty;
-                                            sqlComm.CommandText = GetQuery(cacheFilePath, sqlComm, ref serverName);
+                                            string query = GetQuery(cacheFilePath, sqlComm, ref serverName);
+                                            sqlComm.CommandText = query;
+                                            isConnected = true;
                                             try
                                             {
                                                 if ((!string.IsNullOrEmpty(serverName)) && (!string.IsNullOrEmpty(sqlComm.CommandText)))
@@ -564,7 +576,7 @@ namespace DistributionServer
                                             sqlComm.Dispose();
                                             if (File.Exists(cacheFilePath))
                                             {
-                                                if (isConnected)
+                                                if (isConnected && query != null)
                                                 { 
                                                     File.Delete(cacheFilePath);
                                                     ObjDisClassification.WriteErrorLog("Processed File Name : " + cacheFilePath, "", LogFolderpath, false, true);
@@ -919,6 +931,7 @@ namespace DistributionServer
                                         }catch(Exception ex)
                                         {
                                             ObjDisClassification.WriteErrorLog("GetQuery Catch : Error 1 : Query -> " + sqlComm.CommandText + "    Error Message : " + ex.Message, "", LogFolderpath, false, true);
+                                            throw;
                                         }
                                     }
                                 }
@@ -930,6 +943,8 @@ namespace DistributionServer
             catch (Exception ex)
             {
                 ObjDisClassification.WriteErrorLog("GetQuery Catch : Error 2 : " + ex.Message, "", LogFolderpath, false, true);
+                // Null tells the caller the file's records were not all read and sent, so it keeps the file.
+                qry = null;
             }
             return qry;
         }

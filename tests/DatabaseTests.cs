@@ -109,12 +109,20 @@ namespace DistributionServer.Tests
                 Directory.CreateDirectory(cache + "/Upload");
                 foreach (string record in Support.RecordFiles("Upload"))
                     File.Move(record, cache + "/Upload/" + Path.GetFileName(record));
+                // A record cut short stays for a later pass, and a folder without a profile is not sent.
+                File.WriteAllText(cache + "/Upload/cut.dag", "<ps><fp>/data/cut.txt</fp><lmdt>2024_01_02_03");
+                Directory.CreateDirectory(cache + "/UploadOrphan");
+                File.WriteAllText(cache + "/UploadOrphan/orphan.dag", "<ps><fp>/data/orphan.txt</fp><lmdt>2024_01_02_03_04_05</lmdt><lat>2024_01_02_03_04_05</lat><srv>localhost</srv><pr>7</pr></ps>");
                 InsertDataInSQL upload = new InsertDataInSQL();
-                bool uploaded = Support.Within(60, () => Directory.GetFiles(cache + "/Upload").Length == 0);
+                bool uploaded = Support.Within(60, () => Directory.GetFiles(cache + "/Upload").All(file => file.EndsWith("/cut.dag")));
+                System.Threading.Thread.Sleep(12000);
                 upload.StopInsertDataInSQL();
                 string log = server.Log;
 
                 Assert.True(uploaded);
+                Assert.True(File.Exists(cache + "/Upload/cut.dag"));
+                Assert.True(File.Exists(cache + "/UploadOrphan/orphan.dag"));
+                Assert.DoesNotContain("/data/orphan.txt", log);
                 Assert.Contains("CREATE DATABASE ' + QUOTENAME(@DatabaseName)", log);
                 Assert.Contains("CREATE TABLE [dbo].[RiskAnalysis]", log);
                 Assert.Contains("Insert INto ServerDetails ([FileServer]) Values(@FileServer)", log);
