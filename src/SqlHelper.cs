@@ -151,12 +151,12 @@ namespace DistributionServer
                     if (Directory.Exists(destinationCaheFolder))
                     {
                         DirectoryInfo dInfo = new DirectoryInfo(destinationCaheFolder);
-                        // Ordered oldest first, so the last entry is the newest file.
-                        List<FileInfo> lstFIles = dInfo.GetFiles("*" + extension).OrderBy(file => file.LastWriteTime).ToList();
+                        // The files written before this one, oldest first, so the last entry is the newest of them.
+                        List<FileInfo> lstFIles = dInfo.GetFiles("*" + extension).Where(file => file.Name != path).OrderBy(file => file.LastWriteTime).ToList();
                         if (lstFIles.Count > 0)
                         {
-                            // When there are more than five files, all of them, including the one
-                            // just written, are moved to TempFileServer.
+                            // When there are more than five of them, they are moved to TempFileServer;
+                            // the one just written stays.
                             if (lstFIles.Count > 5)
                             {
                                 foreach (var item in lstFIles)
@@ -184,7 +184,6 @@ namespace DistributionServer
                     
                 }
 
-                // The returned path may already have been moved away by the steps above.
                 return ExecutionPath + "\\DDCModule\\cache\\" + ProfileName + "\\" + path;
             }
             catch

@@ -140,6 +140,24 @@ namespace DistributionServer.Tests
         }
 
         [Fact]
+        public void ARecordJustWrittenStaysWhereItsReturnedPathSaysWhenOlderRecordsAreHandedOn()
+        {
+            Type helper = typeof(DistributedClassification).Assembly.GetType("DistributionServer.SqlHelper");
+            string cache = (string)helper.GetProperty("ExecutionPath").GetValue(null) + "/DDCModule/cache/";
+            foreach (string folder in new[] { cache + "CommitSix", cache + "TempFileServer/CommitSix" })
+                if (Directory.Exists(folder))
+                    Directory.Delete(folder, true);
+            Directory.CreateDirectory(cache + "CommitSix");
+            for (int i = 0; i < 6; i++)
+                File.WriteAllText(cache + "CommitSix/old" + i + ".dag", "<ps></ps>");
+
+            string path = (string)helper.GetMethod("CommitToFile").Invoke(null, new object[] { "<ps></ps>", ".dag", "CommitSix" });
+
+            Assert.True(File.Exists(path));
+            Assert.Equal(6, Directory.GetFiles(cache + "TempFileServer/CommitSix").Length);
+        }
+
+        [Fact]
         public void DatabaseSettingsAreReadFromTheProfileAndFromDbinfo()
         {
             DistributedClassification scan = new DistributedClassification();
