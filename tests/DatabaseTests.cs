@@ -109,7 +109,8 @@ namespace DistributionServer.Tests
                 Directory.CreateDirectory(cache + "/Upload");
                 foreach (string record in Support.RecordFiles("Upload"))
                     File.Move(record, cache + "/Upload/" + Path.GetFileName(record));
-                // A record cut short stays for a later pass, and a folder without a profile is not sent.
+                // A record cut short stays for a later pass, and a folder without a profile is not sent,
+                // also when the uploader goes round once more.
                 File.WriteAllText(cache + "/Upload/cut.dag", "<ps><fp>/data/cut.txt</fp><lmdt>2024_01_02_03");
                 Directory.CreateDirectory(cache + "/UploadOrphan");
                 File.WriteAllText(cache + "/UploadOrphan/orphan.dag", "<ps><fp>/data/orphan.txt</fp><lmdt>2024_01_02_03_04_05</lmdt><lat>2024_01_02_03_04_05</lat><srv>localhost</srv><pr>7</pr></ps>");
