@@ -173,12 +173,21 @@ namespace DistributionServer.Tests
                 Directory.CreateDirectory(cache + "/Upload");
                 foreach (string record in Support.RecordFiles("Upload"))
                     File.Move(record, cache + "/Upload/" + Path.GetFileName(record));
+                // A record cut short stays for a later pass, and a folder without a profile is not sent,
+                // also when the uploader goes round once more.
+                File.WriteAllText(cache + "/Upload/cut.dag", "<ps><fp>/data/cut.txt</fp><lmdt>2024_01_02_03");
+                Directory.CreateDirectory(cache + "/UploadOrphan");
+                File.WriteAllText(cache + "/UploadOrphan/orphan.dag", "<ps><fp>/data/orphan.txt</fp><lmdt>2024_01_02_03_04_05</lmdt><lat>2024_01_02_03_04_05</lat><srv>localhost</srv><pr>7</pr></ps>");
                 InsertDataInSQL upload = new InsertDataInSQL();
-                bool uploaded = Support.Within(60, () => Directory.GetFiles(cache + "/Upload").Length == 0);
+                bool uploaded = Support.Within(60, () => Directory.GetFiles(cache + "/Upload").All(file => file.EndsWith("/cut.dag")));
+                System.Threading.Thread.Sleep(12000);
                 upload.StopInsertDataInSQL();
                 string log = server.Log;
 
                 Assert.True(uploaded);
+                Assert.True(File.Exists(cache + "/Upload/cut.dag"));
+                Assert.True(File.Exists(cache + "/UploadOrphan/orphan.dag"));
+                Assert.DoesNotContain("/data/orphan.txt", log);
                 Assert.Contains("CREATE DATABASE ' + QUOTENAME(@DatabaseName)", log);
                 Assert.Contains("CREATE TABLE [dbo].[RiskAnalysis]", log);
                 Assert.Contains("Insert INto ServerDetails ([FileServer]) Values(@FileServer)", log);
@@ -193,6 +202,24 @@ namespace DistributionServer.Tests
                 System.Threading.Thread.Sleep(12000);
                 Assert.True(File.Exists(cache + "/Upload/late.dag"));
             }
+        }
+
+        [Fact]
+        public void ARecordJustWrittenStaysWhereItsReturnedPathSaysWhenOlderRecordsAreHandedOn()
+        {
+            Type helper = typeof(DistributedClassification).Assembly.GetType("DistributionServer.SqlHelper");
+            string cache = (string)helper.GetProperty("ExecutionPath").GetValue(null) + "/DDCModule/cache/";
+            foreach (string folder in new[] { cache + "CommitSix", cache + "TempFileServer/CommitSix" })
+                if (Directory.Exists(folder))
+                    Directory.Delete(folder, true);
+            Directory.CreateDirectory(cache + "CommitSix");
+            for (int i = 0; i < 6; i++)
+                File.WriteAllText(cache + "CommitSix/old" + i + ".dag", "<ps></ps>");
+
+            string path = (string)helper.GetMethod("CommitToFile").Invoke(null, new object[] { "<ps></ps>", ".dag", "CommitSix" });
+
+            Assert.True(File.Exists(path));
+            Assert.Equal(6, Directory.GetFiles(cache + "TempFileServer/CommitSix").Length);
         }
 
         [Fact]
