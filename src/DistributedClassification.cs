@@ -52,9 +52,9 @@ namespace DistributionServer
                 string tendtag = "</t>";
                 int start = ctag.IndexOf(tstarttag) + tstarttag.Length;
                 int end = ctag.IndexOf(tendtag);
-                // Runs only while a closing marker sits past index 0. Each pass strips one marked
-                // span, and the loop ends when no closing marker is left.
-                while (end > 0)
+                // Runs only while an opening marker is left and a closing marker sits past index 0.
+                // Each pass strips one marked span, and the loop ends when no marked span is left.
+                while (end > 0 && ctag.Contains(tstarttag))
                 {
                     string stemptag = ctag.Substring(start, end - start);
                     // Replace removes every identical marked span at once. For "a<t>x</t>b", start

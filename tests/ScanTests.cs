@@ -176,6 +176,33 @@ namespace DistributionServer.Tests
         }
 
         [Fact]
+        public void TheLastLinesOfATextFileAboveTheChunkSizeAreRead()
+        {
+            string folder = Support.Share("largetext");
+            using (FileStream large = File.Create(folder + "/large.txt"))
+            {
+                large.SetLength(105730001);
+                large.Position = large.Length;
+                large.Write(System.Text.Encoding.ASCII.GetBytes("\nSSN 123-45-6789"), 0, 16);
+            }
+
+            new DistributedClassification().ClassifySelected(new[] { new FileInfo(folder + "/large.txt") }, Support.Profile("LargeText", "largetext"), 7);
+
+            Assert.Contains("<c>1</c>", Support.Tag(folder + "/large.txt", "lp_ddc"));
+        }
+
+        [Fact]
+        public void TemporaryTemplateMarkersAreStrippedAndAStrayClosingMarkerIsKept()
+        {
+            Assert.Equal("<ps>ab</ps>", Support.Call(new DistributedClassification(), "removeTempTag", "<ps>a<t>PCI</t>b</ps>"));
+            object stray = null;
+            Thread removal = new Thread(() => stray = Support.Call(new DistributedClassification(), "removeTempTag", "<ps>a</t>b</ps>")) { IsBackground = true };
+            removal.Start();
+            Assert.True(removal.Join(5000));
+            Assert.Equal("<ps>a</t>b</ps>", stray);
+        }
+
+        [Fact]
         public void FileMaskIncludesOrExcludesByExtensionAndWildcard()
         {
             string folder = Support.Share("mask");
