@@ -286,8 +286,8 @@ namespace DistributionServer
                                 {
                                     strLineValue = strLineValue + line;
 
-                                    // After the loop ends, any remainder shorter than the
-                                    // threshold is not passed to ReadData.
+                                    // The remainder shorter than the threshold is passed
+                                    // to ReadData after the loop ends.
                                     if (strLineValue.Length > 105730000)
                                     {
                                         fn.ReadData(strLineValue, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref count, ref objErrorDetail);
@@ -295,6 +295,7 @@ namespace DistributionServer
                                     }
                                     
                                 }
+                                fn.ReadData(strLineValue, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref count, ref objErrorDetail);
                             }
 
                         }
