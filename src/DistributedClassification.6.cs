@@ -308,14 +308,15 @@ namespace DistributionServer
                     bool bIsHigh = false;
                     bool bIsHighSim = false;
                     bool bIsHighCase = false;
-                    // bIsHigh is set once per call and never reset. After one regex pattern
-                    // reaches "Heigh", later regex patterns skip all their matches and keep their
-                    // raw match count unless an override below replaces it.
+                    // bIsHigh is reset for each pattern. After a match of a regex pattern
+                    // reaches "Heigh", the later matches of that pattern are skipped.
                     for (int iEachReg = 0; iEachReg < regMatches.Count(); iEachReg++)
                     {
                         int strregMatchCount = regMatches[iEachReg].Count;
                         int rMatchCount = 0;
                         int iSupMatchCount = 0;
+                        int iChkMatchCount = 0;
+                        bIsHigh = false;
                         for (int iRegCount = 0; iRegCount < regMatches[iEachReg].Count; iRegCount++)
                         {
                             bool Regtemp = false;
@@ -364,6 +365,7 @@ namespace DistributionServer
                                 if (ObjFP.ValidateCheckSum(IRegexProfileCollection[iEachReg], ObjAlgorithm, regMatches[iEachReg][iRegCount].Value))
                                 {
                                     Chktemp = true;
+                                    iChkMatchCount++;
                                 }
                             }
                             // Both support and a passing checksum are needed for "Heigh". Either
@@ -375,24 +377,24 @@ namespace DistributionServer
                                 bIsHigh = true;
                             }
                         }
-                        // The overrides below run in order, so the last one that applies wins. A
-                        // checksum always gives the supported count. Example: 5 matches with 2
-                        // supported and a checksum give 2. With no evidence and no checksum the
+                        // The first override below that applies gives the count: with enabled
+                        // evidence and a checksum the supported matches that pass the checksum,
+                        // with evidence alone the supported matches, with a checksum alone the
+                        // matches that pass it. Example: 5 matches with 2 supported and a checksum
+                        // that only the second passes give 1. With no evidence and no checksum the
                         // count stays 5.
                         intSRegexMatchCounts[iEachReg] = strregMatchCount;
                         if (IRegexProfileCollection[iEachReg].supportEvidence != null && !String.IsNullOrEmpty(IRegexProfileCollection[iEachReg].Checksum) && IRegexProfileCollection[iEachReg].supportEvidence.Enabled == 0)
                         {
                             intSRegexMatchCounts[iEachReg] = rMatchCount;
                         }
-                        if (IRegexProfileCollection[iEachReg].supportEvidence != null && IRegexProfileCollection[iEachReg].supportEvidence.Enabled == 0)
+                        else if (IRegexProfileCollection[iEachReg].supportEvidence != null && IRegexProfileCollection[iEachReg].supportEvidence.Enabled == 0)
                         {
                             intSRegexMatchCounts[iEachReg] = iSupMatchCount;
                         }
-                        // With a checksum but no enabled evidence, iSupMatchCount stays 0, so the
-                        // pattern counts 0.
-                        if (!String.IsNullOrEmpty(IRegexProfileCollection[iEachReg].Checksum))
+                        else if (!String.IsNullOrEmpty(IRegexProfileCollection[iEachReg].Checksum))
                         {
-                            intSRegexMatchCounts[iEachReg] = iSupMatchCount;
+                            intSRegexMatchCounts[iEachReg] = iChkMatchCount;
                         }
                     }
                     for (int iEachString = 0; iEachString < stringMatches.Count(); iEachString++)
@@ -400,6 +402,8 @@ namespace DistributionServer
                         int strStirngMatchCount = stringMatches[iEachString].Count;
                         int iStringMatchCount = 0;
                         int iSupMatchCount = 0;
+                        int iChkMatchCount = 0;
+                        bIsHighSim = false;
                         for (int iStringCount = 0; iStringCount < stringMatches[iEachString].Count; iStringCount++)
                         {
                             bool sTemp = false;
@@ -441,6 +445,14 @@ namespace DistributionServer
                                         sTemp = true;
                                     }
                                 }
+                                if (!String.IsNullOrEmpty(IStringProfileCollection[iEachString].Checksum))
+                                {
+                                    if (ObjFP.ValidateCheckSum(IStringProfileCollection[iEachString], ObjAlgorithm, stringMatches[iEachString][iStringCount].Value))
+                                    {
+                                        sChktemp = true;
+                                        iChkMatchCount++;
+                                    }
+                                }
                                 if (sTemp & sChktemp)
                                 {
                                     IStringProfileCollection[iEachString].Confidence = "Heigh";
@@ -456,13 +468,13 @@ namespace DistributionServer
                         {
                             intSStringMatchCounts[iEachString] = iStringMatchCount;
                         }
-                        if (IStringProfileCollection[iEachString].supportEvidence != null && IStringProfileCollection[iEachString].supportEvidence.Enabled == 0)
+                        else if (IStringProfileCollection[iEachString].supportEvidence != null && IStringProfileCollection[iEachString].supportEvidence.Enabled == 0)
                         {
                             intSStringMatchCounts[iEachString] = iSupMatchCount;
                         }
-                        if (!String.IsNullOrEmpty(IStringProfileCollection[iEachString].Checksum))
+                        else if (!String.IsNullOrEmpty(IStringProfileCollection[iEachString].Checksum))
                         {
-                            intSStringMatchCounts[iEachString] = iSupMatchCount;
+                            intSStringMatchCounts[iEachString] = iChkMatchCount;
                         }
 
                     }
@@ -473,6 +485,8 @@ namespace DistributionServer
                         int strCaseStirngMatchCount = caseStringMatches[iEachString].Count;
                         int iCaseStringMatchCount = 0;
                         int iSupMatchCount = 0;
+                        int iChkMatchCount = 0;
+                        bIsHighCase = false;
                         for (int iStringCount = 0; iStringCount < caseStringMatches[iEachString].Count; iStringCount++)
                         {
                             bool cTemp = false;
@@ -512,6 +526,14 @@ namespace DistributionServer
                                         cTemp = true;
                                     }
                                 }
+                                if (!String.IsNullOrEmpty(ICaseStringProfileCollection[iEachString].Checksum))
+                                {
+                                    if (ObjFP.ValidateCheckSum(ICaseStringProfileCollection[iEachString], ObjAlgorithm, caseStringMatches[iEachString][iStringCount].Value))
+                                    {
+                                        cChktemp = true;
+                                        iChkMatchCount++;
+                                    }
+                                }
                                 if (cTemp & cChktemp)
                                 {
                                     ICaseStringProfileCollection[iEachString].Confidence = "Heigh";
@@ -525,13 +547,13 @@ namespace DistributionServer
                         {
                             intSCaseStringMatchCounts[iEachString] = iCaseStringMatchCount;
                         }
-                        if (ICaseStringProfileCollection[iEachString].supportEvidence != null && ICaseStringProfileCollection[iEachString].supportEvidence.Enabled == 0)
+                        else if (ICaseStringProfileCollection[iEachString].supportEvidence != null && ICaseStringProfileCollection[iEachString].supportEvidence.Enabled == 0)
                         {
                             intSCaseStringMatchCounts[iEachString] = iSupMatchCount;
                         }
-                        if (!String.IsNullOrEmpty(ICaseStringProfileCollection[iEachString].Checksum))
+                        else if (!String.IsNullOrEmpty(ICaseStringProfileCollection[iEachString].Checksum))
                         {
-                            intSCaseStringMatchCounts[iEachString] = iSupMatchCount;
+                            intSCaseStringMatchCounts[iEachString] = iChkMatchCount;
                         }
                     }
                     // The order regex, simple string, then case-sensitive must match the order

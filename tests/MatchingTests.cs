@@ -72,12 +72,14 @@ namespace DistributionServer.Tests
             invalid.Checksum = "Lun";
             Pattern withoutEvidence = Support.Regex("Card", @"\b(?:\d[ -]?){15}\d\b");
             withoutEvidence.Checksum = "Lun";
+            Pattern later = WithEvidence(Support.Regex("SSN", @"\d{3}-\d{2}-\d{4}"), 10);
 
             Assert.Equal(new[] { 1 }, Count("card 4111 1111 1111 1111", new List<Pattern> { valid }));
             Assert.Equal("Heigh", valid.Confidence);
-            Assert.Equal(new[] { 1 }, Count("card 4111 1111 1111 1112", new List<Pattern> { invalid }));
+            Assert.Equal(new[] { 0 }, Count("card 4111 1111 1111 1112", new List<Pattern> { invalid }));
             Assert.Equal("Low", invalid.Confidence);
-            Assert.Equal(new[] { 0 }, Count("card 4111 1111 1111 1111", new List<Pattern> { withoutEvidence }));
+            Assert.Equal(new[] { 1 }, Count("card 4111 1111 1111 1111, 4111 1111 1111 1112", new List<Pattern> { withoutEvidence }));
+            Assert.Equal(new[] { 1, 1 }, Count("card 4111 1111 1111 1111 ssn 123-45-6789", new List<Pattern> { valid, later }));
         }
 
         [Theory]
