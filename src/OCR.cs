@@ -396,10 +396,12 @@ namespace DistributionServer
 
                             // Each picture is rendered to PNG. A picture that fails to render is
                             // skipped, and the other pictures and sheets still go on.
-                            Bitmap bitimg = picture.ToImage(op);
-                            Stream ObjStream = new MemoryStream();
-                            bitimg.Save(ObjStream, ImageFormat.Png);
-                            ObjList.Add(ObjStream);
+                            using (Bitmap bitimg = picture.ToImage(op))
+                            {
+                                Stream ObjStream = new MemoryStream();
+                                bitimg.Save(ObjStream, ImageFormat.Png);
+                                ObjList.Add(ObjStream);
+                            }
                         }
                         catch (Exception)
                         {
@@ -660,10 +662,12 @@ namespace DistributionServer
                             ImageOrPrintOptions op = new ImageOrPrintOptions();
                             op.ImageType = Aspose.Cells.Drawing.ImageType.Png;
 
-                            Bitmap bitimg = picture.ToImage(op);
-                            Stream ObjStream = new MemoryStream();
-                            bitimg.Save(ObjStream, ImageFormat.Png);
-                            ObjList.Add(ObjStream);
+                            using (Bitmap bitimg = picture.ToImage(op))
+                            {
+                                Stream ObjStream = new MemoryStream();
+                                bitimg.Save(ObjStream, ImageFormat.Png);
+                                ObjList.Add(ObjStream);
+                            }
                         }
                         catch (Exception)
                         {
