@@ -574,11 +574,11 @@ namespace DistributionServer
            
          
             MemoryStream msNoOutput = new MemoryStream();
-
+            ZipArchive oar = null;
            
             try
             {
-                ZipArchive oar = ZipFile.OpenRead(strFileName);
+                oar = ZipFile.OpenRead(strFileName);
                 // The name test also matches entries in ppt/slides subfolders that end in .xml.
                 IEnumerable<ZipArchiveEntry> smEntrySlides = oar.Entries.Where(b => (b.FullName.Contains("ppt/slides") && b.FullName.EndsWith(".xml")));
 
@@ -620,6 +620,8 @@ namespace DistributionServer
             {
                 ObjErrorDetails.bIsSuccess = false;
                 ObjErrorDetails.strErrorMessage = ex.Message;
+                if (oar != null)
+                    oar.Dispose();
             }
         }
         #endregion

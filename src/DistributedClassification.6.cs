@@ -208,7 +208,7 @@ namespace DistributionServer
             MemoryStream ms = new MemoryStream();
             StringBuilder strBuilderForSlides = new StringBuilder();
             Stream sdata;
-            ZipArchive archive;
+            ZipArchive archive = null;
             string strdata = "";
             string strOCRText = "";
             string sFilePath = objFileInfo.FullName;
@@ -269,6 +269,8 @@ namespace DistributionServer
             {
                 ObjErrorDetails.bIsSuccess = false;
                 ObjErrorDetails.strErrorMessage = e.Message;
+                if (archive != null)
+                    archive.Dispose();
             }
             return strdata;
         }
