@@ -740,10 +740,10 @@ namespace DistributionServer
                                 // the AM/PM designator.
                                 string strLastParsedTimeModified = string.Format("{0}_{1}_{2}_{3}_{4}_{5}_{6}", dtCreatedDate.ToString("yyyy"), dtCreatedDate.ToString("MM"), dtCreatedDate.ToString("dd"), dtCreatedDate.ToString("HH"), dtCreatedDate.ToString("mm"), dtCreatedDate.ToString("ss"), dtCreatedDate.ToString("tt"));
                                 DateTime dtLastAccessTime = dtAccessTime;
-                                // The access time is local time but the write time is read in UTC.
-                                // The later of the two is used as the last access time in the
+                                // The access time and the write time are both local time. The
+                                // later of the two is used as the last access time in the
                                 // header.
-                                DateTime dtLastWriteTime = System.IO.File.GetLastWriteTimeUtc(objFileInfo.FullName);
+                                DateTime dtLastWriteTime = System.IO.File.GetLastWriteTime(objFileInfo.FullName);
                                 int dateComparism = DateTime.Compare(dtLastAccessTime, dtLastWriteTime);
                                 if (dateComparism < 0)
                                 {

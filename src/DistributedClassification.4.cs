@@ -419,7 +419,7 @@ namespace DistributionServer
                                         string strScanDateTime = CurrentWriteTime.ToString("yyyy") + "_" + CurrentWriteTime.ToString("MM") + "_" + CurrentWriteTime.ToString("dd") + "_" + CurrentWriteTime.ToString("HH") + "_" + CurrentWriteTime.ToString("mm") + "_" + CurrentWriteTime.ToString("ss") + "_" + CurrentWriteTime.ToString("tt");
 
                                         var strFileLastEditTime = LastAccess;
-                                        DateTime strFileLastAccTime = File.GetLastWriteTimeUtc(objFileInfo.FullName);
+                                        DateTime strFileLastAccTime = File.GetLastWriteTime(objFileInfo.FullName);
                                         if (DateTime.Compare(strFileLastEditTime, strFileLastAccTime) < 0)
                                             strFileLastEditTime = strFileLastAccTime;
                                         string FileLastAcess = string.Empty;
