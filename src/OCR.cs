@@ -102,7 +102,7 @@ namespace DistributionServer
                 ocr.Dispose();
                 Objstream.Dispose();
                 // The caller's bitmap is disposed here, so it must not be used after this call. If
-                // an exception is thrown first, none of these objects are disposed.
+                // an exception is thrown first, it is disposed in the catch below.
                 ImageBitmap.Dispose();
                 ocr = null;
                 Objstream = null;
@@ -115,6 +115,8 @@ namespace DistributionServer
                 // on ex.Message.
                 ObjErrorDetails.bIsSuccess = false;
                 ObjErrorDetails.strErrorMessage = "File is failed to be classified.";
+                if (ImageBitmap != null)
+                    ImageBitmap.Dispose();
             }
 
             return readText;
@@ -123,6 +125,7 @@ namespace DistributionServer
         public string OCRTesseract(string FilePath, ref ErrorDetail ObjErrorDetails)
         {
             string readText = "";
+            Bitmap ImageBitmap = null;
             try
             {
                 // Turns an extended-length UNC path into a plain one for short paths only, so
@@ -135,7 +138,7 @@ namespace DistributionServer
 
                 // Throws if the path is not a readable image, which is reported through the error
                 // details as a failed classification.
-                Bitmap ImageBitmap = new Bitmap(FilePath);
+                ImageBitmap = new Bitmap(FilePath);
                 TesseractService ocr = new TesseractService(Tesseract_OCR, "eng", tessdata);
 
                 Stream Objstream = new MemoryStream();
@@ -152,6 +155,8 @@ namespace DistributionServer
             {
                 ObjErrorDetails.bIsSuccess = false;
                 ObjErrorDetails.strErrorMessage = "File is failed to be classified.";
+                if (ImageBitmap != null)
+                    ImageBitmap.Dispose();
             }
 
             return readText;
@@ -274,9 +279,10 @@ namespace DistributionServer
         public List<Stream> GetImageFromPDF(Stream filestream)
         {
             var ObjList = new List<Stream>();
+            PdfExtractor pdfExtractor = null;
             try
             {
-                PdfExtractor pdfExtractor = new PdfExtractor();
+                pdfExtractor = new PdfExtractor();
                 pdfExtractor.BindPdf(filestream);
                 // ExtractImage must run before HasNextImage and GetNextImage can return anything.
                 pdfExtractor.ExtractImage();
@@ -293,6 +299,8 @@ namespace DistributionServer
             }
             catch
             {
+                if (pdfExtractor != null)
+                    pdfExtractor.Dispose();
             }
 
             // If extraction throws partway, the images gathered so far are still returned.
@@ -366,6 +374,7 @@ namespace DistributionServer
                     // so images are not re-encoded.
                     ObjList.Add(new MemoryStream(presentation.Images[i].BinaryData));
                 }
+                presentation.Dispose();
             }
             catch (Exception)
             {
@@ -543,9 +552,10 @@ namespace DistributionServer
         public List<Stream> GetImageFromPDF(Stream filestream, ref ErrorDetail ObjErrorDetails)
         {
             var ObjList = new List<Stream>();
+            PdfExtractor pdfExtractor = null;
             try
             {
-                PdfExtractor pdfExtractor = new PdfExtractor();
+                pdfExtractor = new PdfExtractor();
                 pdfExtractor.BindPdf(filestream);
                 pdfExtractor.ExtractImage();
                 while (pdfExtractor.HasNextImage())
@@ -563,6 +573,8 @@ namespace DistributionServer
                 // Partial results are still returned, together with the exception message.
                 ObjErrorDetails.bIsSuccess = false;
                 ObjErrorDetails.strErrorMessage = ex.Message;
+                if (pdfExtractor != null)
+                    pdfExtractor.Dispose();
             }
 
             return ObjList;
@@ -631,6 +643,7 @@ namespace DistributionServer
                 {
                     ObjList.Add(new MemoryStream(presentation.Images[i].BinaryData));
                 }
+                presentation.Dispose();
             }
             catch (Exception ex)
             {

@@ -18,7 +18,7 @@ namespace Aspose.Slides
         }
     }
 
-    public class Presentation
+    public class Presentation : IDisposable
     {
         public Presentation(Stream stream)
         {
@@ -26,6 +26,10 @@ namespace Aspose.Slides
         }
 
         public List<PPImage> Images { get; private set; }
+
+        public void Dispose()
+        {
+        }
     }
 
     public class PPImage
