@@ -58,9 +58,8 @@ namespace DistributionServer
                 // surrounding whitespace test.
                 Part = " " + Part + " ";
 
-                // Each keyword is inserted into the pattern unescaped, so regex metacharacters in
-                // a keyword act as regex syntax.
-                bResult = Keywords.Any(s => Regex.IsMatch(Part, "(\\s|^)" + s + "(\\s|$)", RegexOptions.IgnoreCase));
+                // Each keyword is escaped, so regex metacharacters in a keyword match themselves.
+                bResult = Keywords.Any(s => Regex.IsMatch(Part, "(\\s|^)" + Regex.Escape(s) + "(\\s|$)", RegexOptions.IgnoreCase));
                 
 
             }
