@@ -697,9 +697,10 @@ namespace DistributionServer
                             patterntempList.Add(Temps);
                         }
                         CpsSanitize[i].Templates = Temps;
-                        // A zero or missing monetary value becomes 1, so every matching pattern
-                        // adds at least its match count to the monetary total.
-                        if (Convert.ToInt32(CpsSanitize[i].MonetaryValue) == 0)
+                        // A zero, missing or non-numeric monetary value becomes 1, so every
+                        // matching pattern adds at least its match count to the monetary total.
+                        long iParsedValue;
+                        if (!long.TryParse(CpsSanitize[i].MonetaryValue, out iParsedValue) || iParsedValue == 0)
                         {
                             CpsSanitize[i].MonetaryValue = iDefaultV.ToString();
                         }
