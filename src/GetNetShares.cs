@@ -165,7 +165,7 @@ namespace DistributionServer
 
 
             // 502 is the info level of SESSION_INFO_502.
-            val = NetSessionEnum(null, null, null, 502, out bufptr, -1, ref entriesread, ref totalentries, ref resume_handle);
+            val = NetSessionEnum(server, null, null, 502, out bufptr, -1, ref entriesread, ref totalentries, ref resume_handle);
             // The array is sized before the status is checked, so on error it has entriesread
             // elements.
             SInfo502Array = new SESSION_INFO_502[entriesread];
