@@ -45,11 +45,11 @@ namespace DistributionServer
             try
             {
                 // This removes every "\\" pair, not only the leading one, so the split below sees
-                // server first and share second.
-                UNCPath = UNCPath.Replace("\\\\", "");
+                // server first and share second; UNCPath itself stays as given.
+                string strUNCPath = UNCPath.Replace("\\\\", "");
                 if (!bIsLocal)
                 {
-                    string[] strValues = UNCPath.Split('\\').Where(str => !string.IsNullOrEmpty(str)).ToArray();
+                    string[] strValues = strUNCPath.Split('\\').Where(str => !string.IsNullOrEmpty(str)).ToArray();
                     // Without both a server and a share segment there is nothing to look up, so
                     // the input is returned unchanged.
                     if (strValues.Length < 2)
@@ -65,12 +65,14 @@ namespace DistributionServer
                     using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query))
                     {
                         // If the query matches more than one share, the last one wins. If it
-                        // matches none, the path stays empty and only the subfolders get appended.
+                        // matches none, there is no local path and the input is returned.
                         foreach (ManagementObject share in searcher.Get())
                         {
                             strLogicalPath = share["path"].ToString();
                         }
                     }
+                    if (string.IsNullOrEmpty(strLogicalPath))
+                        return UNCPath;
                     if (strValues.Length > 2)
                     {
                         for (int i = 2; i < strValues.Length; i++)
@@ -83,7 +85,7 @@ namespace DistributionServer
                 }
                 else
                 {
-                    string[] strValues = UNCPath.Split('\\').Where(str => !string.IsNullOrEmpty(str)).ToArray();
+                    string[] strValues = strUNCPath.Split('\\').Where(str => !string.IsNullOrEmpty(str)).ToArray();
                     if (strValues.Length < 2)
                         return UNCPath;
 
@@ -98,6 +100,8 @@ namespace DistributionServer
                             strLogicalPath = share["path"].ToString();
                         }
                     }
+                    if (string.IsNullOrEmpty(strLogicalPath))
+                        return UNCPath;
                     if (strValues.Length > 2)
                     {
                         for (int i = 2; i < strValues.Length; i++)
@@ -689,31 +693,31 @@ namespace DistributionServer
         /// <summary>
         /// Maps a long-form UNC path to the local path on the host, caching each share's root by
         /// share name. Example: "\\?\UNC\srv\data\a\b", with data shared as "D:\Data", gives
-        /// "D:\Data\a\b". On any exception the input comes back with its double backslashes already
-        /// removed.
+        /// "D:\Data\a\b". On any exception, or when the server has no such share, the input comes
+        /// back as given.
         /// </summary>
         private static string TranslateUncToLogicalPath(string uncPath, string userName, string password)
         {
             try
             {
-                uncPath = uncPath.Replace("\\\\", "");
-                // Every "\\" pair has been removed, so "\\?\UNC\srv\data\a" becomes
+                // Every "\\" pair is removed, so "\\?\UNC\srv\data\a" becomes
                 // "?\UNC\srv\data\a" and splits to [?, UNC, srv, data, a]. That puts the server at
-                // index 2 and the share at index 3.
-                string[] UNCValues = uncPath.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+                // index 2 and the share at index 3. uncPath itself stays as given.
+                string[] UNCValues = uncPath.Replace("\\\\", "").Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
                 // Anything shorter than prefix, UNC marker, server and share has no share to
                 // resolve.
                 if (UNCValues.Length < 4)
                     return uncPath;
 
                 string StrLogicalPath;
-                // The cache key is the share name alone, so two servers exposing a share with the
-                // same name resolve to whichever was cached first.
-                if (UNCToLogicalPath.ContainsKey(UNCValues[3]))
+                // The cache is keyed by server and share, as two servers may expose a share with
+                // the same name.
+                string strShareKey = UNCValues[2] + "\\" + UNCValues[3];
+                if (UNCToLogicalPath.ContainsKey(strShareKey))
                 {
                     // The cached root is trimmed and given exactly one trailing separator, so the
                     // segments below join without doubling it.
-                    StrLogicalPath = UNCToLogicalPath[UNCValues[3]].TrimEnd('\\') + @"\";
+                    StrLogicalPath = UNCToLogicalPath[strShareKey].TrimEnd('\\') + @"\";
                     for (int i = 4; i < UNCValues.Length; i++)
                     {
                         if (!StrLogicalPath.EndsWith("\\"))
@@ -763,6 +767,10 @@ namespace DistributionServer
                     ObjShareSearcher = new ManagementObjectSearcher(ObjMgmtScope, query);
                     ObjMgmtObjectCollection = ObjShareSearcher.Get();
                 }
+                // With no such share there is no local path: the input is returned and nothing
+                // is cached.
+                if (ObjMgmtObjectCollection.Count <= 0)
+                    return uncPath;
                 string strPath = string.Empty;
                 string strPathRemove = string.Empty;
 
@@ -791,8 +799,8 @@ namespace DistributionServer
                     }
                 }
                 // Add throws if the key already exists. That throw lands in the catch and returns
-                // the stripped input instead of the resolved path.
-                UNCToLogicalPath.Add(UNCValues[3], strPathRemove);
+                // the input instead of the resolved path.
+                UNCToLogicalPath.Add(strShareKey, strPathRemove);
                 return strPath;
             }
             catch (Exception ex)

@@ -41,32 +41,31 @@ namespace DistributionServer
         {
             try
             {
-                // Every double backslash is removed, so "\\srv\share" becomes "srv\share";
-                // parts[2] and parts[3] then need at least two more leading segments.
-                uncPath = uncPath.Replace("\\\\",  "");
+                // The long form "\\?\UNC\srv\share" is read as "\\srv\share", so parts[0] is the
+                // server and parts[1] the share; uncPath itself stays as given.
+                var parts = uncPath.Replace("\\\\?\\UNC\\", "\\\\").Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
 
-                var parts = uncPath.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
-
-                if (parts.Length < 4)
+                if (parts.Length < 2)
                     return uncPath;
 
-                // A cache hit is keyed by share name only, so shares with the same name on
-                // different servers resolve to the same path.
-                if (UNCToLogicalPath.ContainsKey(parts[3]))
+                // The cache is keyed by server and share, as shares on different servers may have
+                // the same name.
+                var shareKey = parts[0] + "\\" + parts[1];
+                if (UNCToLogicalPath.ContainsKey(shareKey))
                 {
-                    var logPath = UNCToLogicalPath[parts[3]].TrimEnd('\\') + "\\";
+                    var logPath = UNCToLogicalPath[shareKey].TrimEnd('\\') + "\\";
 
-                    for (int i = 4; i < parts.Length; i++)
+                    for (int i = 2; i < parts.Length; i++)
                     {
                         logPath = !logPath.EndsWith("\\") ? logPath + "\\" + parts[i] : logPath + parts[i];
                     }
                     return logPath;
                 }
 
-                ManagementScope scope = new ManagementScope(@"\\" + parts[2] + @"\root\cimv2");
-                var sharePath1 = @"\\\\" + parts[2] + @"\\" + parts[3].Replace("'", "\\'");
+                ManagementScope scope = new ManagementScope(@"\\" + parts[0] + @"\root\cimv2");
+                var sharePath1 = @"\\\\" + parts[0] + @"\\" + parts[1].Replace("'", "\\'");
 
-                SelectQuery query = new SelectQuery(@"Select * From Win32_Share Where Name = '" + parts[3].Replace("'", "\\'") + @"' or Name = '" + sharePath1 + @"'");
+                SelectQuery query = new SelectQuery(@"Select * From Win32_Share Where Name = '" + parts[1].Replace("'", "\\'") + @"' or Name = '" + sharePath1 + @"'");
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
                 ManagementObjectCollection queryCollection = null;
 
@@ -80,7 +79,7 @@ namespace DistributionServer
 
                 if (queryCollection == null || queryCollection.Count <= 0)
                 {
-                    scope = new ManagementScope(@"\\" + parts[2] + @"\root\cimv2");
+                    scope = new ManagementScope(@"\\" + parts[0] + @"\root\cimv2");
 
                     ConnectionOptions connectoptions = new ConnectionOptions();
                     connectoptions.Impersonation = ImpersonationLevel.Impersonate;
@@ -89,10 +88,14 @@ namespace DistributionServer
 
                     scope.Options = connectoptions;
 
-                    query = new SelectQuery(@"Select * From Win32_Share Where Name = '" + parts[3].Replace("'", "\\'") + @"' or Name = '" + sharePath1 + @"'");
+                    query = new SelectQuery(@"Select * From Win32_Share Where Name = '" + parts[1].Replace("'", "\\'") + @"' or Name = '" + sharePath1 + @"'");
                     searcher = new ManagementObjectSearcher(scope, query);
                     queryCollection = searcher.Get();
                 }
+
+                // With no such share there is no local path: the input is returned and nothing cached.
+                if (queryCollection.Count <= 0)
+                    return uncPath;
 
                 string returnPath = string.Empty;
                 string path = string.Empty;
@@ -104,9 +107,9 @@ namespace DistributionServer
                     path = share["path"].ToString();
                 }
 
-                if (parts.Length > 4)
+                if (parts.Length > 2)
                 {
-                    for (int i = 4; i < parts.Length; i++)
+                    for (int i = 2; i < parts.Length; i++)
                     {
                         returnPath = !returnPath.EndsWith("\\") ? returnPath + "\\" + parts[i] : returnPath + parts[i];
                     }
@@ -114,7 +117,7 @@ namespace DistributionServer
 
                 // Add throws on a duplicate key when two calls race past the ContainsKey check;
                 // the outer catch then returns the UNC path.
-                UNCToLogicalPath.Add(parts[3], path);
+                UNCToLogicalPath.Add(shareKey, path);
                 return returnPath;
             }
             catch (Exception ex)

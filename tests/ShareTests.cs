@@ -52,13 +52,27 @@ namespace DistributionServer.Tests
         }
 
         [Fact]
-        public void SharePathResolvesToTheFolderTheServerSharesAndAMissingShareToItsSubfolders()
+        public void SharePathResolvesToTheFolderTheServerSharesAndAMissingShareToItself()
         {
             string folder = Support.Share("logical");
             DistributedClassification scan = new DistributedClassification();
 
             Assert.Equal(folder + @"\sub\a.txt", scan.GetLogicalPathFromSharePath(@"\\localhost\logical\sub\a.txt", @"WORKGROUP\ddcscan", "Scan#2026"));
-            Assert.Equal(@"\a.txt", scan.GetLogicalPathFromSharePath(@"\\localhost\nosuch\a.txt", @"WORKGROUP\ddcscan", "Scan#2026"));
+            Assert.Equal(@"\\localhost\nosuch\a.txt", scan.GetLogicalPathFromSharePath(@"\\localhost\nosuch\a.txt", @"WORKGROUP\ddcscan", "Scan#2026"));
+        }
+
+        [Fact]
+        public void UncPathTranslatesThroughTheShareOfItsOwnServerAndOtherwiseStaysAsGiven()
+        {
+            string folder = Support.Share("translated");
+            Directory.CreateDirectory(folder + "/twin");
+            Support.Run("bash", Support.Repo + "/stubs/share.sh twinserver translated " + folder + "/twin");
+            Func<string, string> translate = path => (string)typeof(DistributedClassification).Assembly.GetType("DistributionServer.SqlHelper").GetMethod("TranslateUncToLogicalPath").Invoke(null, new object[] { path, "", "" });
+
+            Assert.Equal(folder + @"\sub\a.txt", translate(@"\\localhost\translated\sub\a.txt"));
+            Assert.Equal(folder + @"/twin\a.txt", translate(@"\\?\UNC\twinserver\translated\a.txt"));
+            Assert.Equal(@"\\localhost\nosuch\a.txt", translate(@"\\localhost\nosuch\a.txt"));
+            Assert.Equal(@"\\localhost", translate(@"\\localhost"));
         }
 
         [Fact]
