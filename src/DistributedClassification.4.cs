@@ -240,6 +240,11 @@ namespace DistributionServer
                 }
                 WriteErrorLog("Get GetSensitive Function : ", ex.Message, m_LogFolderpath, false, false);
             }
+            // The SSH connection is closed once the files are scanned, on both paths above.
+            if (ObjSshClient != null)
+            {
+                ObjSshClient.Dispose();
+            }
 
 
         }
