@@ -265,11 +265,13 @@ namespace DistributionServer
                 {
                     stringipname = str_SystemPath;
                 }
-                System.Net.NetworkInformation.Ping myPing = new System.Net.NetworkInformation.Ping();
-                System.Net.NetworkInformation.PingReply reply = myPing.Send(stringipname, 5000);
-                if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
+                using (System.Net.NetworkInformation.Ping myPing = new System.Net.NetworkInformation.Ping())
                 {
-                    bRetVal = true;
+                    System.Net.NetworkInformation.PingReply reply = myPing.Send(stringipname, 5000);
+                    if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
+                    {
+                        bRetVal = true;
+                    }
                 }
 
             }
