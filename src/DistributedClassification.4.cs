@@ -760,6 +760,13 @@ namespace DistributionServer
                 // share.
                 if (ObjMgmtObjectCollection == null || ObjMgmtObjectCollection.Count <= 0)
                 {
+                    // The first searcher and its result are released before the retry replaces
+                    // them.
+                    ObjShareSearcher.Dispose();
+                    if (ObjMgmtObjectCollection != null)
+                    {
+                        ObjMgmtObjectCollection.Dispose();
+                    }
                     ObjMgmtScope = new ManagementScope(@"\\" + UNCValues[2] + @"\root\cimv2");
                     var cononnectSecure = new ConnectionOptions();
                     cononnectSecure.Impersonation = ImpersonationLevel.Impersonate;
@@ -772,10 +779,6 @@ namespace DistributionServer
                     ObjShareSearcher = new ManagementObjectSearcher(ObjMgmtScope, query);
                     ObjMgmtObjectCollection = ObjShareSearcher.Get();
                 }
-                // With no such share there is no local path: the input is returned and nothing
-                // is cached.
-                if (ObjMgmtObjectCollection.Count <= 0)
-                    return uncPath;
                 string strPath = string.Empty;
                 string strPathRemove = string.Empty;
 
@@ -786,8 +789,14 @@ namespace DistributionServer
                     // The share root is kept apart from strPath, because strPath gets the
                     // subfolders appended below and only the root may be cached.
                     strPathRemove = Share["path"].ToString();
+                    Share.Dispose();
                 }
-               
+                ObjShareSearcher.Dispose();
+                ObjMgmtObjectCollection.Dispose();
+                // With no such share there is no local path: the input is returned and nothing
+                // is cached.
+                if (string.IsNullOrEmpty(strPathRemove))
+                    return uncPath;
 
                 if (UNCValues.Length > 4)
                 {

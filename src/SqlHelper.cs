@@ -79,6 +79,10 @@ namespace DistributionServer
 
                 if (queryCollection == null || queryCollection.Count <= 0)
                 {
+                    // The first searcher and its result are released before the retry replaces them.
+                    searcher.Dispose();
+                    if (queryCollection != null)
+                        queryCollection.Dispose();
                     scope = new ManagementScope(@"\\" + parts[0] + @"\root\cimv2");
 
                     ConnectionOptions connectoptions = new ConnectionOptions();
@@ -93,10 +97,6 @@ namespace DistributionServer
                     queryCollection = searcher.Get();
                 }
 
-                // With no such share there is no local path: the input is returned and nothing cached.
-                if (queryCollection.Count <= 0)
-                    return uncPath;
-
                 string returnPath = string.Empty;
                 string path = string.Empty;
 
@@ -105,7 +105,14 @@ namespace DistributionServer
                 {
                     returnPath = share["path"].ToString();
                     path = share["path"].ToString();
+                    share.Dispose();
                 }
+                searcher.Dispose();
+                queryCollection.Dispose();
+
+                // With no such share there is no local path: the input is returned and nothing cached.
+                if (string.IsNullOrEmpty(path))
+                    return uncPath;
 
                 if (parts.Length > 2)
                 {

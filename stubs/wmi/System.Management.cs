@@ -56,7 +56,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectSearcher : IDisposable
+    public class ManagementObjectSearcher : System.ComponentModel.Component
     {
         private readonly ManagementScope scope;
         private readonly ObjectQuery query;
@@ -87,10 +87,6 @@ namespace System.Management
             return new ManagementObjectCollection(shares);
         }
 
-        public void Dispose()
-        {
-        }
-
         [DllImport("libc", EntryPoint = "realpath")]
         private static extern IntPtr realpath(string path, IntPtr resolved);
 
@@ -107,7 +103,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection
+    public class ManagementObjectCollection : IDisposable
     {
         private readonly List<ManagementObject> objects;
 
@@ -124,6 +120,10 @@ namespace System.Management
         public ManagementObjectEnumerator GetEnumerator()
         {
             return new ManagementObjectEnumerator(objects);
+        }
+
+        public void Dispose()
+        {
         }
 
         public class ManagementObjectEnumerator : IDisposable
@@ -166,6 +166,10 @@ namespace System.Management
         public object this[string propertyName]
         {
             get { return properties[propertyName]; }
+        }
+
+        public void Dispose()
+        {
         }
     }
 
