@@ -490,8 +490,19 @@ namespace DistributionServer
                                 {
                                     if (!m_bIsThreadRunning)
                                         break;
-                                    var chiledFolder = Directory.GetDirectories(FullPathList[0]);
-                                    FullPathList.AddRange(chiledFolder);
+                                    try
+                                    {
+                                        var chiledFolder = Directory.GetDirectories(FullPathList[0]);
+                                        FullPathList.AddRange(chiledFolder);
+                                    }
+                                    catch (Exception e)
+                                    {
+                                        lock (Locker_FailedFilesCount)
+                                        {
+                                            this.ErrorString = "One or more folders failed to scan.";
+                                            WriteErrorLog(e.Message, "", this.m_LogFolderpath, false, false);
+                                        }
+                                    }
 
                                     DirectoryInfo dir1 = new DirectoryInfo(FullPathList[0]);
                                     GetAllFilesFromFolder(ObjProfile, dir1, list3, filesizelimit, list, list1, list2, list4, RegexStringList, StringList, CaseSensitiveStringList, ObjProfile.Dataset.Sharefolders[ServerIndex].Server, ProfileID);

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using XMLManager;
 using Xunit;
@@ -39,6 +40,41 @@ namespace DistributionServer.Tests
             Assert.Contains("/sub/deep.txt</fp>", records);
             Assert.Contains(Support.FailureRows("Scan"), row => row.EndsWith("old.doc|File type is not supported."));
             Assert.True(File.Exists(Support.DllFolder + "/Logs/DCLogs_Scan.txt"));
+        }
+
+        [DllImport("libc")]
+        static extern int capget(int[] header, int[] data);
+
+        [DllImport("libc")]
+        static extern int capset(int[] header, int[] data);
+
+        [Fact]
+        public void AFolderThatCannotBeListedLeavesTheOtherFoldersOfTheShareScanned()
+        {
+            string folder = Support.Share("lockedsub");
+            Directory.CreateDirectory(folder + "/locked");
+            Directory.CreateDirectory(folder + "/open/deep");
+            Support.Write(folder + "/open/deep/hit.txt", "SSN 123-45-6789");
+            Support.Run("chmod", "000 " + folder + "/locked");
+            DistributedClassification scan = new DistributedClassification();
+            // The scanning thread loses CAP_DAC_OVERRIDE and CAP_DAC_READ_SEARCH, so that, as
+            // for an agent without rights to it, the folder "locked" cannot be listed.
+            int[] header = { 0x20080522, 0 }, caps = new int[6];
+            capget(header, caps);
+            caps[0] &= ~6;
+            capset(header, caps);
+            try
+            {
+                scan.StartDistributedServer(Support.Profile("LockedSub", "lockedsub"), 7);
+            }
+            finally
+            {
+                caps[0] |= 6;
+                capset(header, caps);
+            }
+
+            Assert.Contains("<c>1</c>", Support.Tag(folder + "/open/deep/hit.txt", "lp_ddc"));
+            Assert.Equal("One or more folders failed to scan.", scan.ErrorString);
         }
 
         [Fact]
