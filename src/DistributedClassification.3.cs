@@ -512,6 +512,15 @@ namespace DistributionServer
                             }
 
                         }
+                        else
+                        {
+                            int logonError = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+                            lock (Locker_FailedFilesCount)
+                            {
+                                this.ErrorString = WindowsErrorCode(logonError);
+                            }
+                            WriteErrorLog(ObjProfile.Dataset.Sharefolders[ServerIndex].Server + @"\" + sharefolderPath + "  Logon Error Code : " + logonError.ToString(), "", this.m_LogFolderpath, false, false);
+                        }
 
                     }
                     catch (Exception e)
