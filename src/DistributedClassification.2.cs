@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Security.Principal;
+using Microsoft.Win32.SafeHandles;
 using System.Threading;
 
 namespace DistributionServer
@@ -22,6 +23,7 @@ namespace DistributionServer
         public bool ClassifySelected(IEnumerable<FileInfo> allFiles, XMLManager.Profile ObjProfile, int ProfileID = 0)
         {
             bool bReturn = true;
+            WindowsImpersonationContext safeIdentity = null;
             try
             {
 
@@ -551,9 +553,10 @@ namespace DistributionServer
                     // without raising an error, and scanning goes on under the current identity.
                     if (LogonUser(arrDomainUSer.Last(), upn.TrimEnd('.'), strPwd, 9, 0, ref hUserTokenDuplicate) != 0)
                     {
-                        // The impersonation context is never undone in this method, so the thread
-                        // keeps the impersonated identity for the rest of the scan.
-                        WindowsImpersonationContext safeIdentity = new WindowsIdentity(hUserTokenDuplicate).Impersonate();
+                        // The thread keeps the impersonated identity for the rest of the scan; it is
+                        // undone when the method ends. The identity holds its own copy of the token.
+                        safeIdentity = new WindowsIdentity(hUserTokenDuplicate).Impersonate();
+                        new SafeAccessTokenHandle(hUserTokenDuplicate).Dispose();
 
                         string strIP = strServerName;
                         m_LinuxIP = strServerName;
@@ -767,6 +770,13 @@ namespace DistributionServer
                 ErrorString = ex.Message;
                 bReturn = false;
                 #endregion
+            }
+            finally
+            {
+                if (safeIdentity != null)
+                {
+                    safeIdentity.Undo();
+                }
             }
             return bReturn;
         }

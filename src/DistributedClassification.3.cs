@@ -17,6 +17,7 @@ using System.IO.Compression;
 using XMLManager;
 using System.Management;
 using System.Reflection;
+using Microsoft.Win32.SafeHandles;
 using System.IO;
 using System.Xml.Linq;
 using System.Diagnostics;
@@ -428,9 +429,10 @@ namespace DistributionServer
                         
                         if (LogonUser(usernamesplit.Last(), CurrentDomainName.TrimEnd('.'), RetrivePass, (int)LogonType.LOGON32_LOGON_NEW_CREDENTIALS, (int)LogonProvider.LOGON32_PROVIDER_DEFAULT, ref password) != 0)
                         {
+                            using (new SafeAccessTokenHandle(password))
+                            using (WindowsIdentity newId = new WindowsIdentity(password))
+                            using (WindowsImpersonationContext impersonatedUser = newId.Impersonate())
                             {
-                                WindowsIdentity newId = new WindowsIdentity(password);
-                                WindowsImpersonationContext impersonatedUser = newId.Impersonate();
                                 m_LinuxIP = ObjProfile.Dataset.Sharefolders[ServerIndex].Server;
                                 m_LinuxUserWithDomainName = ObjProfile.Dataset.Username;
                                 m_LinuxPassword = RetrivePass;
