@@ -583,7 +583,7 @@ namespace DistributionServer
                                         InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, strSharePathForLinux, "Not able to communicate with " + strSharePathForLinux + " Error Code " + iErrorCode.ToString(), DateTime.Now, "", strServerName, ProfileID, 0, 0, "", "");
                                     }
                                     WriteErrorLog(strServerName + @"\" + strSharePathForLinux + "  Error Code : " + iErrorCode.ToString() + objErrorDetail.strErrorMessage, "", m_LogFolderpath);
-                                    return false;
+                                    bReturn = false;
                                 }
                                 break;
                         }
@@ -611,15 +611,15 @@ namespace DistributionServer
                     {
                         InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, strShareName, ex.Message, DateTime.Now, "", strServerName, ProfileID, 0, 0, "", "");
                     }
-                    return false;
+                    bReturn = false;
 
                 }
 
-                if (m_FolderClassification)
+                if (bReturn && m_FolderClassification)
                 {
                     GetSensitiveFolder(ObjProfile, allFiles, pattern, dictionaryPattern, exactDataPattern, strServerName, ProfileID, true);
                 }
-                else
+                else if (bReturn)
                 {
                     IEnumerable<FileInfo> allFiles1 = null;
                     IEnumerable<FileInfo> fi1 = null;
