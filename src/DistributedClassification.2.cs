@@ -476,9 +476,9 @@ namespace DistributionServer
 
                     if ((m_ComponentType == "unix" || m_ComponentType == "linux"))
                     {
-                        // The temporary connection always uses the first share's server, while the
-                        // cluster path is looked up for the current share.
-                        MakeTempConnection(ObjProfile.Dataset.Sharefolders[0].Server, ObjProfile.Dataset.Username, strPwd);
+                        // The temporary connection and the cluster path both use the current
+                        // share's server.
+                        MakeTempConnection(ObjProfile.Dataset.Sharefolders[sharecount].Server, ObjProfile.Dataset.Username, strPwd);
                         GetClusterSharePath(ObjProfile.Dataset.Sharefolders[sharecount].Server);
                     }
 

@@ -347,7 +347,7 @@ namespace DistributionServer
                     objInfo.Password = RetrivePass;
                     if (this.m_ComponentType == "unix" || this.m_ComponentType == "linux")
                     {
-                        MakeTempConnection(ObjProfile.Dataset.Sharefolders[0].Server, ObjProfile.Dataset.Username, RetrivePass);
+                        MakeTempConnection(ObjProfile.Dataset.Sharefolders[index].Server, ObjProfile.Dataset.Username, RetrivePass);
                         GetClusterSharePath(ObjProfile.Dataset.Sharefolders[index].Server);
                     }
                     if (this.m_ComponentType == "unix" || this.m_ComponentType == "linux")
