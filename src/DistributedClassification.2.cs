@@ -269,10 +269,9 @@ namespace DistributionServer
                             IncludeFileExtention.Add("." + ObjProfile.FileMask.Masks.FileTypes[i]);
                         }
                     }
-                    // Except drops only entries that are exactly equal to a raw wildcard mask. A
-                    // normalized form such as ".d?c" built from "*.d?c" differs from its raw mask,
-                    // so it stays in the list.
-                    IncludeFileExtention = IncludeFileExtention.Except(IncludeWildCard).ToList();
+                    // The wildcard masks, in the same ".ext" form, are taken out again, so ".d?c"
+                    // built from "*.d?c" is matched only as a wildcard.
+                    IncludeFileExtention = IncludeFileExtention.Except(IncludeWildCard.Select(x => x.StartsWith("*.") ? x.TrimStart('*') : x.StartsWith(".") ? x : "." + x)).ToList();
                     #endregion
                 }
                 else if (ObjProfile.FileMask.Mode == "Exclude Selected")
@@ -299,7 +298,7 @@ namespace DistributionServer
                             ExcludeFileExtention.Add("." + ObjProfile.FileMask.Masks.FileTypes[i]);
                         }
                     }
-                    ExcludeFileExtention = ExcludeFileExtention.Except(ExcludeWildCard).ToList();
+                    ExcludeFileExtention = ExcludeFileExtention.Except(ExcludeWildCard.Select(x => x.StartsWith("*.") ? x.TrimStart('*') : x.StartsWith(".") ? x : "." + x)).ToList();
                     #endregion
                 }
 

@@ -219,7 +219,7 @@ namespace DistributionServer
                         }
 
                     }
-                    list = list.Except(list2).ToList();
+                    list = list.Except(list2.Select(x => x.StartsWith("*.") ? x.TrimStart('*') : x.StartsWith(".") ? x : "." + x)).ToList();
                 }
                 else if (ObjProfile.FileMask.Mode == "Exclude Selected")
                 {
@@ -239,7 +239,7 @@ namespace DistributionServer
                             list1.Add("." + ObjProfile.FileMask.Masks.FileTypes[ListCount]);
                         }
                     }
-                    list1 = list1.Except(list4).ToList();
+                    list1 = list1.Except(list4.Select(x => x.StartsWith("*.") ? x.TrimStart('*') : x.StartsWith(".") ? x : "." + x)).ToList();
                 }
 
                 List<string> PatternNameList = new List<string>();

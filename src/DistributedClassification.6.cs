@@ -579,7 +579,7 @@ namespace DistributionServer
                     }
                     else
                     {
-                        bool bIsEndMatch = Regex.IsMatch(FileExtention, IWildcard[i], RegexOptions.IgnoreCase);
+                        bool bIsEndMatch = Regex.IsMatch(FileExtention, @"^\.?" + IWildcard[i].TrimStart('.').Replace(".", @"\.") + "$", RegexOptions.IgnoreCase);
                         if (bIsEndMatch)
                             return true;
                     }
