@@ -701,16 +701,16 @@ namespace DistributionServer
         }
 
         /// <summary>
-        /// Returns every subfolder below FolderPath. If the AllDirectories enumeration throws on
-        /// access or on path length, an empty list comes back.
+        /// Returns the subfolders below FolderPath that match searchPattern, at the depth searchOpt
+        /// gives. If the enumeration throws on access or on path length, an empty list comes back.
         /// </summary>
         public IEnumerable<string> EnumerateDirectory(string FolderPath, string searchPattern, SearchOption searchOpt)
         {
             List<string> dirFolders = new List<string>();
             try
             {
-                // Collect all sub-folders below the given folder
-                dirFolders = new List<string>(Directory.EnumerateDirectories(FolderPath, "*", SearchOption.AllDirectories));
+                // Collect the sub-folders below the given folder
+                dirFolders = new List<string>(Directory.EnumerateDirectories(FolderPath, searchPattern, searchOpt));
                 for (int i = 0; i < dirFolders.Count(); i++)
                 {
                     try
