@@ -61,9 +61,8 @@ namespace DistributionServer
                     // current file rather than returning.
                     if (fn.m_bIsThreadRunning == false)
                     {
-                        // iLoopCount is shared across threads, but this increment is not under a
-                        // lock.
-                        fn.iLoopCount = fn.iLoopCount + 1;
+                        // iLoopCount is shared across threads, so it is increased atomically.
+                        System.Threading.Interlocked.Increment(ref fn.iLoopCount);
                         fn.ErrorString = "Last scan stopped before completion ";
                         fn.WriteErrorLog("Stop Working ! ", "", fn.m_LogFolderpath);
                         state.Break();

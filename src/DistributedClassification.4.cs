@@ -259,7 +259,7 @@ namespace DistributionServer
                         //Update multi thread count wise 
                         if (m_bIsThreadRunning == false)
                         {
-                            iLoopCount++;
+                            Interlocked.Increment(ref iLoopCount);
                             ErrorString = "Last scan stopped before completion ";
                             WriteErrorLog("Stop Working ! ", "", m_LogFolderpath, false, false);
                             // Break lets iterations that are already running finish. After more
