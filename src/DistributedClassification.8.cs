@@ -13,6 +13,7 @@ using Renci.SshNet;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using System.Security.Principal;
+using Microsoft.Win32.SafeHandles;
 using System.Security.AccessControl;
 using System.IO.Compression;
 using System.Management;
@@ -845,7 +846,9 @@ namespace DistributionServer
                 {
                     // The impersonation context is stored in m_wic and is not undone here, so
                     // later work on this thread runs as the logged-on user until it is undone.
+                    // The identity holds its own copy of the token, so the logon token is closed.
                     m_wic = new WindowsIdentity(token).Impersonate();
+                    new SafeAccessTokenHandle(token).Dispose();
 
                     ObjConnection.CheckOrCreateConnection(arrDomainNameWithUserName.First(), arrDomainNameWithUserName.Last(), Password, ServerIP, ref ConnectionStatus, @"", ref ErrorCode, ref ObjErrorDetail);
 
