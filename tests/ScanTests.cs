@@ -58,7 +58,9 @@ namespace DistributionServer.Tests
             Support.Run("chmod", "000 " + folder + "/locked");
             DistributedClassification scan = new DistributedClassification();
             // The scanning thread loses CAP_DAC_OVERRIDE and CAP_DAC_READ_SEARCH, so that, as
-            // for an agent without rights to it, the folder "locked" cannot be listed.
+            // for an agent without rights to it, the folder "locked" cannot be listed. The pool's
+            // threads are started before, so that none starts from this thread and keeps the loss.
+            System.Threading.Tasks.Parallel.For(0, 100, new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = 21 }, i => Thread.Sleep(5));
             int[] header = { 0x20080522, 0 }, caps = new int[6];
             capget(header, caps);
             caps[0] &= ~6;
