@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Security.Principal;
+using Microsoft.Win32.SafeHandles;
 using System.Threading;
 
 namespace DistributionServer
@@ -22,6 +23,7 @@ namespace DistributionServer
         public bool ClassifySelected(IEnumerable<FileInfo> allFiles, XMLManager.Profile ObjProfile, int ProfileID = 0)
         {
             bool bReturn = true;
+            WindowsImpersonationContext safeIdentity = null;
             try
             {
 
@@ -267,10 +269,9 @@ namespace DistributionServer
                             IncludeFileExtention.Add("." + ObjProfile.FileMask.Masks.FileTypes[i]);
                         }
                     }
-                    // Except drops only entries that are exactly equal to a raw wildcard mask. A
-                    // normalized form such as ".d?c" built from "*.d?c" differs from its raw mask,
-                    // so it stays in the list.
-                    IncludeFileExtention = IncludeFileExtention.Except(IncludeWildCard).ToList();
+                    // The wildcard masks, in the same ".ext" form, are taken out again, so ".d?c"
+                    // built from "*.d?c" is matched only as a wildcard.
+                    IncludeFileExtention = IncludeFileExtention.Except(IncludeWildCard.Select(x => x.StartsWith("*.") ? x.TrimStart('*') : x.StartsWith(".") ? x : "." + x)).ToList();
                     #endregion
                 }
                 else if (ObjProfile.FileMask.Mode == "Exclude Selected")
@@ -297,7 +298,7 @@ namespace DistributionServer
                             ExcludeFileExtention.Add("." + ObjProfile.FileMask.Masks.FileTypes[i]);
                         }
                     }
-                    ExcludeFileExtention = ExcludeFileExtention.Except(ExcludeWildCard).ToList();
+                    ExcludeFileExtention = ExcludeFileExtention.Except(ExcludeWildCard.Select(x => x.StartsWith("*.") ? x.TrimStart('*') : x.StartsWith(".") ? x : "." + x)).ToList();
                     #endregion
                 }
 
@@ -474,9 +475,9 @@ namespace DistributionServer
 
                     if ((m_ComponentType == "unix" || m_ComponentType == "linux"))
                     {
-                        // The temporary connection always uses the first share's server, while the
-                        // cluster path is looked up for the current share.
-                        MakeTempConnection(ObjProfile.Dataset.Sharefolders[0].Server, ObjProfile.Dataset.Username, strPwd);
+                        // The temporary connection and the cluster path both use the current
+                        // share's server.
+                        MakeTempConnection(ObjProfile.Dataset.Sharefolders[sharecount].Server, ObjProfile.Dataset.Username, strPwd);
                         GetClusterSharePath(ObjProfile.Dataset.Sharefolders[sharecount].Server);
                     }
 
@@ -551,9 +552,10 @@ namespace DistributionServer
                     // without raising an error, and scanning goes on under the current identity.
                     if (LogonUser(arrDomainUSer.Last(), upn.TrimEnd('.'), strPwd, 9, 0, ref hUserTokenDuplicate) != 0)
                     {
-                        // The impersonation context is never undone in this method, so the thread
-                        // keeps the impersonated identity for the rest of the scan.
-                        WindowsImpersonationContext safeIdentity = new WindowsIdentity(hUserTokenDuplicate).Impersonate();
+                        // The thread keeps the impersonated identity for the rest of the scan; it is
+                        // undone when the method ends. The identity holds its own copy of the token.
+                        safeIdentity = new WindowsIdentity(hUserTokenDuplicate).Impersonate();
+                        new SafeAccessTokenHandle(hUserTokenDuplicate).Dispose();
 
                         string strIP = strServerName;
                         m_LinuxIP = strServerName;
@@ -580,7 +582,7 @@ namespace DistributionServer
                                         InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, strSharePathForLinux, "Not able to communicate with " + strSharePathForLinux + " Error Code " + iErrorCode.ToString(), DateTime.Now, "", strServerName, ProfileID, 0, 0, "", "");
                                     }
                                     WriteErrorLog(strServerName + @"\" + strSharePathForLinux + "  Error Code : " + iErrorCode.ToString() + objErrorDetail.strErrorMessage, "", m_LogFolderpath);
-                                    return false;
+                                    bReturn = false;
                                 }
                                 break;
                         }
@@ -608,15 +610,15 @@ namespace DistributionServer
                     {
                         InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, strShareName, ex.Message, DateTime.Now, "", strServerName, ProfileID, 0, 0, "", "");
                     }
-                    return false;
+                    bReturn = false;
 
                 }
 
-                if (m_FolderClassification)
+                if (bReturn && m_FolderClassification)
                 {
                     GetSensitiveFolder(ObjProfile, allFiles, pattern, dictionaryPattern, exactDataPattern, strServerName, ProfileID, true);
                 }
-                else
+                else if (bReturn)
                 {
                     IEnumerable<FileInfo> allFiles1 = null;
                     IEnumerable<FileInfo> fi1 = null;
@@ -767,6 +769,13 @@ namespace DistributionServer
                 ErrorString = ex.Message;
                 bReturn = false;
                 #endregion
+            }
+            finally
+            {
+                if (safeIdentity != null)
+                {
+                    safeIdentity.Undo();
+                }
             }
             return bReturn;
         }

@@ -17,6 +17,7 @@ using System.IO.Compression;
 using XMLManager;
 using System.Management;
 using System.Reflection;
+using Microsoft.Win32.SafeHandles;
 using System.IO;
 using System.Xml.Linq;
 using System.Diagnostics;
@@ -219,7 +220,7 @@ namespace DistributionServer
                         }
 
                     }
-                    list = list.Except(list2).ToList();
+                    list = list.Except(list2.Select(x => x.StartsWith("*.") ? x.TrimStart('*') : x.StartsWith(".") ? x : "." + x)).ToList();
                 }
                 else if (ObjProfile.FileMask.Mode == "Exclude Selected")
                 {
@@ -239,7 +240,7 @@ namespace DistributionServer
                             list1.Add("." + ObjProfile.FileMask.Masks.FileTypes[ListCount]);
                         }
                     }
-                    list1 = list1.Except(list4).ToList();
+                    list1 = list1.Except(list4.Select(x => x.StartsWith("*.") ? x.TrimStart('*') : x.StartsWith(".") ? x : "." + x)).ToList();
                 }
 
                 List<string> PatternNameList = new List<string>();
@@ -347,7 +348,7 @@ namespace DistributionServer
                     objInfo.Password = RetrivePass;
                     if (this.m_ComponentType == "unix" || this.m_ComponentType == "linux")
                     {
-                        MakeTempConnection(ObjProfile.Dataset.Sharefolders[0].Server, ObjProfile.Dataset.Username, RetrivePass);
+                        MakeTempConnection(ObjProfile.Dataset.Sharefolders[index].Server, ObjProfile.Dataset.Username, RetrivePass);
                         GetClusterSharePath(ObjProfile.Dataset.Sharefolders[index].Server);
                     }
                     if (this.m_ComponentType == "unix" || this.m_ComponentType == "linux")
@@ -429,9 +430,10 @@ namespace DistributionServer
                         
                         if (LogonUser(usernamesplit.Last(), CurrentDomainName.TrimEnd('.'), RetrivePass, (int)LogonType.LOGON32_LOGON_NEW_CREDENTIALS, (int)LogonProvider.LOGON32_PROVIDER_DEFAULT, ref password) != 0)
                         {
+                            using (new SafeAccessTokenHandle(password))
+                            using (WindowsIdentity newId = new WindowsIdentity(password))
+                            using (WindowsImpersonationContext impersonatedUser = newId.Impersonate())
                             {
-                                WindowsIdentity newId = new WindowsIdentity(password);
-                                WindowsImpersonationContext impersonatedUser = newId.Impersonate();
                                 m_LinuxIP = ObjProfile.Dataset.Sharefolders[ServerIndex].Server;
                                 m_LinuxUserWithDomainName = ObjProfile.Dataset.Username;
                                 m_LinuxPassword = RetrivePass;
@@ -491,8 +493,19 @@ namespace DistributionServer
                                 {
                                     if (!m_bIsThreadRunning)
                                         break;
-                                    var chiledFolder = Directory.GetDirectories(FullPathList[0]);
-                                    FullPathList.AddRange(chiledFolder);
+                                    try
+                                    {
+                                        var chiledFolder = Directory.GetDirectories(FullPathList[0]);
+                                        FullPathList.AddRange(chiledFolder);
+                                    }
+                                    catch (Exception e)
+                                    {
+                                        lock (Locker_FailedFilesCount)
+                                        {
+                                            this.ErrorString = "One or more folders failed to scan.";
+                                            WriteErrorLog(e.Message, "", this.m_LogFolderpath, false, false);
+                                        }
+                                    }
 
                                     DirectoryInfo dir1 = new DirectoryInfo(FullPathList[0]);
                                     GetAllFilesFromFolder(ObjProfile, dir1, list3, filesizelimit, list, list1, list2, list4, RegexStringList, StringList, CaseSensitiveStringList, ObjProfile.Dataset.Sharefolders[ServerIndex].Server, ProfileID);
@@ -501,6 +514,15 @@ namespace DistributionServer
 
                             }
 
+                        }
+                        else
+                        {
+                            int logonError = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+                            lock (Locker_FailedFilesCount)
+                            {
+                                this.ErrorString = WindowsErrorCode(logonError);
+                            }
+                            WriteErrorLog(ObjProfile.Dataset.Sharefolders[ServerIndex].Server + @"\" + sharefolderPath + "  Logon Error Code : " + logonError.ToString(), "", this.m_LogFolderpath, false, false);
                         }
 
                     }
