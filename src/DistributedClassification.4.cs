@@ -666,15 +666,23 @@ namespace DistributionServer
                 Parallel.ForEach(files, new ParallelOptions { MaxDegreeOfParallelism = 5 }, (objFileStream, state) =>
                  {
                         // Each Bitmap is disposed right after saving, which releases its hold on
-                        // the source file before the deletes below.
-                        using (Bitmap bitmap = new Bitmap(objFileStream))
+                        // the source file before the deletes below. An image that cannot be
+                        // loaded is logged and the others still go on.
+                        try
                         {
-                            Stream buffer = new MemoryStream();
-                            bitmap.Save(buffer, System.Drawing.Imaging.ImageFormat.Bmp);
-                            lock (ObjImgStreamColl)
+                            using (Bitmap bitmap = new Bitmap(objFileStream))
                             {
-                                ObjImgStreamColl.Add(buffer);
+                                Stream buffer = new MemoryStream();
+                                bitmap.Save(buffer, System.Drawing.Imaging.ImageFormat.Bmp);
+                                lock (ObjImgStreamColl)
+                                {
+                                    ObjImgStreamColl.Add(buffer);
+                                }
                             }
+                        }
+                        catch (Exception ex)
+                        {
+                            WriteErrorLog("ReadImageFiles : " + objFileStream + " : " + ex.Message, "", m_LogFolderpath, false, false);
                         }
                  }
                 );
