@@ -24,6 +24,7 @@ namespace DistributionServer
         {
             bool bReturn = true;
             WindowsImpersonationContext safeIdentity = null;
+            Thread tSQLiteToMainDB = null;
             try
             {
 
@@ -188,8 +189,10 @@ namespace DistributionServer
                             }
                         }
                     }
-                    catch
-                    { }
+                    catch (Exception ex)
+                    {
+                        WriteErrorLog("ServerDetails : " + ex.Message, "", m_LogFolderpath);
+                    }
 
                     // Rows left in SQLite by earlier runs are pushed to the main database in one
                     // pass here, but only when no background transfer thread is configured.
@@ -198,12 +201,11 @@ namespace DistributionServer
                         InsertDataSQLiteToMainDB(0, 1000);
                     }
                 }
-                catch { }
+                catch (Exception ex) { WriteErrorLog("Central DB Setup : " + ex.Message, "", m_LogFolderpath); }
 
                 // SQLite writes from here on are held in one transaction. It is committed only
                 // near the end of the normal path, after the failed-row flush.
                 ObjSQLiteHelper.BeginTransaction();
-                Thread tSQLiteToMainDB = null;
                 if (m_bSQLiteToMainDB)
                 {
                     tSQLiteToMainDB = new Thread(SQLiteToMainDB);
@@ -718,8 +720,15 @@ namespace DistributionServer
                 #region BulkInsert Failed Data Table
                 // Failed rows are copied and the shared table is cleared, so rows added afterwards
                 // are not lost in the flush. They go to SQL Server first and to SQLite if that
-                // insert fails.
-                m_TempFailedDataTable = m_FailedDataTable.Copy();
+                // insert fails. A batch still pending after both writes failed keeps its rows.
+                if (m_TempFailedDataTable.Rows.Count > 0)
+                {
+                    m_TempFailedDataTable.Merge(m_FailedDataTable);
+                }
+                else
+                {
+                    m_TempFailedDataTable = m_FailedDataTable.Copy();
+                }
                 m_FailedDataTable.Clear();
                 if (m_TempFailedDataTable.Rows.Count > 0)
                 {
@@ -769,6 +778,17 @@ namespace DistributionServer
                 ErrorString = ex.Message;
                 bReturn = false;
                 #endregion
+                // A run that fails after its setup stops the transfer thread and closes the queue
+                // and the central connection too.
+                if (tSQLiteToMainDB != null && tSQLiteToMainDB.IsAlive)
+                {
+                    tSQLiteToMainDB.Abort();
+                }
+                ObjSQLiteHelper.CloseConnection();
+                if (m_SqlConnection != null)
+                {
+                    m_SqlConnection.Close();
+                }
             }
             finally
             {

@@ -125,6 +125,7 @@ namespace DistributionServer.Tests
             Profile profile = Support.Profile("SetupFails", "setupfails");
             profile.FileMask = new FileMask { Mode = "Include Selected", Masks = null };
             Assert.False(new DistributedClassification().StartDistributedServer(profile, 7));
+            Assert.False(new DistributedClassification().ClassifySelected(new FileInfo[0], profile, 7));
 
             SQLiteHelper queue = new SQLiteHelper();
             ErrorDetail error = new ErrorDetail();
