@@ -721,14 +721,7 @@ namespace DistributionServer
                 // Failed rows are copied and the shared table is cleared, so rows added afterwards
                 // are not lost in the flush. They go to SQL Server first and to SQLite if that
                 // insert fails. A batch still pending after both writes failed keeps its rows.
-                if (m_TempFailedDataTable.Rows.Count > 0)
-                {
-                    m_TempFailedDataTable.Merge(m_FailedDataTable);
-                }
-                else
-                {
-                    m_TempFailedDataTable = m_FailedDataTable.Copy();
-                }
+                TakeFailedRowsIntoBatch();
                 m_FailedDataTable.Clear();
                 if (m_TempFailedDataTable.Rows.Count > 0)
                 {

@@ -559,14 +559,7 @@ namespace DistributionServer
                 {
                     tAgentFunctions.Abort();
                 }
-                if (m_TempFailedDataTable.Rows.Count > 0)
-                {
-                    m_TempFailedDataTable.Merge(m_FailedDataTable);
-                }
-                else
-                {
-                    m_TempFailedDataTable = m_FailedDataTable.Copy();
-                }
+                TakeFailedRowsIntoBatch();
                 m_FailedDataTable.Clear();
 
                 if (m_TempFailedDataTable.Rows.Count > 0)

@@ -88,14 +88,7 @@ namespace DistributionServer
                             // batch still pending after both writes failed keeps its rows.
                             lock (Locker_FailedDataTable)
                             {
-                                if (m_TempFailedDataTable.Rows.Count > 0)
-                                {
-                                    m_TempFailedDataTable.Merge(m_FailedDataTable);
-                                }
-                                else
-                                {
-                                    m_TempFailedDataTable = m_FailedDataTable.Copy();
-                                }
+                                TakeFailedRowsIntoBatch();
                             }
                             m_FailedDataTable.Clear();
                             TempFailedDT = true;
@@ -150,6 +143,21 @@ namespace DistributionServer
 
         }
         /// <summary>
+        /// Takes the buffered failure rows into the pending batch. A batch still pending after both
+        /// of its writes failed keeps its rows, and the new ones are added to it.
+        /// </summary>
+        private void TakeFailedRowsIntoBatch()
+        {
+            if (m_TempFailedDataTable.Rows.Count > 0)
+            {
+                m_TempFailedDataTable.Merge(m_FailedDataTable);
+            }
+            else
+            {
+                m_TempFailedDataTable = m_FailedDataTable.Copy();
+            }
+        }
+        /// <summary>
         /// Same flush as the counted overload but with no 1000-call threshold, so it can empty the
         /// buffers at once, for example at the end of a scan.
         /// </summary>
@@ -188,14 +196,7 @@ namespace DistributionServer
                         {
                             lock (Locker_FailedDataTable)
                             {
-                                if (m_TempFailedDataTable.Rows.Count > 0)
-                                {
-                                    m_TempFailedDataTable.Merge(m_FailedDataTable);
-                                }
-                                else
-                                {
-                                    m_TempFailedDataTable = m_FailedDataTable.Copy();
-                                }
+                                TakeFailedRowsIntoBatch();
                             }
                             m_FailedDataTable.Clear();
                             TempFailedDT = true;
