@@ -70,7 +70,7 @@ namespace DistributionServer
 
 
         internal const int RESOURCETYPE_ANY = 0;
-        internal const int CONNECT_PROFILE_UPDATE = 0x00000001;
+        internal const int CONNECT_UPDATE_PROFILE = 0x00000001;
         internal const int CONNECT_INTERACTIVE = 0x00000008;
         internal const int CONNECT_PROMPT = 0x00000010;
 
@@ -82,8 +82,8 @@ namespace DistributionServer
             int Rtn;
             try
             {
-                string dmfan = strUserName + "@" + strDomainName;
-                string dfwn = strDomainName + "\\" + strUserName;
+                string strUserPrincipalName = strUserName + "@" + strDomainName;
+                string strDownLevelLogonName = strDomainName + "\\" + strUserName;
 
                 // When no address is supplied, the resolved host or IP is written back through the
                 // ref parameter so the caller can reuse it.
@@ -100,7 +100,7 @@ namespace DistributionServer
                 Rtn = ConnectIPCWNetAddConnection3(sPath_HostName, strUserName, strPassword);
                 // 1219 is ERROR_SESSION_CREDENTIAL_CONFLICT; the existing connections to the
                 // server are cancelled and the same credentials are tried once more.
-                if (Rtn == 1219)
+                if (Rtn == (int)EErrorCodes.CredentialNotMatched)
                 {
                     CloseConnection(strServerAddedbName, strShareFolderName);
                     Rtn = ConnectIPCWNetAddConnection3(sPath_HostName, strUserName, strPassword);
@@ -108,23 +108,23 @@ namespace DistributionServer
 
                 // After the retry, 1219 still counts as usable, so the other user name forms are
                 // tried only on other codes.
-                if (Rtn == 0 || Rtn == 1219)
+                if (Rtn == 0 || Rtn == (int)EErrorCodes.CredentialNotMatched)
                 { }
                 else
                 {
-                    Rtn = ConnectIPCWNetAddConnection3(sPath_HostName, dmfan, strPassword);
+                    Rtn = ConnectIPCWNetAddConnection3(sPath_HostName, strUserPrincipalName, strPassword);
                 }
-                if (Rtn == 0 || Rtn == 1219)
+                if (Rtn == 0 || Rtn == (int)EErrorCodes.CredentialNotMatched)
                 { }
                 else
                 {
-                    Rtn = ConnectIPCWNetAddConnection3(sPath_HostName, dfwn, strPassword);
+                    Rtn = ConnectIPCWNetAddConnection3(sPath_HostName, strDownLevelLogonName, strPassword);
                 }
 
                 bool IsConnected_withHost = false;
                 // 1312 is also accepted, but only when the directory really exists; it is then
                 // reported as logon status 0.
-                if (Rtn == 0 || Rtn == 1219 || Rtn == 1312)
+                if (Rtn == 0 || Rtn == (int)EErrorCodes.CredentialNotMatched || Rtn == 1312)
                 {
                     if (System.IO.Directory.Exists("\\\\" + sPath_HostName))
                     {
@@ -148,25 +148,25 @@ namespace DistributionServer
                     if (Rtn != 0 || (Rtn == 0 && !IsConnected_withHost))
                     {
                         Rtn = ConnectIPCWNetAddConnection3(sPath_HostIP, strUserName, strPassword);
-                        if (Rtn == 1219)
+                        if (Rtn == (int)EErrorCodes.CredentialNotMatched)
                         {
                             CloseConnection(strServerNameOrIp, strShareFolderName);
                             Rtn = ConnectIPCWNetAddConnection3(sPath_HostIP, strUserName, strPassword);
                         }
 
-                        if (Rtn == 0 || Rtn == 1219)
+                        if (Rtn == 0 || Rtn == (int)EErrorCodes.CredentialNotMatched)
                         { }
                         else
                         {
-                            Rtn = ConnectIPCWNetAddConnection3(sPath_HostIP, dmfan, strPassword);
+                            Rtn = ConnectIPCWNetAddConnection3(sPath_HostIP, strUserPrincipalName, strPassword);
                         }
-                        if (Rtn == 0 || Rtn == 1219)
+                        if (Rtn == 0 || Rtn == (int)EErrorCodes.CredentialNotMatched)
                         { }
                         else
                         {
-                            Rtn = ConnectIPCWNetAddConnection3(sPath_HostIP, dfwn, strPassword);
+                            Rtn = ConnectIPCWNetAddConnection3(sPath_HostIP, strDownLevelLogonName, strPassword);
                         }
-                        if (Rtn == 0 || Rtn == 1219 || Rtn == 1312)
+                        if (Rtn == 0 || Rtn == (int)EErrorCodes.CredentialNotMatched || Rtn == 1312)
                         {
                             if (System.IO.Directory.Exists("\\\\" + sPath_HostIP))
                             {
@@ -224,16 +224,13 @@ namespace DistributionServer
                 {
                     _path = strFileServerIP;
                 }
-                uint Con_InValue = new uint();
-                Con_InValue = 0;
-                WNetCancelConnection2(_path, Con_InValue, 1);
-                WNetCancelConnection2(_path + "\\IPC$", Con_InValue, 1);
+                WNetCancelConnection2(_path, 0, 1);
+                WNetCancelConnection2(_path + "\\IPC$", 0, 1);
                 // Folderpath is appended directly, so it must begin with a backslash to form a
                 // valid UNC path.
-                WNetCancelConnection2(_path + Folderpath, Con_InValue, 1);
-                // Flag 1 is CONNECT_UPDATE_PROFILE, which also removes any persistent record of
-                // the connection.
-                WNetCancelConnection2(_path + Folderpath, 0x00000001, 1);
+                WNetCancelConnection2(_path + Folderpath, 0, 1);
+                // CONNECT_UPDATE_PROFILE also removes any persistent record of the connection.
+                WNetCancelConnection2(_path + Folderpath, CONNECT_UPDATE_PROFILE, 1);
                 GC.SuppressFinalize(this);
                 System.Threading.Thread.Sleep(1000);
             }
@@ -293,8 +290,8 @@ namespace DistributionServer
             {
                 if (bIsIPAddress(strHost, ref ObjErrorDetail))
                 {
-                    IPHostEntry ip = Dns.GetHostByAddress(strHost);
-                    strRetVal = ip.HostName;
+                    IPHostEntry hostEntry = Dns.GetHostByAddress(strHost);
+                    strRetVal = hostEntry.HostName;
                 }
                 else
                 {
@@ -322,7 +319,7 @@ namespace DistributionServer
             Boolean bRetVal = false;
             try
             {
-                IPAddress ipAdd = IPAddress.Parse(strHost);
+                IPAddress.Parse(strHost);
                 bRetVal = true;
             }
             catch

@@ -157,7 +157,7 @@ namespace DistributionServer
         {
             List<SESSION_INFO_502> SessionList = new List<SESSION_INFO_502>();
             IntPtr bufptr;
-            int val = 0;
+            int status = 0;
             int entriesread = 0;
             int totalentries = 0;
             int resume_handle = 0;
@@ -165,13 +165,13 @@ namespace DistributionServer
 
 
             // 502 is the info level of SESSION_INFO_502.
-            val = NetSessionEnum(server, null, null, 502, out bufptr, -1, ref entriesread, ref totalentries, ref resume_handle);
+            status = NetSessionEnum(server, null, null, 502, out bufptr, MAX_PREFERRED_LENGTH, ref entriesread, ref totalentries, ref resume_handle);
             // The array is sized before the status is checked, so on error it has entriesread
             // elements.
             SInfo502Array = new SESSION_INFO_502[entriesread];
             // 0 = NERR_SUCCESS. 234 = MoreData (it is OK. WE HAVE ALL DATA).
 
-            if (val == 234 || val == 0)
+            if (status == (int)NET_API_STATUS.ERROR_MORE_DATA || status == (int)NET_API_STATUS.NERR_Success)
             {
                 long offset = bufptr.ToInt64();
                 for (int i = 0; i < entriesread; i++)
@@ -200,7 +200,7 @@ namespace DistributionServer
             IntPtr bufptr = IntPtr.Zero;
             FILE_INFO_3 FI3 = new FILE_INFO_3();
 
-            if (NetFileEnum(server, null, null, 3, ref bufptr, -1, out entriesread, out totalentries, IntPtr.Zero) == 0)
+            if (NetFileEnum(server, null, null, 3, ref bufptr, MAX_PREFERRED_LENGTH, out entriesread, out totalentries, IntPtr.Zero) == 0)
             {
                 for (int i = 0; i < entriesread; i++)
                 {
@@ -228,7 +228,7 @@ namespace DistributionServer
             do
             {
                 IntPtr bufptr = new IntPtr();
-                ret = NetShareEnum(server, 2, out bufptr, -1, out entriesread, out totalentries, ref shareenumresumehandle);
+                ret = NetShareEnum(server, 2, out bufptr, MAX_PREFERRED_LENGTH, out entriesread, out totalentries, ref shareenumresumehandle);
                 if (entriesread > 0)
                 {
                     Type siType = typeof(SHARE_INFO_2);
