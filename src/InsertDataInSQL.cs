@@ -894,12 +894,12 @@ namespace DistributionServer
 
             try
             {
-                string[] temp = File.ReadAllText(cacheFilePath).Split( new [] { "</ps>" }, StringSplitOptions.None);
-                foreach (string str in temp)
+                string[] records = File.ReadAllText(cacheFilePath).Split( new [] { "</ps>" }, StringSplitOptions.None);
+                foreach (string record in records)
                 {
-                    XmlSerializer xml = new XmlSerializer(typeof(PatternCollection));
-                    string strxml = str;
-                    strxml = strxml.ToString().Trim(Environment.NewLine.ToCharArray());
+                    XmlSerializer serializer = new XmlSerializer(typeof(PatternCollection));
+                    string strxml = record;
+                    strxml = strxml.Trim(Environment.NewLine.ToCharArray());
                     if (!string.IsNullOrEmpty(strxml))
                     {
                         strxml = strxml + "</ps>";
@@ -908,10 +908,9 @@ namespace DistributionServer
                         strxml = strxml.Replace("\"", "&quot;");
                         strxml = strxml.Replace("'", "&apos;");
 
-                        using (StringReader st = new StringReader(strxml))
+                        using (StringReader reader = new StringReader(strxml))
                         {
-                            object read = xml.Deserialize(st);
-                            PatternCollection pc = (PatternCollection)read;
+                            PatternCollection pc = (PatternCollection)serializer.Deserialize(reader);
                             if (pc != null)
                             {
                                 serverName = pc.ServerName;
@@ -960,9 +959,9 @@ namespace DistributionServer
             string strcount = "";
             string strMV = "";
             string strRL = "";
-            List<string> outRows = new List<string>();
-            List<string> temp = new List<string>();
-            char[] ch = new char[] { ';', ' ' };
+            List<string> distinctTemplates = new List<string>();
+            List<string> templates = new List<string>();
+            char[] separators = new char[] { ';', ' ' };
 
             foreach (PatternDDC pattern in patterns.Patterns)
             {
@@ -974,18 +973,17 @@ namespace DistributionServer
                 strMV += " ; " + pattern.MonetaryValue;
                 strRL += " ; " + pattern.RiskLevel.ToString();
 
-                string[] temps = pattern.Templates.Split(',');
-                temp.AddRange(temps);
+                templates.AddRange(pattern.Templates.Split(','));
                 rawTemplate += ";" + pattern.Templates;
             }
 
-            outRows.AddRange(temp.Distinct());
+            distinctTemplates.AddRange(templates.Distinct());
 
-            templateName = templateName.TrimStart(ch);
-            strcount = strcount.TrimStart(ch);
-            strMV = strMV.TrimStart(ch);
-            strRL = strRL.TrimStart(ch);
-            rawTemplate = string.Join(" ; ", outRows);
+            templateName = templateName.TrimStart(separators);
+            strcount = strcount.TrimStart(separators);
+            strMV = strMV.TrimStart(separators);
+            strRL = strRL.TrimStart(separators);
+            rawTemplate = string.Join(" ; ", distinctTemplates);
 
             var filePath = patterns.FilePath + patterns.ServerName;
             var filePathLength = filePath.Length;
@@ -998,8 +996,8 @@ namespace DistributionServer
 
             string timestamp = string.Format("{0}{1}{2} {3}:{4}:{5}", time.Year.ToString(), time.Month.ToString("00"), time.Day.ToString("00"), time.Hour.ToString("00"), time.Minute.ToString("00"), time.Second.ToString("00"));
 
-            string[] splitInsertionTime = patterns.LastModificationTime.Split('_');
-            string InsertionTime = string.Format("{0}{1}{2} {3}:{4}:{5}", splitInsertionTime[0], splitInsertionTime[1], splitInsertionTime[2], splitInsertionTime[3], splitInsertionTime[4], splitInsertionTime[5]);
+            string[] splitLastModificationTime = patterns.LastModificationTime.Split('_');
+            string LastModificationTime = string.Format("{0}{1}{2} {3}:{4}:{5}", splitLastModificationTime[0], splitLastModificationTime[1], splitLastModificationTime[2], splitLastModificationTime[3], splitLastModificationTime[4], splitLastModificationTime[5]);
             string[] splitLastAccessedTime = patterns.LastAccessedTime.Split('_');
             string LastAccessedTime = string.Format("{0}{1}{2} {3}:{4}:{5}", splitLastAccessedTime[0], splitLastAccessedTime[1], splitLastAccessedTime[2], splitLastAccessedTime[3], splitLastAccessedTime[4], splitLastAccessedTime[5]);
 
@@ -1022,7 +1020,7 @@ namespace DistributionServer
                             end try
                             begin catch
                             end catch
-                        end", (InsertionTime == "NULL" ? InsertionTime : "'" + InsertionTime.Replace("'", "''") + "'"), patterns.FilePath.Replace("'", "''"), templateName.Replace("'", "''"), riskLevel.ToString(), "",
+                        end", (LastModificationTime == "NULL" ? LastModificationTime : "'" + LastModificationTime.Replace("'", "''") + "'"), patterns.FilePath.Replace("'", "''"), templateName.Replace("'", "''"), riskLevel.ToString(), "",
                                     timestamp.Replace("'", "''"), patterns.ServerName.Replace("'", "''"), LastAccessedTime.Replace("'", "''"), patterns.ProfileId, LastAccessedTime.Replace("'", "''"), patterns.ProfileId, "Low", monetaryValue, count, rawTemplate.Replace("'", "''"), filePathChecksum.Replace("'", "''"), filePathLength, strcount) + ";";
 
             yield return Query;
@@ -1053,15 +1051,15 @@ namespace DistributionServer
             try
             {
                 var iv = "<AES_IV_BASE64>";
-                var ss = "<AES_KEY_BASE64>";
+                var key = "<AES_KEY_BASE64>";
 
-                byte[] bytesss = Convert.FromBase64String(ss);
-                byte[] bytesiv = Convert.FromBase64String(iv);
+                byte[] keyBytes = Convert.FromBase64String(key);
+                byte[] ivBytes = Convert.FromBase64String(iv);
 
                 using (Aes aes = new AesCryptoServiceProvider())
                 {
-                    CommonTask objc = new CommonTask();
-                    str = Convert.ToBase64String(objc.EncryptStringToBytes_Aes(input, bytesss, bytesiv));
+                    CommonTask objCommonTask = new CommonTask();
+                    str = Convert.ToBase64String(objCommonTask.EncryptStringToBytes_Aes(input, keyBytes, ivBytes));
                 }
             }
             catch { };
@@ -1073,20 +1071,20 @@ namespace DistributionServer
             bool blnOperationStatus = false;
             try
             {
-                string[] strtext = File.ReadAllLines(m_DllFolderPath + "\\dbinfo.dat", Encoding.Unicode);
-                if (strtext.Length > 5)
+                string[] DBInfoData = File.ReadAllLines(m_DllFolderPath + "\\dbinfo.dat", Encoding.Unicode);
+                if (DBInfoData.Length > 5)
                 {
                     m_DBInfo = new DataAccessLayer.DatabaseInfo();
-                    m_DBInfo.ServerName = strtext[1];
+                    m_DBInfo.ServerName = DBInfoData[1];
                     m_DBInfo.WindowsAuthentication = true;
 
-                    if (int.Parse(strtext[2]) == 0)
+                    if (int.Parse(DBInfoData[2]) == 0)
                     {
                         m_DBInfo.WindowsAuthentication = false;
-                        m_DBInfo.UserName = strtext[3];
-                        m_DBInfo.Password = SysazoEncryption.DecryptString(strtext[4]);
+                        m_DBInfo.UserName = DBInfoData[3];
+                        m_DBInfo.Password = SysazoEncryption.DecryptString(DBInfoData[4]);
                     }
-                    m_DBInfo.DatabaseName = strtext[5];
+                    m_DBInfo.DatabaseName = DBInfoData[5];
                     blnOperationStatus = true;
                 }
             }
@@ -1104,9 +1102,9 @@ namespace DistributionServer
                 string[] strConArray = Regex.Split(ObjProfile.DBConnectionString.ToString(), @"</");
                 string strDBSrvName = Regex.Split(strConArray[0], ">").LastOrDefault();
                 string strDBName = Regex.Split(strConArray[1], ">").LastOrDefault();
-                string strWUsrID = Regex.Split(strConArray[2], ">").LastOrDefault();
-                string strWpwd = Regex.Split(strConArray[3], ">").LastOrDefault();
-                string strWUsr = Regex.Split(strConArray[4], ">").LastOrDefault();
+                string strUserName = Regex.Split(strConArray[2], ">").LastOrDefault();
+                string strPassword = Regex.Split(strConArray[3], ">").LastOrDefault();
+                string strIntegrated = Regex.Split(strConArray[4], ">").LastOrDefault();
 
                 if (strConArray.Length > 3)
                 {
@@ -1114,11 +1112,11 @@ namespace DistributionServer
                     m_DBInfo.ServerName = strDBSrvName;
                     m_DBInfo.WindowsAuthentication = true;
 
-                    if (int.Parse(strWUsr) == 0)
+                    if (int.Parse(strIntegrated) == 0)
                     {
                         m_DBInfo.WindowsAuthentication = false;
-                        m_DBInfo.UserName = strWUsrID;
-                        m_DBInfo.Password = SysazoEncryption.DecryptString(strWpwd);
+                        m_DBInfo.UserName = strUserName;
+                        m_DBInfo.Password = SysazoEncryption.DecryptString(strPassword);
                     }
                     m_DBInfo.DatabaseName = strDBName;
                     blnOperationStatus = true;

@@ -53,19 +53,19 @@ namespace DistributionServer
                 var shareKey = parts[0] + "\\" + parts[1];
                 if (UNCToLogicalPath.ContainsKey(shareKey))
                 {
-                    var logPath = UNCToLogicalPath[shareKey].TrimEnd('\\') + "\\";
+                    var logicalPath = UNCToLogicalPath[shareKey].TrimEnd('\\') + "\\";
 
                     for (int i = 2; i < parts.Length; i++)
                     {
-                        logPath = !logPath.EndsWith("\\") ? logPath + "\\" + parts[i] : logPath + parts[i];
+                        logicalPath = !logicalPath.EndsWith("\\") ? logicalPath + "\\" + parts[i] : logicalPath + parts[i];
                     }
-                    return logPath;
+                    return logicalPath;
                 }
 
                 ManagementScope scope = new ManagementScope(@"\\" + parts[0] + @"\root\cimv2");
-                var sharePath1 = @"\\\\" + parts[0] + @"\\" + parts[1].Replace("'", "\\'");
+                var uncShareName = @"\\\\" + parts[0] + @"\\" + parts[1].Replace("'", "\\'");
 
-                SelectQuery query = new SelectQuery(@"Select * From Win32_Share Where Name = '" + parts[1].Replace("'", "\\'") + @"' or Name = '" + sharePath1 + @"'");
+                SelectQuery query = new SelectQuery(@"Select * From Win32_Share Where Name = '" + parts[1].Replace("'", "\\'") + @"' or Name = '" + uncShareName + @"'");
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
                 ManagementObjectCollection queryCollection = null;
 
@@ -92,7 +92,7 @@ namespace DistributionServer
 
                     scope.Options = connectoptions;
 
-                    query = new SelectQuery(@"Select * From Win32_Share Where Name = '" + parts[1].Replace("'", "\\'") + @"' or Name = '" + sharePath1 + @"'");
+                    query = new SelectQuery(@"Select * From Win32_Share Where Name = '" + parts[1].Replace("'", "\\'") + @"' or Name = '" + uncShareName + @"'");
                     searcher = new ManagementObjectSearcher(scope, query);
                     queryCollection = searcher.Get();
                 }
@@ -127,9 +127,8 @@ namespace DistributionServer
                 UNCToLogicalPath.Add(shareKey, path);
                 return returnPath;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var m = ex.Message;
                 return uncPath;
             }
         }
@@ -139,7 +138,7 @@ namespace DistributionServer
         /// </summary>
         public static string CommitToFile(string interimFileContent, string extension = ".dag", string ProfileName = "")
         {
-            var path = Path.GetRandomFileName().Replace(".", "") + extension;
+            var fileName = Path.GetRandomFileName().Replace(".", "") + extension;
             try
             {
                 
@@ -147,7 +146,7 @@ namespace DistributionServer
                 {
                     Directory.CreateDirectory(ExecutionPath + "\\DDCModule\\cache\\" + ProfileName + "\\");
                 }
-                File.WriteAllText(ExecutionPath + "\\DDCModule\\cache\\" + ProfileName + "\\" + path, interimFileContent);
+                File.WriteAllText(ExecutionPath + "\\DDCModule\\cache\\" + ProfileName + "\\" + fileName, interimFileContent);
 
                 string destinationFolder = ExecutionPath + "\\DDCModule\\cache\\TempFileServer\\" + ProfileName;
                 string destinationCaheFolder = ExecutionPath + "\\DDCModule\\cache\\" + ProfileName;
@@ -162,7 +161,7 @@ namespace DistributionServer
                     {
                         DirectoryInfo dInfo = new DirectoryInfo(destinationCaheFolder);
                         // The files written before this one, oldest first, so the last entry is the newest of them.
-                        List<FileInfo> lstFIles = dInfo.GetFiles("*" + extension).Where(file => file.Name != path).OrderBy(file => file.LastWriteTime).ToList();
+                        List<FileInfo> lstFIles = dInfo.GetFiles("*" + extension).Where(file => file.Name != fileName).OrderBy(file => file.LastWriteTime).ToList();
                         if (lstFIles.Count > 0)
                         {
                             // When there are more than five of them, they are moved to TempFileServer;
@@ -194,7 +193,7 @@ namespace DistributionServer
                     
                 }
 
-                return ExecutionPath + "\\DDCModule\\cache\\" + ProfileName + "\\" + path;
+                return ExecutionPath + "\\DDCModule\\cache\\" + ProfileName + "\\" + fileName;
             }
             catch
             {
@@ -210,8 +209,8 @@ namespace DistributionServer
         {
             get
             {
-                string Path = System.Reflection.Assembly.GetEntryAssembly().Location.TrimEnd('\\');
-                return System.IO.Directory.GetParent(Path.EndsWith("\\") ? Path : Path + "\\").Parent.FullName;
+                string location = System.Reflection.Assembly.GetEntryAssembly().Location.TrimEnd('\\');
+                return System.IO.Directory.GetParent(location.EndsWith("\\") ? location : location + "\\").Parent.FullName;
             }
         }
 
