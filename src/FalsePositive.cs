@@ -49,9 +49,7 @@ namespace DistributionServer
                     if (LastIndex == -1)
                         LastIndex = AllContent.Length - 1;
 
-                    int RemoveLen = LastIndex - sIndex + 1;
-
-                    Part = AllContent.Substring(sIndex, RemoveLen);
+                    Part = AllContent.Substring(sIndex, LastIndex - sIndex + 1);
                 }
                 Part = Part.Trim();
                 // The padding lets a keyword at either edge of the cut text satisfy the
@@ -182,17 +180,15 @@ namespace DistributionServer
                     if (LastIndex == -1)
                         LastIndex = AllContent.Length - 1;
 
-                    int RemoveLen = LastIndex - sIndex + 1;
-
-                    Part = AllContent.Substring(sIndex, RemoveLen);
+                    Part = AllContent.Substring(sIndex, LastIndex - sIndex + 1);
                 }
                 Part = Part.Trim();
 
                 Part = " " + Part + " ";
 
-                int[] iMatchrground = IRegex.Select(reg1 => Regex.Match(Part, reg1)).Select(reg1 => reg1.Length > 0 ? 1 : 0).ToArray();
+                int[] iRegexMatched = IRegex.Select(pattern => Regex.Match(Part, pattern)).Select(match => match.Length > 0 ? 1 : 0).ToArray();
 
-                if (iMatchrground.Contains(1))
+                if (iRegexMatched.Contains(1))
                 {
                     bResult = true;
                 }

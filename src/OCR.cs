@@ -445,12 +445,10 @@ namespace DistributionServer
                     // front.
                     if (ImageFileExtention.Contains("." + strEntry.FullName.Split('.').Last(), StringComparer.OrdinalIgnoreCase))
                     {                        
-                        Stream ObjStream = null;
-                        ObjStream = strEntry.Open();
                         // Each stream is read from the open archive entry and is not copied. The
                         // archive and the caller's stream must stay open until every returned
                         // stream has been read.
-                        ObjList.Add(ObjStream);
+                        ObjList.Add(strEntry.Open());
                     }
                 }
             }
@@ -717,9 +715,7 @@ namespace DistributionServer
                     // source stream staying open.
                     if (ImageFileExtention.Contains("." + strEntry.FullName.Split('.').Last(), StringComparer.OrdinalIgnoreCase))
                     {
-                        Stream ObjStream = null;
-                        ObjStream = strEntry.Open();
-                        ObjList.Add(ObjStream);
+                        ObjList.Add(strEntry.Open());
                     }
                 }
             }

@@ -16,16 +16,15 @@ namespace DistributionServer
         {
             input = new string(input.Reverse().ToArray());
 
-            input.Length.ToString();
             string output = "";
 
             while (input.Length > 0)
             {
-                string c = input.Length > 1 ? input.Substring(0, 2) : input;
+                string hexPair = input.Length > 1 ? input.Substring(0, 2) : input;
                 input = input.Length > 2 ? input.Substring(2) : "";
 
                 // The XOR result is cast to byte, so only its low 8 bits count.
-                byte b = (byte)(Convert.ToByte(c, 16) ^ 9000);
+                byte b = (byte)(Convert.ToByte(hexPair, 16) ^ 9000);
                 output += ((char)b).ToString();
             }
             return output;
