@@ -23,7 +23,7 @@ namespace DistributionServer
         public bool ClassifySelected(IEnumerable<FileInfo> allFiles, XMLManager.Profile ObjProfile, int ProfileID = 0)
         {
             bool bReturn = true;
-            WindowsImpersonationContext safeIdentity = null;
+            WindowsImpersonationContext impersonationContext = null;
             Thread tSQLiteToMainDB = null;
             try
             {
@@ -82,7 +82,6 @@ namespace DistributionServer
                 m_DllFolderPath = System.IO.Path.GetDirectoryName(executingAssembly.Location);
                 #endregion
                 UNCToLogicalPath = new Dictionary<string, string>();
-                List<string> ldisks = new List<string>();
 
                 #region Intialize variable to filter files
                 List<string> IncludeFileExtention = new List<string>();
@@ -136,17 +135,17 @@ namespace DistributionServer
                     }
                     WriteErrorLog("MainSQLRunning : " + m_bIsMainSQLRunning.ToString(), "", m_LogFolderpath);
 
-                    string SQLIteDataBase = m_DllFolderPath + @"\SQLite";
-                    if (!Directory.Exists(SQLIteDataBase))
+                    string strDBFolder = m_DllFolderPath + @"\SQLite";
+                    if (!Directory.Exists(strDBFolder))
                     {
-                        Directory.CreateDirectory(SQLIteDataBase);
+                        Directory.CreateDirectory(strDBFolder);
                     }
 
                     ErrorDetail objErrorDetail = new ErrorDetail();
                     WriteErrorLog("Enter CreateDataBase : " + m_bIsMainSQLRunning.ToString(), "", m_LogFolderpath);
                     // Each profile gets its own SQLite database, created in the SQLite folder
                     // beside the assembly.
-                    ObjSQLiteHelper.CreateDataBase(SQLIteDataBase, ObjProfile.Name, ref objErrorDetail);
+                    ObjSQLiteHelper.CreateDataBase(strDBFolder, ObjProfile.Name, ref objErrorDetail);
                     WriteErrorLog("Exist CreateDataBase : " + m_bIsMainSQLRunning.ToString(), "", m_LogFolderpath);
 
                     // Insert Server Details
@@ -171,7 +170,7 @@ namespace DistributionServer
                                             begin
                                             Insert INto ServerDetails ([FileServer]) Values(@FileServer)
                                             end";
-                                cmd.Parameters.AddWithValue("@FileServer", (object)ObjProfile.Dataset.Sharefolders[i].Server ?? string.Empty);
+                                cmd.Parameters.AddWithValue("@FileServer", ObjProfile.Dataset.Sharefolders[i].Server ?? string.Empty);
                                 bool bCloseConnection = false;
                                 // The connection is opened only when it is closed, and then closed
                                 // again, so a connection that was already open is left as it was
@@ -307,10 +306,10 @@ namespace DistributionServer
                 // Pattern names seen so far. The first occurrence of a name decides its list, and
                 // later patterns with the same name in other tags are ignored, even if their
                 // contents differ.
-                List<string> lstHash = new List<string>();
+                List<string> PatternNameList = new List<string>();
                 CommonTask ObjCommonTask = new CommonTask();
                 Connection ObjConnection = new Connection();
-                byte[] SaltBytes = System.Convert.FromBase64String("AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA=");
+                byte[] KeyBytes = System.Convert.FromBase64String("AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA=");
                 byte[] IVBytes = System.Convert.FromBase64String("AAAAAAAAAAAAAAAAAAAAAA==");
 
                 #region Template Patterens
@@ -322,9 +321,9 @@ namespace DistributionServer
                     for (int i = 0; i < ObjProfile.Templates.TemplateList.Count(); i++)
                     {
                         //for Mapped Template and corresponding Patterns
-                        TempVsPattern temp = new TempVsPattern();
-                        temp.Temp = ObjProfile.Templates.TemplateList[i].Name;
-                        temp.Pattern = new List<string>();
+                        TempVsPattern objTempVsPattern = new TempVsPattern();
+                        objTempVsPattern.Temp = ObjProfile.Templates.TemplateList[i].Name;
+                        objTempVsPattern.Pattern = new List<string>();
 
                         if (ObjProfile.Templates.TemplateList[i].Tags != null)
                         {
@@ -337,14 +336,14 @@ namespace DistributionServer
                                         // The template-to-pattern map keeps every pattern name a
                                         // template uses, even names already placed in a list by an
                                         // earlier template.
-                                        if (!temp.Pattern.Contains(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Name))
+                                        if (!objTempVsPattern.Pattern.Contains(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Name))
                                         {
-                                            temp.Pattern.Add(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Name);
+                                            objTempVsPattern.Pattern.Add(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Name);
                                         }
-                                        if (!lstHash.Contains(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Name))
+                                        if (!PatternNameList.Contains(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Name))
                                         {
                                             byte[] serchfortemp = null;
-                                            lstHash.Add(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Name);
+                                            PatternNameList.Add(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Name);
                                             if (ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].Type == "Regular Expression")
                                             {
                                                 // Only "Default" patterns are stored encrypted. If
@@ -354,7 +353,7 @@ namespace DistributionServer
                                                     try
                                                     {
                                                         serchfortemp = System.Convert.FromBase64String(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor);
-                                                        ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = ObjCommonTask.DecryptStringFromBytes_Aes(serchfortemp, SaltBytes, IVBytes);
+                                                        ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = ObjCommonTask.DecryptStringFromBytes_Aes(serchfortemp, KeyBytes, IVBytes);
                                                     }
                                                     catch { }
                                                 }
@@ -389,7 +388,7 @@ namespace DistributionServer
                                                     try
                                                     {
                                                         serchfortemp = System.Convert.FromBase64String(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor);
-                                                        ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = ObjCommonTask.DecryptStringFromBytes_Aes(serchfortemp, SaltBytes, IVBytes);
+                                                        ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = ObjCommonTask.DecryptStringFromBytes_Aes(serchfortemp, KeyBytes, IVBytes);
                                                     }
                                                     catch { }
                                                 }
@@ -408,7 +407,7 @@ namespace DistributionServer
                                                     try
                                                     {
                                                         serchfortemp = System.Convert.FromBase64String(ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor);
-                                                        ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = ObjCommonTask.DecryptStringFromBytes_Aes(serchfortemp, SaltBytes, IVBytes);
+                                                        ObjProfile.Templates.TemplateList[i].Tags.TagList[j].Patterns.PatternList[k].SearchFor = ObjCommonTask.DecryptStringFromBytes_Aes(serchfortemp, KeyBytes, IVBytes);
                                                     }
                                                     catch { }
                                                 }
@@ -420,7 +419,7 @@ namespace DistributionServer
                                 }
                             }
                         }
-                        mappedList.Add(temp);
+                        mappedList.Add(objTempVsPattern);
                     }
                 }
 
@@ -459,9 +458,9 @@ namespace DistributionServer
                         // is rewritten to use that address as well.
                         if (!ObjConnection.bIsIPAddress(ObjProfile.Dataset.Sharefolders[sharecount].Server, ref objErrorDetail))
                         {
-                            string str = ObjConnection.GetIPorHost(ObjProfile.Dataset.Sharefolders[sharecount].Server, ref objErrorDetail);
-                            ObjProfile.Dataset.Sharefolders[sharecount].FolderPath = ObjProfile.Dataset.Sharefolders[sharecount].FolderPath.Replace(ObjProfile.Dataset.Sharefolders[sharecount].Server, str);
-                            ObjProfile.Dataset.Sharefolders[sharecount].Server = str;
+                            string strIPorHost = ObjConnection.GetIPorHost(ObjProfile.Dataset.Sharefolders[sharecount].Server, ref objErrorDetail);
+                            ObjProfile.Dataset.Sharefolders[sharecount].FolderPath = ObjProfile.Dataset.Sharefolders[sharecount].FolderPath.Replace(ObjProfile.Dataset.Sharefolders[sharecount].Server, strIPorHost);
+                            ObjProfile.Dataset.Sharefolders[sharecount].Server = strIPorHost;
                         }
                     }
 
@@ -535,49 +534,48 @@ namespace DistributionServer
                     string[] arrDomainUSer = ObjProfile.Dataset.Username.Split('\\');
 
                     WindowsIdentity.GetCurrent();
-                    IntPtr hUserTokenDuplicate = IntPtr.Zero;
-                    string upn = "";
+                    IntPtr hUserToken = IntPtr.Zero;
+                    string strDomainName = "";
                     // For a user such as "corp.local\jdoe", the last dotted part is removed,
                     // giving the domain "corp" for LogonUser. A name without a dot is used as it
                     // is.
                     if (arrDomainUSer.First().Contains("."))
                     {
-                        upn = arrDomainUSer.First().Remove(arrDomainUSer.First().LastIndexOf(arrDomainUSer.First().Split(new char[] { '.' }).Last()));
-                        upn = upn.TrimEnd('.');
+                        strDomainName = arrDomainUSer.First().Remove(arrDomainUSer.First().LastIndexOf(arrDomainUSer.First().Split(new char[] { '.' }).Last()));
+                        strDomainName = strDomainName.TrimEnd('.');
                     }
                     else
                     {
-                        upn = arrDomainUSer.First();
+                        strDomainName = arrDomainUSer.First();
                     }
-                    // Logon type 9 is the new-credentials logon, so the token's credentials apply
+                    // The new-credentials logon means the token's credentials apply
                     // to outbound network access. If logon fails, the connection step is skipped
                     // without raising an error, and scanning goes on under the current identity.
-                    if (LogonUser(arrDomainUSer.Last(), upn.TrimEnd('.'), strPwd, 9, 0, ref hUserTokenDuplicate) != 0)
+                    if (LogonUser(arrDomainUSer.Last(), strDomainName.TrimEnd('.'), strPwd, (int)LogonType.LOGON32_LOGON_NEW_CREDENTIALS, (int)LogonProvider.LOGON32_PROVIDER_DEFAULT, ref hUserToken) != 0)
                     {
                         // The thread keeps the impersonated identity for the rest of the scan; it is
                         // undone when the method ends. The identity holds its own copy of the token.
-                        safeIdentity = new WindowsIdentity(hUserTokenDuplicate).Impersonate();
-                        new SafeAccessTokenHandle(hUserTokenDuplicate).Dispose();
+                        impersonationContext = new WindowsIdentity(hUserToken).Impersonate();
+                        new SafeAccessTokenHandle(hUserToken).Dispose();
 
-                        string strIP = strServerName;
                         m_LinuxIP = strServerName;
                         m_LinuxUserWithDomainName = ObjProfile.Dataset.Username;
                         m_LinuxPassword = strPwd;
-                        objConnection.CheckOrCreateConnection(arrDomainUSer.First(), arrDomainUSer.Last(), strPwd, strIP, ref strIPAddress, strSharePathForLinux, ref iErrorCode, ref objErrorDetail);
+                        objConnection.CheckOrCreateConnection(arrDomainUSer.First(), arrDomainUSer.Last(), strPwd, strServerName, ref strIPAddress, strSharePathForLinux, ref iErrorCode, ref objErrorDetail);
                         switch (iErrorCode)
                         {
-                            case 0:
+                            case (int)EErrorCodes.NoError:
                                 break;
                             // Error 1219 means a connection to the server already exists under
                             // other credentials. It is ignored so that the existing connection can
                             // still be used.
-                            case 1219:
+                            case (int)EErrorCodes.CredentialNotMatched:
                                 // The credentials supplied conflict with an existing set of credentials i.e same agent will not be able to access linux cluster for different domain user.
                                 break;
                             default:
                                 // Error 71 is tolerated as well. Any other code records a share
                                 // failure and stops the run before any file is scanned.
-                                if (iErrorCode != 71) // mount error
+                                if (iErrorCode != (int)EErrorCodes.MultipleConnection) // mount error
                                 {
                                     lock (Locker_FailedFilesCount)
                                     {
@@ -622,9 +620,7 @@ namespace DistributionServer
                 }
                 else if (bReturn)
                 {
-                    IEnumerable<FileInfo> allFiles1 = null;
-                    IEnumerable<FileInfo> fi1 = null;
-                    allFiles1 = allFiles;
+                    IEnumerable<FileInfo> selectedFiles = null;
                     List<FileInfo> FilesList = new List<FileInfo>();
                     foreach (var item in allFiles)
                     {
@@ -641,44 +637,43 @@ namespace DistributionServer
                             FilesList.Add(item);
                         }
                     }
-                    allFiles1 = FilesList;
                     if (ObjProfile.FileMask.Mode == "Include Selected")
                     {
                         #region Get Selected file on the basis of extenion and wild card
 
 
-                        IEnumerable<FileInfo> fi12 = allFiles1.Where(file => IncludeFileExtention.Contains(file.Extension, StringComparer.OrdinalIgnoreCase));
+                        IEnumerable<FileInfo> extensionMatches = FilesList.Where(file => IncludeFileExtention.Contains(file.Extension, StringComparer.OrdinalIgnoreCase));
 
-                        IEnumerable<FileInfo> fi2 = allFiles1.Where(file => IsMatchWildCard(IncludeWildCard, file.Extension));
+                        IEnumerable<FileInfo> wildCardMatches = FilesList.Where(file => IsMatchWildCard(IncludeWildCard, file.Extension));
 
-                        fi1 = fi12.Concat(fi2);
+                        selectedFiles = extensionMatches.Concat(wildCardMatches);
                         // A file can match both an extension and a wildcard, so duplicates are
                         // removed by full path.
-                        fi1 = fi1.GroupBy(x => x.FullName).Select(x => x.First());
+                        selectedFiles = selectedFiles.GroupBy(x => x.FullName).Select(x => x.First());
                         #endregion
                     }
                     else if (ObjProfile.FileMask.Mode == "Exclude Selected")
                     {
                         #region Get Selected file on the basis of extenion and wild card
-                        fi1 = allFiles1.Where(file => !ExcludeFileExtention.Contains(file.Extension, StringComparer.OrdinalIgnoreCase)).Where(file => !IsMatchWildCard(ExcludeWildCard, file.Extension));
+                        selectedFiles = FilesList.Where(file => !ExcludeFileExtention.Contains(file.Extension, StringComparer.OrdinalIgnoreCase)).Where(file => !IsMatchWildCard(ExcludeWildCard, file.Extension));
                         #endregion
                     }
                     else
                     {
-                        fi1 = allFiles1;
+                        selectedFiles = FilesList;
                     }
 
-                    if (fi1 != null)
+                    if (selectedFiles != null)
                     {
                         if (m_bOCREnable)
                         {
-                            IEnumerable<FileInfo> allFilesOther = fi1.Where(file => !OCRImageFileExtention.Contains(file.Extension, StringComparer.OrdinalIgnoreCase));
+                            IEnumerable<FileInfo> allFilesOther = selectedFiles.Where(file => !OCRImageFileExtention.Contains(file.Extension, StringComparer.OrdinalIgnoreCase));
                             // THREADCOUNT is shared state that GetSensitive is expected to read.
                             // Regular files run with 20 threads, and OCR and image files run one
                             // at a time.
                             THREADCOUNT = 20;
                             GetSensitive(ObjProfile, allFilesOther, pattern, dictionaryPattern, exactDataPattern, strServerName, ProfileID, true);
-                            IEnumerable<FileInfo> allFilesImage = fi1.Where(file => OCRImageFileExtention.Contains(file.Extension, StringComparer.OrdinalIgnoreCase));
+                            IEnumerable<FileInfo> allFilesImage = selectedFiles.Where(file => OCRImageFileExtention.Contains(file.Extension, StringComparer.OrdinalIgnoreCase));
                             THREADCOUNT = 1;
                             GetSensitive(ObjProfile, allFilesImage, pattern, dictionaryPattern, exactDataPattern, strServerName, ProfileID, true);
                         }
@@ -686,7 +681,7 @@ namespace DistributionServer
                         {
                             // When OCR is off, image files are skipped entirely. Other OCR-type
                             // extensions are still scanned in the regular pass.
-                            IEnumerable<FileInfo> allFilesOther = fi1.Where(file => !ImageFileExtention.Contains(file.Extension, StringComparer.OrdinalIgnoreCase));
+                            IEnumerable<FileInfo> allFilesOther = selectedFiles.Where(file => !ImageFileExtention.Contains(file.Extension, StringComparer.OrdinalIgnoreCase));
                             THREADCOUNT = 20;
                             GetSensitive(ObjProfile, allFilesOther, pattern, dictionaryPattern, exactDataPattern, strServerName, ProfileID, true);
                         }
@@ -785,9 +780,9 @@ namespace DistributionServer
             }
             finally
             {
-                if (safeIdentity != null)
+                if (impersonationContext != null)
                 {
-                    safeIdentity.Undo();
+                    impersonationContext.Undo();
                 }
             }
             return bReturn;

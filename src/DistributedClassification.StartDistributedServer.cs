@@ -35,7 +35,7 @@ namespace DistributionServer
         public bool StartDistributedServer(Profile ObjProfile, int ProfileID = 0)
         {
             bool bIsSuccess = true;
-            System.Threading.Thread tAgentFunctions = null;
+            System.Threading.Thread tSQLiteToMainDB = null;
 
             try
             {
@@ -66,19 +66,19 @@ namespace DistributionServer
                 }
                 UNCToLogicalPath = new Dictionary<string, string>();
 
-                List<string> list1 = new List<string>();
-                List<string> list = new List<string>();
-                List<string> list2 = new List<string>();
-                List<string> list3 = new List<string>();
-                List<string> list4 = new List<string>();
+                List<string> ExcludeFileExtention = new List<string>();
+                List<string> IncludeFileExtention = new List<string>();
+                List<string> IncludeWildCard = new List<string>();
+                List<string> fileCrawingExcludeList = new List<string>();
+                List<string> ExcludeWildCard = new List<string>();
                 string WildCardString = "&?[]!-#*%";
                 List<Pattern> RegexStringList = new List<Pattern>();
                 List<Pattern> StringList = new List<Pattern>();
                 List<Pattern> CaseSensitiveStringList = new List<Pattern>();
                 ulong filesizelimit = 99999999999999;
                 
-                list3.Add(".db");
-                list3.Add(".tmp");
+                fileCrawingExcludeList.Add(".db");
+                fileCrawingExcludeList.Add(".tmp");
 
                 try
                 {
@@ -89,21 +89,21 @@ namespace DistributionServer
                     //Call following method to make structure(file, folder) for Failed File
                     CreateColumnInFailedDataTable();
 
-                    var m_CentralSQLConnected = ReadDBInfo(ObjProfile);
+                    var bIsDBInfoOK = ReadDBInfo(ObjProfile);
                     m_IsDBCreated = CreateDestinationDB();
-                    var m_IsCentralSQLConnected = MakeSQLConnection(m_DBInfo);
-                    var m_CheckErrorTableExistance = CheckErrorTableExistance();
+                    var bIsConnectionOK = MakeSQLConnection(m_DBInfo);
+                    var bIsTableExist = CheckErrorTableExistance();
 
-                    if (m_CentralSQLConnected && m_IsCentralSQLConnected && m_CheckErrorTableExistance)
+                    if (bIsDBInfoOK && bIsConnectionOK && bIsTableExist)
                     {
 
                         m_bIsMainSQLRunning = true;
                     }
                     else
                     {
-                        WriteErrorLog("ReadDBInfo : " + m_CentralSQLConnected.ToString(), "", this.m_LogFolderpath, false);
-                        WriteErrorLog("Central DB Connection : " + m_IsCentralSQLConnected.ToString(), "", this.m_LogFolderpath, false);
-                        WriteErrorLog("Error Table Exist : " + m_CheckErrorTableExistance.ToString(), "", this.m_LogFolderpath, false);
+                        WriteErrorLog("ReadDBInfo : " + bIsDBInfoOK.ToString(), "", this.m_LogFolderpath, false);
+                        WriteErrorLog("Central DB Connection : " + bIsConnectionOK.ToString(), "", this.m_LogFolderpath, false);
+                        WriteErrorLog("Error Table Exist : " + bIsTableExist.ToString(), "", this.m_LogFolderpath, false);
                         m_bIsMainSQLRunning = false;
                     }
 
@@ -136,17 +136,17 @@ namespace DistributionServer
                                             begin
                                             Insert INto ServerDetails ([FileServer]) Values(@FileServer)
                                             end";
-                                cmd1.Parameters.AddWithValue("@FileServer", (object)ObjProfile.Dataset.Sharefolders[ServerIndex].Server ?? string.Empty);
-                                bool bCheckConnectionStatusAdmin = false;
+                                cmd1.Parameters.AddWithValue("@FileServer", ObjProfile.Dataset.Sharefolders[ServerIndex].Server ?? string.Empty);
+                                bool bCloseConnection = false;
                                 if (m_SqlConnection.State != System.Data.ConnectionState.Open)
                                 {
                                     m_SqlConnection.Open();
-                                    bCheckConnectionStatusAdmin = true;
+                                    bCloseConnection = true;
                                 }
 
                                 cmd1.ExecuteNonQuery();
 
-                                if (bCheckConnectionStatusAdmin)
+                                if (bCloseConnection)
                                 {
                                     m_SqlConnection.Close();
                                 }
@@ -172,12 +172,12 @@ namespace DistributionServer
                 if (m_bSQLiteToMainDB)
                 {
                    
-                    tAgentFunctions = new System.Threading.Thread(new ThreadStart(SQLiteToMainDB));
-                    tAgentFunctions.Start();
-                    WriteErrorLog("tSQLiteToMainDB : " + tAgentFunctions.IsBackground.ToString(), "", this.m_LogFolderpath, false);
+                    tSQLiteToMainDB = new System.Threading.Thread(new ThreadStart(SQLiteToMainDB));
+                    tSQLiteToMainDB.Start();
+                    WriteErrorLog("tSQLiteToMainDB : " + tSQLiteToMainDB.IsBackground.ToString(), "", this.m_LogFolderpath, false);
                     WriteErrorLog("tSQLiteToMainDB.Start() : ", "", this.m_LogFolderpath, false);
 
-                    tAgentFunctions.IsBackground = true;
+                    tSQLiteToMainDB.IsBackground = true;
                 }
 
 
@@ -203,44 +203,44 @@ namespace DistributionServer
                 if (ObjProfile.FileMask.Mode == "Include Selected")
                 {
                     ObjProfile.FileMask.Masks.FileTypes = ObjProfile.FileMask.Masks.FileTypes.Where(s => !string.IsNullOrWhiteSpace(s)).Distinct().ToList();
-                    list2 = ObjProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
+                    IncludeWildCard = ObjProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
                     for (int ListCount = 0; ListCount < ObjProfile.FileMask.Masks.FileTypes.Count(); ListCount++)
                     {
                         if (ObjProfile.FileMask.Masks.FileTypes[ListCount].StartsWith("*."))
                         {
-                            list.Add(ObjProfile.FileMask.Masks.FileTypes[ListCount].TrimStart('*'));
+                            IncludeFileExtention.Add(ObjProfile.FileMask.Masks.FileTypes[ListCount].TrimStart('*'));
                         }
                         else if (ObjProfile.FileMask.Masks.FileTypes[ListCount].StartsWith("."))
                         {
-                            list.Add(ObjProfile.FileMask.Masks.FileTypes[ListCount]);
+                            IncludeFileExtention.Add(ObjProfile.FileMask.Masks.FileTypes[ListCount]);
                         }
                         else
                         {
-                            list.Add("." + ObjProfile.FileMask.Masks.FileTypes[ListCount]);
+                            IncludeFileExtention.Add("." + ObjProfile.FileMask.Masks.FileTypes[ListCount]);
                         }
 
                     }
-                    list = list.Except(list2.Select(x => x.StartsWith("*.") ? x.TrimStart('*') : x.StartsWith(".") ? x : "." + x)).ToList();
+                    IncludeFileExtention = IncludeFileExtention.Except(IncludeWildCard.Select(x => x.StartsWith("*.") ? x.TrimStart('*') : x.StartsWith(".") ? x : "." + x)).ToList();
                 }
                 else if (ObjProfile.FileMask.Mode == "Exclude Selected")
                 {
-                    list4 = ObjProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
+                    ExcludeWildCard = ObjProfile.FileMask.Masks.FileTypes.FindAll(x => x.IndexOfAny(WildCardString.ToCharArray(), 1) != -1);
                     for (int ListCount = 0; ListCount < ObjProfile.FileMask.Masks.FileTypes.Count(); ListCount++)
                     {
                         if (ObjProfile.FileMask.Masks.FileTypes[ListCount].StartsWith("*."))
                         {
-                            list1.Add(ObjProfile.FileMask.Masks.FileTypes[ListCount].TrimStart('*'));
+                            ExcludeFileExtention.Add(ObjProfile.FileMask.Masks.FileTypes[ListCount].TrimStart('*'));
                         }
                         else if (ObjProfile.FileMask.Masks.FileTypes[ListCount].StartsWith("."))
                         {
-                            list1.Add(ObjProfile.FileMask.Masks.FileTypes[ListCount]);
+                            ExcludeFileExtention.Add(ObjProfile.FileMask.Masks.FileTypes[ListCount]);
                         }
                         else
                         {
-                            list1.Add("." + ObjProfile.FileMask.Masks.FileTypes[ListCount]);
+                            ExcludeFileExtention.Add("." + ObjProfile.FileMask.Masks.FileTypes[ListCount]);
                         }
                     }
-                    list1 = list1.Except(list4.Select(x => x.StartsWith("*.") ? x.TrimStart('*') : x.StartsWith(".") ? x : "." + x)).ToList();
+                    ExcludeFileExtention = ExcludeFileExtention.Except(ExcludeWildCard.Select(x => x.StartsWith("*.") ? x.TrimStart('*') : x.StartsWith(".") ? x : "." + x)).ToList();
                 }
 
                 List<string> PatternNameList = new List<string>();
@@ -408,30 +408,30 @@ namespace DistributionServer
 
 
                         ErrorDetail objError = new ErrorDetail();
-                        string errorDetail = "";
+                        string strIPAddress = "";
 
                         int returncode = 0;
 
                         var usernamesplit = ObjProfile.Dataset.Username.Split('\\');
-                        IntPtr password = IntPtr.Zero;
-                        var CurrentDomainName = "";
+                        IntPtr hUserToken = IntPtr.Zero;
+                        var strDomainName = "";
                         if (usernamesplit.First().Contains("."))
                         {
-                            CurrentDomainName = usernamesplit.First().Remove(usernamesplit.First().LastIndexOf(usernamesplit.First().Split('.').Last()));
-                            CurrentDomainName = CurrentDomainName.TrimEnd('.');
+                            strDomainName = usernamesplit.First().Remove(usernamesplit.First().LastIndexOf(usernamesplit.First().Split('.').Last()));
+                            strDomainName = strDomainName.TrimEnd('.');
                             
                         }
                         else
                         {
-                            CurrentDomainName = usernamesplit.First();
+                            strDomainName = usernamesplit.First();
                         }
                         
-                        var CurrentUser = WindowsIdentity.GetCurrent();
+                        WindowsIdentity.GetCurrent();
                         
-                        if (LogonUser(usernamesplit.Last(), CurrentDomainName.TrimEnd('.'), RetrivePass, (int)LogonType.LOGON32_LOGON_NEW_CREDENTIALS, (int)LogonProvider.LOGON32_PROVIDER_DEFAULT, ref password) != 0)
+                        if (LogonUser(usernamesplit.Last(), strDomainName.TrimEnd('.'), RetrivePass, (int)LogonType.LOGON32_LOGON_NEW_CREDENTIALS, (int)LogonProvider.LOGON32_PROVIDER_DEFAULT, ref hUserToken) != 0)
                         {
-                            using (new SafeAccessTokenHandle(password))
-                            using (WindowsIdentity newId = new WindowsIdentity(password))
+                            using (new SafeAccessTokenHandle(hUserToken))
+                            using (WindowsIdentity newId = new WindowsIdentity(hUserToken))
                             using (WindowsImpersonationContext impersonatedUser = newId.Impersonate())
                             {
                                 m_LinuxIP = ObjProfile.Dataset.Sharefolders[ServerIndex].Server;
@@ -439,13 +439,13 @@ namespace DistributionServer
                                 m_LinuxPassword = RetrivePass;
                                 #region Connection
 
-                                con.CheckOrCreateConnection(usernamesplit.First(), usernamesplit.Last(), RetrivePass, ObjProfile.Dataset.Sharefolders[ServerIndex].Server, ref errorDetail, sharefolderPath, ref returncode, ref objError);
+                                con.CheckOrCreateConnection(usernamesplit.First(), usernamesplit.Last(), RetrivePass, ObjProfile.Dataset.Sharefolders[ServerIndex].Server, ref strIPAddress, sharefolderPath, ref returncode, ref objError);
                                 switch (returncode)
                                 {
-                                    case 1219:
+                                    case (int)EErrorCodes.CredentialNotMatched:
                                         break;
                                     default:
-                                        if (returncode != 0 && returncode != 71)
+                                        if (returncode != (int)EErrorCodes.NoError && returncode != (int)EErrorCodes.MultipleConnection)
                                         {
                                             lock (Locker_FailedFilesCount)
                                             {
@@ -475,8 +475,8 @@ namespace DistributionServer
                                 }
                                 if (string.IsNullOrEmpty(m_LogFolderpath))
                                 {
-                                    var path_ = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-                                    this.m_LogFolderpath = path_.TrimEnd('\\') + "\\Logs";
+                                    var ClassificationAgentFolderPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+                                    this.m_LogFolderpath = ClassificationAgentFolderPath.TrimEnd('\\') + "\\Logs";
                                 }
                                 if (!Directory.Exists(m_LogFolderpath))
                                     System.IO.Directory.CreateDirectory(m_LogFolderpath);
@@ -508,7 +508,7 @@ namespace DistributionServer
                                     }
 
                                     DirectoryInfo dir1 = new DirectoryInfo(FullPathList[0]);
-                                    GetAllFilesFromFolder(ObjProfile, dir1, list3, filesizelimit, list, list1, list2, list4, RegexStringList, StringList, CaseSensitiveStringList, ObjProfile.Dataset.Sharefolders[ServerIndex].Server, ProfileID);
+                                    GetAllFilesFromFolder(ObjProfile, dir1, fileCrawingExcludeList, filesizelimit, IncludeFileExtention, ExcludeFileExtention, IncludeWildCard, ExcludeWildCard, RegexStringList, StringList, CaseSensitiveStringList, ObjProfile.Dataset.Sharefolders[ServerIndex].Server, ProfileID);
                                     FullPathList.RemoveAt(0);
                                 }
 
@@ -555,9 +555,9 @@ namespace DistributionServer
 
                 }
 
-                if (tAgentFunctions != null && tAgentFunctions.IsAlive)
+                if (tSQLiteToMainDB != null && tSQLiteToMainDB.IsAlive)
                 {
-                    tAgentFunctions.Abort();
+                    tSQLiteToMainDB.Abort();
                 }
                 TakeFailedRowsIntoBatch();
                 m_FailedDataTable.Clear();
@@ -625,9 +625,9 @@ namespace DistributionServer
                 // queue and the central connection too. Every complete write to the queue is
                 // committed at once, so closing it rolls back at most a batch whose write failed
                 // part way.
-                if (tAgentFunctions != null && tAgentFunctions.IsAlive)
+                if (tSQLiteToMainDB != null && tSQLiteToMainDB.IsAlive)
                 {
-                    tAgentFunctions.Abort();
+                    tSQLiteToMainDB.Abort();
                 }
                 ObjSQLiteHelper.CloseConnection();
                 if (m_SqlConnection != null)
