@@ -50,12 +50,12 @@ namespace DistributionServer
                             // All three checks run before the flag is set, so the main database is
                             // marked as running only when the profile settings load, the
                             // connection opens and the error table exists.
-                            bool bRes = ReadDBInfo(m_ObjProfile);
+                            bool bDBInfoRead = ReadDBInfo(m_ObjProfile);
 
 
                             bool bConn = MakeSQLConnection(m_DBInfo);
                             bool bResErrorTableExitsOrNot = CheckErrorTableExistance();
-                            if (bRes && bConn && bResErrorTableExitsOrNot)
+                            if (bDBInfoRead && bConn && bResErrorTableExitsOrNot)
                             {
                                 m_bIsMainSQLRunning = true;
                                 // When the main database comes back, rows saved locally while it
@@ -171,10 +171,10 @@ namespace DistributionServer
                 CopyDataTable = true;
                 if (CheckTimeIntervalInMin(180, ref dLastWriteTime) && m_bIsMainSQLRunning == false)
                 {
-                    bool bRes = ReadDBInfo(m_ObjProfile);
+                    bool bDBInfoRead = ReadDBInfo(m_ObjProfile);
                     bool bConn = MakeSQLConnection(m_DBInfo);
                     bool bResErrorTableExitsOrNot = CheckErrorTableExistance();
-                    if (bRes && bConn && bResErrorTableExitsOrNot)
+                    if (bDBInfoRead && bConn && bResErrorTableExitsOrNot)
                     {
                         m_bIsMainSQLRunning = true;
                         if (m_bSQLiteToMainDB == false)
@@ -259,7 +259,7 @@ namespace DistributionServer
                 // <PCHK>checksum</PCHK><DATE>03/03/2024 14:05:09</DATE><SIZE>2048</SIZE>. It must
                 // match the stored stream text exactly, so any change here makes every file look
                 // modified once.
-                string fileItemNameLocAttribute = "<PCHK>" + ProfileCheckSum + "</PCHK><DATE>" + ObjFileInfo.LastWriteTime.ToString("MM") + "/" + ObjFileInfo.LastWriteTime.ToString("dd") + "/" + ObjFileInfo.LastWriteTime.ToString("yyyy") + " " + ObjFileInfo.LastWriteTime.ToString("HH") + ":" + ObjFileInfo.LastWriteTime.ToString("mm") + ":" + ObjFileInfo.LastWriteTime.ToString("ss") + "</DATE><SIZE>" + len.ToString() + "</SIZE>";
+                string strExpectedMarker = "<PCHK>" + ProfileCheckSum + "</PCHK><DATE>" + ObjFileInfo.LastWriteTime.ToString("MM") + "/" + ObjFileInfo.LastWriteTime.ToString("dd") + "/" + ObjFileInfo.LastWriteTime.ToString("yyyy") + " " + ObjFileInfo.LastWriteTime.ToString("HH") + ":" + ObjFileInfo.LastWriteTime.ToString("mm") + ":" + ObjFileInfo.LastWriteTime.ToString("ss") + "</DATE><SIZE>" + len.ToString() + "</SIZE>";
                 string strAlternateData = PInvokeWin32Api.ReadAlternateStream(ObjFileInfo.FullName, "DATE_SIZE");
                 // A zero-length file with no stored marker is always treated as new, so empty
                 // files are never skipped.
@@ -267,7 +267,7 @@ namespace DistributionServer
                 {
                     bResult = true;
                 }
-                else if (Assembly.GetExecutingAssembly().Location.EndsWith("SysazoDDCExt.exe") || fileItemNameLocAttribute != strAlternateData)
+                else if (Assembly.GetExecutingAssembly().Location.EndsWith("SysazoDDCExt.exe") || strExpectedMarker != strAlternateData)
                 {
                     bResult = true;
                 }
@@ -329,7 +329,7 @@ namespace DistributionServer
                 long len = ObjFileInfo.Length;
                 // Same marker layout as the Windows check; both must stay identical so that
                 // markers written on one path compare equal on the other.
-                string fileItemNameLocAttribute = "<PCHK>" + ProfileCheckSum + "</PCHK><DATE>" + ObjFileInfo.LastWriteTime.ToString("MM") + "/" + ObjFileInfo.LastWriteTime.ToString("dd") + "/" + ObjFileInfo.LastWriteTime.ToString("yyyy") + " " + ObjFileInfo.LastWriteTime.ToString("HH") + ":" + ObjFileInfo.LastWriteTime.ToString("mm") + ":" + ObjFileInfo.LastWriteTime.ToString("ss") + "</DATE><SIZE>" + len.ToString() + "</SIZE>";
+                string strExpectedMarker = "<PCHK>" + ProfileCheckSum + "</PCHK><DATE>" + ObjFileInfo.LastWriteTime.ToString("MM") + "/" + ObjFileInfo.LastWriteTime.ToString("dd") + "/" + ObjFileInfo.LastWriteTime.ToString("yyyy") + " " + ObjFileInfo.LastWriteTime.ToString("HH") + ":" + ObjFileInfo.LastWriteTime.ToString("mm") + ":" + ObjFileInfo.LastWriteTime.ToString("ss") + "</DATE><SIZE>" + len.ToString() + "</SIZE>";
                 // On Linux the marker is read as an extended attribute over the given SSH session,
                 // using the logical path rather than the local FileInfo path.
                 string strAlternateData = m_LinuxExtAttribute.GetAttribute(ObjSshClient, LinuxLogicalPath,"DATE_SIZE");
@@ -337,7 +337,7 @@ namespace DistributionServer
                 {
                     bResult = true;
                 }
-                else if (Assembly.GetExecutingAssembly().Location.EndsWith("SysazoDDCExt.exe") || fileItemNameLocAttribute != strAlternateData)
+                else if (Assembly.GetExecutingAssembly().Location.EndsWith("SysazoDDCExt.exe") || strExpectedMarker != strAlternateData)
                 {
                     bResult = true;
                 }
@@ -392,10 +392,10 @@ namespace DistributionServer
         /// </summary>
         private void ParseDataXl(string filePath, string loc, List<Pattern> IRegexProfileCollection, List<Pattern> IStringProfileCollection, List<Pattern> ICaseStringProfileCollection, ref int[] iMatchCount, ref ErrorDetail ObjErrorDetails)
         {
-            ZipArchive oar = ZipFile.OpenRead(filePath);
+            ZipArchive archive = ZipFile.OpenRead(filePath);
             // The filter is evaluated lazily, so it must be enumerated before the archive below is
             // disposed.
-            IEnumerable<ZipArchiveEntry> smEntryTables = oar.Entries.Where(b => (b.FullName.Contains("xl/worksheets") && b.FullName.EndsWith(".xml")));
+            IEnumerable<ZipArchiveEntry> smEntryTables = archive.Entries.Where(b => (b.FullName.Contains("xl/worksheets") && b.FullName.EndsWith(".xml")));
             try
             {
                 foreach (ZipArchiveEntry item in smEntryTables)
@@ -423,11 +423,11 @@ namespace DistributionServer
                     textReader.Dispose();
 
                 }
-                oar.Dispose();
+                archive.Dispose();
                 // The archive is opened again because the one above is disposed, and the query at
                 // loc is built on the new instance.
-                oar = ZipFile.OpenRead(filePath);
-                smEntryTables = oar.Entries.Where(b => b.FullName == loc);
+                archive = ZipFile.OpenRead(filePath);
+                smEntryTables = archive.Entries.Where(b => b.FullName == loc);
                 #region Default Parse
                 // Exactly one match is needed. If the part is missing, only the worksheet values
                 // are matched.
@@ -459,7 +459,7 @@ namespace DistributionServer
                 ObjErrorDetails.bIsSuccess = false;
                 ObjErrorDetails.strErrorMessage = ex.Message;
             }
-            oar.Dispose();
+            archive.Dispose();
         }
         /// <summary>
         /// Matches the text of every p element in the single part named by loc. A file without that
@@ -467,15 +467,15 @@ namespace DistributionServer
         /// </summary>
         private void ParseData(string filePath, string loc, List<Pattern> IRegexProfileCollection, List<Pattern> IStringProfileCollection, List<Pattern> ICaseStringProfileCollection, ref int[] iMatchCount, ref ErrorDetail ObjErrorDetails)
         {
-            ZipArchive oar = ZipFile.OpenRead(filePath);
+            ZipArchive archive = ZipFile.OpenRead(filePath);
 
-            IEnumerable<ZipArchiveEntry> smEntrySlides = oar.Entries.Where(b => b.FullName == loc);
+            IEnumerable<ZipArchiveEntry> partEntries = archive.Entries.Where(b => b.FullName == loc);
             try
             {
                 #region Default Parse
-                if (smEntrySlides.Count() == 1)
+                if (partEntries.Count() == 1)
                 {
-                    var stream = smEntrySlides.First().Open();
+                    var stream = partEntries.First().Open();
 
                     XmlTextReader textReader = new XmlTextReader(stream);
                     textReader.XmlResolver = null;
@@ -498,15 +498,15 @@ namespace DistributionServer
                 ObjErrorDetails.bIsSuccess = false;
                 ObjErrorDetails.strErrorMessage = ex.Message;
             }
-            oar.Dispose();
+            archive.Dispose();
         }
         /// <summary>
         /// Same as ParseData but reads t elements, which is where document text runs are stored.
         /// </summary>
         private void ParseDataDocx(string filePath, string loc, List<Pattern> IRegexProfileCollection, List<Pattern> IStringProfileCollection, List<Pattern> ICaseStringProfileCollection, ref int[] iMatchCount, ref ErrorDetail ObjErrorDetails)
         {
-            ZipArchive oar = ZipFile.OpenRead(filePath);
-            IEnumerable<ZipArchiveEntry> docEntry = oar.Entries.Where(b => b.FullName == loc);
+            ZipArchive archive = ZipFile.OpenRead(filePath);
+            IEnumerable<ZipArchiveEntry> docEntry = archive.Entries.Where(b => b.FullName == loc);
             try
             {
                 #region Default Parse
@@ -538,7 +538,7 @@ namespace DistributionServer
                 ObjErrorDetails.strErrorMessage = ex.Message;
             }
 
-            oar.Dispose();
+            archive.Dispose();
         }
 
         /// <summary>
@@ -550,8 +550,8 @@ namespace DistributionServer
         {
 
 
-            ZipArchive oar = ZipFile.OpenRead(filePath);
-            IEnumerable<ZipArchiveEntry> odsEntry = oar.Entries.Where(b => b.FullName == loc);
+            ZipArchive archive = ZipFile.OpenRead(filePath);
+            IEnumerable<ZipArchiveEntry> odsEntry = archive.Entries.Where(b => b.FullName == loc);
             try
             {
                 #region Default Parse
@@ -584,7 +584,7 @@ namespace DistributionServer
                 ObjErrorDetails.strErrorMessage = ex.Message;
             }
 
-            oar.Dispose();
+            archive.Dispose();
 
         }
         /// <summary>
@@ -598,13 +598,13 @@ namespace DistributionServer
            
          
             MemoryStream msNoOutput = new MemoryStream();
-            ZipArchive oar = null;
+            ZipArchive archive = null;
            
             try
             {
-                oar = ZipFile.OpenRead(strFileName);
+                archive = ZipFile.OpenRead(strFileName);
                 // The name test also matches entries in ppt/slides subfolders that end in .xml.
-                IEnumerable<ZipArchiveEntry> smEntrySlides = oar.Entries.Where(b => (b.FullName.Contains("ppt/slides") && b.FullName.EndsWith(".xml")));
+                IEnumerable<ZipArchiveEntry> smEntrySlides = archive.Entries.Where(b => (b.FullName.Contains("ppt/slides") && b.FullName.EndsWith(".xml")));
 
                 System.Text.StringBuilder strd = new System.Text.StringBuilder();
 
@@ -638,14 +638,14 @@ namespace DistributionServer
                 
                 strd.Clear();
                 strd = null;
-                oar.Dispose();
+                archive.Dispose();
             }
             catch (Exception ex)
             {
                 ObjErrorDetails.bIsSuccess = false;
                 ObjErrorDetails.strErrorMessage = ex.Message;
-                if (oar != null)
-                    oar.Dispose();
+                if (archive != null)
+                    archive.Dispose();
             }
         }
         #endregion
@@ -662,8 +662,8 @@ namespace DistributionServer
             string allData = "";
             string imgData = "";
             string filePath = objFileInfo.FullName;
-            ZipArchive oar = ZipFile.OpenRead(filePath);
-            IEnumerable<ZipArchiveEntry> smEntryTables = oar.Entries.Where(b => (b.FullName.Contains("xl/worksheets") && b.FullName.EndsWith(".xml")));
+            ZipArchive archive = ZipFile.OpenRead(filePath);
+            IEnumerable<ZipArchiveEntry> smEntryTables = archive.Entries.Where(b => (b.FullName.Contains("xl/worksheets") && b.FullName.EndsWith(".xml")));
             try
             {
                 foreach (ZipArchiveEntry item in smEntryTables)
@@ -691,9 +691,9 @@ namespace DistributionServer
 
                 }
                 #region Default Parse
-                oar.Dispose();
-                oar = ZipFile.OpenRead(filePath);
-                smEntryTables = oar.Entries.Where(b => b.FullName == loc);
+                archive.Dispose();
+                archive = ZipFile.OpenRead(filePath);
+                smEntryTables = archive.Entries.Where(b => b.FullName == loc);
 
                 if (smEntryTables.Count() == 1)
                 {
@@ -757,7 +757,7 @@ namespace DistributionServer
                 ObjErrorDetails.strErrorMessage = ex.Message;
             }
 
-            oar.Dispose();
+            archive.Dispose();
             return allData;
 
         }

@@ -34,13 +34,13 @@ namespace DistributionServer
         /// </summary>
         public string ReplaceTag(string TaggedString, List<string> TagsName)
         {
-            string ReplaceTag = "";
+            string strCompacted = "";
 
             try
             {
                 // The order matters: "<patterns value=\"0\">" is removed before the final
                 // "<patterns>" to "<ps>" rename, so only bare "<patterns>" tags turn into "<ps>".
-                ReplaceTag = TaggedString
+                strCompacted = TaggedString
                 .Replace("<name>", "<n>").Trim()
                 .Replace("</name>", "</n>").Trim()
                 .Replace("<pattern>", "<p>").Trim()
@@ -88,26 +88,26 @@ namespace DistributionServer
                 // element text.
                 for (int j = 0; j < TagsName.Count(); j++)
                 {
-                    string sFNname = TagsName[j].Replace(" ", "");
-                    string sTAGname = TagsName[j];
+                    string sNameNoSpaces = TagsName[j].Replace(" ", "");
+                    string sTagName = TagsName[j];
                     // This only matches a whole element value bounded by '>' and '<', so a
                     // squeezed name inside a longer value is left as it is.
-                    ReplaceTag = ReplaceTag.Replace(">" + sFNname + "<", ">" + sTAGname + "<");
+                    strCompacted = strCompacted.Replace(">" + sNameNoSpaces + "<", ">" + sTagName + "<");
 
                 }
                 //to remove checksum tag which is only for template.
 
-                ReplaceTag = ReplaceTag.Replace("<HasCheckSum>false</HasCheckSum>", "");
-                ReplaceTag = ReplaceTag.Replace("<HasCheckSum>true</HasCheckSum>", "");
+                strCompacted = strCompacted.Replace("<HasCheckSum>false</HasCheckSum>", "");
+                strCompacted = strCompacted.Replace("<HasCheckSum>true</HasCheckSum>", "");
 
                 // A closing "</ps>" is always appended here, because every "</ps>" in the input
                 // was stripped above.
-                ReplaceTag = ReplaceTag + "</ps>";
+                strCompacted = strCompacted + "</ps>";
             }
             catch (Exception Ex)
             {
             }
-            return ReplaceTag;
+            return strCompacted;
         }
 
         /// <summary>
@@ -173,14 +173,14 @@ namespace DistributionServer
                         // Splitting on NewLine drops the separators, so the lines in a chunk are
                         // joined with no break between them. A pattern may then match across what
                         // were two lines.
-                        string[] chunkSize = Regex.Split(Value, Environment.NewLine);
-                        for (int i = 0; i < chunkSize.Count(); i++)
+                        string[] lines = Regex.Split(Value, Environment.NewLine);
+                        for (int i = 0; i < lines.Count(); i++)
                         {
                             // A line is added while the buffer is still under the threshold, so a
                             // chunk can overrun it by up to one full line.
                             if (sChunksData.Length < 105730000)
                             {
-                                sChunksData += chunkSize[i];
+                                sChunksData += lines[i];
                             }
                             else
                             {
@@ -190,7 +190,7 @@ namespace DistributionServer
                                 }
                                 // The line that triggered the flush starts the next chunk, so no
                                 // line is lost.
-                                sChunksData = chunkSize[i];
+                                sChunksData = lines[i];
                             }
                         }
 
@@ -391,7 +391,7 @@ namespace DistributionServer
                         int Reserve1 = 0;
                         string Reserve2 = dr["Reserve2"].ToString();
                         string Reserve3 = dr["Reserve3"].ToString();
-                        sValues = ID.ToString() + ",'" + EscapeSqlValue(ClassifierType) + "','" + EscapeSqlValue(AgentServer) + "','" + EscapeSqlValue(FilePath) + "','" + EscapeSqlValue(ErrorMessage) + "','" + EscapeSqlValue(ErrorTime.ToString()) + "','" + EscapeSqlValue(Criticality) + "','" + EscapeSqlValue(FileServer) + "'," + ProfileId.ToString() + "," + Reserve0.ToString() + "," + Reserve1.ToString() + ",'" + EscapeSqlValue(Reserve2) + "','" + EscapeSqlValue(Reserve3) + "'";
+                        sValues = ID.ToString() + ",'" + EscapeSqlValue(ClassifierType) + "','" + EscapeSqlValue(AgentServer) + "','" + EscapeSqlValue(FilePath) + "','" + EscapeSqlValue(ErrorMessage) + "','" + EscapeSqlValue(ErrorTime) + "','" + EscapeSqlValue(Criticality) + "','" + EscapeSqlValue(FileServer) + "'," + ProfileId.ToString() + "," + Reserve0.ToString() + "," + Reserve1.ToString() + ",'" + EscapeSqlValue(Reserve2) + "','" + EscapeSqlValue(Reserve3) + "'";
                         ObjSQLiteHelper.InsertIntoDb(sTableName, sValues);
                     }
                 }
@@ -426,36 +426,36 @@ namespace DistributionServer
                     // The first share whose SharePath prefixes the file path is used, so its
                     // physical root is swapped for the logical path shown to users. The windows,
                     // unix and linux branches do the same thing.
-                    var FSAFiles = m_IFSAShareInfo.Where(file => FilePath.StartsWith(file.SharePath));
+                    var matchingShares = m_IFSAShareInfo.Where(share => FilePath.StartsWith(share.SharePath));
 
-                    if (FSAFiles.Count() > 0)
+                    if (matchingShares.Count() > 0)
                     {
-                        string SharePath = FSAFiles.First().SharePath;
-                        string LogicalPath = FSAFiles.First().LogicalPath;
+                        string SharePath = matchingShares.First().SharePath;
+                        string LogicalPath = matchingShares.First().LogicalPath;
                         FilePath = FilePath.Replace(SharePath, LogicalPath);
                         ErrorMessage = ErrorMessage.Replace(SharePath, LogicalPath);
                     }
                 }
                 else if (m_ComponentType == "unix")
                 {
-                    var FSAFiles = m_IFSAShareInfo.Where(file => FilePath.StartsWith(file.SharePath));
+                    var matchingShares = m_IFSAShareInfo.Where(share => FilePath.StartsWith(share.SharePath));
 
-                    if (FSAFiles.Count() > 0)
+                    if (matchingShares.Count() > 0)
                     {
-                        string SharePath = FSAFiles.First().SharePath;
-                        string LogicalPath = FSAFiles.First().LogicalPath;
+                        string SharePath = matchingShares.First().SharePath;
+                        string LogicalPath = matchingShares.First().LogicalPath;
                         FilePath = FilePath.Replace(SharePath, LogicalPath);
                         ErrorMessage = ErrorMessage.Replace(SharePath, LogicalPath);
                     }
                 }
                 else if (m_ComponentType == "linux")
                 {
-                    var FSAFiles = m_IFSAShareInfo.Where(file => FilePath.StartsWith(file.SharePath));
+                    var matchingShares = m_IFSAShareInfo.Where(share => FilePath.StartsWith(share.SharePath));
 
-                    if (FSAFiles.Count() > 0)
+                    if (matchingShares.Count() > 0)
                     {
-                        string SharePath = FSAFiles.First().SharePath;
-                        string LogicalPath = FSAFiles.First().LogicalPath;
+                        string SharePath = matchingShares.First().SharePath;
+                        string LogicalPath = matchingShares.First().LogicalPath;
                         FilePath = FilePath.Replace(SharePath, LogicalPath);
                         ErrorMessage = ErrorMessage.Replace(SharePath, LogicalPath);
                     }
@@ -524,15 +524,15 @@ namespace DistributionServer
             bool IsSuccess = false;
             try
             {
-                SQLiteDataReader ObjSqlite = ObjSQLiteHelper.GetDataFromSQLite("tblErrorInfo", Start, 1000, "limit");
+                SQLiteDataReader objReader = ObjSQLiteHelper.GetDataFromSQLite("tblErrorInfo", Start, 1000, "limit");
                
-                if (ObjSqlite.HasRows)
+                if (objReader.HasRows)
                 {
                     // Load adds to the rows already in the shared table, so it is emptied first:
                     // the rows of a batch whose bulk copy failed are still queued and are read
                     // again here.
                     m_FailedSQLiteTOMainDBDataTable.Clear();
-                    m_FailedSQLiteTOMainDBDataTable.Load(ObjSqlite);
+                    m_FailedSQLiteTOMainDBDataTable.Load(objReader);
                     int iRowCount = m_FailedSQLiteTOMainDBDataTable.Rows.Count;
                     if (iRowCount > 0)
                     {
@@ -566,7 +566,7 @@ namespace DistributionServer
                     }
                 }
                 // Load closes the reader; one with no rows is closed here.
-                ObjSqlite.Close();
+                objReader.Close();
             }
             catch (Exception Ex)
             {
@@ -720,9 +720,8 @@ namespace DistributionServer
                     {
                         Directory.GetDirectories(dirFolders[i]);
                     }
-                    catch (Exception Ex)
+                    catch (Exception)
                     {
-                        string test = Ex.Message;
                     }
                 }
                 foreach (var item in dirFolders)
@@ -793,19 +792,19 @@ namespace DistributionServer
                             // before each GetSensitive call.
                             if (m_bOCREnable)
                             {
-                                var IncludeFilesExt1 = ObjFiles.Where(file => !OCRImageFileExtention.Contains(file.Extension, StringComparer.OrdinalIgnoreCase));
+                                var NonImageFiles = ObjFiles.Where(file => !OCRImageFileExtention.Contains(file.Extension, StringComparer.OrdinalIgnoreCase));
                                 THREADCOUNT = 20;
-                                GetSensitive(ObjProfile, IncludeFilesExt1, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, FileServer, ProfileId, true);
+                                GetSensitive(ObjProfile, NonImageFiles, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, FileServer, ProfileId, true);
 
-                                var IncludeFilesExt = ObjFiles.Where(file => OCRImageFileExtention.Contains(file.Extension, StringComparer.OrdinalIgnoreCase));
+                                var OcrImageFiles = ObjFiles.Where(file => OCRImageFileExtention.Contains(file.Extension, StringComparer.OrdinalIgnoreCase));
                                 THREADCOUNT = 1;
-                                GetSensitive(ObjProfile, IncludeFilesExt, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, FileServer, ProfileId, true);
+                                GetSensitive(ObjProfile, OcrImageFiles, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, FileServer, ProfileId, true);
                             }
                             else
                             {
-                                var IncludeFilesExt = ObjFiles.Where(file => !ImageFileExtention.Contains(file.Extension, StringComparer.OrdinalIgnoreCase));
+                                var NonImageFiles = ObjFiles.Where(file => !ImageFileExtention.Contains(file.Extension, StringComparer.OrdinalIgnoreCase));
                                 THREADCOUNT = 20;
-                                GetSensitive(ObjProfile, IncludeFilesExt, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, FileServer, ProfileId, true);
+                                GetSensitive(ObjProfile, NonImageFiles, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, FileServer, ProfileId, true);
                             }
                         }
                     }

@@ -159,7 +159,7 @@ namespace DistributionServer
                     // The namespace is fixed to the open-document text namespace rather than taken
                     // from the root, because the content root uses a different namespace from its
                     // paragraphs.
-                    XNamespace w = (XNamespace)"urn:oasis:names:tc:opendocument:xmlns:text:1.0";
+                    XNamespace w = "urn:oasis:names:tc:opendocument:xmlns:text:1.0";
                     IEnumerable<string> texts = from s in _partXDoc.Descendants(w + "p")
                                                 select Environment.NewLine + s.Value;
                     strdata = string.Join(Environment.NewLine, texts.Select(p => p.ToString()).ToArray());
@@ -226,7 +226,7 @@ namespace DistributionServer
                     xtr.XmlResolver = null;
                     XDocument _partXDoc = XDocument.Load(xtr, LoadOptions.SetBaseUri);
                     string _pgXText = _partXDoc.Root.Value;
-                    XNamespace w = (XNamespace)"http://schemas.openxmlformats.org/drawingml/2006/main";
+                    XNamespace w = "http://schemas.openxmlformats.org/drawingml/2006/main";
                     IEnumerable<string> texts = from s in _partXDoc.Descendants(w + "t")
                                                 select Environment.NewLine + s.Value;
                     // Slides are joined with a single space, while text runs inside one slide are
@@ -314,15 +314,15 @@ namespace DistributionServer
                     // reaches "Heigh", the later matches of that pattern are skipped.
                     for (int iEachReg = 0; iEachReg < regMatches.Count(); iEachReg++)
                     {
-                        int strregMatchCount = regMatches[iEachReg].Count;
-                        int rMatchCount = 0;
+                        int iAllRegMatchCount = regMatches[iEachReg].Count;
+                        int iHighRegMatchCount = 0;
                         int iSupMatchCount = 0;
                         int iChkMatchCount = 0;
                         bIsHigh = false;
                         for (int iRegCount = 0; iRegCount < regMatches[iEachReg].Count; iRegCount++)
                         {
-                            bool Regtemp = false;
-                            bool Chktemp = false;
+                            bool bSupported = false;
+                            bool bChecksumValid = false;
 
                             // To break the loop if any match has been found.
                             if (bIsHigh)
@@ -341,41 +341,41 @@ namespace DistributionServer
                                 if (ObjFP.ReadProximityData(Content, IRegexProfileCollection[iEachReg].supportEvidence.KeywordsMinusList.Keyword, IRegexProfileCollection[iEachReg].supportEvidence.Proximity, regMatches[iEachReg][iRegCount].Index, regMatches[iEachReg][iRegCount].Length))
                                 {
                                     intSRegexMatchCounts[iEachReg] = 0;
-                                    strregMatchCount = 0;
-                                    rMatchCount = 0;
+                                    iAllRegMatchCount = 0;
+                                    iHighRegMatchCount = 0;
                                     iSupMatchCount = 0;
                                     break;
                                 }
                                 else if (IRegexProfileCollection[iEachReg].supportEvidence.KeywordsPlusList.Keyword.Count == 0 && IRegexProfileCollection[iEachReg].supportEvidence.KeywordsPlusList.Regex.Count == 0)
                                 {
                                     iSupMatchCount++;
-                                    Regtemp = true;
+                                    bSupported = true;
                                 }
                                 else if (ObjFP.ReadProximityData(Content, IRegexProfileCollection[iEachReg].supportEvidence.KeywordsPlusList.Keyword, IRegexProfileCollection[iEachReg].supportEvidence.Proximity, regMatches[iEachReg][iRegCount].Index, regMatches[iEachReg][iRegCount].Length))
                                 {
                                     iSupMatchCount++;
-                                    Regtemp = true;
+                                    bSupported = true;
                                 }
                                 else if (ObjFP.SupportiveRegex(Content, IRegexProfileCollection[iEachReg].supportEvidence.KeywordsPlusList.Regex, IRegexProfileCollection[iEachReg].supportEvidence.Proximity, regMatches[iEachReg][iRegCount].Index, regMatches[iEachReg][iRegCount].Length))
                                 {
                                     iSupMatchCount++;
-                                    Regtemp = true;
+                                    bSupported = true;
                                 }
                             }
                             if (!String.IsNullOrEmpty(IRegexProfileCollection[iEachReg].Checksum))
                             {
                                 if (ObjFP.ValidateCheckSum(IRegexProfileCollection[iEachReg], ObjAlgorithm, regMatches[iEachReg][iRegCount].Value))
                                 {
-                                    Chktemp = true;
+                                    bChecksumValid = true;
                                     iChkMatchCount++;
                                 }
                             }
                             // Both support and a passing checksum are needed for "Heigh". Either
                             // one alone leaves the confidence as it is.
-                            if (Regtemp & Chktemp)
+                            if (bSupported & bChecksumValid)
                             {
                                 IRegexProfileCollection[iEachReg].Confidence = "Heigh";
-                                rMatchCount = rMatchCount + 1;
+                                iHighRegMatchCount = iHighRegMatchCount + 1;
                                 bIsHigh = true;
                             }
                         }
@@ -385,10 +385,10 @@ namespace DistributionServer
                         // matches that pass it. Example: 5 matches with 2 supported and a checksum
                         // that only the second passes give 1. With no evidence and no checksum the
                         // count stays 5.
-                        intSRegexMatchCounts[iEachReg] = strregMatchCount;
+                        intSRegexMatchCounts[iEachReg] = iAllRegMatchCount;
                         if (IRegexProfileCollection[iEachReg].supportEvidence != null && !String.IsNullOrEmpty(IRegexProfileCollection[iEachReg].Checksum) && IRegexProfileCollection[iEachReg].supportEvidence.Enabled == 0)
                         {
-                            intSRegexMatchCounts[iEachReg] = rMatchCount;
+                            intSRegexMatchCounts[iEachReg] = iHighRegMatchCount;
                         }
                         else if (IRegexProfileCollection[iEachReg].supportEvidence != null && IRegexProfileCollection[iEachReg].supportEvidence.Enabled == 0)
                         {
@@ -401,15 +401,15 @@ namespace DistributionServer
                     }
                     for (int iEachString = 0; iEachString < stringMatches.Count(); iEachString++)
                     {
-                        int strStirngMatchCount = stringMatches[iEachString].Count;
-                        int iStringMatchCount = 0;
+                        int iAllStringMatchCount = stringMatches[iEachString].Count;
+                        int iHighStringMatchCount = 0;
                         int iSupMatchCount = 0;
                         int iChkMatchCount = 0;
                         bIsHighSim = false;
                         for (int iStringCount = 0; iStringCount < stringMatches[iEachString].Count; iStringCount++)
                         {
-                            bool sTemp = false;
-                            bool sChktemp = false;
+                            bool bSupported = false;
+                            bool bChecksumValid = false;
 
                             // To break the loop if any match has been found.
                             if (bIsHighSim)
@@ -426,49 +426,49 @@ namespace DistributionServer
                                     if (ObjFP.ReadProximityData(Content, IStringProfileCollection[iEachString].supportEvidence.KeywordsMinusList.Keyword, IStringProfileCollection[iEachString].supportEvidence.Proximity, stringMatches[iEachString][iStringCount].Index, stringMatches[iEachString][iStringCount].Length))
                                     {
                                         intSStringMatchCounts[iEachString] = 0;
-                                        strStirngMatchCount = 0;
-                                        iStringMatchCount = 0;
+                                        iAllStringMatchCount = 0;
+                                        iHighStringMatchCount = 0;
                                         iSupMatchCount = 0;
                                         break;
                                     }
                                     else if (IStringProfileCollection[iEachString].supportEvidence.KeywordsPlusList.Keyword.Count == 0 && IStringProfileCollection[iEachString].supportEvidence.KeywordsPlusList.Regex.Count == 0)
                                     {
                                         iSupMatchCount++;
-                                        sTemp = true;
+                                        bSupported = true;
                                     }
                                     else if (ObjFP.ReadProximityData(Content, IStringProfileCollection[iEachString].supportEvidence.KeywordsPlusList.Keyword, IStringProfileCollection[iEachString].supportEvidence.Proximity, stringMatches[iEachString][iStringCount].Index, stringMatches[iEachString][iStringCount].Length))
                                     {
                                         iSupMatchCount++;
-                                        sTemp = true;
+                                        bSupported = true;
                                     }
                                     else if (ObjFP.SupportiveRegex(Content, IStringProfileCollection[iEachString].supportEvidence.KeywordsPlusList.Regex, IStringProfileCollection[iEachString].supportEvidence.Proximity, stringMatches[iEachString][iStringCount].Index, stringMatches[iEachString][iStringCount].Length))
                                     {
                                         iSupMatchCount++;
-                                        sTemp = true;
+                                        bSupported = true;
                                     }
                                 }
                                 if (!String.IsNullOrEmpty(IStringProfileCollection[iEachString].Checksum))
                                 {
                                     if (ObjFP.ValidateCheckSum(IStringProfileCollection[iEachString], ObjAlgorithm, stringMatches[iEachString][iStringCount].Value))
                                     {
-                                        sChktemp = true;
+                                        bChecksumValid = true;
                                         iChkMatchCount++;
                                     }
                                 }
-                                if (sTemp & sChktemp)
+                                if (bSupported & bChecksumValid)
                                 {
                                     IStringProfileCollection[iEachString].Confidence = "Heigh";
-                                    iStringMatchCount = iStringMatchCount + 1;
+                                    iHighStringMatchCount = iHighStringMatchCount + 1;
                                     bIsHighSim = true;
                                 }
                             }
                         }
                         // The same override order as for regex patterns decides the final string
                         // count.
-                        intSStringMatchCounts[iEachString] = strStirngMatchCount;
+                        intSStringMatchCounts[iEachString] = iAllStringMatchCount;
                         if (IStringProfileCollection[iEachString].supportEvidence != null && !String.IsNullOrEmpty(IStringProfileCollection[iEachString].Checksum) && IStringProfileCollection[iEachString].supportEvidence.Enabled == 0)
                         {
-                            intSStringMatchCounts[iEachString] = iStringMatchCount;
+                            intSStringMatchCounts[iEachString] = iHighStringMatchCount;
                         }
                         else if (IStringProfileCollection[iEachString].supportEvidence != null && IStringProfileCollection[iEachString].supportEvidence.Enabled == 0)
                         {
@@ -484,15 +484,15 @@ namespace DistributionServer
                     // matching uses case.
                     for (int iEachString = 0; iEachString < caseStringMatches.Count(); iEachString++)
                     {
-                        int strCaseStirngMatchCount = caseStringMatches[iEachString].Count;
-                        int iCaseStringMatchCount = 0;
+                        int iAllCaseStringMatchCount = caseStringMatches[iEachString].Count;
+                        int iHighCaseStringMatchCount = 0;
                         int iSupMatchCount = 0;
                         int iChkMatchCount = 0;
                         bIsHighCase = false;
                         for (int iStringCount = 0; iStringCount < caseStringMatches[iEachString].Count; iStringCount++)
                         {
-                            bool cTemp = false;
-                            bool cChktemp = false;
+                            bool bSupported = false;
+                            bool bChecksumValid = false;
 
                             // To break the loop if any match has been found.
                             if (bIsHighCase)
@@ -507,47 +507,47 @@ namespace DistributionServer
                                     if (ObjFP.ReadProximityData(Content, ICaseStringProfileCollection[iEachString].supportEvidence.KeywordsMinusList.Keyword, ICaseStringProfileCollection[iEachString].supportEvidence.Proximity, caseStringMatches[iEachString][iStringCount].Index, caseStringMatches[iEachString][iStringCount].Length))
                                     {
                                         intSCaseStringMatchCounts[iEachString] = 0;
-                                        strCaseStirngMatchCount = 0;
-                                        iCaseStringMatchCount = 0;
+                                        iAllCaseStringMatchCount = 0;
+                                        iHighCaseStringMatchCount = 0;
                                         iSupMatchCount = 0;
                                         break;
                                     }
                                     else if (ICaseStringProfileCollection[iEachString].supportEvidence.KeywordsPlusList.Keyword.Count == 0 && ICaseStringProfileCollection[iEachString].supportEvidence.KeywordsPlusList.Regex.Count == 0)
                                     {
                                         iSupMatchCount++;
-                                        cTemp = true;
+                                        bSupported = true;
                                     }
                                     else if (ObjFP.ReadProximityData(Content, ICaseStringProfileCollection[iEachString].supportEvidence.KeywordsPlusList.Keyword, ICaseStringProfileCollection[iEachString].supportEvidence.Proximity, caseStringMatches[iEachString][iStringCount].Index, caseStringMatches[iEachString][iStringCount].Length))
                                     {
                                         iSupMatchCount++;
-                                        cTemp = true;
+                                        bSupported = true;
                                     }
                                     else if (ObjFP.SupportiveRegex(Content, ICaseStringProfileCollection[iEachString].supportEvidence.KeywordsPlusList.Regex, ICaseStringProfileCollection[iEachString].supportEvidence.Proximity, caseStringMatches[iEachString][iStringCount].Index, caseStringMatches[iEachString][iStringCount].Length))
                                     {
                                         iSupMatchCount++;
-                                        cTemp = true;
+                                        bSupported = true;
                                     }
                                 }
                                 if (!String.IsNullOrEmpty(ICaseStringProfileCollection[iEachString].Checksum))
                                 {
                                     if (ObjFP.ValidateCheckSum(ICaseStringProfileCollection[iEachString], ObjAlgorithm, caseStringMatches[iEachString][iStringCount].Value))
                                     {
-                                        cChktemp = true;
+                                        bChecksumValid = true;
                                         iChkMatchCount++;
                                     }
                                 }
-                                if (cTemp & cChktemp)
+                                if (bSupported & bChecksumValid)
                                 {
                                     ICaseStringProfileCollection[iEachString].Confidence = "Heigh";
-                                    iCaseStringMatchCount = iCaseStringMatchCount + 1;
+                                    iHighCaseStringMatchCount = iHighCaseStringMatchCount + 1;
                                     bIsHighCase = true;
                                 }
                             }
                         }
-                        intSCaseStringMatchCounts[iEachString] = strCaseStirngMatchCount;
+                        intSCaseStringMatchCounts[iEachString] = iAllCaseStringMatchCount;
                         if (ICaseStringProfileCollection[iEachString].supportEvidence != null && !String.IsNullOrEmpty(ICaseStringProfileCollection[iEachString].Checksum) && ICaseStringProfileCollection[iEachString].supportEvidence.Enabled == 0)
                         {
-                            intSCaseStringMatchCounts[iEachString] = iCaseStringMatchCount;
+                            intSCaseStringMatchCounts[iEachString] = iHighCaseStringMatchCount;
                         }
                         else if (ICaseStringProfileCollection[iEachString].supportEvidence != null && ICaseStringProfileCollection[iEachString].supportEvidence.Enabled == 0)
                         {
@@ -665,8 +665,8 @@ namespace DistributionServer
                     combinedtemp = "<crm><cps>";
                     long iMonetaryValue = 0, iRiskLevel = 0;
                     int iMatchCountV = 0, iDefaultV = 1;
-                    Patterns Pt = new Patterns();
-                    Pt.PatternList = CpsSanitize;
+                    Patterns objPatterns = new Patterns();
+                    objPatterns.PatternList = CpsSanitize;
                     for (int i = 0; i < CpsSanitize.Count; i++)
                     {
                         string Temps = string.Empty;
@@ -720,7 +720,7 @@ namespace DistributionServer
                     combinedtemp = combinedtemp + "</crm>";
                     // Cpslist holds the names of the patterns kept, in order, and is used for the
                     // tag replacement.
-                    replacedString = ReplaceTag((XMLGenerator.CreateXMLString(Pt, typeof(Patterns))), Cpslist);
+                    replacedString = ReplaceTag((XMLGenerator.CreateXMLString(objPatterns, typeof(Patterns))), Cpslist);
                 }
             }
             catch (Exception ex)
