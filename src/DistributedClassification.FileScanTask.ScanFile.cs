@@ -46,9 +46,9 @@ namespace DistributionServer
                     // never stops the scan itself.
                     try
                     {
-                        lock (fn.Locker_FileLog)
+                        lock (owner.Locker_FileLog)
                         {
-                            fn.WriteErrorLog("Start File Name : " + objFileInfo.FullName, "", fn.m_LogFolderpath);
+                            owner.WriteErrorLog("Start File Name : " + objFileInfo.FullName, "", owner.m_LogFolderpath);
                         }
                     }
                     catch
@@ -59,16 +59,16 @@ namespace DistributionServer
                     // iterations. Once this has been seen on more than 10 calls, Stop is also
                     // requested and the counter resets to 0. Execution then continues with the
                     // current file rather than returning.
-                    if (fn.m_bIsThreadRunning == false)
+                    if (owner.m_bIsThreadRunning == false)
                     {
                         // iLoopCount is shared across threads, so it is increased atomically.
-                        System.Threading.Interlocked.Increment(ref fn.iLoopCount);
-                        fn.ErrorString = "Last scan stopped before completion ";
-                        fn.WriteErrorLog("Stop Working ! ", "", fn.m_LogFolderpath);
+                        System.Threading.Interlocked.Increment(ref owner.iLoopCount);
+                        owner.ErrorString = "Last scan stopped before completion ";
+                        owner.WriteErrorLog("Stop Working ! ", "", owner.m_LogFolderpath);
                         state.Break();
-                        if (fn.iLoopCount > 10)
+                        if (owner.iLoopCount > 10)
                         {
-                            fn.iLoopCount = 0;
+                            owner.iLoopCount = 0;
                             state.Stop();
                         }
                        
@@ -78,15 +78,15 @@ namespace DistributionServer
                     // a failure row and the method returns before any parsing.
                     if (!(System.IO.File.Exists(objFileInfo.FullName)))
                     {
-                        lock (fn.Locker_FailedFilesCount)
+                        lock (owner.Locker_FailedFilesCount)
                         {
                             if (FileServer == "")
                             {
-                                FileServer = fn.m_FileServer;
+                                FileServer = owner.m_FileServer;
                             }
-                            // FileServer is always overwritten with fn.m_FileServer, so the empty
+                            // FileServer is always overwritten with owner.m_FileServer, so the empty
                             // check above has no effect on the result.
-                            FileServer = fn.m_FileServer;
+                            FileServer = owner.m_FileServer;
                             Assembly assembly = Assembly.GetExecutingAssembly();
                             try
                             {
@@ -96,22 +96,22 @@ namespace DistributionServer
                                 // wording.
                                 if (assembly.Location.EndsWith("SysazoDDCExt.exe"))
                                 {
-                                    fn.InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Could not reclassify file. Selected file could not be found.", DateTime.Now, "", FileServer, ProfileID);
+                                    owner.InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Could not reclassify file. Selected file could not be found.", DateTime.Now, "", FileServer, ProfileID);
                                 }
                                 else
                                 {
-                                    fn.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Selected file(s) could not be found.", DateTime.Now, "", FileServer, ProfileID);
+                                    owner.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Selected file(s) could not be found.", DateTime.Now, "", FileServer, ProfileID);
                                 }
                             }
-                            catch (Exception exX)
+                            catch (Exception)
                             {
                                 if (assembly.Location.EndsWith("SysazoDDCExt.exe"))
                                 {
-                                    fn.InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Could not reclassify file. Access to the path is denied.", DateTime.Now, "", FileServer, ProfileID);
+                                    owner.InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Could not reclassify file. Access to the path is denied.", DateTime.Now, "", FileServer, ProfileID);
                                 }
                                 else
                                 {
-                                    fn.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Selected file(s) could not be access.", DateTime.Now, "", FileServer, ProfileID);
+                                    owner.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Selected file(s) could not be access.", DateTime.Now, "", FileServer, ProfileID);
                                 }
                             }
                         }
@@ -122,18 +122,17 @@ namespace DistributionServer
                     // Size is in MB here: Length / 1024 / 1024. For example, 104857600 bytes gives
                     // 100 MB, which adds 100/1024 ≈ 0.098 to the GB total. The running total is
                     // shared, so it is updated under Locker_FileSizeCount.
-                    lock (fn.Locker_FileSizeCount)
+                    lock (owner.Locker_FileSizeCount)
                     {
-                        double fileSize;
-                        fileSize = (objFileInfo.Length / 1024f) / 1024f;
-                        fn.dScannedFileInGB = fn.dScannedFileInGB + (fileSize / 1024);
+                        double fileSizeInMB = (objFileInfo.Length / 1024f) / 1024f;
+                        owner.dScannedFileInGB = owner.dScannedFileInGB + (fileSizeInMB / 1024);
                         // .mht files over 80 MB are reported as too large and skipped. This return
                         // happens inside the lock; leaving the lock body releases it.
                         if (objFileInfo.Extension.Equals(".mht", StringComparison.OrdinalIgnoreCase))
                         {
-                            if (fileSize > 80)
+                            if (fileSizeInMB > 80)
                             {
-                                fn.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File too large to open.", DateTime.Now, "", FileServer, ProfileID);
+                                owner.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File too large to open.", DateTime.Now, "", FileServer, ProfileID);
                                 return;
                             }
                         }
@@ -142,21 +141,21 @@ namespace DistributionServer
                     // NotSupportedFileExtention grows at run time when an IFilter is found to be
                     // missing, so later files with that extension stop here without another
                     // attempt.
-                    if (fn.NotSupportedFileExtention.Contains(objFileInfo.Extension))
+                    if (owner.NotSupportedFileExtention.Contains(objFileInfo.Extension))
                     {
-                        lock (fn.Locker_FailedFilesCount)
+                        lock (owner.Locker_FailedFilesCount)
                         {
                             if (FileServer == "")
                             {
-                                FileServer = fn.m_FileServer;
+                                FileServer = owner.m_FileServer;
                             }
-                            FileServer = fn.m_FileServer;
-                            fn.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File type is not supported.", DateTime.Now, "", FileServer, ProfileID);
+                            FileServer = owner.m_FileServer;
+                            owner.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File type is not supported.", DateTime.Now, "", FileServer, ProfileID);
                         }
                         return;
                     }
 
-                    if (fn.m_ComponentType == "linux")
+                    if (owner.m_ComponentType == "linux")
                     {
                         // Turns the long UNC form "\\?\UNC\server\share" into "\\server\share".
                         // The share mapping below can then match the configured SharePath values.
@@ -166,7 +165,7 @@ namespace DistributionServer
                         // case-insensitively, is replaced with its LogicalPath. If nothing
                         // matches, First throws, the empty catch keeps the path unchanged, and
                         // scanning continues.
-                        var Matches = fn.m_IFSAShareInfo.Where(file => strLinuxFileLogicalPath.ToLower().StartsWith(file.SharePath.ToLower()));
+                        var Matches = owner.m_IFSAShareInfo.Where(share => strLinuxFileLogicalPath.ToLower().StartsWith(share.SharePath.ToLower()));
                         try
                         {
                             string SharePath = Matches.First().SharePath;
@@ -183,12 +182,12 @@ namespace DistributionServer
                         // Files that the change check reports as unchanged under the current
                         // profile checksum are skipped. The linux variant uses the SSH client and
                         // the mapped logical path.
-                        if (!(fn.checkNewOrModifiedInLinux(ObjProfile, objFileInfo, ObjProfile.ProfileChecksum.ToString(), bIsFirst, FileServer, ProfileID, ObjSshClient, strLinuxFileLogicalPath)))
+                        if (!(owner.checkNewOrModifiedInLinux(ObjProfile, objFileInfo, ObjProfile.ProfileChecksum.ToString(), bIsFirst, FileServer, ProfileID, ObjSshClient, strLinuxFileLogicalPath)))
                             return;
                     }
                     else
                     {
-                        if (!(fn.checkNewOrModified(ObjProfile, objFileInfo, ObjProfile.ProfileChecksum.ToString(), bIsFirst, FileServer, ProfileID)))
+                        if (!(owner.checkNewOrModified(ObjProfile, objFileInfo, ObjProfile.ProfileChecksum.ToString(), bIsFirst, FileServer, ProfileID)))
                             return;
                     }
 
@@ -202,7 +201,7 @@ namespace DistributionServer
                     // There is one hit counter per pattern, laid out as regex patterns, then
                     // case-insensitive strings, then case-sensitive strings. ReadData and
                     // PrepareTaggingString rely on this combined length and order.
-                    int[] count = new int[IRegexProfileCollection.Count() + IStringProfileCollection.Count() + ICaseStringProfileCollection.Count()];
+                    int[] iMatchCount = new int[IRegexProfileCollection.Count() + IStringProfileCollection.Count() + ICaseStringProfileCollection.Count()];
                     // These extension comparisons are case-sensitive, so an upper-case ".DOCX"
                     // falls through to the IFilter branch.
                     if (objFileInfo.Extension == ".docx"
@@ -221,35 +220,35 @@ namespace DistributionServer
                         {
                             if (objFileInfo.Length > 0)
                             {
-                                string strText = fn.ParseData(objFileInfo, "word/document.xml", ref objErrorDetail);
-                                fn.ReadData(strText, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref count, ref objErrorDetail);
+                                string strText = owner.ParseData(objFileInfo, "word/document.xml", ref objErrorDetail);
+                                owner.ReadData(strText, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref iMatchCount, ref objErrorDetail);
                             }
                         }
                         else if (objFileInfo.Extension == ".xlsx" || objFileInfo.Extension == ".xlsm")
                         {
-                            string strText = fn.ParseDataXl(objFileInfo, "xl/sharedStrings.xml", ref objErrorDetail);
-                            fn.ReadData(strText, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref count, ref objErrorDetail);
+                            string strText = owner.ParseDataXl(objFileInfo, "xl/sharedStrings.xml", ref objErrorDetail);
+                            owner.ReadData(strText, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref iMatchCount, ref objErrorDetail);
                         }
                         else if (objFileInfo.Extension == ".pptx" || objFileInfo.Extension == ".pptm")
                         {
                             if (objFileInfo.Length > 0)
                             {
-                                string strText = fn.ParsePPT(objFileInfo, ref objErrorDetail);
-                                fn.ReadData(strText, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref count, ref objErrorDetail);
+                                string strText = owner.ParsePPT(objFileInfo, ref objErrorDetail);
+                                owner.ReadData(strText, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref iMatchCount, ref objErrorDetail);
                             }
                         }
                         else if (objFileInfo.Extension == ".ods" || objFileInfo.Extension == ".odp" || objFileInfo.Extension == ".odt")
                         {
-                            string strText = fn.ParseDataOds(objFileInfo, "content.xml", ref objErrorDetail);
-                            fn.ReadData(strText, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref count, ref objErrorDetail);
+                            string strText = owner.ParseDataOds(objFileInfo, "content.xml", ref objErrorDetail);
+                            owner.ReadData(strText, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref iMatchCount, ref objErrorDetail);
                         }
                         else
                         {
                             // This branch can only run for extensions listed in the outer check
                             // but not handled above it, and even then only when OCR is off.
-                            if (!fn.m_bOCREnable)
+                            if (!owner.m_bOCREnable)
                             {
-                                fn.ParseData(objFileInfo.FullName, "content.xml", IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref count, ref objErrorDetail);
+                                owner.ParseData(objFileInfo.FullName, "content.xml", IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref iMatchCount, ref objErrorDetail);
                             }
                         }
                     }
@@ -269,7 +268,7 @@ namespace DistributionServer
                             {
                                 strLineValue = sr.ReadToEnd();
                             }
-                            fn.ReadData(strLineValue, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref count, ref objErrorDetail);
+                            owner.ReadData(strLineValue, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref iMatchCount, ref objErrorDetail);
                         }
                         else
                         {
@@ -289,12 +288,12 @@ namespace DistributionServer
                                     // to ReadData after the loop ends.
                                     if (strLineValue.Length > 105730000)
                                     {
-                                        fn.ReadData(strLineValue, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref count, ref objErrorDetail);
+                                        owner.ReadData(strLineValue, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref iMatchCount, ref objErrorDetail);
                                         strLineValue = "";                                    
                                     }
                                     
                                 }
-                                fn.ReadData(strLineValue, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref count, ref objErrorDetail);
+                                owner.ReadData(strLineValue, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref iMatchCount, ref objErrorDetail);
                             }
 
                         }
@@ -307,7 +306,7 @@ namespace DistributionServer
                         // The whole PDF is loaded into memory as a byte array. Any extraction
                         // error marks the file failed, unless OCR later turns it into a partial
                         // result.
-                        fn.ObjScanPDF.GetTextFromPDF(System.IO.File.ReadAllBytes(objFileInfo.FullName), ref strTextFromPDF, ref strErrorFromPDF, fn.m_bIsThreadRunning);
+                        owner.ObjScanPDF.GetTextFromPDF(System.IO.File.ReadAllBytes(objFileInfo.FullName), ref strTextFromPDF, ref strErrorFromPDF, owner.m_bIsThreadRunning);
                         if (!string.IsNullOrEmpty(strErrorFromPDF))
                         {
                             objErrorDetail.bIsSuccess = false;
@@ -315,20 +314,19 @@ namespace DistributionServer
                         }
                         // OCR text from embedded images is appended after the extracted text, so
                         // patterns are matched over both together.
-                        if (fn.m_bOCREnable)
+                        if (owner.m_bOCREnable)
                         {
-                            if (fn.OCRFileExtention.Contains(objFileInfo.Extension, StringComparer.OrdinalIgnoreCase))
+                            if (owner.OCRFileExtention.Contains(objFileInfo.Extension, StringComparer.OrdinalIgnoreCase))
                             {
-                                List<System.IO.Stream> lstStrm;
-                                lstStrm = new List<System.IO.Stream>();
+                                List<System.IO.Stream> lstStrm = new List<System.IO.Stream>();
 
                                 using (FileStream fs = System.IO.File.OpenRead(objFileInfo.FullName))
                                 {
-                                    lstStrm = fn.ObjOCR.GetImageFromPDF(fs);
+                                    lstStrm = owner.ObjOCR.GetImageFromPDF(fs);
                                 }
-                                fn.WriteErrorLog("GetImageFromPDF : Total Image Count " + lstStrm.Count().ToString(), "", fn.m_LogFolderpath);
-                                strocrContent = fn.ProcessImageFiles(lstStrm);
-                                fn.WriteErrorLog(" PDF All Image file reading completed", "", fn.m_LogFolderpath);
+                                owner.WriteErrorLog("GetImageFromPDF : Total Image Count " + lstStrm.Count().ToString(), "", owner.m_LogFolderpath);
+                                strocrContent = owner.ProcessImageFiles(lstStrm);
+                                owner.WriteErrorLog(" PDF All Image file reading completed", "", owner.m_LogFolderpath);
                                 lstStrm = null;
                             }
                             // If text extraction failed but still produced some text, the message
@@ -340,9 +338,9 @@ namespace DistributionServer
                             }
                         }
                         strTextFromPDF = strTextFromPDF + Environment.NewLine + strocrContent;
-                        fn.ReadData(strTextFromPDF, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref count, ref objErrorDetail);
+                        owner.ReadData(strTextFromPDF, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref iMatchCount, ref objErrorDetail);
                     }
-                    else if (fn.ImageFileExtention.Contains(objFileInfo.Extension, StringComparer.OrdinalIgnoreCase))
+                    else if (owner.ImageFileExtention.Contains(objFileInfo.Extension, StringComparer.OrdinalIgnoreCase))
                     {
                         string strocrContent = "";
 
@@ -351,14 +349,14 @@ namespace DistributionServer
                             // When stream-based OCR returns nothing, it is retried with the file
                             // path and a fresh ErrorDetail, which discards the first attempt's
                             // error.
-                            strocrContent = fn.ObjOCR.OCRTesseract(fs, ref objErrorDetail);
+                            strocrContent = owner.ObjOCR.OCRTesseract(fs, ref objErrorDetail);
                         }
                         if (string.IsNullOrEmpty(strocrContent))
                         {
                             objErrorDetail = new ErrorDetail();
-                            strocrContent = fn.ObjOCR.OCRTesseract(objFileInfo.FullName, ref objErrorDetail);
+                            strocrContent = owner.ObjOCR.OCRTesseract(objFileInfo.FullName, ref objErrorDetail);
                         }
-                        fn.ReadData(strocrContent, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref count, ref objErrorDetail);
+                        owner.ReadData(strocrContent, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref iMatchCount, ref objErrorDetail);
                     }
                     else
                     {
@@ -368,27 +366,26 @@ namespace DistributionServer
                             // All IFilter and OCR work for other formats runs under Locker_Tags,
                             // so only one thread at a time extracts these files. The same lock
                             // also guards tagging and batching below.
-                            lock (fn.Locker_Tags)
+                            lock (owner.Locker_Tags)
                             {
-                                if (fn.m_bOCREnable)
+                                if (owner.m_bOCREnable)
                                 {
-                                    string strTextFromTikaReader = "";
+                                    string strTextFromIFilter = "";
                                     string strocrContent = "";
                                     // FilterReader goes through the Windows IFilter interface
                                     // registered for the extension. It throws "No IFilter defined
                                     // for..." when none is registered.
-                                    using (TextReader objTikaTextReader = new FilterReader(objFileInfo.FullName))
+                                    using (TextReader objFilterReader = new FilterReader(objFileInfo.FullName))
                                     {
-                                        strTextFromTikaReader = objTikaTextReader.ReadToEnd();
-                                        objTikaTextReader.Close();
-                                        objTikaTextReader.Dispose();
+                                        strTextFromIFilter = objFilterReader.ReadToEnd();
+                                        objFilterReader.Close();
+                                        objFilterReader.Dispose();
                                     }
 
-                                    if (fn.OCRFileExtention.Contains(objFileInfo.Extension, StringComparer.OrdinalIgnoreCase))
+                                    if (owner.OCRFileExtention.Contains(objFileInfo.Extension, StringComparer.OrdinalIgnoreCase))
                                     {
-                                        fn.WriteErrorLog("Get All Images From File   ", "", fn.m_LogFolderpath);
-                                        List<System.IO.Stream> lstStrm;
-                                        lstStrm = new List<System.IO.Stream>();
+                                        owner.WriteErrorLog("Get All Images From File   ", "", owner.m_LogFolderpath);
+                                        List<System.IO.Stream> lstStrm = new List<System.IO.Stream>();
                                         // The image extractor is chosen by extension. Word-style
                                         // formats and any other OCR-listed extension use
                                         // GetImageFromWords. Slides and Cells handle .ppt and
@@ -401,28 +398,28 @@ namespace DistributionServer
                                         {
                                             using (FileStream fs = System.IO.File.OpenRead(objFileInfo.FullName))
                                             {
-                                                lstStrm = fn.ObjOCR.GetImageFromWords(fs);
+                                                lstStrm = owner.ObjOCR.GetImageFromWords(fs);
                                             }
                                         }
                                         else if (objFileInfo.Extension.Equals(".ppt", StringComparison.OrdinalIgnoreCase))
                                         {
                                             using (FileStream fs = System.IO.File.OpenRead(objFileInfo.FullName))
                                             {
-                                                lstStrm = fn.ObjOCR.GetImageFromSlides(fs);
+                                                lstStrm = owner.ObjOCR.GetImageFromSlides(fs);
                                             }
                                         }
                                         else if (objFileInfo.Extension.Equals(".xls", StringComparison.OrdinalIgnoreCase))
                                         {
                                             using (FileStream fs = System.IO.File.OpenRead(objFileInfo.FullName))
                                             {
-                                                lstStrm = fn.ObjOCR.GetImageFromCells(fs);
+                                                lstStrm = owner.ObjOCR.GetImageFromCells(fs);
                                             }
                                         }
                                         else if (objFileInfo.Extension.Equals(".xps", StringComparison.OrdinalIgnoreCase))
                                         {
                                             using (FileStream fs = System.IO.File.OpenRead(objFileInfo.FullName))
                                             {
-                                                lstStrm = fn.ObjOCR.GetImageFromXps(fs);
+                                                lstStrm = owner.ObjOCR.GetImageFromXps(fs);
                                             }
 
                                         }
@@ -430,29 +427,29 @@ namespace DistributionServer
                                         {
                                             using (FileStream fs = System.IO.File.OpenRead(objFileInfo.FullName))
                                             {
-                                                lstStrm = fn.ObjOCR.GetImageFromWords(fs);
+                                                lstStrm = owner.ObjOCR.GetImageFromWords(fs);
                                             }
                                         }
-                                        fn.WriteErrorLog("All Image Count  " + lstStrm.Count().ToString(), "", fn.m_LogFolderpath);
-                                        strocrContent = fn.ProcessImageFiles(lstStrm);
-                                        fn.WriteErrorLog("All Image file reading completed", "", fn.m_LogFolderpath);
+                                        owner.WriteErrorLog("All Image Count  " + lstStrm.Count().ToString(), "", owner.m_LogFolderpath);
+                                        strocrContent = owner.ProcessImageFiles(lstStrm);
+                                        owner.WriteErrorLog("All Image file reading completed", "", owner.m_LogFolderpath);
                                         lstStrm = null;
-                                        if (!objErrorDetail.bIsSuccess && strTextFromTikaReader != ""
+                                        if (!objErrorDetail.bIsSuccess && strTextFromIFilter != ""
                                             )
                                         {
                                             objErrorDetail.strErrorMessage = "One or more content failed, File is partially classified.";
                                         }
                                     }
-                                    strTextFromTikaReader = strTextFromTikaReader + Environment.NewLine + strocrContent;
-                                    fn.ReadData(strTextFromTikaReader, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref count, ref objErrorDetail);
+                                    strTextFromIFilter = strTextFromIFilter + Environment.NewLine + strocrContent;
+                                    owner.ReadData(strTextFromIFilter, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref iMatchCount, ref objErrorDetail);
                                 }
                                 else
                                 {
-                                    using (TextReader objTikaTextReader = new FilterReader(objFileInfo.FullName))
+                                    using (TextReader objFilterReader = new FilterReader(objFileInfo.FullName))
                                     {
-                                        fn.ReadData(objTikaTextReader.ReadToEnd(), IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref count, ref objErrorDetail);
-                                        objTikaTextReader.Close();
-                                        objTikaTextReader.Dispose();
+                                        owner.ReadData(objFilterReader.ReadToEnd(), IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref iMatchCount, ref objErrorDetail);
+                                        objFilterReader.Close();
+                                        objFilterReader.Dispose();
                                     }
                                 }
                             }
@@ -471,42 +468,41 @@ namespace DistributionServer
                                     objErrorDetail.strErrorMessage = exA.Message;
                                     // This List Add runs outside any lock while other threads read
                                     // the same list at the earlier Contains check.
-                                    fn.NotSupportedFileExtention.Add(objFileInfo.Extension);
-                                    lock (fn.Locker_FailedFilesCount)
+                                    owner.NotSupportedFileExtention.Add(objFileInfo.Extension);
+                                    lock (owner.Locker_FailedFilesCount)
                                     {
                                         if (FileServer == "")
                                         {
-                                            FileServer = fn.m_FileServer;
+                                            FileServer = owner.m_FileServer;
                                         }
-                                        FileServer = fn.m_FileServer;
+                                        FileServer = owner.m_FileServer;
                                         // This check is always true inside the outer "No IFilter
                                         // defined for" test except for the trailing space, so the
                                         // else branch only runs when the message lacks that space.
                                         if (exA.Message.Contains("No IFilter defined for "))
                                         {
-                                            fn.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File type is not supported.", DateTime.Now, "", FileServer, ProfileID);
+                                            owner.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File type is not supported.", DateTime.Now, "", FileServer, ProfileID);
                                         }
                                         else
                                         {
-                                            fn.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, exA.Message, DateTime.Now, "", FileServer, ProfileID);
+                                            owner.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, exA.Message, DateTime.Now, "", FileServer, ProfileID);
                                         }
                                     }
 
-                                    // No text was extracted here, so strTextFromTikaReader starts
+                                    // No text was extracted here, so strTextFromIFilter starts
                                     // empty and only OCR output is matched. bIsSuccess stays false
                                     // from above, so the file still falls into the failure branch
                                     // unless partial status is set later.
-                                    lock (fn.Locker_Tags)
+                                    lock (owner.Locker_Tags)
                                     {
-                                        string strTextFromTikaReader = "";
+                                        string strTextFromIFilter = "";
                                         string strocrContent = "";
-                                        if (fn.m_bOCREnable)
+                                        if (owner.m_bOCREnable)
                                         {
-                                            fn.WriteErrorLog("No Filter Define Get All Images From File   ", "", fn.m_LogFolderpath);
-                                            if (fn.OCRFileExtention.Contains(objFileInfo.Extension, StringComparer.OrdinalIgnoreCase))
+                                            owner.WriteErrorLog("No Filter Define Get All Images From File   ", "", owner.m_LogFolderpath);
+                                            if (owner.OCRFileExtention.Contains(objFileInfo.Extension, StringComparer.OrdinalIgnoreCase))
                                             {
-                                                List<System.IO.Stream> lstStrm;
-                                                lstStrm = new List<System.IO.Stream>();
+                                                List<System.IO.Stream> lstStrm = new List<System.IO.Stream>();
                                                 if (objFileInfo.Extension.Equals(".doc", StringComparison.OrdinalIgnoreCase)
                                                     || objFileInfo.Extension.Equals(".odg", StringComparison.OrdinalIgnoreCase)
                                                     || objFileInfo.Extension.Equals(".ott", StringComparison.OrdinalIgnoreCase)
@@ -515,37 +511,37 @@ namespace DistributionServer
                                                 {
                                                     using (FileStream fs = System.IO.File.OpenRead(objFileInfo.FullName))
                                                     {
-                                                        lstStrm = fn.ObjOCR.GetImageFromWords(fs);
+                                                        lstStrm = owner.ObjOCR.GetImageFromWords(fs);
                                                     }
                                                 }
                                                 else if (objFileInfo.Extension.Equals(".ppt", StringComparison.OrdinalIgnoreCase))
                                                 {
                                                     using (FileStream fs = System.IO.File.OpenRead(objFileInfo.FullName))
                                                     {
-                                                        lstStrm = fn.ObjOCR.GetImageFromSlides(fs);
+                                                        lstStrm = owner.ObjOCR.GetImageFromSlides(fs);
                                                     }
                                                 }
                                                 else if (objFileInfo.Extension.Equals(".xls", StringComparison.OrdinalIgnoreCase))
                                                 {
                                                     using (FileStream fs = System.IO.File.OpenRead(objFileInfo.FullName))
                                                     {
-                                                        lstStrm = fn.ObjOCR.GetImageFromCells(fs);
+                                                        lstStrm = owner.ObjOCR.GetImageFromCells(fs);
                                                     }
                                                 }
                                                 else
                                                 {
                                                     using (FileStream fs = System.IO.File.OpenRead(objFileInfo.FullName))
                                                     {
-                                                        lstStrm = fn.ObjOCR.GetImageFromWords(fs);
+                                                        lstStrm = owner.ObjOCR.GetImageFromWords(fs);
                                                     }
                                                 }
-                                                fn.WriteErrorLog("No Filter Define All Image Count  " + lstStrm.Count().ToString(), "", fn.m_LogFolderpath);
-                                                strocrContent = fn.ProcessImageFiles(lstStrm);
-                                                fn.WriteErrorLog("No Filter Define All Image file reading completed", "", fn.m_LogFolderpath);
+                                                owner.WriteErrorLog("No Filter Define All Image Count  " + lstStrm.Count().ToString(), "", owner.m_LogFolderpath);
+                                                strocrContent = owner.ProcessImageFiles(lstStrm);
+                                                owner.WriteErrorLog("No Filter Define All Image file reading completed", "", owner.m_LogFolderpath);
                                                 lstStrm = null;
                                             }
-                                            strTextFromTikaReader = strTextFromTikaReader + Environment.NewLine + strocrContent;
-                                            fn.ReadData(strTextFromTikaReader, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref count, ref objErrorDetail);
+                                            strTextFromIFilter = strTextFromIFilter + Environment.NewLine + strocrContent;
+                                            owner.ReadData(strTextFromIFilter, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, ref iMatchCount, ref objErrorDetail);
                                         }
                                         
                                     }
@@ -554,14 +550,14 @@ namespace DistributionServer
                                 {
                                     objErrorDetail.bIsSuccess = false;
                                     objErrorDetail.strErrorMessage = "File not found " + objFileInfo.FullName;
-                                    lock (fn.Locker_FailedFilesCount)
+                                    lock (owner.Locker_FailedFilesCount)
                                     {
                                         if (FileServer == "")
                                         {
-                                            FileServer = fn.m_FileServer;
+                                            FileServer = owner.m_FileServer;
                                         }
-                                        FileServer = fn.m_FileServer;
-                                        fn.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File not found.", DateTime.Now, "", FileServer, ProfileID);
+                                        FileServer = owner.m_FileServer;
+                                        owner.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File not found.", DateTime.Now, "", FileServer, ProfileID);
                                     }
                                     return;
                                 }
@@ -583,7 +579,7 @@ namespace DistributionServer
                     }
                     // With OCR on, partial extraction counts as success, so files with some
                     // readable content still get tagged.
-                    if (fn.m_bOCREnable)
+                    if (owner.m_bOCREnable)
                     {
                         if (objErrorDetail.strErrorMessage == "One or more content failed, File is partially classified.")
                         {
@@ -592,16 +588,16 @@ namespace DistributionServer
                     }
                     if (objErrorDetail.bIsSuccess)
                     {
-                        lock (fn.Locker_Tags)
+                        lock (owner.Locker_Tags)
                         {
                             // iLocalFileCount and strInterimFileContent belong to this task and
                             // are changed under Locker_Tags, together with the alternate streams
                             // or attributes of the file.
                             iLocalFileCount = iLocalFileCount + 1;
                             string strFileLogicalPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
-                            if(fn.m_ComponentType == "windows")
+                            if(owner.m_ComponentType == "windows")
                             {
-                                var Matches = fn.m_IFSAShareInfo.Where(file => strFileLogicalPath.ToLower().StartsWith(file.SharePath.ToLower()));
+                                var Matches = owner.m_IFSAShareInfo.Where(share => strFileLogicalPath.ToLower().StartsWith(share.SharePath.ToLower()));
                                 try
                                 {
                                     string SharePath = Matches.First().SharePath;
@@ -615,9 +611,9 @@ namespace DistributionServer
 
                                 }
                             }
-                            else if (fn.m_ComponentType == "linux" || fn.m_ComponentType == "unix")
+                            else if (owner.m_ComponentType == "linux" || owner.m_ComponentType == "unix")
                             {
-                                var Matches = fn.m_IFSAShareInfo.Where(file => strFileLogicalPath.ToLower().StartsWith(file.SharePath.ToLower()));
+                                var Matches = owner.m_IFSAShareInfo.Where(share => strFileLogicalPath.ToLower().StartsWith(share.SharePath.ToLower()));
                                 try
                                 {
                                     string SharePath = Matches.First().SharePath;
@@ -641,7 +637,7 @@ namespace DistributionServer
                             // PrepareTaggingString builds the tag XML from the hit counts and
                             // fills in lstKeywords, strTagLogicalPath and lstKeywordsSIT as by-ref
                             // outputs.
-                            string strXmlTempData = fn.PrepareTaggingString(ObjProfile.Templates, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, count, ref lstKeywords, ref strTagLogicalPath, ref lstKeywordsSIT);
+                            string strXmlTempData = owner.PrepareTaggingString(ObjProfile.Templates, IRegexProfileCollection, IStringProfileCollection, ICaseStringProfileCollection, iMatchCount, ref lstKeywords, ref strTagLogicalPath, ref lstKeywordsSIT);
 
                             // A tag string shorter than 10 characters is treated as no sensitive
                             // data. The record is queued for deletion and stale tags are removed
@@ -650,47 +646,47 @@ namespace DistributionServer
                             {
                                 strXmlTempData = "";
 
-                                fn.m_DeleteRecord.Add(strFileLogicalPath);
-                                if (fn.m_ComponentType != "linux")
+                                owner.m_DeleteRecord.Add(strFileLogicalPath);
+                                if (owner.m_ComponentType != "linux")
                                 {
                                     // lp_comp is deleted only when the existing lp_ddc contains
                                     // "<mv>". The other tag streams are always deleted.
                                     if(PInvokeWin32Api.ReadAlternateStream(objFileInfo.FullName, "lp_ddc").Contains("<mv>"))
                                     {
-                                        fn.m_PInvokeWin32Api.DeleteAlternateStream(objFileInfo.FullName, "lp_comp");
+                                        owner.m_PInvokeWin32Api.DeleteAlternateStream(objFileInfo.FullName, "lp_comp");
                                     }
-                                    fn.m_PInvokeWin32Api.DeleteAlternateStream(objFileInfo.FullName, "lp_ddc");
-                                    fn.m_PInvokeWin32Api.DeleteAlternateStream(objFileInfo.FullName, "pi");
-                                    fn.m_PInvokeWin32Api.DeleteAlternateStream(objFileInfo.FullName, "DATE_SIZE");
-                                    fn.m_PInvokeWin32Api.DeleteAlternateStream(objFileInfo.FullName, "ct");
+                                    owner.m_PInvokeWin32Api.DeleteAlternateStream(objFileInfo.FullName, "lp_ddc");
+                                    owner.m_PInvokeWin32Api.DeleteAlternateStream(objFileInfo.FullName, "pi");
+                                    owner.m_PInvokeWin32Api.DeleteAlternateStream(objFileInfo.FullName, "DATE_SIZE");
+                                    owner.m_PInvokeWin32Api.DeleteAlternateStream(objFileInfo.FullName, "ct");
                                 }
                                 else
                                 {
-                                    if(fn.m_LinuxExtAttribute.GetAttribute(ObjSshClient, strLinuxFileLogicalPath, "lp_ddc").Contains("<mv>"))
+                                    if(owner.m_LinuxExtAttribute.GetAttribute(ObjSshClient, strLinuxFileLogicalPath, "lp_ddc").Contains("<mv>"))
                                     {
-                                        fn.m_LinuxExtAttribute.DeleteAttribute(ObjSshClient, strLinuxFileLogicalPath, "lp_comp");
+                                        owner.m_LinuxExtAttribute.DeleteAttribute(ObjSshClient, strLinuxFileLogicalPath, "lp_comp");
                                     }
-                                    fn.m_LinuxExtAttribute.DeleteAttribute(ObjSshClient, strLinuxFileLogicalPath, "lp_ddc");
-                                    fn.m_LinuxExtAttribute.DeleteAttribute(ObjSshClient, strLinuxFileLogicalPath, "pi");
-                                    fn.m_LinuxExtAttribute.DeleteAttribute(ObjSshClient, strLinuxFileLogicalPath, "DATE_SIZE");
-                                    fn.m_LinuxExtAttribute.DeleteAttribute(ObjSshClient, strLinuxFileLogicalPath, "ct");
+                                    owner.m_LinuxExtAttribute.DeleteAttribute(ObjSshClient, strLinuxFileLogicalPath, "lp_ddc");
+                                    owner.m_LinuxExtAttribute.DeleteAttribute(ObjSshClient, strLinuxFileLogicalPath, "pi");
+                                    owner.m_LinuxExtAttribute.DeleteAttribute(ObjSshClient, strLinuxFileLogicalPath, "DATE_SIZE");
+                                    owner.m_LinuxExtAttribute.DeleteAttribute(ObjSshClient, strLinuxFileLogicalPath, "ct");
                                 }
                             }
                             else
                             {
                                 // The full tag XML is kept for the batch output, while the version
                                 // cleaned by removeTempTag is what gets written onto the file.
-                                string strXmlTagLogicalPath = strXmlTempData;
-                                strXmlTempData = fn.removeTempTag(strXmlTempData);
+                                string strXmlFullTagData = strXmlTempData;
+                                strXmlTempData = owner.removeTempTag(strXmlTempData);
 
                                 // The date is built from separate parts in the form MM/dd/yyyy
                                 // HH:mm:ss. For example, 5 Mar 2021 14:07:09 becomes "03/05/2021
                                 // 14:07:09". DATE_SIZE pairs this with the profile checksum and
                                 // the byte length, and the change check compares against these
                                 // values on later scans.
-                                string dtModified = dtModifiedTime.ToString("MM") + "/" + dtModifiedTime.ToString("dd") + "/" + dtModifiedTime.ToString("yyyy") + " " +
+                                string strModifiedDate = dtModifiedTime.ToString("MM") + "/" + dtModifiedTime.ToString("dd") + "/" + dtModifiedTime.ToString("yyyy") + " " +
                                                dtModifiedTime.ToString("HH") + ":" + dtModifiedTime.ToString("mm") + ":" + dtModifiedTime.ToString("ss");
-                                string strDate_Size = "<PCHK>" + ObjProfile.ProfileChecksum + "</PCHK><DATE>" + dtModified + "</DATE><SIZE>" + objFileInfo.Length.ToString() + "</SIZE>";
+                                string strDate_Size = "<PCHK>" + ObjProfile.ProfileChecksum + "</PCHK><DATE>" + strModifiedDate + "</DATE><SIZE>" + objFileInfo.Length.ToString() + "</SIZE>";
 
                                 DateTime dtCreatedDate = DateTime.Now;
                                 string strCreatedDate = (dtCreatedDate.ToString("MM") + "/" + dtCreatedDate.ToString("dd") + "/" + dtCreatedDate.ToString("yyyy") + " " + dtCreatedDate.ToString("HH") + ":" + dtCreatedDate.ToString("mm") + ":" + dtCreatedDate.ToString("ss"));
@@ -698,41 +694,41 @@ namespace DistributionServer
                                 // Every component type other than "linux" writes NTFS alternate
                                 // data streams on the path directly. Linux writes extended
                                 // attributes over SSH.
-                                if (fn.m_ComponentType != "linux")
+                                if (owner.m_ComponentType != "linux")
                                 {
-                                    fn.m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "lp_ddc", strXmlTempData);
-                                    fn.m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "pi", ProfileID.ToString());
-                                    fn.m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "DATE_SIZE", strDate_Size);
-                                    fn.m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "lp_comp", strTagLogicalPath);
-                                    strXmlTempData = strXmlTagLogicalPath;
-                                    fn.m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "ct", strCreatedDate);
+                                    owner.m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "lp_ddc", strXmlTempData);
+                                    owner.m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "pi", ProfileID.ToString());
+                                    owner.m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "DATE_SIZE", strDate_Size);
+                                    owner.m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "lp_comp", strTagLogicalPath);
+                                    strXmlTempData = strXmlFullTagData;
+                                    owner.m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "ct", strCreatedDate);
                                 }
                                 else
                                 {
-                                    fn.m_LinuxExtAttribute.SetAttribute(ObjSshClient, strLinuxFileLogicalPath, "lp_ddc", strXmlTempData);
-                                    fn.m_LinuxExtAttribute.SetAttribute(ObjSshClient, strLinuxFileLogicalPath, "pi", ProfileID.ToString());
-                                    fn.m_LinuxExtAttribute.SetAttribute(ObjSshClient, strLinuxFileLogicalPath, "DATE_SIZE", strDate_Size);
-                                    fn.m_LinuxExtAttribute.SetAttribute(ObjSshClient, strLinuxFileLogicalPath, "lp_comp", strTagLogicalPath);
-                                    strXmlTempData = strXmlTagLogicalPath;
-                                    fn.m_LinuxExtAttribute.SetAttribute(ObjSshClient, strLinuxFileLogicalPath, "ct", strCreatedDate);
+                                    owner.m_LinuxExtAttribute.SetAttribute(ObjSshClient, strLinuxFileLogicalPath, "lp_ddc", strXmlTempData);
+                                    owner.m_LinuxExtAttribute.SetAttribute(ObjSshClient, strLinuxFileLogicalPath, "pi", ProfileID.ToString());
+                                    owner.m_LinuxExtAttribute.SetAttribute(ObjSshClient, strLinuxFileLogicalPath, "DATE_SIZE", strDate_Size);
+                                    owner.m_LinuxExtAttribute.SetAttribute(ObjSshClient, strLinuxFileLogicalPath, "lp_comp", strTagLogicalPath);
+                                    strXmlTempData = strXmlFullTagData;
+                                    owner.m_LinuxExtAttribute.SetAttribute(ObjSshClient, strLinuxFileLogicalPath, "ct", strCreatedDate);
                                 }
-                                count = new int[IRegexProfileCollection.Count()];
+                                iMatchCount = new int[IRegexProfileCollection.Count()];
                                 // Writing streams or attributes can change the file times, so the
                                 // times captured before parsing are put back.
                                 System.IO.File.SetLastWriteTime(objFileInfo.FullName, dtModifiedTime);
                                 System.IO.File.SetLastAccessTime(objFileInfo.FullName, dtAccessTime);
                                 // The partial result is logged as a "DS" row, and the error is
                                 // then cleared so InsertFailedData sees a success.
-                                if (fn.m_bOCREnable)
+                                if (owner.m_bOCREnable)
                                 {
                                     if (objErrorDetail.strErrorMessage == "One or more content failed, File is partially classified.")
                                     {
-                                        fn.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, objErrorDetail.strErrorMessage, DateTime.Now, "", FileServer, ProfileID);
+                                        owner.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, objErrorDetail.strErrorMessage, DateTime.Now, "", FileServer, ProfileID);
                                     }
                                     objErrorDetail.bIsSuccess = true;
                                     objErrorDetail.strErrorMessage = "";
                                 }
-                                fn.InsertFailedData(objFileInfo, strXmlTempData, bIsFirst, ref fn.m_TempFailedDT, ref fn.m_CopyDataTable, objErrorDetail);
+                                owner.InsertFailedData(objFileInfo, strXmlTempData, bIsFirst, ref owner.m_TempFailedDT, ref owner.m_CopyDataTable, objErrorDetail);
 
                                 // Uses yyyy_MM_dd_HH_mm_ss_tt, for example
                                 // "2021_03_05_14_07_09_PM". The 24-hour HH field is followed by
@@ -743,13 +739,11 @@ namespace DistributionServer
                                 // later of the two is used as the last access time in the
                                 // header.
                                 DateTime dtLastWriteTime = System.IO.File.GetLastWriteTime(objFileInfo.FullName);
-                                int dateComparism = DateTime.Compare(dtLastAccessTime, dtLastWriteTime);
-                                if (dateComparism < 0)
+                                if (DateTime.Compare(dtLastAccessTime, dtLastWriteTime) < 0)
                                 {
                                     dtLastAccessTime = dtLastWriteTime;
                                 }
-                                string strData_LastAccessTime = string.Empty;
-                                strData_LastAccessTime = string.Format("{0}_{1}_{2}_{3}_{4}_{5}_{6}", dtLastAccessTime.ToString("yyyy"), dtLastAccessTime.ToString("MM"), dtLastAccessTime.ToString("dd"), dtLastAccessTime.ToString("HH"), dtLastAccessTime.ToString("mm"), dtLastAccessTime.ToString("ss"), dtLastAccessTime.ToString("tt"));
+                                string strData_LastAccessTime = string.Format("{0}_{1}_{2}_{3}_{4}_{5}_{6}", dtLastAccessTime.ToString("yyyy"), dtLastAccessTime.ToString("MM"), dtLastAccessTime.ToString("dd"), dtLastAccessTime.ToString("HH"), dtLastAccessTime.ToString("mm"), dtLastAccessTime.ToString("ss"), dtLastAccessTime.ToString("tt"));
                                 String strHeaderstr = string.Format("<ps><fp>{0}</fp><lmdt>{1}</lmdt><lat>{2}</lat><srv>{3}</srv><pr>{4}</pr>", strFileLogicalPath, strLastParsedTimeModified, strData_LastAccessTime, FileServer, ProfileID);
 
                                 // Puts the original spacing back in keyword element values. For
@@ -757,9 +751,8 @@ namespace DistributionServer
                                 // keyword "Credit Card".
                                 for (int ikey = 0; ikey < lstKeywordsSIT.Count(); ikey++)
                                 {
-                                    var repStr = lstKeywordsSIT[ikey].Replace(" ", "");
-                                    var repPTStr = lstKeywordsSIT[ikey];
-                                    strXmlTempData = strXmlTempData.Replace(">" + repStr + "<", ">" + repPTStr + "<");
+                                    var strKeywordNoSpaces = lstKeywordsSIT[ikey].Replace(" ", "");
+                                    strXmlTempData = strXmlTempData.Replace(">" + strKeywordNoSpaces + "<", ">" + lstKeywordsSIT[ikey] + "<");
                                 }
 
                                 // The bare <ps> opening tag is expanded into a header with path,
@@ -772,33 +765,33 @@ namespace DistributionServer
                             // The batch is flushed to a file every 11 tagged files with OCR on,
                             // and every 101 without, followed by a forced GC. Records still
                             // buffered when the loop ends are not written here.
-                            if (fn.m_bOCREnable)
+                            if (owner.m_bOCREnable)
                             {
                                 if (iLocalFileCount != 0 && iLocalFileCount > 10)
                                 {
-                                    fn.WriteErrorLog("Insert Data in Waiting List (GetSensitive) : ", "", fn.m_LogFolderpath);
+                                    owner.WriteErrorLog("Insert Data in Waiting List (GetSensitive) : ", "", owner.m_LogFolderpath);
                                     iLocalFileCount = 0;
-                                    SqlHelper.CommitToFile(strInterimFileContent, fn.m_Extension, fn.m_ProfileName);
+                                    SqlHelper.CommitToFile(strInterimFileContent, owner.m_Extension, owner.m_ProfileName);
                                     strInterimFileContent = string.Empty;
                                     // After a certain number of files, do a garbage collect
                                     System.GC.Collect();
                                     System.GC.WaitForPendingFinalizers();
                                     
-                                    fn.DeleteInsensitiveFile();
+                                    owner.DeleteInsensitiveFile();
                                 }
                             }
                             else
                             {
                                 if (iLocalFileCount != 0 && iLocalFileCount > 100)
                                 {
-                                    fn.WriteErrorLog("Insert Data in Waiting List(GetSensitive 1) : ", "", fn.m_LogFolderpath);
+                                    owner.WriteErrorLog("Insert Data in Waiting List(GetSensitive 1) : ", "", owner.m_LogFolderpath);
                                     iLocalFileCount = 0;
-                                    SqlHelper.CommitToFile(strInterimFileContent, fn.m_Extension, fn.m_ProfileName);
+                                    SqlHelper.CommitToFile(strInterimFileContent, owner.m_Extension, owner.m_ProfileName);
                                     strInterimFileContent = string.Empty;
                                     // After a certain number of files, do a garbage collect
                                     System.GC.Collect();
                                     System.GC.WaitForPendingFinalizers();
-                                    fn.DeleteInsensitiveFile();
+                                    owner.DeleteInsensitiveFile();
                                 }
                             }
                         }
@@ -813,17 +806,17 @@ namespace DistributionServer
                             // presumably for a retry. On later passes a row is written right away.
                             if (bIsFirst)
                             {
-                                lock (fn.Locker_FailedFilesCount)
+                                lock (owner.Locker_FailedFilesCount)
                                 {
-                                    if (!fn.FailedFiles.Contains(objFileInfo))
+                                    if (!owner.FailedFiles.Contains(objFileInfo))
                                     {
-                                        fn.FailedFiles.Add(objFileInfo);
+                                        owner.FailedFiles.Add(objFileInfo);
                                     }
                                 }
                             }
                             else
                             {
-                                lock (fn.Locker_FailedFilesCount)
+                                lock (owner.Locker_FailedFilesCount)
                                 {
                                     string strLogicalPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
 
@@ -840,12 +833,12 @@ namespace DistributionServer
                                     {
                                         objErrorDetail.strErrorMessage = "File is failed to be classified.";
                                     }
-                                    fn.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, objErrorDetail.strErrorMessage, DateTime.Now, "", FileServer, ProfileID);
+                                    owner.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, objErrorDetail.strErrorMessage, DateTime.Now, "", FileServer, ProfileID);
                                 }
                             }
                         }
                     }
-                    fn.WriteErrorLog("End File Name : " + objFileInfo.FullName + Environment.NewLine, "", fn.m_LogFolderpath);
+                    owner.WriteErrorLog("End File Name : " + objFileInfo.FullName + Environment.NewLine, "", owner.m_LogFolderpath);
                 }
                 catch (Exception ex)
                 {
@@ -855,18 +848,18 @@ namespace DistributionServer
                     {
                         if (bIsFirst)
                         {
-                            lock (fn.Locker_FailedFilesCount)
+                            lock (owner.Locker_FailedFilesCount)
                             {
 
-                                if (!fn.FailedFiles.Contains(objFileInfo))
+                                if (!owner.FailedFiles.Contains(objFileInfo))
                                 {
-                                    fn.FailedFiles.Add(objFileInfo);
+                                    owner.FailedFiles.Add(objFileInfo);
                                 }
                             }
                         }
                         else
                         {
-                            lock (fn.Locker_FailedFilesCount)
+                            lock (owner.Locker_FailedFilesCount)
                             {
                                 string strLogicalPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
                                 if (strLogicalPath.Split('\\').Count() > 2)
@@ -875,18 +868,18 @@ namespace DistributionServer
                                 }
                                 // For .rdc runs the row reports the mapped logical path, except on
                                 // "wincluster", where the physical path is kept.
-                                if (fn.m_Extension == ".rdc")
+                                if (owner.m_Extension == ".rdc")
                                 {
-                                    var strLogicalPath1 = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
-                                    var Matches = fn.m_IFSAShareInfo.Where(file => strLogicalPath1.ToLower().StartsWith(file.SharePath.ToLower()));
+                                    var strMappedLogicalPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
+                                    var Matches = owner.m_IFSAShareInfo.Where(share => strMappedLogicalPath.ToLower().StartsWith(share.SharePath.ToLower()));
 
                                     try
                                     {
                                         string SharePath = Matches.First().SharePath;
                                         string LogicalPath = Matches.First().LogicalPath;
-                                        int ind = strLogicalPath1.IndexOf(SharePath, StringComparison.OrdinalIgnoreCase);
-                                        strLogicalPath1 = strLogicalPath1.Remove(ind, SharePath.Length);
-                                        strLogicalPath1 = strLogicalPath1.Insert(ind, LogicalPath);
+                                        int ind = strMappedLogicalPath.IndexOf(SharePath, StringComparison.OrdinalIgnoreCase);
+                                        strMappedLogicalPath = strMappedLogicalPath.Remove(ind, SharePath.Length);
+                                        strMappedLogicalPath = strMappedLogicalPath.Insert(ind, LogicalPath);
                                     }
                                     catch
                                     {
@@ -894,24 +887,24 @@ namespace DistributionServer
                                     }
                                     if (ex.Message.Contains("Access to the path "))
                                     {
-                                        if (fn.m_ComponentType == "wincluster")
+                                        if (owner.m_ComponentType == "wincluster")
                                         {
-                                            fn.InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Could not reclassify file. Access to the path is denied.", DateTime.Now, "", FileServer, ProfileID);
+                                            owner.InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Could not reclassify file. Access to the path is denied.", DateTime.Now, "", FileServer, ProfileID);
                                         }
                                         else
                                         {
-                                            fn.InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, strLogicalPath1, "Could not reclassify file. Access to the path is denied.", DateTime.Now, "", FileServer, ProfileID);
+                                            owner.InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, strMappedLogicalPath, "Could not reclassify file. Access to the path is denied.", DateTime.Now, "", FileServer, ProfileID);
                                         }
                                     }
                                     else
                                     {
-                                        if (fn.m_ComponentType == "wincluster")
+                                        if (owner.m_ComponentType == "wincluster")
                                         {
-                                            fn.InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Could not reclassify file. " + ex.Message, DateTime.Now, "", FileServer, ProfileID);
+                                            owner.InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Could not reclassify file. " + ex.Message, DateTime.Now, "", FileServer, ProfileID);
                                         }
                                         else
                                         {
-                                            fn.InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, strLogicalPath1, "Could not reclassify file. " + ex.Message, DateTime.Now, "", FileServer, ProfileID);
+                                            owner.InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, strMappedLogicalPath, "Could not reclassify file. " + ex.Message, DateTime.Now, "", FileServer, ProfileID);
                                         }
                                     }
                                 }
@@ -919,11 +912,11 @@ namespace DistributionServer
                                 {
                                     if(ex.Message.Contains("Access to the path"))
                                     {
-                                        fn.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Access to the path is denied.", DateTime.Now, "", FileServer, ProfileID);
+                                        owner.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Access to the path is denied.", DateTime.Now, "", FileServer, ProfileID);
                                     }
                                     else
                                     {
-                                        fn.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, ex.Message, DateTime.Now, "", FileServer, ProfileID);
+                                        owner.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, ex.Message, DateTime.Now, "", FileServer, ProfileID);
                                     }
                                 }
                             }

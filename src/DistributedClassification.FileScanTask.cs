@@ -13,7 +13,7 @@ namespace DistributionServer
         /// </summary>
         private sealed partial class FileScanTask
         {
-            internal DistributedClassification fn;
+            internal DistributedClassification owner;
             internal Profile ObjProfile;
             internal string FileServer;
             internal int ProfileID;

@@ -47,15 +47,15 @@ namespace DistributionServer
                 // The setting is read as an XML-like fragment split on "</", so its elements must
                 // appear in a fixed order: server, database, user name, password, integrated flag.
                 // Fewer than five pieces throws, and the catch returns false.
-                string[] arrProfile = Regex.Split(objProfile.DBConnectionString.ToString(), @"</");
+                string[] arrConnectionParts = Regex.Split(objProfile.DBConnectionString.ToString(), @"</");
 
                 // LastOrDefault keeps only the text after the last '>' in each piece, which is
                 // that element's value. For example, "<Server>db01" gives "db01".
-                string strDatabaseServer = Regex.Split(arrProfile[0], ">").LastOrDefault();
-                string strDatabaseName = Regex.Split(arrProfile[1], ">").LastOrDefault();
-                string strUserName = Regex.Split(arrProfile[2], ">").LastOrDefault();
-                string strPassword = Regex.Split(arrProfile[3], ">").LastOrDefault();
-                string intIntegrated = Regex.Split(arrProfile[4], ">").LastOrDefault();
+                string strDatabaseServer = Regex.Split(arrConnectionParts[0], ">").LastOrDefault();
+                string strDatabaseName = Regex.Split(arrConnectionParts[1], ">").LastOrDefault();
+                string strUserName = Regex.Split(arrConnectionParts[2], ">").LastOrDefault();
+                string strPassword = Regex.Split(arrConnectionParts[3], ">").LastOrDefault();
+                string strIntegrated = Regex.Split(arrConnectionParts[4], ">").LastOrDefault();
 
 
 
@@ -67,7 +67,7 @@ namespace DistributionServer
                 // int.Parse throws on an empty or non-numeric flag, so the method returns false
                 // and m_DBInfo is left only partly filled. Any nonzero value keeps Windows
                 // authentication on.
-                if (int.Parse(intIntegrated) == 0)
+                if (int.Parse(strIntegrated) == 0)
                 {
                     m_DBInfo.WindowsAuthentication = false;
                     m_DBInfo.UserName = strUserName;
@@ -415,19 +415,19 @@ namespace DistributionServer
                     // Otherwise the pending list is kept for a later call.
                     if (m_DeleteRecord.Count() > 0 && m_bIsMainSQLRunning)
                     {
-                        string st = "";
+                        string strFilePaths = "";
                         for (int j = 0; j < m_DeleteRecord.Count(); j++)
                         {
                             // Paths are quoted and joined with a leading comma, and quotes are
                             // doubled. Null entries become ''. Trim(',') then drops the leading
                             // comma. For example, a and b give "'a','b'".
-                            st = st + ",'" + (m_DeleteRecord[j] ?? "").Replace("'", "''") + "'";
+                            strFilePaths = strFilePaths + ",'" + (m_DeleteRecord[j] ?? "").Replace("'", "''") + "'";
                         }
 
-                        st = st.Trim(',');
+                        strFilePaths = strFilePaths.Trim(',');
 
 
-                        using (SqlCommand objSqlCommand = new SqlCommand("delete from RiskAnalysis where FilePath in (" + st + ")", m_SqlConnection))
+                        using (SqlCommand objSqlCommand = new SqlCommand("delete from RiskAnalysis where FilePath in (" + strFilePaths + ")", m_SqlConnection))
                         {
                             // The shared connection may have been closed since the last call, so
                             // it is reopened before executing.
@@ -458,21 +458,21 @@ namespace DistributionServer
                 {
                     if (m_RemovableRecord.Count() > 0 && m_bIsMainSQLRunning)
                     {
-                        string st = "";
+                        string strCondition = "";
                         for (int j = 0; j < m_RemovableRecord.Count(); j++)
                         {
                             // Each removable pair becomes " OR (FilePath = N'...' and
                             // ClassificationType = N'...') ". Single quotes are doubled so a quote
                             // inside a path or tag stays part of the literal.
-                            st = st + " OR (FilePath = N'" + m_RemovableRecord[j].FilePath.Replace("'", "''") + "' and ClassificationType = N'" + m_RemovableRecord[j].Tag.Replace("'", "''") + "') ";
+                            strCondition = strCondition + " OR (FilePath = N'" + m_RemovableRecord[j].FilePath.Replace("'", "''") + "' and ClassificationType = N'" + m_RemovableRecord[j].Tag.Replace("'", "''") + "') ";
                         }
 
                         // Trim with the characters ' ', 'O', 'R' strips the leading " OR " and
                         // trailing spaces. Being a character trim, it would also strip an O or R
                         // at either end, but both ends here are always a space or a parenthesis.
-                        st = "(" + st.Trim(" OR".ToArray()) + ")";
+                        strCondition = "(" + strCondition.Trim(" OR".ToArray()) + ")";
 
-                        using (SqlCommand objSqlCommand = new SqlCommand("delete from RiskAnalysis where "+ st, m_SqlConnection))
+                        using (SqlCommand objSqlCommand = new SqlCommand("delete from RiskAnalysis where "+ strCondition, m_SqlConnection))
                         {
                             if (m_SqlConnection.State != ConnectionState.Open)
                             {
@@ -502,12 +502,12 @@ namespace DistributionServer
 
             // Tags are encoded as "<n>tag</n>" runs. Element 0 is the text before the first "<n>",
             // which is why the loop starts at 1. For example, "<n>A</n><n>B</n>" gives A and B.
-            string[] Tag = Regex.Split(OldTag, "<n>");
-            for (int j = 1; j < Tag.Count(); j++)
+            string[] OldTags = Regex.Split(OldTag, "<n>");
+            for (int j = 1; j < OldTags.Count(); j++)
             {
                 DeClassifyFiles objdeclass = new DeClassifyFiles();
                 objdeclass.FilePath = FilePath;
-                objdeclass.Tag = Regex.Split(Tag[j], "</n>").First();
+                objdeclass.Tag = Regex.Split(OldTags[j], "</n>").First();
                 pOldTagDeClassifyFiles.Add(objdeclass);
             }
 
@@ -544,8 +544,8 @@ namespace DistributionServer
             {
                 // The 32-bit registry view is opened explicitly. A missing key makes ndpKey null,
                 // the exception is swallowed, and 0 is returned.
-                RegistryKey materKey64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-                using (RegistryKey ndpKey = materKey64.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full\"))
+                RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+                using (RegistryKey ndpKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full\"))
                 {
                     releaseKey = Convert.ToInt32(ndpKey.GetValue("Release"));
                 }
@@ -759,9 +759,9 @@ namespace DistributionServer
         {
             try
             {
-                List<GetNetShares.SHARE_INFO_2> monIPList = GetNetShares.BuildNetShareEnumList(strClusterIP);
+                List<GetNetShares.SHARE_INFO_2> lstShares = GetNetShares.BuildNetShareEnumList(strClusterIP);
 
-                foreach (GetNetShares.SHARE_INFO_2 item in monIPList)
+                foreach (GetNetShares.SHARE_INFO_2 item in lstShares)
                 {
                     // Only shares with a real folder path are kept. Drive roots (":\"), empty
                     // paths and paths ending in "/" are skipped, and on linux components so are
@@ -816,8 +816,7 @@ namespace DistributionServer
             try
             {
                 WindowsIdentity wi = WindowsIdentity.GetCurrent();
-                IntPtr token;
-                token = IntPtr.Zero;
+                IntPtr token = IntPtr.Zero;
                 Connection ObjConnection = new Connection();
                 ErrorDetail ObjErrorDetail = new ErrorDetail();
                 string ConnectionStatus = "";
@@ -842,7 +841,7 @@ namespace DistributionServer
                 // Impersonation starts only when LogonUser returns nonzero. If logon fails, the
                 // method still returns true, because only a bad share error code clears the
                 // result.
-                if (LogonUser(arrDomainNameWithUserName.Last(), strDomainNameWithoutNetBIOS.TrimEnd('.'), Password, 9, 0, ref token) != 0)
+                if (LogonUser(arrDomainNameWithUserName.Last(), strDomainNameWithoutNetBIOS.TrimEnd('.'), Password, (int)LogonType.LOGON32_LOGON_NEW_CREDENTIALS, (int)LogonProvider.LOGON32_PROVIDER_DEFAULT, ref token) != 0)
                 {
                     // The impersonation context is stored in m_wic and is not undone here, so
                     // later work on this thread runs as the logged-on user until it is undone.

@@ -202,7 +202,7 @@ namespace DistributionServer
                 // task's strInterimFileContent and iLocalFileCount change only under Locker_Tags.
                 FileScanTask task = new FileScanTask
                 {
-                    fn = this,
+                    owner = this,
                     ObjProfile = ObjProfile,
                     FileServer = FileServer,
                     ProfileID = ProfileID,
@@ -258,7 +258,7 @@ namespace DistributionServer
             string strInterimFileContent = string.Empty;
             int iLocalFileCount = 0;
             FileServer = m_FileServer;
-            Assembly objExecutor = Assembly.GetExecutingAssembly();
+            Assembly executingAssembly = Assembly.GetExecutingAssembly();
             try
             {
                 Parallel.ForEach(Files, new ParallelOptions { MaxDegreeOfParallelism = THREADCOUNT }, (objFileInfo, state) =>
@@ -297,7 +297,7 @@ namespace DistributionServer
                                     try
                                     {
                                         bool ReadOnly = objFileInfo.IsReadOnly;
-                                        if (objExecutor.Location.EndsWith("SysazoDDCExt.exe"))
+                                        if (executingAssembly.Location.EndsWith("SysazoDDCExt.exe"))
                                             InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Could not reclassify file. Selected file could not be found.", System.DateTime.Now, "", FileServer, ProfileID);
                                         else
                                             InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Selected file(s) could not be found.", System.DateTime.Now, "", FileServer, ProfileID);
@@ -305,7 +305,7 @@ namespace DistributionServer
                                     }
                                     catch (Exception ex)
                                     {
-                                        if (objExecutor.Location.EndsWith("SysazoDDCExt.exe"))
+                                        if (executingAssembly.Location.EndsWith("SysazoDDCExt.exe"))
                                             InsertRowInDataTable("RC", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Could not reclassify file. Access to the path is denied.", System.DateTime.Now, "", FileServer, ProfileID);
                                         else
                                             InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "Selected file(s) could not be access.", System.DateTime.Now, "", FileServer, ProfileID);
@@ -319,9 +319,9 @@ namespace DistributionServer
 
                         lock (Locker_FileSizeCount)
                         {
-                            double FileSizeInGB = objFileInfo.Length / 1024f / 1024f;
-                            dScannedFileInGB = dScannedFileInGB + FileSizeInGB / 1024;
-                            if (objFileInfo.Extension.Equals(".mht", StringComparison.OrdinalIgnoreCase) && FileSizeInGB > 80) //For MHT as throughing FileSystemException, Hence Partial Content 
+                            double FileSizeInMB = objFileInfo.Length / 1024f / 1024f;
+                            dScannedFileInGB = dScannedFileInGB + FileSizeInMB / 1024;
+                            if (objFileInfo.Extension.Equals(".mht", StringComparison.OrdinalIgnoreCase) && FileSizeInMB > 80) //For MHT as throughing FileSystemException, Hence Partial Content 
                             {
                                 InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File too large to open.", System.DateTime.Now, "", FileServer, ProfileID);
                                 return;
@@ -368,7 +368,7 @@ namespace DistributionServer
 
                                     if (m_ComponentType == "windows")
                                     {
-                                        IEnumerable<FSAShareInfo> DomainLevelSharedIFsaShareinfo = m_IFSAShareInfo.Where(file => strFileLogicalPath.ToLower().StartsWith(file.SharePath.ToLower()));
+                                        IEnumerable<FSAShareInfo> DomainLevelSharedIFsaShareinfo = m_IFSAShareInfo.Where(share => strFileLogicalPath.ToLower().StartsWith(share.SharePath.ToLower()));
                                         try
                                         {
                                             string strSharePath = DomainLevelSharedIFsaShareinfo.First().SharePath;
@@ -387,10 +387,9 @@ namespace DistributionServer
                                     {
                                         strFileLogicalPath = strFileLogicalPath.Replace("?\\UNC\\", "\\\\");
                                     }
-                                    string Test = strTags;
-                                    if (Test.Length < 10)
+                                    if (strTags.Length < 10)
                                     {
-                                        Test = "";
+                                        strTags = "";
                                         m_DeleteRecord.Add(strFileLogicalPath);
                                         #region Delete alternate Data Streem
                                         if (PInvokeWin32Api.ReadAlternateStream(objFileInfo.FullName, "lp_ddc").Contains("<mv>"))
@@ -408,14 +407,14 @@ namespace DistributionServer
                                     {
                                         #region Write Alternate Data in File
                                         string strdata = PInvokeWin32Api.ReadAlternateStream(objFileInfo.FullName, "lp_ddc");
-                                        string dt = LastWrite.ToString("MM") + "/" + LastWrite.ToString("dd") + "/" + LastWrite.ToString("yyyy") + " " + LastWrite.ToString("HH") + ":" + LastWrite.ToString("mm") + ":" + LastWrite.ToString("ss");
-                                        string DATESIZE = "<PCHK>" + ObjProfile.ProfileChecksum + "</PCHK><DATE>" + dt + "</DATE><SIZE>" + objFileInfo.Length.ToString() + "</SIZE>";
-                                        m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "lp_ddc", Test);
+                                        string strModifiedDate = LastWrite.ToString("MM") + "/" + LastWrite.ToString("dd") + "/" + LastWrite.ToString("yyyy") + " " + LastWrite.ToString("HH") + ":" + LastWrite.ToString("mm") + ":" + LastWrite.ToString("ss");
+                                        string DATESIZE = "<PCHK>" + ObjProfile.ProfileChecksum + "</PCHK><DATE>" + strModifiedDate + "</DATE><SIZE>" + objFileInfo.Length.ToString() + "</SIZE>";
+                                        m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "lp_ddc", strTags);
                                         m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "pi", ProfileID.ToString());
                                         m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "DATE_SIZE", DATESIZE);
                                         DateTime CurrentWriteTime = DateTime.Now;
-                                        string datedt = CurrentWriteTime.ToString("MM") + "/" + CurrentWriteTime.ToString("dd") + "/" + CurrentWriteTime.ToString("yyyy") + " " + CurrentWriteTime.ToString("HH") + ":" + CurrentWriteTime.ToString("mm") + ":" + CurrentWriteTime.ToString("ss");
-                                        m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "ct", datedt);
+                                        string strCreatedDate = CurrentWriteTime.ToString("MM") + "/" + CurrentWriteTime.ToString("dd") + "/" + CurrentWriteTime.ToString("yyyy") + " " + CurrentWriteTime.ToString("HH") + ":" + CurrentWriteTime.ToString("mm") + ":" + CurrentWriteTime.ToString("ss");
+                                        m_PInvokeWin32Api.WriteAlternateStream(objFileInfo.FullName, "ct", strCreatedDate);
 
                                         File.SetLastWriteTime(objFileInfo.FullName, LastWrite);
                                         File.SetLastAccessTime(objFileInfo.FullName, LastAccess);
@@ -423,20 +422,20 @@ namespace DistributionServer
 
                                         #endregion
 
-                                        InsertFailedData(objFileInfo, Test, bIsFirst, ref m_TempFailedDT, ref m_CopyDataTable, ObjDetail);
+                                        InsertFailedData(objFileInfo, strTags, bIsFirst, ref m_TempFailedDT, ref m_CopyDataTable, ObjDetail);
 
                                         string strScanDateTime = CurrentWriteTime.ToString("yyyy") + "_" + CurrentWriteTime.ToString("MM") + "_" + CurrentWriteTime.ToString("dd") + "_" + CurrentWriteTime.ToString("HH") + "_" + CurrentWriteTime.ToString("mm") + "_" + CurrentWriteTime.ToString("ss") + "_" + CurrentWriteTime.ToString("tt");
 
-                                        var strFileLastEditTime = LastAccess;
-                                        DateTime strFileLastAccTime = File.GetLastWriteTime(objFileInfo.FullName);
-                                        if (DateTime.Compare(strFileLastEditTime, strFileLastAccTime) < 0)
-                                            strFileLastEditTime = strFileLastAccTime;
+                                        var dtLastAccessTime = LastAccess;
+                                        DateTime dtLastWriteTime = File.GetLastWriteTime(objFileInfo.FullName);
+                                        if (DateTime.Compare(dtLastAccessTime, dtLastWriteTime) < 0)
+                                            dtLastAccessTime = dtLastWriteTime;
                                         string FileLastAcess = string.Empty;
 
-                                        FileLastAcess = FileLastAcess = strFileLastEditTime.ToString("yyyy") + "_" + strFileLastEditTime.ToString("MM") + "_" + strFileLastEditTime.ToString("dd") + "_" + strFileLastEditTime.ToString("HH") + "_" + strFileLastEditTime.ToString("mm") + "_" + strFileLastEditTime.ToString("ss") + "_" + strFileLastEditTime.ToString("tt");
+                                        FileLastAcess = dtLastAccessTime.ToString("yyyy") + "_" + dtLastAccessTime.ToString("MM") + "_" + dtLastAccessTime.ToString("dd") + "_" + dtLastAccessTime.ToString("HH") + "_" + dtLastAccessTime.ToString("mm") + "_" + dtLastAccessTime.ToString("ss") + "_" + dtLastAccessTime.ToString("tt");
 
                                         string strUpdateFileRow = "<ps><fp>" + strFileLogicalPath + "</fp><lmdt>" + strScanDateTime + "</lmdt><lat>" + FileLastAcess + "</lat><srv>" + FileServer + "</srv><pr>" + ProfileID + "</pr>";
-                                        strInterimFileContent = strInterimFileContent + Test.Replace("<ps>", strUpdateFileRow) + Environment.NewLine;
+                                        strInterimFileContent = strInterimFileContent + strTags.Replace("<ps>", strUpdateFileRow) + Environment.NewLine;
 
                                     }
 
@@ -491,10 +490,10 @@ namespace DistributionServer
                                 {
                                     lock (Locker_FailedFilesCount)
                                     {
-                                        string strlogFolderPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
-                                        if (strlogFolderPath.Split('\\').Count() > 2)
+                                        string strFilePath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
+                                        if (strFilePath.Split('\\').Count() > 2)
                                         {
-                                            FileServer = strlogFolderPath.Split('\\')[2];
+                                            FileServer = strFilePath.Split('\\')[2];
                                         }
                                         InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, ObjDetail.strErrorMessage, System.DateTime.Now, "", FileServer, ProfileID);
                                     }
@@ -527,15 +526,15 @@ namespace DistributionServer
                             {
                                 lock (Locker_FailedFilesCount)
                                 {
-                                    string strlogFolderPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
-                                    if (strlogFolderPath.Split('\\').Count() > 2)
+                                    string strFilePath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
+                                    if (strFilePath.Split('\\').Count() > 2)
                                     {
-                                        FileServer = strlogFolderPath.Split('\\')[2];
+                                        FileServer = strFilePath.Split('\\')[2];
                                     }
                                     if (m_Extension == ".rdc")
                                     {
                                         string strFileLogicalPath = objFileInfo.FullName.Replace("\\\\?\\UNC\\", "\\\\");
-                                        IEnumerable<FSAShareInfo> DomainLevelSharedIFsaShareinfo = m_IFSAShareInfo.Where(file => strFileLogicalPath.ToLower().StartsWith(file.SharePath.ToLower()));
+                                        IEnumerable<FSAShareInfo> DomainLevelSharedIFsaShareinfo = m_IFSAShareInfo.Where(share => strFileLogicalPath.ToLower().StartsWith(share.SharePath.ToLower()));
                                         try
                                         {
                                             string strSharePath = DomainLevelSharedIFsaShareinfo.First().SharePath;
@@ -613,8 +612,8 @@ namespace DistributionServer
         /// </summary>
         private string ProcessImageFiles(List<Stream> ObjImageCollection)
         {
-            string StrTags = "";
-            System.Text.StringBuilder SmallData = new System.Text.StringBuilder();
+            string strAllImageText = "";
+            System.Text.StringBuilder sbAllImageText = new System.Text.StringBuilder();
             try
             {
                 WriteErrorLog("Total Image Count " + ObjImageCollection.Count().ToString(), "", m_LogFolderpath, false, false);
@@ -623,14 +622,14 @@ namespace DistributionServer
                 {
                     string strImageText = ObjOCR.OCRTesseract(objFileStream);
                     // StringBuilder is not thread-safe, so the appends are serialized.
-                    lock (SmallData)
+                    lock (sbAllImageText)
                     {
-                        SmallData.Append(Environment.NewLine + strImageText);
+                        sbAllImageText.Append(Environment.NewLine + strImageText);
                     }
                 }
                 );
 
-                StrTags = SmallData.ToString();
+                strAllImageText = sbAllImageText.ToString();
                 WriteErrorLog("End -> All Image Content Reading Start With 5 Thread ", "", m_LogFolderpath, false, false);
                 // The pause is applied only to runs of more than 100 images.
                 if (ObjImageCollection.Count()>100)
@@ -642,9 +641,9 @@ namespace DistributionServer
             }
             catch (Exception ex)
             {
-                StrTags = SmallData.ToString();
+                strAllImageText = sbAllImageText.ToString();
             }
-            return StrTags;
+            return strAllImageText;
 
         }
         #endregion
@@ -663,14 +662,14 @@ namespace DistributionServer
                 files = Directory.EnumerateFiles(ImageFolderPath).ToList();
                 WriteErrorLog("Total Image Count " + files.Count().ToString(), "", m_LogFolderpath, false, false);
                 WriteErrorLog("Start ->  All Image Content Reading Start With 5 Thread ", "", m_LogFolderpath, false, false);
-                Parallel.ForEach(files, new ParallelOptions { MaxDegreeOfParallelism = 5 }, (objFileStream, state) =>
+                Parallel.ForEach(files, new ParallelOptions { MaxDegreeOfParallelism = 5 }, (strImageFile, state) =>
                  {
                         // Each Bitmap is disposed right after saving, which releases its hold on
                         // the source file before the deletes below. An image that cannot be
                         // loaded is logged and the others still go on.
                         try
                         {
-                            using (Bitmap bitmap = new Bitmap(objFileStream))
+                            using (Bitmap bitmap = new Bitmap(strImageFile))
                             {
                                 Stream buffer = new MemoryStream();
                                 bitmap.Save(buffer, System.Drawing.Imaging.ImageFormat.Bmp);
@@ -682,7 +681,7 @@ namespace DistributionServer
                         }
                         catch (Exception ex)
                         {
-                            WriteErrorLog("ReadImageFiles : " + objFileStream + " : " + ex.Message, "", m_LogFolderpath, false, false);
+                            WriteErrorLog("ReadImageFiles : " + strImageFile + " : " + ex.Message, "", m_LogFolderpath, false, false);
                         }
                  }
                 );
@@ -749,9 +748,9 @@ namespace DistributionServer
 
                 // A second accepted spelling of the share name, so either stored form of the Name
                 // property matches.
-                string strTrueCase = @"\\\\" + UNCValues[2] + @"\\" + UNCValues[3].Replace("'", @"\'");
+                string strUNCShareName = @"\\\\" + UNCValues[2] + @"\\" + UNCValues[3].Replace("'", @"\'");
 
-                SelectQuery query = new SelectQuery(@"Select * From Win32_Share Where Name = '" + UNCValues[3].Replace("'", @"\'") + "' or Name = '" + strTrueCase + "'");
+                SelectQuery query = new SelectQuery(@"Select * From Win32_Share Where Name = '" + UNCValues[3].Replace("'", @"\'") + "' or Name = '" + strUNCShareName + "'");
                 ManagementObjectSearcher ObjShareSearcher = new ManagementObjectSearcher(ObjMgmtScope, query);
                 ManagementObjectCollection ObjMgmtObjectCollection = null;
                 // The first query runs under the process's own identity. A failure here is
@@ -783,12 +782,12 @@ namespace DistributionServer
                     cononnectSecure.Password = SysazoEncryption.DecryptString(password);
                     ObjMgmtScope.Options = cononnectSecure;
 
-                    query = new SelectQuery(@"Select * From Win32_Share Where Name = '" + UNCValues[3].Replace("'", @"\'") + "' or Name = '" + strTrueCase + "'");
+                    query = new SelectQuery(@"Select * From Win32_Share Where Name = '" + UNCValues[3].Replace("'", @"\'") + "' or Name = '" + strUNCShareName + "'");
                     ObjShareSearcher = new ManagementObjectSearcher(ObjMgmtScope, query);
                     ObjMgmtObjectCollection = ObjShareSearcher.Get();
                 }
                 string strPath = string.Empty;
-                string strPathRemove = string.Empty;
+                string strShareRoot = string.Empty;
 
                 // If several shares match, the last one returned wins.
                 foreach (ManagementObject Share in ObjMgmtObjectCollection)
@@ -796,14 +795,14 @@ namespace DistributionServer
                     strPath = Share["path"].ToString();
                     // The share root is kept apart from strPath, because strPath gets the
                     // subfolders appended below and only the root may be cached.
-                    strPathRemove = Share["path"].ToString();
+                    strShareRoot = Share["path"].ToString();
                     Share.Dispose();
                 }
                 ObjShareSearcher.Dispose();
                 ObjMgmtObjectCollection.Dispose();
                 // With no such share there is no local path: the input is returned and nothing
                 // is cached.
-                if (string.IsNullOrEmpty(strPathRemove))
+                if (string.IsNullOrEmpty(strShareRoot))
                     return uncPath;
 
                 if (UNCValues.Length > 4)
@@ -822,12 +821,11 @@ namespace DistributionServer
                 }
                 // Add throws if the key already exists. That throw lands in the catch and returns
                 // the input instead of the resolved path.
-                UNCToLogicalPath.Add(strShareKey, strPathRemove);
+                UNCToLogicalPath.Add(strShareKey, strShareRoot);
                 return strPath;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var logger = ex.Message;
                 return uncPath;
             }
         }
