@@ -137,10 +137,12 @@ namespace DistributionServer.Tests
         }
 
         /// <summary>
-        /// Removes the profile's failure queue that an earlier run left.
+        /// Removes the profile's failure queue that an earlier run left, and makes the queue folder
+        /// when no scan has made it yet.
         /// </summary>
         internal static void ClearFailureRows(string profile)
         {
+            Directory.CreateDirectory(DllFolder + "/SQLite");
             if (File.Exists(FailureQueue(profile)))
                 File.Delete(FailureQueue(profile));
         }
