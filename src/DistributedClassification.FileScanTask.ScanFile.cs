@@ -132,7 +132,10 @@ namespace DistributionServer
                         {
                             if (fileSizeInMB > 80)
                             {
-                                owner.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File too large to open.", DateTime.Now, "", FileServer, ProfileID);
+                                lock (owner.Locker_FailedFilesCount)
+                                {
+                                    owner.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File too large to open.", DateTime.Now, "", FileServer, ProfileID);
+                                }
                                 return;
                             }
                         }

@@ -323,7 +323,10 @@ namespace DistributionServer
                             dScannedFileInGB = dScannedFileInGB + FileSizeInMB / 1024;
                             if (objFileInfo.Extension.Equals(".mht", StringComparison.OrdinalIgnoreCase) && FileSizeInMB > 80) //For MHT as throughing FileSystemException, Hence Partial Content 
                             {
-                                InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File too large to open.", System.DateTime.Now, "", FileServer, ProfileID);
+                                lock (Locker_FailedFilesCount)
+                                {
+                                    InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File too large to open.", System.DateTime.Now, "", FileServer, ProfileID);
+                                }
                                 return;
                             }
                         }
