@@ -488,24 +488,29 @@ namespace DistributionServer
                 // form, for example "2000-01-02 03:04:05".
                 string sErrorTime = ErrorTime.ToString("yyyy") + "-" + ErrorTime.ToString("MM") + "-" + ErrorTime.ToString("dd") + " " + ErrorTime.ToString("HH") + ":" + ErrorTime.ToString("mm") + ":" + ErrorTime.ToString("ss");
 
-                DataRow dr = m_FailedDataTable.NewRow();
-                dr["ClassifierType"] = ClassifierType;
-                dr["AgentServer"] = AgentServer;
-                dr["FilePath"] = FilePath;
-                dr["ErrorMessage"] = ErrorMessage;
-                dr["ErrorTime"] = sErrorTime;
-                dr["Criticality"] = Criticality;
-                dr["FileServer"] = FileServer;
-                dr["ProfileId"] = ProfileId;
-                dr["Reserve0"] = Reserve0;
-                dr["Reserve1"] = Reserve1;
-                dr["Reserve2"] = Reserve2;
-                dr["Reserve3"] = Reserve3;
-                m_FailedFilesCount++;
-                m_FailedDataTable.Rows.Add(dr);
-                if (m_FailedDataTable.Rows.Count > 100)
+                // Rows are added under the lock that guards the failure table, whichever lock the
+                // caller holds.
+                lock (Locker_FailedFilesCount)
                 {
-                    InsertFailedData(ref m_TempFailedDT, ref m_CopyDataTable);
+                    DataRow dr = m_FailedDataTable.NewRow();
+                    dr["ClassifierType"] = ClassifierType;
+                    dr["AgentServer"] = AgentServer;
+                    dr["FilePath"] = FilePath;
+                    dr["ErrorMessage"] = ErrorMessage;
+                    dr["ErrorTime"] = sErrorTime;
+                    dr["Criticality"] = Criticality;
+                    dr["FileServer"] = FileServer;
+                    dr["ProfileId"] = ProfileId;
+                    dr["Reserve0"] = Reserve0;
+                    dr["Reserve1"] = Reserve1;
+                    dr["Reserve2"] = Reserve2;
+                    dr["Reserve3"] = Reserve3;
+                    m_FailedFilesCount++;
+                    m_FailedDataTable.Rows.Add(dr);
+                    if (m_FailedDataTable.Rows.Count > 100)
+                    {
+                        InsertFailedData(ref m_TempFailedDT, ref m_CopyDataTable);
+                    }
                 }
             }
             catch (Exception Ex)

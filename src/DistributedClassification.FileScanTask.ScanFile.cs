@@ -132,10 +132,7 @@ namespace DistributionServer
                         {
                             if (fileSizeInMB > 80)
                             {
-                                lock (owner.Locker_FailedFilesCount)
-                                {
-                                    owner.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File too large to open.", DateTime.Now, "", FileServer, ProfileID);
-                                }
+                                owner.InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File too large to open.", DateTime.Now, "", FileServer, ProfileID);
                                 return;
                             }
                         }

@@ -323,10 +323,7 @@ namespace DistributionServer
                             dScannedFileInGB = dScannedFileInGB + FileSizeInMB / 1024;
                             if (objFileInfo.Extension.Equals(".mht", StringComparison.OrdinalIgnoreCase) && FileSizeInMB > 80) //For MHT as throughing FileSystemException, Hence Partial Content 
                             {
-                                lock (Locker_FailedFilesCount)
-                                {
-                                    InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File too large to open.", System.DateTime.Now, "", FileServer, ProfileID);
-                                }
+                                InsertRowInDataTable("DS", ObjProfile.DistributedClassifier, objFileInfo.FullName, "File too large to open.", System.DateTime.Now, "", FileServer, ProfileID);
                                 return;
                             }
                         }
