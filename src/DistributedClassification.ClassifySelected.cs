@@ -272,7 +272,7 @@ namespace DistributionServer
                     }
                     // The wildcard masks, in the same ".ext" form, are taken out again, so ".d?c"
                     // built from "*.d?c" is matched only as a wildcard.
-                    IncludeFileExtention = IncludeFileExtention.Except(IncludeWildCard.Select(x => x.StartsWith("*.") ? x.TrimStart('*') : x.StartsWith(".") ? x : "." + x)).ToList();
+                    IncludeFileExtention = IncludeFileExtention.Except(IncludeWildCard.Select(ToExtensionForm)).ToList();
                     #endregion
                 }
                 else if (ObjProfile.FileMask.Mode == "Exclude Selected")
@@ -299,7 +299,7 @@ namespace DistributionServer
                             ExcludeFileExtention.Add("." + ObjProfile.FileMask.Masks.FileTypes[i]);
                         }
                     }
-                    ExcludeFileExtention = ExcludeFileExtention.Except(ExcludeWildCard.Select(x => x.StartsWith("*.") ? x.TrimStart('*') : x.StartsWith(".") ? x : "." + x)).ToList();
+                    ExcludeFileExtention = ExcludeFileExtention.Except(ExcludeWildCard.Select(ToExtensionForm)).ToList();
                     #endregion
                 }
 
@@ -766,17 +766,7 @@ namespace DistributionServer
                 ErrorString = ex.Message;
                 bReturn = false;
                 #endregion
-                // A run that fails after its setup stops the transfer thread and closes the queue
-                // and the central connection too.
-                if (tSQLiteToMainDB != null && tSQLiteToMainDB.IsAlive)
-                {
-                    tSQLiteToMainDB.Abort();
-                }
-                ObjSQLiteHelper.CloseConnection();
-                if (m_SqlConnection != null)
-                {
-                    m_SqlConnection.Close();
-                }
+                CloseAfterFailedRun(tSQLiteToMainDB);
             }
             finally
             {

@@ -241,6 +241,24 @@ namespace DistributionServer
             }
         }
 
+        /// <summary>
+        /// For a run that fails after its setup: stops the transfer thread and closes the queue and
+        /// the central connection. Every complete write to the queue is committed at once, so
+        /// closing it rolls back at most a batch whose write failed part way.
+        /// </summary>
+        private void CloseAfterFailedRun(Thread tSQLiteToMainDB)
+        {
+            if (tSQLiteToMainDB != null && tSQLiteToMainDB.IsAlive)
+            {
+                tSQLiteToMainDB.Abort();
+            }
+            ObjSQLiteHelper.CloseConnection();
+            if (m_SqlConnection != null)
+            {
+                m_SqlConnection.Close();
+            }
+        }
+
 
         public EClassificationStatus GetClassificationStatus(string OldClassificationData, FileInfo ObjFileInfo, string[] RegexType)
         {

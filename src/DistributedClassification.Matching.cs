@@ -618,6 +618,15 @@ namespace DistributionServer
         }
 
         /// <summary>
+        /// A file mask in the ".ext" form of the extension lists: "*.pdf" and "pdf" give ".pdf",
+        /// and ".pdf" stays as it is.
+        /// </summary>
+        private static string ToExtensionForm(string mask)
+        {
+            return mask.StartsWith("*.") ? mask.TrimStart('*') : mask.StartsWith(".") ? mask : "." + mask;
+        }
+
+        /// <summary>
         /// To prepare the start tag.
         /// </summary>
         /// <param name="ObjTemplates">The template object.</param>

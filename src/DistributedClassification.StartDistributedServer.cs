@@ -220,7 +220,7 @@ namespace DistributionServer
                         }
 
                     }
-                    IncludeFileExtention = IncludeFileExtention.Except(IncludeWildCard.Select(x => x.StartsWith("*.") ? x.TrimStart('*') : x.StartsWith(".") ? x : "." + x)).ToList();
+                    IncludeFileExtention = IncludeFileExtention.Except(IncludeWildCard.Select(ToExtensionForm)).ToList();
                 }
                 else if (ObjProfile.FileMask.Mode == "Exclude Selected")
                 {
@@ -240,7 +240,7 @@ namespace DistributionServer
                             ExcludeFileExtention.Add("." + ObjProfile.FileMask.Masks.FileTypes[ListCount]);
                         }
                     }
-                    ExcludeFileExtention = ExcludeFileExtention.Except(ExcludeWildCard.Select(x => x.StartsWith("*.") ? x.TrimStart('*') : x.StartsWith(".") ? x : "." + x)).ToList();
+                    ExcludeFileExtention = ExcludeFileExtention.Except(ExcludeWildCard.Select(ToExtensionForm)).ToList();
                 }
 
                 List<string> PatternNameList = new List<string>();
@@ -621,19 +621,7 @@ namespace DistributionServer
             }
             catch (Exception e)
             {
-                // A scan that fails after its setup stops the transfer thread and closes the
-                // queue and the central connection too. Every complete write to the queue is
-                // committed at once, so closing it rolls back at most a batch whose write failed
-                // part way.
-                if (tSQLiteToMainDB != null && tSQLiteToMainDB.IsAlive)
-                {
-                    tSQLiteToMainDB.Abort();
-                }
-                ObjSQLiteHelper.CloseConnection();
-                if (m_SqlConnection != null)
-                {
-                    m_SqlConnection.Close();
-                }
+                CloseAfterFailedRun(tSQLiteToMainDB);
                 lock (Locker_FailedFilesCount)
                 {
                 }
